@@ -1,0 +1,4 @@
+namespace Tortarix.Sequencer.Midi;
+
+/// <summary>A drum sound named in the General MIDI standard.</summary>
+public record DrumSound(int MidiNote, string Label);

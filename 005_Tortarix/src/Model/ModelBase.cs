@@ -1,0 +1,6 @@
+namespace Model;
+
+/// <summary>
+/// Abstract base record for model types; declares no members.
+/// </summary>
+internal abstract record ModelBase;

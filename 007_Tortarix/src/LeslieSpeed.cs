@@ -1,0 +1,12 @@
+namespace Tortarix;
+
+/// <summary>
+/// Saved by member name, so renaming a member breaks stored JSON.
+/// </summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+public enum LeslieSpeed
+{
+    Off,
+    Slow,
+    Fast,
+}

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Tortarix;
+
+/// <summary>
+/// Saved by member name, so renaming a member breaks stored JSON.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum StepRole
+{
+    None,
+    Downbeat,
+    Backbeat,
+    Offbeat,
+    Sixteenth,
+    Pickup,
+    Accent,
+    Ghost
+}

@@ -1,0 +1,58 @@
+using System.Collections.Immutable;
+using Tortarix.Generative.Genres;
+using Tortarix.Sequencer.Drums;
+
+namespace Tortarix.Generative.Groove;
+
+/// <summary>
+/// One drum voice's rhythmic identity within a main-genre groove style: which voice it is,
+/// how many Euclidean hits it starts with, and its fixed rotation and density bias.
+/// Produced from <see cref="MainGenreGrooveStyle"/> values.
+/// </summary>
+public sealed record VoicePlan(
+    DrumVoiceRole Role,
+    int EuclideanHits,
+    int Rotation,
+    float DensityBias)
+{
+    /// <summary>
+    /// The <see cref="RhythmSeed"/> equivalent of this plan (drops the <see cref="Role"/> field).
+    /// </summary>
+    public RhythmSeed Seed => new(EuclideanHits, Rotation, DensityBias);
+
+    /// <summary>
+    /// Returns an immutable array of <see cref="VoicePlan"/> values, one per voice declared in
+    /// <paramref name="style"/>, with the per-role budget and feel parameters applied.
+    /// </summary>
+    public static ImmutableArray<VoicePlan> ForStyle(MainGenreGrooveStyle style)
+    {
+        // Capacity equals the voice count and every voice adds exactly one plan, which
+        // MoveToImmutable requires; it throws if the count and capacity differ.
+        ImmutableArray<VoicePlan>.Builder builder = ImmutableArray.CreateBuilder<VoicePlan>(style.Voices.Length);
+        foreach (DrumVoiceRole voice in style.Voices)
+        {
+            builder.Add(For(voice, style));
+        }
+
+        return builder.MoveToImmutable();
+    }
+
+    private static VoicePlan For(DrumVoiceRole role, MainGenreGrooveStyle style)
+    {
+        // Snare and clap share the style's snare hit count and rotation 4, with the clap slightly
+        // less dense. Open hat, stab and clave use fixed hit counts that ignore the style. Any
+        // role not listed falls back to 4 hits, no rotation, bias 0.6.
+        return role switch
+        {
+            DrumVoiceRole.Kick => new VoicePlan(role, style.KickHits, 0, 1.0f),
+            DrumVoiceRole.Snare => new VoicePlan(role, style.SnareHits, 4, 1.0f),
+            DrumVoiceRole.Clap => new VoicePlan(role, style.SnareHits, 4, 0.9f),
+            DrumVoiceRole.ClosedHat => new VoicePlan(role, style.HatHits, 0, 1.2f),
+            DrumVoiceRole.OpenHat => new VoicePlan(role, 4, 2, 0.5f),
+            DrumVoiceRole.HandPercussion => new VoicePlan(role, style.HatHits, 0, 1.0f),
+            DrumVoiceRole.Stab => new VoicePlan(role, 1, 0, 0.3f),
+            DrumVoiceRole.Clave => new VoicePlan(role, 5, 1, 0.8f),
+            _ => new VoicePlan(role, 4, 0, 0.6f),
+        };
+    }
+}

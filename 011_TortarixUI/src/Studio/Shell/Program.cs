@@ -1,0 +1,56 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Logging;
+using Avalonia.Media;
+using Tortarix.Core;
+using Velopack;
+
+namespace Tortarix.UI.Studio.Shell;
+
+public static class Program
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .With(new FontManagerOptions
+            {
+                DefaultFamilyName = "avares://Tortarix.UI/Assets/Fonts/InterVariable.ttf#Inter Variable"
+            })
+            .LogToTrace(LogEventLevel.Warning);
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // This is logged before anything else, so a crash during setup still leaves a trace.
+        Logger.Info("Main() entered");
+
+        // The handlers are attached before Velopack and Avalonia start, so failures in either are
+        // logged as fatal.
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            Logger.Fatal($"Unhandled exception (terminating={e.IsTerminating})",
+                e.ExceptionObject as Exception);
+
+        TaskScheduler.UnobservedTaskException += (_, e) =>
+            Logger.Fatal("Unobserved task exception", e.Exception);
+
+        Logger.Info("Running Velopack");
+        // Velopack runs first because it may handle install or update hooks and exit before any UI
+        // starts.
+        VelopackApp.Build().Run();
+
+        Logger.Info("Building Avalonia app");
+        try
+        {
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        }
+        catch (Exception ex)
+        {
+            Logger.Fatal("Avalonia lifetime crashed", ex);
+            // The exception is rethrown after logging, so the process still fails as it would
+            // without the handler.
+            throw;
+        }
+    }
+}
