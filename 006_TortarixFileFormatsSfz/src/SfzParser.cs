@@ -177,6 +177,8 @@ public sealed class SfzParser
                         HiProg = GetInt(opcodes, OpCodeType.HiProg),
                         Opcodes = opcodes,
                     };
+                    // The label belongs to this master only; a later master without one gets none.
+                    pendingMasterLabel = null;
                     break;
 
                 case "group":

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Tortarix.FileFormats.Sfz.Parser;
 
@@ -40,7 +41,8 @@ internal sealed class SfzPreprocessor
             throw new InvalidOperationException($"Circular #include detected: {filePath}");
 
         var currentFileDir = Path.GetDirectoryName(filePath)!;
-        string[] lines = File.ReadAllLines(filePath);
+        // SFZ allows /* … */ block comments as well; they are cut out before the line pass.
+        string[] lines = Regex.Replace(File.ReadAllText(filePath), @"/\*.*?\*/", "", RegexOptions.Singleline).Split('\n');
         var sb = new StringBuilder();
 
         foreach (string rawLine in lines)
@@ -179,7 +181,8 @@ internal sealed class SfzPreprocessor
         if (defines.Count == 0 || !line.Contains('$'))
             return line;
 
-        foreach ((string macro, string value) in defines)
+        // Longest names first, so $KEY does not rewrite the start of $KEYSW.
+        foreach ((string macro, string value) in defines.OrderByDescending(d => d.Key.Length))
             line = line.Replace(macro, value, StringComparison.Ordinal);
 
         return line;

@@ -1,12 +1,5 @@
 namespace Tortarix.FileFormats.Sfz.Parser;
 
-/// <summary>Token kinds produced by the SFZ tokenizer.</summary>
-internal enum SfzTokenKind
-{
-    Header,
-    Opcode,
-}
-
 /// <summary>A single lexical token from a preprocessed SFZ file.</summary>
 /// <param name="Kind">The kind of token.</param>
 /// <param name="Value">

@@ -6,7 +6,7 @@ public static class GeneralMidiFamilyExtensions
     /// Programs are 1-based, eight per family. For example, 25 to 32 map to Guitar. 0, negatives
     /// and anything above 128 map to Unknown.
     /// </summary>
-    public static GeneralMidiFamily FamilyFromProgram(int gmProgram)
+    public static GeneralMidiFamily FamilyFromProgram(this int gmProgram)
     {
         return gmProgram switch
         {

@@ -23,8 +23,9 @@ public readonly record struct Note(PitchClass Pitch, int Octave)
     public static Note FromMidi(int midi)
     {
         // Worked example: 61 gives pitch 61 % 12 = 1 (Cs) and octave 61 / 12 - 1 = 4, so C#4.
-        var pitch = (PitchClass)(midi % 12);
-        var octave = (midi / 12) - 1;
+        // Floor division keeps numbers below 0 valid: -1 is B in octave -2.
+        var pitch = (PitchClass)(((midi % 12) + 12) % 12);
+        var octave = (int)Math.Floor(midi / 12.0) - 1;
         return new Note(pitch, octave);
     }
 

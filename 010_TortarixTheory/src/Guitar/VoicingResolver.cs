@@ -82,18 +82,19 @@ public sealed class VoicingResolver
     private static GuitarVoicing BuildBarre(Chord chord)
     {
         int root = FindRootOnEString(chord.Root);
-        // Diminished and half-diminished chords get only a minor third here; their flat fifth is
-        // not voiced, the shape stays root+7.
-        bool minor = IsMinorQuality(chord.Quality);
+        // The third (or sus tone) and fifth come from the chord itself, so minor, ninth, sus,
+        // diminished and augmented chords keep their own tones.
+        int third = chord.Intervals[1];
+        int fifth = chord.Intervals[2];
 
-        // Movable: [root, root+7, root+12, root+(minor?15:16), root+19, root+24]
+        // Movable: [root, root+fifth, root+12, root+12+third, root+12+fifth, root+24]
         int[] notes =
         [
             root,
-            root + 7,
+            root + fifth,
             root + 12,
-            root + (minor ? 15 : 16),
-            root + 19,
+            root + 12 + third,
+            root + 12 + fifth,
             root + 24,
         ];
 
@@ -109,13 +110,6 @@ public sealed class VoicingResolver
 
         return new GuitarVoicing($"{chord.Root}5 (power)", notes);
     }
-
-    private static bool IsMinorQuality(ChordQuality q) =>
-        q is ChordQuality.Minor
-            or ChordQuality.Diminished
-            or ChordQuality.Minor7
-            or ChordQuality.Diminished7
-            or ChordQuality.HalfDiminished7;
 
     private static GuitarVoicing? LookupOpen(Chord chord)
     {

@@ -157,7 +157,7 @@ public static class ChordSuggestionEngine
                 int dist = CircleOfFifthsDistance(lastChord.Root, pc);
                 // A distance of 0 or 1 on the circle (same root or an adjacent fifth) still counts
                 // as Neutral even with no table entry.
-                result[pc] = dist <= 1 ? SuggestionRating.Neutral : SuggestionRating.Unrelated;
+                result[pc] = dist <= 1 ? SuggestionRating.Neutral : SuggestionRating.Poor;
             }
         }
 
@@ -201,7 +201,7 @@ public static class ChordSuggestionEngine
             else
             {
                 int dist = CircleOfFifthsDistance(lastChord.Root, pc);
-                result[pc] = dist <= 1 ? SuggestionRating.Neutral : SuggestionRating.Unrelated;
+                result[pc] = dist <= 1 ? SuggestionRating.Neutral : SuggestionRating.Poor;
             }
         }
 
@@ -233,7 +233,7 @@ public static class ChordSuggestionEngine
             else if (overlap > 0)
                 result[chord.Root] = SuggestionRating.Neutral;
             else
-                result[chord.Root] = SuggestionRating.Unrelated;
+                result[chord.Root] = SuggestionRating.Poor;
         }
 
         return result;

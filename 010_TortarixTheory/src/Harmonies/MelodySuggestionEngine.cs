@@ -18,7 +18,7 @@ public static class MelodySuggestionEngine
     /// <see cref="SuggestionRating.Good"/>; those further away are
     /// <see cref="SuggestionRating.Neutral"/>; out-of-key notes within 1 semitone
     /// are <see cref="SuggestionRating.Neutral"/> (chromatic neighbors); all other
-    /// out-of-key notes are <see cref="SuggestionRating.Unrelated"/>.
+    /// out-of-key notes are <see cref="SuggestionRating.Poor"/>.
     /// </summary>
     public static Dictionary<PitchClass, SuggestionRating> Rate(
         MusicalKey key,
@@ -46,7 +46,7 @@ public static class MelodySuggestionEngine
             else
             {
                 // Out-of-key: chromatic-neighbor rule, else Unrelated
-                rating = dist == 1 ? SuggestionRating.Neutral : SuggestionRating.Unrelated;
+                rating = dist == 1 ? SuggestionRating.Neutral : SuggestionRating.Poor;
             }
 
             result[pc] = rating;
@@ -89,7 +89,7 @@ public static class MelodySuggestionEngine
                 // is 0.
                 rating = (table.AllowChromaticNeighbors && dist == 1)
                     ? SuggestionRating.Neutral
-                    : SuggestionRating.Unrelated;
+                    : SuggestionRating.Poor;
             }
 
             result[pc] = rating;

@@ -4,7 +4,9 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Logging;
 using Avalonia.Media;
+using Microsoft.Extensions.Configuration;
 using Tortarix.Core;
+using Logger = Tortarix.Core.Logger;
 using Velopack;
 
 namespace Tortarix.UI.Studio.Shell;
@@ -23,6 +25,14 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // The data folder comes from the same settings App reads, before the first Logger call
+        // fixes the log's folder.
+        AppPaths.Initialize(new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .AddJsonFile("appsettings.Development.json", optional: true)
+            .Build());
+
         // This is logged before anything else, so a crash during setup still leaves a trace.
         Logger.Info("Main() entered");
 
