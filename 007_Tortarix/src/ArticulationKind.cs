@@ -12,4 +12,6 @@ public enum ArticulationKind
     Normal,
     Staccato,
     Staccatissimo,
+    Marcato,
+    Portato,
 }

@@ -6,4 +6,4 @@ namespace Tortarix;
 /// Saved by member name, so renaming a member breaks stored JSON.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum DynamicLevel { PP, P, MP, MF, F, FF }
+public enum DynamicLevel { PP, P, MP, MF, F, FF, PPP, PPPP, Silence }

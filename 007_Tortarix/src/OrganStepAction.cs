@@ -11,4 +11,5 @@ public enum OrganStepAction
     Rest,
     Attack,
     Hold,
+    Tremolo,
 }

@@ -10,4 +10,6 @@ public enum WindArticulationType
     Tongue,
     Accent,
     Staccato,
+    Glissando,
+    Breath,
 }

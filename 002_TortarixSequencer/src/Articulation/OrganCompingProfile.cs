@@ -47,7 +47,7 @@ public sealed class OrganCompingProfile : IArticulationProfile
             int stepIndex = (int)((note.StartTick - firstTick) / ticksPerStep) % cellLength;
             var step = _pattern.Steps[stepIndex];
 
-            if (step.Action == OrganStepAction.Pass) continue;
+            if (step.Action == OrganStepAction.Rest) continue;
 
             float velocity = note.Velocity * (float)step.Velocity;
 
@@ -83,16 +83,16 @@ public sealed class OrganCompingProfile : IArticulationProfile
 
     private static double ApplyCurve(double t, DynamicCurve curve) => curve switch
     {
-        DynamicCurve.Crawl => t * t,
-        DynamicCurve.Swell => 1.0 - (1.0 - t) * (1.0 - t),
+        DynamicCurve.EaseIn => t * t,
+        DynamicCurve.EaseOut => 1.0 - (1.0 - t) * (1.0 - t),
         _ => t,
     };
 
     private static double DynamicToMultiplier(DynamicLevel level) => level switch
     {
-        DynamicLevel.ppp => 0.25,
-        DynamicLevel.pp => 0.40,
-        DynamicLevel.p => 0.55,
+        DynamicLevel.PPP => 0.25,
+        DynamicLevel.PP => 0.40,
+        DynamicLevel.P => 0.55,
         DynamicLevel.MF => 0.70,
         DynamicLevel.F => 0.85,
         DynamicLevel.FF => 1.00,

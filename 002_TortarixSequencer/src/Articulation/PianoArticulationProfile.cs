@@ -134,8 +134,8 @@ public sealed class PianoArticulationProfile : IArticulationProfile
 
     private static double ApplyCurve(double t, DynamicCurve curve) => curve switch
     {
-        DynamicCurve.AccelerateIn => t * t,
-        DynamicCurve.DeccelerateOut => 1d - ((1d - t) * (1d - t)),
+        DynamicCurve.EaseIn => t * t,
+        DynamicCurve.EaseOut => 1d - ((1d - t) * (1d - t)),
         _ => t
     };
     private static double ArticulationScale(ArticulationKind articulation) => articulation switch
@@ -148,19 +148,19 @@ public sealed class PianoArticulationProfile : IArticulationProfile
     };
     private static double AttackToMultiplier(AttackCharacter character) => character switch
     {
-        AttackCharacter.Smooth => 0.75,
-        AttackCharacter.Strong => 1.2,
+        AttackCharacter.Gentle => 0.75,
+        AttackCharacter.Sharp => 1.2,
         _ => 1.0
     };
     private static MidiEvent.ControlChange CC(long tick, byte controller, bool on) =>
         new(tick, controller, on ? (byte)127 : (byte)0);
     private static double DynamicToMultiplier(DynamicLevel level) => level switch
     {
-        DynamicLevel.Ppp => 0.25,
-        DynamicLevel.Pp => 0.40,
+        DynamicLevel.PPP => 0.25,
+        DynamicLevel.PP => 0.40,
         DynamicLevel.P => 0.55,
-        DynamicLevel.Mp => 0.70,
-        DynamicLevel.Mf => 0.85,
+        DynamicLevel.MP => 0.70,
+        DynamicLevel.MF => 0.85,
         DynamicLevel.F => 1.00,
         _ => 1.00
     };

@@ -4,6 +4,7 @@ using Tortarix.Sequencer.Model;
 using Tortarix.Sequencer.Wind;
 
 namespace Tortarix.Sequencer.BowedStrings;
+using Articulation = Tortarix.Sequencer.Midi.Articulation;
 
 public sealed class BowedStringsPattern : ITrackPattern
 {

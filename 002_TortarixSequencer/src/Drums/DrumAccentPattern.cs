@@ -15,5 +15,5 @@ public sealed class DrumAccentPattern
     public int PlayEveryNBars { get; set; } = 2;
 
     public DrumAccentPattern Clone()
-        => new(Pattern.Clone()) { Name = Name, PlayEveryNBars = PlayEveryNBars };
+        => new((DrumPattern)Pattern.Clone()) { Name = Name, PlayEveryNBars = PlayEveryNBars };
 }

@@ -10,7 +10,7 @@ public readonly record struct DrumStepCondition(
     bool Invert = false,
     byte Nth = 1,
     byte Of = 1,
-    byte Link = NoLink)
+    byte Link = 0)
 {
     /// <summary>
     /// Link 0 means unlinked, so real links use 1..MaxLink.

@@ -1,3 +1,4 @@
+using Tortarix.Sequencer.Model;
 namespace Tortarix.Sequencer.Drums;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using Tortarix.Sequencer.Midi;
 
 namespace Tortarix.Sequencer.Effects;
+using Articulation = Tortarix.Sequencer.Midi.Articulation;
 
 /// <summary>
 /// Applies humanization effects: timing and velocity offsets.

@@ -37,7 +37,7 @@ public sealed class HumanizationSettings
                 ChordVelocitySpread = 0.02f,
                 ChordDurationSpread = 2
             },
-            GeneralMidiFamily.Piano or GeneralMidiFamily.Chromatic => new HumanizationSettings
+            GeneralMidiFamily.Piano or GeneralMidiFamily.ChromaticPercussion => new HumanizationSettings
             {
                 MaxTimingTicks = 10,
                 MaxDurationTicks = 6,
@@ -64,7 +64,7 @@ public sealed class HumanizationSettings
                 ChordVelocitySpread = 0.02f,
                 ChordDurationSpread = 2
             },
-            GeneralMidiFamily.Drums or GeneralMidiFamily.Percussive or GeneralMidiFamily.Percussion => new HumanizationSettings
+            GeneralMidiFamily.Drums or GeneralMidiFamily.Percussive => new HumanizationSettings
             {
                 MaxTimingTicks = 4,
                 MaxDurationTicks = 2,
@@ -73,7 +73,7 @@ public sealed class HumanizationSettings
                 ChordVelocitySpread = 0.01f,
                 ChordDurationSpread = 1
             },
-            GeneralMidiFamily.Bass or GeneralMidiFamily.Synth => new HumanizationSettings
+            GeneralMidiFamily.Bass or GeneralMidiFamily.SynthLead or GeneralMidiFamily.SynthPad => new HumanizationSettings
             {
                 MaxTimingTicks = 6,
                 MaxDurationTicks = 0,
@@ -82,7 +82,7 @@ public sealed class HumanizationSettings
                 ChordVelocitySpread = 0f,
                 ChordDurationSpread = 0
             },
-            GeneralMidiFamily.SoundFx => new HumanizationSettings
+            GeneralMidiFamily.SoundEffects => new HumanizationSettings
             {
                 MaxTimingTicks = 10,
                 MaxDurationTicks = 6,

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Tortarix.Sequencer.Midi;
 
 namespace Tortarix.Sequencer.Guitar;
+using Articulation = Tortarix.Sequencer.Midi.Articulation;
 
 /// <summary>
 ///     Emits tiny scratchy "fret noise" clips between notes to simulate a guitarist's

@@ -234,9 +234,8 @@ public sealed class GuitarSectionPattern : ITrackPattern
 
             // Short, damped techniques are clipped to at most half a step.
             bool clipToHalfStep = step.Technique is GuitarBassArticulation.PalmMute
-                or GuitarBassArticulation.MutedPicking
-                or GuitarBassArticulation.Staccato
-                or GuitarBassArticulation.DeadNote;
+                or GuitarBassArticulation.Muted
+                or GuitarBassArticulation.Staccato;
             var articulation = TechniqueResolver.Resolve(step.Technique);
 
             var chord = chordAtStep.Value;

@@ -1,5 +1,6 @@
 using Tortarix.Sequencer.Midi;
 namespace Tortarix.Sequencer.Guitar;
+using Articulation = Tortarix.Sequencer.Midi.Articulation;
 
 /// <summary>
 /// Maps a guitar/bass articulation tag to a MIDI <see cref="Articulation"/> and answers
@@ -17,8 +18,9 @@ public static class TechniqueResolver
     {
         // Damping family -- interactive damping, incl. percussive palm slap.
         GuitarBassArticulation.PalmMute or
-        GuitarBassArticulation.PalmMute2 or
-        GuitarBassArticulation.SlapEffect
+        GuitarBassArticulation.PalmMuteUp or
+        GuitarBassArticulation.PalmMuteDown or
+        GuitarBassArticulation.Muted
             => Articulation.Mute,
 
         // Classic pluck-and-slap technique.
@@ -28,7 +30,7 @@ public static class TechniqueResolver
         // Natural vs. artificial harmonic.
         GuitarBassArticulation.NaturalHarmonic or
         GuitarBassArticulation.ArtificialHarmonic or
-        GuitarBassArticulation.ArtificialHarmonic2
+        GuitarBassArticulation.PinchHarmonic
             => Articulation.Harmonic,
 
         // Slide up / slide down. Aggregate (SlideUpDown = 14) deliberately excluded --
@@ -39,15 +41,15 @@ public static class TechniqueResolver
             => Articulation.SlideDown,
 
         // Legato (legato slide, hammer, pull).
-        GuitarBassArticulation.Hammer or
-        GuitarBassArticulation.Pull or
-        GuitarBassArticulation.LegatoSlide
+        GuitarBassArticulation.HammerOn or
+        GuitarBassArticulation.PullOff or
+        GuitarBassArticulation.Legato
             => Articulation.Legato,
 
         // Pitch bends.
         GuitarBassArticulation.Bend or
         GuitarBassArticulation.PreBend or
-        GuitarBassArticulation.PreBendAndRelease
+        GuitarBassArticulation.BendRelease
             => Articulation.Bend,
 
         // None / Unknown / Other, and anything not pinned by the mapping above.
@@ -58,5 +60,5 @@ public static class TechniqueResolver
     /// Whether a per-string step's pitch keeps sounding past its own step and only yields
     /// to the next step <em>on that same string</em> when that one fires.
     /// </summary>
-    public static bool HoldsPastNextStep(SustainMode sustain) => sustain == SustainMode.Sustain;
+    public static bool HoldsPastNextStep(SustainMode sustain) => sustain == SustainMode.Hold;
 }

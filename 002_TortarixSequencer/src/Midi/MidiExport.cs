@@ -55,15 +55,15 @@ public static class MidiExport
             3 => PitchClass.A,
             4 => PitchClass.E,
             5 => PitchClass.B,
-            6 => PitchClass.FSharp,
+            6 => PitchClass.Fs,
             -1 => PitchClass.F,
-            -2 => PitchClass.BFlat,
-            -3 => PitchClass.EFlat,
-            -4 => PitchClass.AFlat,
-            -5 => PitchClass.DFlat,
-            -6 => PitchClass.FSharp,
+            -2 => PitchClass.As,
+            -3 => PitchClass.Ds,
+            -4 => PitchClass.Gs,
+            -5 => PitchClass.Cs,
+            -6 => PitchClass.Fs,
             -7 => PitchClass.B,
-            7 => PitchClass.DFlat,
+            7 => PitchClass.Cs,
             _ => PitchClass.C,
         };
 
@@ -99,12 +99,12 @@ public static class MidiExport
             PitchClass.A => 3,
             PitchClass.E => 4,
             PitchClass.B => 5,
-            PitchClass.FSharp => 6,
+            PitchClass.Fs => 6,
             PitchClass.F => -1,
-            PitchClass.BFlat => -2,
-            PitchClass.EFlat => -3,
-            PitchClass.AFlat => -4,
-            PitchClass.DFlat => -5,
+            PitchClass.As => -2,
+            PitchClass.Ds => -3,
+            PitchClass.Gs => -4,
+            PitchClass.Cs => -5,
             _ => 0,
         };
 
@@ -395,9 +395,9 @@ public static class MidiExport
 
         var events = gp.BuildMidiEvents(
             effectiveStrum,
-            cfg?.PreferredVoicing ?? Theory.Guitar.VoicingStyle.OpenShape,
+            cfg?.PreferredVoicing ?? Theory.Guitar.VoicingStyle.Open,
             cfg?.StrumFanOutTicks ?? 6,
-            velocity: 1.0f,
+            sectionVolume: 1.0f,
             octaveOffset: cfg?.OctaveOffset ?? 0);
 
         AppendMidiEvents(events, channel, midiEvents, sectionStart);
@@ -408,7 +408,7 @@ public static class MidiExport
         List<(long Tick, byte Status, byte Data1, byte Data2)> midiEvents)
     {
         long offset = placement.StartTick;
-        var profile = track.ArticulationProfile ?? Articulation.DefaultProfile.Instance;
+        var profile = track.ArticulationProfile ?? Sequencer.Articulation.DefaultProfile.Instance;
 
         var events = p.EventsOrdered()
             .Select(e =>
@@ -417,12 +417,12 @@ public static class MidiExport
                 // events already hold absolute ticks. AppendMidiEvents is therefore called without
                 // an offset, which keeps them from being shifted twice.
                 var shifted = e with { StartTick = e.StartTick + offset };
-                return Articulation.ArticulationResolver.Resolve(shifted, placement, track);
+                return Sequencer.Articulation.ArticulationResolver.Resolve(shifted, placement, track);
             })
             .ToList();
 
         var shaped = profile.Apply(events);
-        var legato = Articulation.LegatoOverlapPostProcessor.Apply(shaped);
+        var legato = Sequencer.Articulation.LegatoOverlapPostProcessor.Apply(shaped);
 
         AppendMidiEvents(legato, channel, midiEvents);
     }

@@ -9,7 +9,7 @@ public sealed class PianoFeel
     /// <summary>
     /// Global dynamic level; null when no level is set.
     /// </summary>
-    public Tortarix.Sequencer.Model.DynamicLevel? Dynamic { get; init; }
+    public Tortarix.DynamicLevel? Dynamic { get; init; }
 
     /// <summary>Reusable level-path shape reference.</summary>
     public PianoDynamicShape? DynamicShape { get; init; }
@@ -18,7 +18,7 @@ public sealed class PianoFeel
     public ArticulationKind Articulation { get; init; } = ArticulationKind.Normal;
 
     /// <summary>Attack voicing. Default Normal.</summary>
-    public Model.AttackCharacter AttackCharacter { get; init; } = Model.AttackCharacter.Normal;
+    public Tortarix.AttackCharacter AttackCharacter { get; init; } = Tortarix.AttackCharacter.Neutral;
 }
 
 /// <summary>
@@ -30,12 +30,12 @@ public sealed class PianoDynamicShape
     /// Which dynamic-level path the shape follows between From and To. As a struct-typed init
     /// property it takes its default value when not set.
     /// </summary>
-    public Tortarix.Sequencer.Model.DynamicCurve Curve { get; init; }
+    public Tortarix.DynamicCurve Curve { get; init; }
     /// <summary>
     /// Starting level of the shape; together with To it brackets the curve.
     /// </summary>
-    public Tortarix.Sequencer.Model.DynamicLevel From { get; init; }
-    public Tortarix.Sequencer.Model.DynamicLevel To { get; init; }
+    public Tortarix.DynamicLevel From { get; init; }
+    public Tortarix.DynamicLevel To { get; init; }
 }
 
 /// <summary>

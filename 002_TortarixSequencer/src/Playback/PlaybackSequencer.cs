@@ -76,9 +76,6 @@ public sealed class PlaybackSequencer : IDisposable
         _disposed = true;
         _cts.Cancel();
         Stop();
-        // _onStop is called here in addition to the call inside Stop, so disposing raises it
-        // twice.
-        _onStop?.Invoke();
         _cts.Dispose();
         OnSectionEffectChange = null;
         OnNoteEffectApply = null;
@@ -220,7 +217,7 @@ public sealed class PlaybackSequencer : IDisposable
                 {
                     // A hand-authored Macro2 wah lane takes over, and no triggers are generated
                     // for that placement.
-                    if (lane.Slot == AudioEffectSlot.WahFilter && lane.ParameterName == "Macro2")
+                    if (lane.Slot == AudioEffectSlot.Wah && lane.ParameterName == "Macro2")
                     {
                         hasAuthoredTriggerLane = true;
                         break;
@@ -237,7 +234,7 @@ public sealed class PlaybackSequencer : IDisposable
                 events.Add(new ScheduledAutomationEvent(
                     Math.Max(placement.StartTick, fromTick),
                     track.NativeTrackId,
-                    AudioEffectSlot.WahFilter,
+                    AudioEffectSlot.Wah,
                     4,
                     0f));
 
@@ -252,7 +249,7 @@ public sealed class PlaybackSequencer : IDisposable
                         events.Add(new ScheduledAutomationEvent(
                             globalTick,
                             track.NativeTrackId,
-                            AudioEffectSlot.WahFilter,
+                            AudioEffectSlot.Wah,
                             4,
                             value));
                         previous = value;
@@ -267,7 +264,7 @@ public sealed class PlaybackSequencer : IDisposable
                     events.Add(new ScheduledAutomationEvent(
                         placementEnd,
                         track.NativeTrackId,
-                        AudioEffectSlot.WahFilter,
+                        AudioEffectSlot.Wah,
                         4,
                         0f));
                 }
@@ -277,16 +274,16 @@ public sealed class PlaybackSequencer : IDisposable
 
     private static bool MatchesWahTrigger(StrumStep step, WahTriggerTechniques mask)
     {
-        // Held sustain counts as a trigger whatever the technique, as long as the Sustain flag is
+        // Held sustain counts as a trigger whatever the technique, as long as the Held flag is
         // set.
-        if (mask.HasFlag(WahTriggerTechniques.Sustain) && step.Sustain == SustainMode.Held)
+        if (mask.HasFlag(WahTriggerTechniques.Held) && step.Sustain == SustainMode.Hold)
             return true;
 
         return step.Technique switch
         {
-            GuitarBassArticulation.Down => mask.HasFlag(WahTriggerTechniques.Down),
-            GuitarBassArticulation.Upstroke => mask.HasFlag(WahTriggerTechniques.Up),
-            GuitarBassArticulation.Palm or GuitarBassArticulation.Dead or GuitarBassArticulation.Flamenco => mask.HasFlag(WahTriggerTechniques.Muted),
+            GuitarBassArticulation.StrumDown => mask.HasFlag(WahTriggerTechniques.Open),
+            GuitarBassArticulation.StrumUp => mask.HasFlag(WahTriggerTechniques.Open),
+            GuitarBassArticulation.PalmMute or GuitarBassArticulation.Muted => mask.HasFlag(WahTriggerTechniques.Muted),
             _ => false,
         };
     }
@@ -301,7 +298,7 @@ public sealed class PlaybackSequencer : IDisposable
 
         foreach (var track in _tracks)
         {
-            if (track.Type is not (TrackType.Audio or TrackType.Voice)) continue;
+            if (track.Type is not (TrackType.AudioClip or TrackType.Voice)) continue;
 
             foreach (var placement in track.Placements)
             {

@@ -590,7 +590,7 @@ public sealed class ScheduleBuilder
                            ?? config?.StrumPattern
                            ?? StrumPattern.SimpleFourOnFloor();
 
-        var voicing = config?.PreferredVoicing ?? Tortarix.Theory.Guitar.VoicingStyle.CoreTones;
+        var voicing = config?.PreferredVoicing ?? Tortarix.Theory.Guitar.VoicingStyle.Open;
         int fanOut = config?.StrumFanOutTicks ?? 6;
         int octave = config?.OctaveOffset ?? 0;
         bool fretNoise = config?.FretNoiseEnabled ?? false;
@@ -629,7 +629,7 @@ public sealed class ScheduleBuilder
         long fillEnd = fillStart + barTicks;
 
         // 1. Everything outside the fill bar.
-        var nonFillMidi = gp.BuildMidiEvents(defaultStrum, voicing, fanOut, swingRatio: 1f, octaveOffset: octave);
+        var nonFillMidi = gp.BuildMidiEvents(defaultStrum, voicing, fanOut, sectionVolume: 1f, octaveOffset: octave);
         if (fretNoise)
             nonFillMidi = FretNoiseEmitter.Process(nonFillMidi, gp.Name.GetHashCode());
 
@@ -650,7 +650,7 @@ public sealed class ScheduleBuilder
 
         // 2. Fill bar with its own strum pattern, if the fill carries one.
         var fillStrum = gp.Fill.StrumPatternOverride ?? defaultStrum;
-        var fillMidi = gp.Fill.BuildMidiEvents(fillStrum, voicing, fanOut, swingRatio: 1f, octaveOffset: octave);
+        var fillMidi = gp.Fill.BuildMidiEvents(fillStrum, voicing, fanOut, sectionVolume: 1f, octaveOffset: octave);
         if (fretNoise)
             fillMidi = FretNoiseEmitter.Process(fillMidi, gp.Fill.Name.GetHashCode());
 
@@ -681,7 +681,7 @@ public sealed class ScheduleBuilder
         ScheduleScope scope,
         List<ScheduledEvent> events)
     {
-        var midi = gp.BuildMidiEvents(strum, voicing, fanOut, swingRatio: 1f, octaveOffset: octave);
+        var midi = gp.BuildMidiEvents(strum, voicing, fanOut, sectionVolume: 1f, octaveOffset: octave);
         if (fretNoise)
             midi = FretNoiseEmitter.Process(midi, gp.Name.GetHashCode());
 

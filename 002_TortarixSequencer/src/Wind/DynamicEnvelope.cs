@@ -7,10 +7,10 @@ public enum DynamicCurve { Linear, Exponential, Logarithmic }
 public sealed class DynamicEnvelope
 {
     /// <summary>Dynamic level at the start of the phrase.</summary>
-    public DynamicLevel Start { get; set; } = DynamicLevel.Mf;
+    public DynamicLevel Start { get; set; } = DynamicLevel.MF;
 
     /// <summary>Dynamic level at the end of the phrase.</summary>
-    public DynamicLevel End { get; set; } = DynamicLevel.Mf;
+    public DynamicLevel End { get; set; } = DynamicLevel.MF;
 
     /// <summary>Interpolation curve between start and end.</summary>
     public DynamicCurve Curve { get; set; }
@@ -43,27 +43,34 @@ public sealed class DynamicEnvelope
         };
     }
 
-    /// <summary>Convert DynamicLevel to a normalized 0.0–1.0 scalar.</summary>
+    /// <summary>Convert DynamicLevel to a normalized 0.0–1.0 scalar. The levels below pp continue
+    /// the steps downward, and Silence is 0, so a swell from silence starts from nothing.</summary>
     private static float LevelToScalar(DynamicLevel level) => level switch
     {
-        DynamicLevel.Pp => 0.25f,
+        DynamicLevel.Silence => 0f,
+        DynamicLevel.PPPP => 0.06f,
+        DynamicLevel.PPP => 0.14f,
+        DynamicLevel.PP => 0.25f,
         DynamicLevel.P => 0.40f,
-        DynamicLevel.Mp => 0.56f,
-        DynamicLevel.Mf => 0.70f,
+        DynamicLevel.MP => 0.56f,
+        DynamicLevel.MF => 0.70f,
         DynamicLevel.F => 0.85f,
-        DynamicLevel.Ff => 1.00f,
+        DynamicLevel.FF => 1.00f,
         _ => 0.70f,
     };
 
     /// <summary>Convert DynamicLevel to MIDI CC2 (breath control) value.</summary>
     public static byte LevelToCC2(DynamicLevel level) => level switch
     {
-        DynamicLevel.Pp => 32,
+        DynamicLevel.Silence => 0,
+        DynamicLevel.PPPP => 8,
+        DynamicLevel.PPP => 18,
+        DynamicLevel.PP => 32,
         DynamicLevel.P => 52,
-        DynamicLevel.Mp => 72,
-        DynamicLevel.Mf => 90,
+        DynamicLevel.MP => 72,
+        DynamicLevel.MF => 90,
         DynamicLevel.F => 108,
-        DynamicLevel.Ff => 127,
+        DynamicLevel.FF => 127,
         _ => 90,
     };
 }

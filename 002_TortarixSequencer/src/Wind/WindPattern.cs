@@ -3,6 +3,7 @@ using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
 
 namespace Tortarix.Sequencer.Wind;
+using Articulation = Tortarix.Sequencer.Midi.Articulation;
 
 /// <summary>
 /// Wind track pattern — an ordered sequence of articulated phrases.
@@ -214,7 +215,7 @@ public sealed class WindPattern : ITrackPattern
                         duration += SlurOverlapTicks;
                         break;
 
-                    case WindArticulationType.Separate:
+                    case WindArticulationType.Tongue:
                     case WindArticulationType.Accent:
                         // Accent as an outgoing transition shortens this note, and as an incoming
                         // one makes the next note louder.

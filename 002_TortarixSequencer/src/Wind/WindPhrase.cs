@@ -50,7 +50,7 @@ public sealed class WindPhrase
     {
         // Keeps the rule of one transition fewer than notes.
         if (_notes.Count > 0)
-            _transitions.Add(WindArticulationType.Separate);
+            _transitions.Add(WindArticulationType.Tongue);
         _notes.Add(note);
     }
 
@@ -80,7 +80,7 @@ public sealed class WindPhrase
             {
                 transitionIndex = _transitions.Count;
             }
-            _transitions.Insert(transitionIndex, WindArticulationType.Separate);
+            _transitions.Insert(transitionIndex, WindArticulationType.Tongue);
         }
     }
 

@@ -50,8 +50,8 @@ public sealed class Scale : IEquatable<Scale>
 
     public static Scale MinorPentatonic(PitchClass root) => new(root, [3, 2, 2, 3, 2], "Minor Pentatonic");
 
-    /// <summary>The factories by the name a key carries after its root, for <see cref="MusicalKey.Parse"/>.</summary>
-    internal static readonly IReadOnlyDictionary<string, Func<PitchClass, Scale>> ByName =
+    /// <summary>The factories by the name a key carries after its root, ignoring case (read by <see cref="MusicalKey.Parse"/> and the genre files).</summary>
+    public static readonly IReadOnlyDictionary<string, Func<PitchClass, Scale>> ByName =
         new Dictionary<string, Func<PitchClass, Scale>>(StringComparer.OrdinalIgnoreCase)
         {
             ["Major"] = Major,

@@ -29,7 +29,7 @@ public static partial class BuiltInRhythms
             {
                 // The accent step is the one hit tagged ChordAccent, which is the role the
                 // ChordPlusPicks voicing maps to a full six-string chord.
-                builder[step] = new SkeletonStep(StrumDirection.Down, StepRole.ChordAccent, 0.90f) { StrumSpeed = 0.5 };
+                builder[step] = new SkeletonStep(StrumDirection.Down, StepRole.Accent, 0.90f) { StrumSpeed = 0.5 };
             }
             else
             {
@@ -58,8 +58,8 @@ public static partial class BuiltInRhythms
     public static StepRole NaturalRoleForStep(int step) => (step % 16) switch
     {
         0 or 8  => StepRole.Downbeat,
-        4 or 12 => StepRole.BackbeatHit,
-        2 or 6 or 10 or 14 => StepRole.AndOffbeat,
+        4 or 12 => StepRole.Backbeat,
+        2 or 6 or 10 or 14 => StepRole.Offbeat,
         _       => StepRole.Pickup
     };
 }

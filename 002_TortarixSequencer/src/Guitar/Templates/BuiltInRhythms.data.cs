@@ -39,12 +39,12 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,    0.90f, 0.5),
-            (4,  StrumDirection.Up,   StepRole.BackbeatHit, 0.65f, 0.5),
+            (4,  StrumDirection.Up,   StepRole.Backbeat, 0.65f, 0.5),
             (8,  StrumDirection.Down, StepRole.Downbeat,    0.85f, 0.5),
-            (12, StrumDirection.Up,   StepRole.BackbeatHit, 0.65f, 0.5),
+            (12, StrumDirection.Up,   StepRole.Backbeat, 0.65f, 0.5),
         ],
         description: "Full strum on beats 1 & 3, treble flick on 2 & 4",
-        category: StrumCategory.Strum);
+        category: StrumCategory.Basic);
 
     public static readonly RhythmSkeleton SimpleFourOnFloor = Build(
         id: "four-on-floor",
@@ -52,12 +52,12 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,    0.85f, 0.5),
-            (4,  StrumDirection.Down, StepRole.BackbeatHit, 0.78f, 0.5),
+            (4,  StrumDirection.Down, StepRole.Backbeat, 0.78f, 0.5),
             (8,  StrumDirection.Down, StepRole.Downbeat,    0.82f, 0.5),
-            (12, StrumDirection.Down, StepRole.BackbeatHit, 0.78f, 0.5),
+            (12, StrumDirection.Down, StepRole.Backbeat, 0.78f, 0.5),
         ],
         description: "Full strum on every beat — good starting point for any style",
-        category: StrumCategory.Strum);
+        category: StrumCategory.Basic);
 
     /// <summary>
     /// Every hit is Down although the category is Upstroke; the category groups this rhythm with
@@ -69,16 +69,16 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,   0.95f, 0.5),
-            (2,  StrumDirection.Down, StepRole.AndOffbeat, 0.75f, 0.5),
-            (4,  StrumDirection.Down, StepRole.BackbeatHit,0.80f, 0.5),
-            (6,  StrumDirection.Down, StepRole.AndOffbeat, 0.72f, 0.5),
+            (2,  StrumDirection.Down, StepRole.Offbeat, 0.75f, 0.5),
+            (4,  StrumDirection.Down, StepRole.Backbeat,0.80f, 0.5),
+            (6,  StrumDirection.Down, StepRole.Offbeat, 0.72f, 0.5),
             (8,  StrumDirection.Down, StepRole.Downbeat,   0.90f, 0.5),
-            (10, StrumDirection.Down, StepRole.AndOffbeat, 0.72f, 0.5),
-            (12, StrumDirection.Down, StepRole.BackbeatHit,0.80f, 0.5),
-            (14, StrumDirection.Down, StepRole.AndOffbeat, 0.70f, 0.5),
+            (10, StrumDirection.Down, StepRole.Offbeat, 0.72f, 0.5),
+            (12, StrumDirection.Down, StepRole.Backbeat,0.80f, 0.5),
+            (14, StrumDirection.Down, StepRole.Offbeat, 0.70f, 0.5),
         ],
         description: "All 8th notes with accents on beats 1 & 3",
-        category: StrumCategory.Upstroke);
+        category: StrumCategory.Basic);
 
     /// <summary>
     /// Speed 0.0 is used by the picked and arpeggio rhythms, while the strummed rhythms use 0.5.
@@ -89,16 +89,16 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,   0.80f, 0.0),
-            (2,  StrumDirection.Down, StepRole.AndOffbeat, 0.65f, 0.0),
-            (4,  StrumDirection.Down, StepRole.BackbeatHit,0.75f, 0.0),
-            (6,  StrumDirection.Down, StepRole.AndOffbeat, 0.62f, 0.0),
+            (2,  StrumDirection.Down, StepRole.Offbeat, 0.65f, 0.0),
+            (4,  StrumDirection.Down, StepRole.Backbeat,0.75f, 0.0),
+            (6,  StrumDirection.Down, StepRole.Offbeat, 0.62f, 0.0),
             (8,  StrumDirection.Down, StepRole.Downbeat,   0.78f, 0.0),
-            (10, StrumDirection.Down, StepRole.AndOffbeat, 0.65f, 0.0),
-            (12, StrumDirection.Down, StepRole.BackbeatHit,0.72f, 0.0),
-            (14, StrumDirection.Down, StepRole.AndOffbeat, 0.60f, 0.0),
+            (10, StrumDirection.Down, StepRole.Offbeat, 0.65f, 0.0),
+            (12, StrumDirection.Down, StepRole.Backbeat,0.72f, 0.0),
+            (14, StrumDirection.Down, StepRole.Offbeat, 0.60f, 0.0),
         ],
         description: "Thumb alternates bass strings; fingers pluck treble strings",
-        category: StrumCategory.FingerPick);
+        category: StrumCategory.Folk);
 
     /// <summary>
     /// Ascending and descending differ here only in velocities; the string order comes from the
@@ -110,13 +110,13 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,   0.80f, 0.0),
-            (2,  StrumDirection.Down, StepRole.AndOffbeat, 0.70f, 0.0),
-            (4,  StrumDirection.Down, StepRole.BackbeatHit,0.75f, 0.0),
-            (6,  StrumDirection.Down, StepRole.AndOffbeat, 0.68f, 0.0),
+            (2,  StrumDirection.Down, StepRole.Offbeat, 0.70f, 0.0),
+            (4,  StrumDirection.Down, StepRole.Backbeat,0.75f, 0.0),
+            (6,  StrumDirection.Down, StepRole.Offbeat, 0.68f, 0.0),
             (8,  StrumDirection.Down, StepRole.Downbeat,   0.72f, 0.0),
-            (10, StrumDirection.Down, StepRole.AndOffbeat, 0.65f, 0.0),
-            (12, StrumDirection.Down, StepRole.BackbeatHit,0.70f, 0.0),
-            (14, StrumDirection.Down, StepRole.AndOffbeat, 0.68f, 0.0),
+            (10, StrumDirection.Down, StepRole.Offbeat, 0.65f, 0.0),
+            (12, StrumDirection.Down, StepRole.Backbeat,0.70f, 0.0),
+            (14, StrumDirection.Down, StepRole.Offbeat, 0.68f, 0.0),
         ],
         description: "Single strings low to high — no full chord hit",
         category: StrumCategory.Arpeggio);
@@ -127,13 +127,13 @@ public static partial class BuiltInRhythms
         hits:
         [
             (0,  StrumDirection.Down, StepRole.Downbeat,   0.80f, 0.0),
-            (2,  StrumDirection.Down, StepRole.AndOffbeat, 0.70f, 0.0),
-            (4,  StrumDirection.Down, StepRole.BackbeatHit,0.72f, 0.0),
-            (6,  StrumDirection.Down, StepRole.AndOffbeat, 0.68f, 0.0),
+            (2,  StrumDirection.Down, StepRole.Offbeat, 0.70f, 0.0),
+            (4,  StrumDirection.Down, StepRole.Backbeat,0.72f, 0.0),
+            (6,  StrumDirection.Down, StepRole.Offbeat, 0.68f, 0.0),
             (8,  StrumDirection.Down, StepRole.Downbeat,   0.70f, 0.0),
-            (10, StrumDirection.Down, StepRole.AndOffbeat, 0.65f, 0.0),
-            (12, StrumDirection.Down, StepRole.BackbeatHit,0.72f, 0.0),
-            (14, StrumDirection.Down, StepRole.AndOffbeat, 0.68f, 0.0),
+            (10, StrumDirection.Down, StepRole.Offbeat, 0.65f, 0.0),
+            (12, StrumDirection.Down, StepRole.Backbeat,0.72f, 0.0),
+            (14, StrumDirection.Down, StepRole.Offbeat, 0.68f, 0.0),
         ],
         description: "Single strings high to low — no full chord hit",
         category: StrumCategory.Arpeggio);

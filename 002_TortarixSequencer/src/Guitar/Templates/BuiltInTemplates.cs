@@ -15,38 +15,38 @@ public static class BuiltInTemplates
     public static readonly StrumTemplateInstance RockabillyBoomChicka = new(
         RhythmId: BuiltInRhythms.RockabillyBoomChicka.Id,
         VoicingId: BuiltInVoicings.BoomChicka.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance SimpleFourOnFloor = new(
         RhythmId: BuiltInRhythms.SimpleFourOnFloor.Id,
         VoicingId: BuiltInVoicings.FullChord.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance EurodancePowerChord8ths = new(
         RhythmId: BuiltInRhythms.EurodanceEighths.Id,
         VoicingId: BuiltInVoicings.LowStringsChunk.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance FolkFingerpick = new(
         RhythmId: BuiltInRhythms.FolkFingerpick.Id,
         VoicingId: BuiltInVoicings.TravisCycle.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance AscendingArpeggio = new(
         RhythmId: BuiltInRhythms.AscendingArpeggio.Id,
         VoicingId: BuiltInVoicings.ArpeggioAscending.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance DescendingArpeggio = new(
         RhythmId: BuiltInRhythms.DescendingArpeggio.Id,
         VoicingId: BuiltInVoicings.ArpeggioDescending.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     /// <summary>
     /// All four chord-plus-picks templates share one voicing; only the rhythm, and so the accent
@@ -55,26 +55,26 @@ public static class BuiltInTemplates
     public static readonly StrumTemplateInstance ChordPlusPicksBeat1 = new(
         RhythmId: BuiltInRhythms.ChordPlusPicksBeat1.Id,
         VoicingId: BuiltInVoicings.ChordPlusPicks.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance ChordPlusPicksBeat2 = new(
         RhythmId: BuiltInRhythms.ChordPlusPicksBeat2.Id,
         VoicingId: BuiltInVoicings.ChordPlusPicks.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance ChordPlusPicksBeat3 = new(
         RhythmId: BuiltInRhythms.ChordPlusPicksBeat3.Id,
         VoicingId: BuiltInVoicings.ChordPlusPicks.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     public static readonly StrumTemplateInstance ChordPlusPicksBeat4 = new(
         RhythmId: BuiltInRhythms.ChordPlusPicksBeat4.Id,
         VoicingId: BuiltInVoicings.ChordPlusPicks.Id,
-        TechniqueMapId: TechniqueMap.Open,
-        VelocityEnvelopeId: BuiltInVelocityEnvelopes.Flat.Id);
+        Technique: TechniqueMap.Open,
+        VelocityId: BuiltInVelocityEnvelopes.Flat.Id);
 
     /// <summary>
     /// Each template is paired with the StrumPattern it corresponds to. Beat 1 pairs with

@@ -15,11 +15,11 @@ public static class BuiltInVelocityEnvelopes
     /// </summary>
     public static readonly VelocityEnvelope BackbeatAccent = new(
         Id: "backbeat-accent", 
-        Multipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
+        RoleMultipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
         {
             [StepRole.Downbeat] = 1.12f,
-            [StepRole.BackbeatHit] = 1.10f,
-            [StepRole.AndOffbeat] = 0.92f,
+            [StepRole.Backbeat] = 1.10f,
+            [StepRole.Offbeat] = 0.92f,
             [StepRole.Pickup] = 0.85f,
             [StepRole.Ghost] = 0.50f,
         })
@@ -27,11 +27,11 @@ public static class BuiltInVelocityEnvelopes
 
     public static readonly VelocityEnvelope DownbeatHeavy = new(
         Id: "downbeat-heavy", 
-        Multipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
+        RoleMultipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
         {
             [StepRole.Downbeat] = 1.15f,
-            [StepRole.BackbeatHit] = 0.95f,
-            [StepRole.AndOffbeat] = 0.88f,
+            [StepRole.Backbeat] = 0.95f,
+            [StepRole.Offbeat] = 0.88f,
             [StepRole.Pickup] = 0.82f,
             [StepRole.Ghost] = 0.50f,
         })
@@ -42,9 +42,9 @@ public static class BuiltInVelocityEnvelopes
     /// </summary>
     public static readonly VelocityEnvelope GhostPickups = new(
         Id: "ghost-pickups",
-        Multipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
+        RoleMultipliers: ImmutableDictionary.CreateRange(new Dictionary<StepRole, float>
         {
-            [StepRole.Anticipation] = 0.55f,
+            [StepRole.Pickup] = 0.55f,
             [StepRole.Ghost] = 0.45f,
         })
     );

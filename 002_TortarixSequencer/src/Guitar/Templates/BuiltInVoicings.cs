@@ -13,7 +13,7 @@ public static class BuiltInVoicings
         var builder = ImmutableDictionary.CreateBuilder<StepRole, VoicingRule>();
         // Off is the rest role, so a rest step never receives strings.
         foreach (var r in Enum.GetValues<StepRole>())
-            if (r != StepRole.Off) builder[r] = new VoicingRule(mask);
+            if (r != StepRole.None) builder[r] = new VoicingRule(mask);
         return new VoicingProfile(id, name, builder.ToImmutable())
         {
             Description = description, Category = cat
@@ -25,36 +25,36 @@ public static class BuiltInVoicings
     /// three and 56 the high three.
     /// </summary>
     public static readonly VoicingProfile FullChord   = RoleAll("full-chord",         "Full Chord",
-        63, "All six strings on every hit", StrumCategory.Strum);
+        63, "All six strings on every hit", StrumCategory.Basic);
     public static readonly VoicingProfile LowStringsChunk = RoleAll("low-strings-chunk", "Low Strings Chunk",
-        7, "Low three strings only — bass chunks and power-chord shapes", StrumCategory.Upstroke);
+        7, "Low three strings only — bass chunks and power-chord shapes", StrumCategory.Basic);
     public static readonly VoicingProfile TrebleChop  = RoleAll("treble-chop",        "Treble Chop",
-        56, "High three strings only — reggae/ska chop", StrumCategory.Strum);
+        56, "High three strings only — reggae/ska chop", StrumCategory.Basic);
 
     /// <summary>
     /// Only Downbeat and BackbeatHit have rules. Its rhythm uses only these two roles.
     /// </summary>
     public static readonly VoicingProfile BoomChicka = new(
-        id: "boom-chicka",
-        name: "Boom-Chicka",
-        perRole: ImmutableDictionary.CreateRange(new Dictionary<StepRole, VoicingRule>
+        Id: "boom-chicka",
+        Name: "Boom-Chicka",
+        RoleRules: ImmutableDictionary.CreateRange(new Dictionary<StepRole, VoicingRule>
         {
             [StepRole.Downbeat]    = new(63),
-            [StepRole.BackbeatHit] = new(56),
+            [StepRole.Backbeat] = new(56),
         })
-    ) { Description = "Full chord on 1 & 3, treble flick on 2 & 4", Category = StrumCategory.Strum };
+    ) { Description = "Full chord on 1 & 3, treble flick on 2 & 4", Category = StrumCategory.Basic };
 
     /// <summary>
     /// Cycle masks: 1 is the lowest string, 12 is strings three and four, 2 is string two and 48 is
     /// strings five and six. There are eight entries, one per eighth-note hit.
     /// </summary>
     public static readonly VoicingProfile TravisCycle = new(
-        id: "travis-cycle",
-        name: "Travis Pick Cycle",
-        perRole: ImmutableDictionary<StepRole, VoicingRule>.Empty
+        Id: "travis-cycle",
+        Name: "Travis Pick Cycle",
+        RoleRules: ImmutableDictionary<StepRole, VoicingRule>.Empty
     ) { 
         Description = "Alternating thumb + finger pick masks",
-        Category = StrumCategory.FingerPick,
+        Category = StrumCategory.Folk,
         Cycle = new VoicingCycle(ImmutableArray.Create<byte>(
             1, 12, 2, 48, 1, 12, 2, 48
         ))
@@ -64,9 +64,9 @@ public static class BuiltInVoicings
     /// The cycle walks strings 1 to 6 and then wraps to 1 and 2 to fill eight hits.
     /// </summary>
     public static readonly VoicingProfile ArpeggioAscending = new(
-        id: "arpeggio-ascending",
-        name: "Arpeggio Ascending",
-        perRole: ImmutableDictionary<StepRole, VoicingRule>.Empty
+        Id: "arpeggio-ascending",
+        Name: "Arpeggio Ascending",
+        RoleRules: ImmutableDictionary<StepRole, VoicingRule>.Empty
     ) { 
         Description = "Single-string cycle low → high",
         Category = StrumCategory.Arpeggio,
@@ -76,9 +76,9 @@ public static class BuiltInVoicings
     };
 
     public static readonly VoicingProfile ArpeggioDescending = new(
-        id: "arpeggio-descending",
-        name: "Arpeggio Descending",
-        perRole: ImmutableDictionary<StepRole, VoicingRule>.Empty
+        Id: "arpeggio-descending",
+        Name: "Arpeggio Descending",
+        RoleRules: ImmutableDictionary<StepRole, VoicingRule>.Empty
     ) { 
         Description = "Single-string cycle high → low",
         Category = StrumCategory.Arpeggio,
@@ -88,11 +88,11 @@ public static class BuiltInVoicings
     };
 
     public static readonly VoicingProfile ChordPlusPicks = new(
-        id: "chord-plus-picks",
-        name: "Chord + Picks",
-        perRole: ImmutableDictionary.CreateRange(new Dictionary<StepRole, VoicingRule>
+        Id: "chord-plus-picks",
+        Name: "Chord + Picks",
+        RoleRules: ImmutableDictionary.CreateRange(new Dictionary<StepRole, VoicingRule>
         {
-            [StepRole.ChordAccent] = new(63)
+            [StepRole.Accent] = new(63)
         })
     ) { 
         // The ChordAccent role gets the full chord; the other hits use the single-string cycle.

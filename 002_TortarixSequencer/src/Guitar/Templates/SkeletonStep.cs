@@ -13,7 +13,7 @@ public readonly record struct SkeletonStep(
     /// Rest uses direction None, role Off and velocity 0, so a rest step is silent and takes no
     /// voicing.
     /// </summary>
-    public static readonly SkeletonStep Rest = new(StrumDirection.None, StepRole.Off, Velocity: 0f);
+    public static readonly SkeletonStep Rest = new(StrumDirection.None, StepRole.None, Velocity: 0f);
     /// <summary>
     /// Defaults to 0 when not set.
     /// </summary>

@@ -35,7 +35,7 @@ public static class StrumTemplateResolver
             var sk = rhythm.Steps[i];
             // A step with no direction or a rest role becomes an empty step and does not advance
             // the mask cycle.
-            if (sk.Direction == StrumDirection.None || sk.Role == StepRole.Rest)
+            if (sk.Direction == StrumDirection.None || sk.Role == StepRole.None)
             {
                 steps[i] = StrumStep.Empty;
                 continue;

@@ -18,14 +18,14 @@ public sealed record TechniqueMap(
     GuitarBassArticulation Default,
     ImmutableDictionary<StepRole, GuitarBassArticulation>? PerRole = null)
 {
-    /// <summary>Convenience: every role uses <see cref="GuitarBassArticulation.Open"/>.</summary>
-    public static readonly TechniqueMap Open = new(GuitarBassArticulation.Open);
+    /// <summary>Convenience: every role uses <see cref="GuitarBassArticulation.Sustain"/>.</summary>
+    public static readonly TechniqueMap Open = new(GuitarBassArticulation.Sustain);
 
     /// <summary>Convenience: every stroke palm-muted.</summary>
     public static readonly TechniqueMap PalmMute = new(GuitarBassArticulation.PalmMute);
 
     /// <summary>Convenience: every stroke muted (e.g. tension-damped riff).</summary>
-    public static readonly TechniqueMap Mute = new(GuitarBassArticulation.Mute);
+    public static readonly TechniqueMap Mute = new(GuitarBassArticulation.Muted);
 
     /// <summary>Convenience: hit-and-mute scratch articulation on every voice.</summary>
     public static readonly TechniqueMap Scratch = new(GuitarBassArticulation.Scratch);

@@ -89,18 +89,18 @@ public sealed class GenreProjectSetup
             {
                 case TrackType.Drums:
                     // Drum presets are looked up under the "drums" key inside
-                    // ApplyDrumSectionPresets, not through SectionPresetKeys. Tracks of any other
+                    // ApplyDrumSectionPresets, not through PatternPresetKeys. Tracks of any other
                     // type are skipped here.
                     ApplyDrumSectionPresets(project, profile, track, patternStore);
                     break;
                 case TrackType.Wind:
                     ApplySectionPresets<WindPhrasePresetDefinition, WindPattern>(
-                        project, definitions, track, SectionPresetKeys.WindPhrase,
+                        project, definitions, track, PatternPresetKeys.WindPhrase,
                         patternStore.GetWindPhrasePreset, ApplyWindPhrasePreset);
                     break;
                 case TrackType.Strings:
                     ApplySectionPresets<StringBowingPresetDefinition, BowedStringsPattern>(
-                        project, definitions, track, SectionPresetKeys.StringBowing,
+                        project, definitions, track, PatternPresetKeys.StringBowing,
                         patternStore.GetStringBowingPreset, ApplyStringBowingPreset);
                     break;
             }
@@ -163,7 +163,7 @@ public sealed class GenreProjectSetup
     {
         ApplySectionPresets<StringBowingPresetDefinition, BowedStringsPattern>(
             project, profile.SongStructure.AvailableSections, stringsTrack,
-            SectionPresetKeys.StringBowing,
+            PatternPresetKeys.StringBowing,
             _patternStore.GetStringBowingPreset, ApplyStringBowingPreset);
     }
 
@@ -217,7 +217,7 @@ public sealed class GenreProjectSetup
     {
         ApplySectionPresets<WindPhrasePresetDefinition, WindPattern>(
             project, profile.SongStructure.AvailableSections, windTrack,
-            SectionPresetKeys.WindPhrase,
+            PatternPresetKeys.WindPhrase,
             _patternStore.GetWindPhrasePreset, ApplyWindPhrasePreset);
     }
 
@@ -671,9 +671,9 @@ public sealed class GenreProjectSetup
     /// Picks an instrument from a group by weighted random selection.
     /// Falls back to a uniform pick when the weights sum to zero or less.
     /// </summary>
-    private static InstrumentInfo PickByWeight(IEnumerable<InstrumentInfo> candidates)
+    private static GenreInstrument PickByWeight(IEnumerable<GenreInstrument> candidates)
     {
-        var arr = candidates as InstrumentInfo[] ?? candidates.ToArray();
+        var arr = candidates as GenreInstrument[] ?? candidates.ToArray();
         float total = arr.Sum(i => i.Weight);
         // Zero or negative total weight falls back to a uniform pick. An empty candidate list
         // throws here, but the callers only pass non-empty groups, since GroupBy never yields an

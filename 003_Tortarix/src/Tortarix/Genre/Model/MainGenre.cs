@@ -28,5 +28,9 @@ public enum MainGenre
     Funk,
     Punk,
     Ambient,
-    Afrobeats
+    Afrobeats,
+    Dance,
+    Soul,
+    Gospel,
+    World
 }

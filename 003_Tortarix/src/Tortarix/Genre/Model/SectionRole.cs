@@ -23,4 +23,8 @@ public enum SectionRole
     Outro,
     Head,
     Interlude,
+    Transition,
+    Groove,
+    Underscore,
+    Development,
 }

@@ -12,4 +12,6 @@ public enum VoiceMotion
     Stepwise,
     Mixed,
     Leaping,
+    /// <summary>No preference.</summary>
+    Any,
 }
