@@ -15,4 +15,6 @@ public enum ArticulationFamily
     Wind,
     [System.Text.Json.Serialization.JsonStringEnumMemberName("guitarBass")]
     GuitarBass,
+    [System.Text.Json.Serialization.JsonStringEnumMemberName("unknown")]
+    Unknown,
 }

@@ -48,8 +48,8 @@ internal static class ArticulationMapper
         return family.ToLowerInvariant() switch
         {
             "strings" => ArticulationFamily.Strings,
-            "brass" => ArticulationFamily.Brass,
-            "woodwinds" => ArticulationFamily.Woodwinds,
+            "brass" => ArticulationFamily.Wind,
+            "woodwinds" => ArticulationFamily.Wind,
             _ => ArticulationFamily.Unknown
         };
     }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Tortarix.Core.Security;
+using la;
 
 namespace App.ArticulationMapping;
 

@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using App.ArticulationMapping;
+using la;
 
 namespace Catalog.Sync;
 

@@ -122,7 +122,7 @@ internal static class PatternMapper
     };
 
     /// <summary>
-    /// If the timing mode is absent or unrecognised, it falls back to BeatFraction.
+    /// If the timing mode is absent or unrecognised, it falls back to RelativeBeat.
     /// </summary>
     public static PianoArticulationPatternDefinition ToPianoArticulationPatternDefinition(App.ArticulationMapping.Pattern m) => new()
     {
@@ -132,7 +132,7 @@ internal static class PatternMapper
         Description = m.Description,
         Tags = (m.Tags ?? []).ToImmutableArray(),
         CreatedBy = ToAuthorInfo(m.CreatedBy),
-        TimingMode = ParseEnum(m.TimingMode, ArticulationTimingMode.BeatFraction),
+        TimingMode = ParseEnum(m.TimingMode, ArticulationTimingMode.RelativeBeat),
         Scope = CreateScope(m.Scope),
         Feel = CreateFeel(m.Feel),
         Events = (m.Events ?? []).Select(e => CreateEvent(e)).ToImmutableArray(),
@@ -140,7 +140,7 @@ internal static class PatternMapper
     };
 
     /// <summary>
-    /// Tonguing entries that are unrecognised become Legato. A dynamic or tone field that is
+    /// Tonguing entries that are unrecognised become Slur. A dynamic or tone field that is
     /// unrecognised becomes null. Rhythm is required.
     /// </summary>
     public static WindPhrasePresetDefinition ToWindPhrasePresetDefinition(TuneProfile m) => new()
@@ -205,7 +205,7 @@ internal static class PatternMapper
         Genres = ToGenreNames(m.Genres),
         SectionAffinity = (m.SectionAffinity ?? []).ToImmutableArray(),
         CreatedBy = ToAuthorInfo(m.CreatedBy),
-        Steps = m.Steps.Select(s => new OrganCompStep(ParseEnum(s.Action, default(OrganStepAction)), s.Velocity)).ToImmutableArray(),
+        Steps = m.Steps.Select(s => new Tortarix.Sequencer.Articulation.OrganCompingStep(ParseEnum(s.Action, default(OrganStepAction)), s.Velocity)).ToImmutableArray(),
         Voicing = ParseEnum<OrganVoicing>(m.Voicing),
         Expression = CreateExpression(m.Expression),
         LeslieSpeed = ParseEnum<LeslieSpeed>(m.LeslieSpeed),
@@ -315,10 +315,10 @@ internal static class PatternMapper
         // slot is never rejected.
         return value.ToLowerInvariant() switch
         {
-            Tortarix.EffectSlots.Eq => AudioEffectSlot.Eq,
+            Tortarix.EffectSlots.Eq => AudioEffectSlot.Equalizer,
             Tortarix.EffectSlots.Reverb => AudioEffectSlot.Reverb,
             Tortarix.EffectSlots.Delay => AudioEffectSlot.Delay,
-            Tortarix.EffectSlots.Flanger => AudioEffectSlot.Flanger,
+            Tortarix.EffectSlots.Flanger => AudioEffectSlot.Phaser,
             Tortarix.EffectSlots.Phaser => AudioEffectSlot.Phaser,
             Tortarix.EffectSlots.Compressor => AudioEffectSlot.Compressor,
             Tortarix.EffectSlots.Vibrato => AudioEffectSlot.Vibrato,
@@ -379,7 +379,7 @@ internal static class PatternMapper
     };
 
     private static WindArticulationType ParseWindTonguing(string value)
-        => ParseEnum(value, WindArticulationType.Legato);
+        => ParseEnum(value, WindArticulationType.Slur);
 
     private static BowStrokeType ParseBowStroke(string value)
         => ParseEnum(value, default(BowStrokeType));

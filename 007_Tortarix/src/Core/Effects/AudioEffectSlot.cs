@@ -31,4 +31,6 @@ public enum AudioEffectSlot
     Equalizer,
     GraphicEq,
     Scratch,
+    Vibrato,
+    DigitalFx,
 }

@@ -1,4 +1,6 @@
+using Microsoft.Extensions.Options;
 using Tortarix.Audio;
+using Tortarix.Catalog;
 using Tortarix.Core.Instruments;
 using Tortarix.Theory.Harmonies;
 using Tortarix.UI.Core.Services;
@@ -12,6 +14,7 @@ namespace Tortarix.UI.Studio.Settings;
 internal sealed class AppSettingsService
 {
     private readonly AudioService _audio;
+    private readonly CatalogOptions _catalogOptions;
     private readonly CompositionService _compositionService;
     private readonly GenreService _genreService;
     private readonly IInstrumentLibrary _instrumentLibrary;
@@ -22,8 +25,10 @@ internal sealed class AppSettingsService
         CompositionService compositionService,
         GenreService genreService,
         IInstrumentLibrary instrumentLibrary,
-        AudioService audio)
+        AudioService audio,
+        IOptions<CatalogOptions> catalogOptions)
     {
+        _catalogOptions = catalogOptions.Value;
         _projectService = projectService;
         _compositionService = compositionService;
         _genreService = genreService;
@@ -51,6 +56,10 @@ internal sealed class AppSettingsService
 
         // Instruments
         settings.InstrumentsPath = vm.InstrumentsPath;
+        // The instrument library reads its folder from the catalog options, which keep the
+        // start-up value unless the new one is written there too.
+        if (!string.IsNullOrEmpty(vm.InstrumentsPath))
+            _catalogOptions.InstrumentsPath = vm.InstrumentsPath;
         settings.Vst3ScanPaths = vm.Vst3ScanPaths.ToList();
         // Settings are saved before the project changes below, so audio and folder choices persist
         // even if a later step throws.

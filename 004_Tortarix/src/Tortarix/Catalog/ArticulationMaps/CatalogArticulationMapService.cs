@@ -85,7 +85,9 @@ public sealed class CatalogArticulationMapService
 	private string GetCachePath(string pluginId)
 	{
 		var safe = string.Join("_", pluginId.Split(Path.GetInvalidFileNameChars()));
-		return Path.Combine(_cacheDir, safe + ".aml");
+		// The encrypted catalog copies live in their own subfolder, apart from the plain local
+		// maps that LocalArticulationMapService reads from the maps folder itself.
+		return Path.Combine(_cacheDir, "catalog", safe + ".aml");
 	}
 
 	private async Task<Instrument[]?> FetchFromNetworkAsync(

@@ -7,7 +7,7 @@ namespace Tortarix.Catalog.Patterns;
 /// <param name="Technique">The guitar/bass articulation of the step.</param>
 /// <param name="StrumSpeed">A per-step strum-speed value.</param>
 /// <param name="Sustain">The per-step sustain mode.</param>
-public readonly record struct StrumStepDefinition(string Direction, int StringMask, double Velocity, GuitarBassArticulation Technique = GuitarBassArticulation.Normal, double StrumSpeed = 0, SustainMode Sustain = SustainMode.FromPart)
+public readonly record struct StrumStepDefinition(string Direction, int StringMask, double Velocity, GuitarBassArticulation Technique = GuitarBassArticulation.Sustain, double StrumSpeed = 0, SustainMode Sustain = SustainMode.Default)
 {
 	/// <summary>The stroke direction for the step.</summary>
 	public string Direction { get; init; } = Direction;
