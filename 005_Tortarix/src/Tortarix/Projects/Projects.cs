@@ -4,13 +4,11 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 
-using LangPrimitives;
 using Tortarix.Core;
 using Tortarix.Sequencer;
 using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Scales;
 using Tortarix.Theory.Harmonies;
-using Tortarix.Theory.PitchClasses;
 
 /// <summary>
 /// Ordered chord progression used by generators that operate on harmonic

@@ -62,9 +62,9 @@ internal sealed class ChordRecommendationEngine
         var promoted = new List<ChordRecommendation>(results.Count);
         foreach (var r in results)
         {
-            if (r.Rating == SuggestionRating.Fit && r.Chord.Root == anchorRoot)
+            if (r.Rating == SuggestionRating.Neutral && r.Chord.Root == anchorRoot)
             {
-                promoted.Add(r with { Rating = SuggestionRating.Ideal });
+                promoted.Add(r with { Rating = SuggestionRating.Good });
             }
             else
             {
@@ -103,22 +103,22 @@ internal sealed class ChordRecommendationEngine
                 float repeatRate = GetContinuationRate(ctx.Role);
                 if (ShouldContinue(chordHistory.Count, repeatRate))
                 {
-                    return PromoteChord(results, continuation, SuggestionRating.Ideal);
+                    return PromoteChord(results, continuation, SuggestionRating.Good);
                 }
                 // Variation: the expected chord drops to Fit, the variation goes first as Ideal
                 var altVariation = PickVariation(continuation, ctx.Key, traits);
                 if (altVariation != null)
                     return PromoteChord(
-                        PromoteChord(results, continuation, SuggestionRating.Fit),
-                        altVariation, SuggestionRating.Ideal);
-                return PromoteChord(results, continuation, SuggestionRating.Ideal);
+                        PromoteChord(results, continuation, SuggestionRating.Neutral),
+                        altVariation, SuggestionRating.Good);
+                return PromoteChord(results, continuation, SuggestionRating.Good);
             }
         }
         // Fallback: common progression
         var commonNext = PatternChordDetector.DetectCommonProgression(
             chordHistory, ctx.Key, null);
         if (commonNext != null)
-            return PromoteChord(results, commonNext, SuggestionRating.Ideal);
+            return PromoteChord(results, commonNext, SuggestionRating.Good);
         return results;
     }
 
@@ -160,10 +160,10 @@ internal sealed class ChordRecommendationEngine
         {
             int signedDist = SignedFifthsDistance(lastRoot, (int)r.Chord.Root);
             bool dirMatch = (avgSigned > 0 && signedDist > 0) || (avgSigned < 0 && signedDist < 0);
-            if (dirMatch && r.Rating == SuggestionRating.Fit)
-                adjusted.Add(r with { Rating = SuggestionRating.Ideal });
-            else if (!dirMatch && signedDist != 0 && r.Rating == SuggestionRating.Ideal)
-                adjusted.Add(r with { Rating = SuggestionRating.Fit });
+            if (dirMatch && r.Rating == SuggestionRating.Neutral)
+                adjusted.Add(r with { Rating = SuggestionRating.Good });
+            else if (!dirMatch && signedDist != 0 && r.Rating == SuggestionRating.Good)
+                adjusted.Add(r with { Rating = SuggestionRating.Neutral });
             else
                 adjusted.Add(r);
         }
@@ -198,14 +198,14 @@ internal sealed class ChordRecommendationEngine
         // chord is promoted.
         if (pattern == null ||
             !pattern.HasChordToneInRange(active.Value.Chord, active.Value.StartTick, active.Value.EndTick))
-            return PromoteChord(baseline, active.Value.Chord, SuggestionRating.Ideal);
+            return PromoteChord(baseline, active.Value.Chord, SuggestionRating.Good);
 
         // Past the last slot this returns null, and the baseline is kept rather than re-promoting
         // the active chord.
         var next = HarmonicSlot.NextSlotAfter(slots, active.Value.StartTick);
         if (next == null)
             return null;
-        return PromoteChord(baseline, next.Value.Chord, SuggestionRating.Ideal);
+        return PromoteChord(baseline, next.Value.Chord, SuggestionRating.Good);
     }
 
     private static Chord? BuildDiatonicChord(MusicalKey key, int degree)
@@ -239,12 +239,12 @@ internal sealed class ChordRecommendationEngine
             // modify the collection being enumerated.
             foreach (var (root, rating) in roots.ToList())
             {
-                if (rating == SuggestionRating.Fit &&
+                if (rating == SuggestionRating.Neutral &&
                     traits.OpenStringRoots.Contains((int)root))
                 {
                     // The open-string nudge runs before the distance penalty, so a root promoted
                     // here can still be demoted there.
-                    roots[root] = SuggestionRating.Ideal;
+                    roots[root] = SuggestionRating.Good;
                 }
             }
         }
@@ -255,16 +255,16 @@ internal sealed class ChordRecommendationEngine
             int lastRoot = (int)ctx.LastChord!.Root;
             foreach (var (root, rating) in roots.ToList())
             {
-                if (rating == SuggestionRating.Ideal &&
+                if (rating == SuggestionRating.Good &&
                     SemitoneDistance(lastRoot, (int)root) > traits.MaxChordRootDistance)
                 {
-                    roots[root] = SuggestionRating.Fit;
+                    roots[root] = SuggestionRating.Neutral;
                 }
             }
         }
 
         return RecommenderHelpers.ToChordRecommendations(
-            roots, ctx.Key, table, currentDegree, ctx.ChordComplexity);
+            roots, ctx.Key, table, currentDegree, ctx.ChordComplexity ?? ChordComplexity.Triads);
     }
 
     /// <summary>
@@ -302,7 +302,7 @@ internal sealed class ChordRecommendationEngine
         SectionRole.Outro => 0.9f,
         SectionRole.Verse => 0.85f,
         SectionRole.Intro => 0.8f,
-        SectionRole.Fill => 0.8f,
+        SectionRole.Transition => 0.8f,
         SectionRole.Chorus => 0.7f,
         SectionRole.Bridge => 0.5f,
         SectionRole.Drop => 0.3f,
@@ -332,7 +332,7 @@ internal sealed class ChordRecommendationEngine
 
         int primary;
         bool isMajorFamily = expected.Quality
-            is ChordQuality.Major or ChordQuality.Maj7;
+            is ChordQuality.Major or ChordQuality.Major7;
         if (isMajorFamily)
             primary = WrapDegree(expectedDegree + 5); // third below (I->vi)
         else

@@ -17,7 +17,7 @@ public static class ChordTonePromoter
         // Only keys already in the map are raised, so a chord tone with no rating entry is never
         // added.
         foreach (var pc in chord.PitchClasses())
-            if (ratings.ContainsKey(pc)) ratings[pc] = SuggestionRating.Strong;
+            if (ratings.ContainsKey(pc)) ratings[pc] = SuggestionRating.Good;
     }
 
     /// <summary>

@@ -49,8 +49,8 @@ public sealed class CircleOfFifthsNoteRecommender
     /// </summary>
     public static SuggestionRating Promote(SuggestionRating rating) => rating switch
     {
-        SuggestionRating.Valid        => SuggestionRating.Strong,
-        SuggestionRating.Invalid      => SuggestionRating.Valid,
+        SuggestionRating.Neutral        => SuggestionRating.Good,
+        SuggestionRating.Poor      => SuggestionRating.Neutral,
         _                             => rating,
     };
 
@@ -86,11 +86,11 @@ public sealed class CircleOfFifthsNoteRecommender
             {
                 // A chromatic neighbour outside the scale gets Valid without the function rating
                 // and is never promoted.
-                rating = SuggestionRating.Valid;
+                rating = SuggestionRating.Neutral;
             }
             else
             {
-                rating = SuggestionRating.Invalid;
+                rating = SuggestionRating.Poor;
             }
 
             result[pc] = rating;
@@ -111,9 +111,9 @@ public sealed class CircleOfFifthsNoteRecommender
             var dist = ChordSuggestionEngine.CircleOfFifthsDistance(from, pc);
             // Thresholds are inclusive: distance 2 is still Strong and 4 still Valid, so 5 and
             // above are Invalid.
-            result[pc] = dist <= 2 ? SuggestionRating.Strong
-                       : dist <= 4 ? SuggestionRating.Valid
-                       :             SuggestionRating.Invalid;
+            result[pc] = dist <= 2 ? SuggestionRating.Good
+                       : dist <= 4 ? SuggestionRating.Neutral
+                       :             SuggestionRating.Poor;
         }
         return result;
     }
@@ -123,5 +123,5 @@ public sealed class CircleOfFifthsNoteRecommender
     /// root and perfect 5th → STRONG; everything else in scale → VALID.
     /// </summary>
     public static SuggestionRating RateByFunction(int degree, bool isMinor)
-        => degree is 1 or 5 ? SuggestionRating.Strong : SuggestionRating.Valid;
+        => degree is 1 or 5 ? SuggestionRating.Good : SuggestionRating.Neutral;
 }

@@ -38,7 +38,7 @@ public sealed record InstrumentTraits
 
     /// <summary>Whether a family carries pitch at all, percussion does not.</summary>
     public static bool IsMelodic(GeneralMidiFamily family) => family
-        is not (GeneralMidiFamily.Drum or GeneralMidiFamily.Percussive or GeneralMidiFamily.SoundEffects or GeneralMidiFamily.Synthesizer);
+        is not (GeneralMidiFamily.Drums or GeneralMidiFamily.Percussive or GeneralMidiFamily.SoundEffects or GeneralMidiFamily.SynthEffects);
 
     /// <summary>
     /// Static fields initialize in textual order, so this set must stay above Piano, Guitar and

@@ -102,26 +102,26 @@ public sealed class MetricPositionDurationRecommender : IDurationRecommender
             if (weights[i] <= avg) continue;
 
             var rec = recommendations[i];
-            if (rec.Rating == SuggestionRating.Ideal) continue;
+            if (rec.Rating == SuggestionRating.Good) continue;
 
             recommendations[i] = rec with { Rating = Upgrade(rec.Rating) };
         }
     }
 
     /// <summary>
-    /// Neutral is the floor; degrading it again leaves it unchanged.
+    /// Poor is the floor; degrading it again leaves it unchanged.
     /// </summary>
     private static SuggestionRating Degrade(SuggestionRating rating) => rating switch
     {
-        SuggestionRating.Ideal => SuggestionRating.Acceptable,
-        SuggestionRating.Acceptable => SuggestionRating.Neutral,
+        SuggestionRating.Good => SuggestionRating.Neutral,
+        SuggestionRating.Neutral => SuggestionRating.Poor,
         _ => rating,
     };
 
     private static SuggestionRating Upgrade(SuggestionRating rating) => rating switch
     {
-        SuggestionRating.Acceptable => SuggestionRating.Ideal,
-        SuggestionRating.Neutral => SuggestionRating.Acceptable,
+        SuggestionRating.Neutral => SuggestionRating.Good,
+        SuggestionRating.Poor => SuggestionRating.Neutral,
         _ => rating,
     };
 
@@ -131,20 +131,20 @@ public sealed class MetricPositionDurationRecommender : IDurationRecommender
     /// </summary>
     private static SuggestionRating RateWithMetricPlacement(int noteStrength, int cursorStrength)
     {
-        // e.g. duration index 2 at a level-4 cursor gives diff -2, Ideal; index 5 at a level-1
-        // cursor gives diff 4, Neutral.
+        // e.g. duration index 2 at a level-4 cursor gives diff -2, Good; index 5 at a level-1
+        // cursor gives diff 4, Poor.
         var diff = noteStrength - cursorStrength;
 
         return diff switch
         {
             // Equal or up to two levels weaker
-            >= -2 and <= 0 => SuggestionRating.Ideal,
+            >= -2 and <= 0 => SuggestionRating.Good,
             // Much weaker
-            < -2 => SuggestionRating.Acceptable,
+            < -2 => SuggestionRating.Neutral,
             // One step stronger
-            1 => SuggestionRating.Acceptable,
+            1 => SuggestionRating.Neutral,
             // Much stronger
-            _ => SuggestionRating.Neutral,
+            _ => SuggestionRating.Poor,
         };
     }
 

@@ -157,7 +157,7 @@ internal sealed class NoteRecommendationEngine
                 // out-of-scale pitches are discouraged.
                 base_ = CircleOfFifthsNoteRecommender.IsChromaticNeighbor(lastNote, pitch)
                     ? SuggestionRating.Neutral
-                    : SuggestionRating.Discouraged;
+                    : SuggestionRating.Poor;
             }
 
             ratings[pitch] = base_;
@@ -382,7 +382,7 @@ internal static class RecommenderHelpers
     public static List<ChordRecommendation> ToChordRecommendations(
         Dictionary<PitchClass, SuggestionRating> ratings,
         MusicalKey key,
-        ChordComplexity complexity = ChordComplexity.Triadic)
+        ChordComplexity complexity = ChordComplexity.Triads)
     {
         var diatonic = key.DiatonicChords(complexity);
         var list = new List<ChordRecommendation>(diatonic.Length);
@@ -391,7 +391,7 @@ internal static class RecommenderHelpers
         {
             var chord = diatonic[i];
             // A diatonic chord whose root has no rating is treated as Discouraged.
-            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Discouraged;
+            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Poor;
             var label = FormatRomanNumeral(i + 1, chord.Quality);
             list.Add(new ChordRecommendation(chord, rating, label));
         }
@@ -416,7 +416,7 @@ internal static class RecommenderHelpers
         MusicalKey key,
         ChordTransitionTable table,
         int lastDegree,
-        ChordComplexity complexity = ChordComplexity.Triadic)
+        ChordComplexity complexity = ChordComplexity.Triads)
     {
         // Invalid or first chord: fall back to function-only
         if (lastDegree < 1)
@@ -428,7 +428,7 @@ internal static class RecommenderHelpers
         for (int i = 0; i < diatonic.Length; i++)
         {
             var chord = diatonic[i];
-            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Discouraged;
+            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Poor;
             items.Add((i + 1, chord, rating));
         }
 
@@ -512,10 +512,10 @@ internal static class RecommenderHelpers
         return quality switch
         {
             ChordQuality.Minor or ChordQuality.Minor7
-            or ChordQuality.Minor9 or ChordQuality.Minor11
+            or ChordQuality.Minor9 or ChordQuality.MinorFlat9
                 => numeral.ToLowerInvariant(),
             ChordQuality.Diminished or ChordQuality.HalfDiminished7
-            or ChordQuality.Diminished7 or ChordQuality.HalfDiminished9
+            or ChordQuality.Diminished7 or ChordQuality.HalfDiminishedFlat9
                 => numeral.ToLowerInvariant() + "°",
             _ => numeral
         };

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Tortarix.Projects.Recommendations;
-using Model;
 
 namespace Tortarix.Projects.Recommendations;
 
@@ -14,11 +13,11 @@ public sealed class RecommendationEngine
     /// <summary>
     /// Each recommender instance is created once and reused across calls on this engine.
     /// </summary>
-    private readonly ChordRecommender chordRecommender = new();
+    private readonly ChordRecommendationEngine chordRecommender = new();
 
     private readonly MetricPositionDurationRecommender durationRecommender = new();
 
-    private readonly NoteRecommender noteRecommender = new();
+    private readonly NoteRecommendationEngine noteRecommender = new();
 
     /// <summary>
     /// Returns ranked chord recommendations for the current state in the edited
@@ -26,7 +25,7 @@ public sealed class RecommendationEngine
     /// </summary>
     public List<ChordRecommendation> RecommendChords(RecommendationContext ctx,  InstrumentTraits traits)
     {
-        return chordRecommender.GetChordRecommendations(ctx, traits);
+        return chordRecommender.Recommend(ctx, traits);
     }
 
     /// <summary>
@@ -52,6 +51,6 @@ public sealed class RecommendationEngine
     /// </summary>
     public static void SetChordProgressions(IReadOnlyList<int[]> progressions)
     {
-        PatternChordExtractor.SetProgressions(progressions);
+        PatternChordDetector.SetCatalogProgressions(progressions);
     }
 }

@@ -35,14 +35,14 @@ internal sealed class BowedStringsSectionSerializer : ISectionSerializer
         foreach (var s in dto.Strokes ?? new())
         {
             var st = new BowStroke { StartTick = s.StartTick };
-            // Unparseable names fall back to Down, MezzoPiano and Linear rather than failing the
+            // Unparseable names fall back to DownBow, MP and Linear rather than failing the
             // load.
-            st.Direction = Enum.TryParse<BowDirection>(s.Direction, out var dir) ? dir : BowDirection.Down;
+            st.Direction = Enum.TryParse<BowDirection>(s.Direction, out var dir) ? dir : BowDirection.DownBow;
             st.Dynamics = new DynamicEnvelope
             {
-                Start = Enum.TryParse<DynamicLevel>(s.DynamicStart, out var ds) ? ds : DynamicLevel.MezzoPiano,
-                End = Enum.TryParse<DynamicLevel>(s.DynamicEnd, out var de) ? de : DynamicLevel.MezzoPiano,
-                Curve = Enum.TryParse<DynamicCurve>(s.DynamicCurve, out var dc) ? dc : DynamicCurve.Linear
+                Start = Enum.TryParse<DynamicLevel>(s.DynamicStart, out var ds) ? ds : DynamicLevel.MP,
+                End = Enum.TryParse<DynamicLevel>(s.DynamicEnd, out var de) ? de : DynamicLevel.MP,
+                Curve = Enum.TryParse<Sequencer.Wind.DynamicCurve>(s.DynamicCurve, out var dc) ? dc : Sequencer.Wind.DynamicCurve.Linear
             };
             // Notes are added before transitions and effects because those slots are sized by the
             // notes already in the stroke.

@@ -69,9 +69,9 @@ internal sealed class DrumSectionSerializer : ISectionSerializer
 
     private static DrumPattern FromDto(DrumsSectionData dd)
     {
-        // Voices with an unknown role name become Custom but keep their MIDI note and name.
+        // Voices with an unknown role name become Percussion but keep their MIDI note and name.
         var voices = (dd.Voices ?? new()).Select(vd =>
-            new DrumVoice(Enum.TryParse<DrumVoiceRole>(vd.Role, out var r) ? r : DrumVoiceRole.Custom,
+            new DrumVoice(Enum.TryParse<DrumVoiceRole>(vd.Role, out var r) ? r : DrumVoiceRole.Percussion,
                           vd.MidiNote, vd.CustomName)).ToArray();
         // The map is always GM on load; the saved MapName is not read. A missing seed becomes 0.
         var dp = new DrumPattern(voices, dd.StepCount, DrumMap.GM) { Name = dd.Name, LengthTicks = dd.LengthTicks, Seed = dd.Seed ?? 0 };

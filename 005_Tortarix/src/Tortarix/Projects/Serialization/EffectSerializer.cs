@@ -120,7 +120,7 @@ internal static class EffectSerializer
         return lanes.Where(l => l.Points.Count > 0).Select(l => new AutomationLaneDto(
             l.Slot.ToString(), l.ParameterName,
             l.Points.Select(
-                p => new AutomationPointDto(p.Tick, p.Value, p.Mode != InterpolationMode.Cycling ? p.Mode.ToString() : null))
+                p => new AutomationPointDto(p.Tick, p.Value, p.Mode != InterpolationMode.Linear ? p.Mode.ToString() : null))
                 .ToList())).ToList();
     }
 
@@ -135,7 +135,7 @@ internal static class EffectSerializer
             var lane = new AutomationLane {Slot = slot, ParameterName = dto.Parameter};
             foreach (var point in dto.Points)
             {
-                var mode = InterpolationMode.Cycling;
+                var mode = InterpolationMode.Linear;
                 if (point.Mode is not null && Enum.TryParse<InterpolationMode>(point.Mode, out var parsed))
                     mode = parsed;
                 lane.AddPoint(new AutomationPoint(point.Tick, point.Value, mode));

@@ -1,6 +1,7 @@
 using Tortarix.Genre;
 using Tortarix.Genre.Model;
 using Tortarix.Projects.Serialization.Effects;
+using Tortarix.Projects.Serialization.TrackSections.Data;
 using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Harmonies;
 using Tortarix.Theory.Scales;
@@ -43,7 +44,7 @@ internal static class ProjectMapper
             EnabledEffects = project.EnabledEffects.Count > 0 ? project.EnabledEffects.ToList() : null,
             MasterEffects = EffectSerializer.SerializeChain(project.MasterEffects.Chain),
             MasterSidechainSourceTrackId = project.MasterEffects.SidechainSourceTrackId,
-            ChordComplexity = project.ChordComplexity == ChordComplexity.Basic
+            ChordComplexity = project.ChordComplexity == ChordComplexity.Triads
                 ? null
                 : (int)project.ChordComplexity,
             TrackOrder = project.Tracks.Select(t => t.Id).ToList(),
@@ -80,7 +81,7 @@ internal static class ProjectMapper
             Key = key,
             Genre = genre,
             NextTrackNumber = meta.NextTrackNumber,
-            ChordComplexity = meta.ChordComplexity is { } c ? (ChordComplexity)c : ChordComplexity.Basic
+            ChordComplexity = meta.ChordComplexity is { } c ? (ChordComplexity)c : ChordComplexity.Triads
         };
 
         if (meta.EnabledEffects is {Count: > 0})

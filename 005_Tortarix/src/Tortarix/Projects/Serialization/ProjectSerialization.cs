@@ -1,18 +1,10 @@
 using System.Text.Json;
-using Tortarix.Genre.Library;
-using Tortarix.Genre.Library.Curated;
 using Tortarix.Projects.Serialization.Effects;
-using Tortarix.Projects.Serialization.GeneratorScripts;
-using Tortarix.Projects.Serialization.Groove;
 using Tortarix.Projects.Serialization.Instruments;
 using Tortarix.Projects.Serialization.TrackSections;
 using Tortarix.Projects.Serialization.TrackSections.Data;
-using Tortarix.Sequencer.Automation;
-using Tortarix.Sequencer.Core;
 using Tortarix.Sequencer.Effects;
 using Tortarix.Sequencer.Model;
-using Tortarix.Sequencer.Timeline;
-using Tortarix.Theory.Chords;
 
 namespace Tortarix.Projects.Serialization;
 

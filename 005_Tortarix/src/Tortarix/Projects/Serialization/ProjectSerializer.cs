@@ -1,6 +1,5 @@
-using App.Json;
 using Tortarix.Genre;
-using Model;
+using Tortarix.Projects.Serialization.Migrations;
 
 namespace Tortarix.Projects.Serialization;
 
@@ -9,7 +8,7 @@ public static class ProjectSerializer
     public static ProjectArchive Serialize(Project project)
     {
         var payloadDto = ProjectMapper.ToDocument(project);
-        return ProjectArchiveCodec.ToArchive(payloadDto);
+        return ArchiveDocumentSerializer.Write(payloadDto);
     }
 
     /// <summary>
@@ -18,8 +17,8 @@ public static class ProjectSerializer
     /// </summary>
     public static Project Deserialize(ProjectArchive archive, GenreProfileLibrary genreLibrary)
     {
-        ProjectMigrator.Migrate(archive);
-        var payloadDto = ProjectArchiveCodec.FromArchive(archive);
+        ProjectMigrationRunner.MigrateToLatest(archive);
+        var payloadDto = ArchiveDocumentSerializer.Read(archive);
         return ProjectMapper.ToProject(payloadDto, genreLibrary);
     }
 }

@@ -20,7 +20,7 @@ internal static class StrumPatternSerializer
                 s.Direction.ToString(),
                 s.StringMask,
                 s.Velocity,
-                s.Technique == GuitarBassArticulation.None ? null : s.Technique.ToString())).ToList());
+                s.Technique == GuitarBassArticulation.Sustain ? null : s.Technique.ToString())).ToList());
 
     /// <summary>
     /// Steps are read without a null check on dto.Steps. A direction that does not parse falls back
@@ -49,5 +49,5 @@ internal static class StrumPatternSerializer
     private static GuitarBassArticulation ParseTechnique(string? value)
         => Enum.TryParse<GuitarBassArticulation>(value, ignoreCase: true, out var a)
             ? a
-            : GuitarBassArticulation.None;
+            : GuitarBassArticulation.Sustain;
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Tortarix.Core.Effects;
+using Tortarix.Projects.Serialization.Instruments;
 using Tortarix.Projects.Serialization.TrackSections;
 using Tortarix.Sequencer.Drums;
 using Tortarix.Sequencer.Model;
@@ -88,7 +89,7 @@ internal static class TrackFileSerializer
     /// </summary>
     public static Track ToTrack(TrackFileDto tf)
     {
-        TrackType type = Enum.TryParse<TrackType>(tf.Type, out var parsed) ? parsed : TrackType.Midi;
+        TrackType type = Enum.TryParse<TrackType>(tf.Type, out var parsed) ? parsed : TrackType.Melodic;
 
         var track = new Track(tf.Name)
         {

@@ -92,11 +92,11 @@ internal sealed class VoiceSectionSerializer : ISectionSerializer
         Smoothness = v.Smoothness,
         GainDb = v.GainDb,
         Pan = v.Pan,
-        Timbre = Enum.TryParse<VoiceTimbre>(v.Timbre, out var tm) ? tm : VoiceTimbre.Neutral,
+        Timbre = Enum.TryParse<VoiceTimbre>(v.Timbre, out var tm) ? tm : VoiceTimbre.Natural,
         Formant = (v.Formant ?? new()).Select(p => new VoiceFormantPoint(p.TimeSeconds, p.Value)).ToList(),
         Level = (v.Level ?? new()).Select(p => new VoiceGainPoint(p.TimeSeconds, p.Value)).ToList(),
         DetuneCents = v.DetuneCents,
-        Carrier = Enum.TryParse<VoiceCarrier>(v.Carrier, out var c) ? c : VoiceCarrier.Tone,
+        Carrier = Enum.TryParse<VoiceCarrier>(v.Carrier, out var c) ? c : VoiceCarrier.Saw,
         CarrierNoiseMix = v.CarrierNoiseMix,
         EnvelopeMs = v.EnvelopeMs,
         BandCount = v.BandCount,
@@ -108,13 +108,13 @@ internal sealed class VoiceSectionSerializer : ISectionSerializer
         p.Correction, p.MaxPullSemitones, p.VibratoRetain, p.CorrectionSpeedMs, p.Strength.ToString());
 
     /// <summary>
-    /// Target mode and scale type fall back to Free and Major when they fail to parse.
+    /// Target mode and scale type fall back to Auto and Major when they fail to parse.
     /// </summary>
     private static VoiceRenderParams FromParamsDto(VoiceRenderParamsDto p)
     {
         var result = new VoiceRenderParams
         {
-            TargetMode = Enum.TryParse<VoiceTargetMode>(p.TargetMode, out var tm) ? tm : VoiceTargetMode.Free,
+            TargetMode = Enum.TryParse<VoiceTargetMode>(p.TargetMode, out var tm) ? tm : VoiceTargetMode.Auto,
             ScaleType = Enum.TryParse<VoiceScaleType>(p.ScaleType, out var st) ? st : VoiceScaleType.Major,
             KeyRoot = p.KeyRoot,
             Transpose = p.Transpose,
@@ -125,8 +125,8 @@ internal sealed class VoiceSectionSerializer : ISectionSerializer
             CorrectionSpeedMs = p.CorrectionSpeedMs,
         };
         // Strength is applied through RestoreStrength instead of the object initializer, and falls
-        // back to Medium when its name fails to parse.
-        result.RestoreStrength(Enum.TryParse<VoiceTuningStrength>(p.Strength, out var strength) ? strength : VoiceTuningStrength.Medium);
+        // back to Tight when its name fails to parse.
+        result.RestoreStrength(Enum.TryParse<VoiceTuningStrength>(p.Strength, out var strength) ? strength : VoiceTuningStrength.Tight);
         return result;
     }
 }

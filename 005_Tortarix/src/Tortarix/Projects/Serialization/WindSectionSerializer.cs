@@ -51,11 +51,11 @@ internal sealed class WindSectionSerializer : ISectionSerializer
         // Files without a phrase list load as a pattern with no phrases rather than failing.
         foreach (var phraseDto in windData.Phrases ?? [])
         {
-            // Unparsable dynamics fall back to OrdinaryMusic for start and end and to Diminuendo
+            // Unparsable dynamics fall back to MF for start and end and to Linear
             // for the curve.
-            var dynStart = Enum.TryParse<DynamicLevel>(phraseDto.DynamicStart, out var ds) ? ds : DynamicLevel.OrdinaryMusic;
-            var dynEnd = Enum.TryParse<DynamicLevel>(phraseDto.DynamicEnd, out var de) ? de : DynamicLevel.OrdinaryMusic;
-            var dynCurve = Enum.TryParse<DynamicCurve>(phraseDto.DynamicCurve, out var dc) ? dc : DynamicCurve.Diminuendo;
+            var dynStart = Enum.TryParse<DynamicLevel>(phraseDto.DynamicStart, out var ds) ? ds : DynamicLevel.MF;
+            var dynEnd = Enum.TryParse<DynamicLevel>(phraseDto.DynamicEnd, out var de) ? de : DynamicLevel.MF;
+            var dynCurve = Enum.TryParse<Sequencer.Wind.DynamicCurve>(phraseDto.DynamicCurve, out var dc) ? dc : Sequencer.Wind.DynamicCurve.Linear;
 
             var phrase = new WindPhrase { StartTick = phraseDto.StartTick };
             phrase.Dynamics = new DynamicEnvelope { Start = dynStart, End = dynEnd, Curve = dynCurve };

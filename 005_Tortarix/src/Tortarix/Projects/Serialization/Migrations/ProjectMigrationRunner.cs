@@ -26,7 +26,7 @@ internal static class ProjectMigrationRunner
                 $"Project file version {start} is newer than supported ({CurrentVersion}). Update Tortarix to open this file.");
         }
 
-        // Migrations run on a clone. If one throws, ReplaceWith is never reached and the caller's
+        // Migrations run on a clone. If one throws, CopyFrom is never reached and the caller's
         // archive stays unchanged.
         ProjectArchive migrated = archive.Clone();
         foreach (IProjectMigration migration in Migrations)
@@ -37,6 +37,6 @@ internal static class ProjectMigrationRunner
         }
 
         migrated.Version = CurrentVersion;
-        archive.ReplaceWith(migrated);
+        archive.CopyFrom(migrated);
     }
 }

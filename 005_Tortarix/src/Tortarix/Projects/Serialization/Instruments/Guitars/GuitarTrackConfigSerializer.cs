@@ -34,10 +34,10 @@ internal sealed class GuitarTrackConfigSerializer : ITrackConfigSerializer
     public ITrackConfig Deserialize(TrackConfigDto dto)
     {
         GuitarTrackDataDto d = (GuitarTrackDataDto)dto;
-        // Enum values are stored by name; an unreadable voicing falls back to Smart and unreadable
+        // Enum values are stored by name; an unreadable voicing falls back to Open and unreadable
         // wah triggers to None, so loading never fails on these fields.
         VoicingStyle voicing = Enum.TryParse<VoicingStyle>(d.PreferredVoicing, out var v)
-            ? v : VoicingStyle.Smart;
+            ? v : VoicingStyle.Open;
         WahTriggerTechniques trig = Enum.TryParse<WahTriggerTechniques>(d.WahTriggers, out var w)
             ? w : WahTriggerTechniques.None;
         return new GuitarTrackConfig

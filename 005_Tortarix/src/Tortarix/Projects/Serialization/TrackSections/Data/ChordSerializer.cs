@@ -38,23 +38,10 @@ internal static class ChordSerializer
 
     public static Chord ChordFromDto(PitchClass root, string qualityStr)
     {
-        // An unknown quality name falls back to Major, and so does any quality not listed in the
-        // switch.
+        // An unknown quality name falls back to Major; every known quality, ninths included,
+        // reloads as itself.
         ChordQuality quality = Enum.TryParse<ChordQuality>(qualityStr, out var q)
             ? q : ChordQuality.Major;
-        return quality switch
-        {
-            ChordQuality.Minor => Chord.Minor(root),
-            ChordQuality.Diminished => Chord.Diminished(root),
-            ChordQuality.Augmented => Chord.Augmented(root),
-            ChordQuality.Major7th => Chord.Major7th(root),
-            ChordQuality.Minor7th => Chord.Minor7th(root),
-            ChordQuality.Dominant7th => Chord.Dominant7th(root),
-            ChordQuality.Diminished7th => Chord.Diminished7th(root),
-            ChordQuality.HalfDiminished7th => Chord.HalfDiminished7th(root),
-            ChordQuality.Sus2 => Chord.Sus2(root),
-            ChordQuality.Sus4 => Chord.Sus4(root),
-            _ => Chord.Major(root)
-        };
+        return Chord.OfQuality(root, quality);
     }
 }
