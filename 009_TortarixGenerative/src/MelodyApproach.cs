@@ -13,5 +13,6 @@ public enum MelodyApproach
     Arpeggiated,
     Pentatonic,
     PhraseRest,
-    Composed
+    Composed,
+    MarkovChain
 }

@@ -2,6 +2,7 @@ using Tortarix.Generative.Composed;
 using Tortarix.Generative.Genres;
 using Tortarix.Sequencer.Model;
 using Tortarix.Generative.Arrangement;
+using Tortarix.Generative.Markov;
 using Tortarix.Genre.Model;
 using Tortarix.Generative.Motif;
 using Tortarix.Theory.Core;
@@ -87,6 +88,29 @@ public static class MelodyApproachFactory
                 LengthTicks = lengthTicks
             };
             return (generator, cx);
+        }
+
+        // MarkovChain walks the Conjunct style chain (mostly steps, some thirds), the one of the
+        // three built-in chains written for a melodic line; the genre gives its note lengths and
+        // temperature (1 is neutral for both).
+        if (approach == MelodyApproach.MarkovChain)
+        {
+            var markovGenre = genre ?? GenreProfile.Neutral;
+            var markov = new MarkovChainGenerator(new MarkovChainOptions
+            {
+                Chain = StyleProfiles.Conjunct(),
+                RhythmWeights = markovGenre.NoteLengthBias?.ToRhythmWeights() ?? markovGenre.RhythmWeights,
+                Temperature = markovGenre.Temperature,
+            });
+            var markovContext = new GenerationContext
+            {
+                Scale = key.Scale,
+                Key = key,
+                LowMidi = lowMidi,
+                HighMidi = highMidi,
+                LengthTicks = lengthTicks
+            };
+            return (markov, markovContext);
         }
 
         // Each approach pairs a seed profile with the scale placed in the context. Only Pentatonic

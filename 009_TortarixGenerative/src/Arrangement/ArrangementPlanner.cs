@@ -90,7 +90,6 @@ public static class ArrangementPlanner
         SectionRole.Groove => 0.7f,
         SectionRole.Bridge => 0.72f,
         SectionRole.Drop => 0.85f,
-        SectionRole.Hook => 0.95f,
         _ => 0.5f,
     };
 

@@ -257,16 +257,14 @@ public sealed class BackgroundGenerator
         return role switch
         {
             SectionRole.Intro => 0.2f,
-            SectionRole.Ending => 0.2f,
-            SectionRole.Fade => 0.25f,
+            SectionRole.Outro => 0.2f,
             SectionRole.Verse => 0.35f,
             SectionRole.Underscore => 0.4f,
             SectionRole.Bridge => 0.4f,
             SectionRole.PreChorus => 0.6f,
-            SectionRole.FinalChorus => 0.7f,
             SectionRole.Drop => 0.7f,
             SectionRole.Chorus => 0.8f,
-            SectionRole.Break => 0.9f,
+            SectionRole.Breakdown => 0.9f,
             _ => 0.5f
         };
     }

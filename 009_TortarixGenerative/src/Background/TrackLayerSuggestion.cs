@@ -28,7 +28,8 @@ public static class TrackLayerSuggester
     /// <summary>
     /// Direction = the melodic track whose material reads horizontally: melodic types,
     /// mid register, few notes sharing a start. Movement = the rhythmic track: the
-    /// declared <see cref="TrackType.Bassline"/> track, else the busiest track leaning low.
+    /// declared bass track (named "bass": no <see cref="TrackType"/> is a bass kind), else the
+    /// busiest track leaning low.
     /// </summary>
     public static TrackLayerSuggestion Suggest(IReadOnlyList<TrackLayerCandidate> candidates)
     {
@@ -43,9 +44,9 @@ public static class TrackLayerSuggester
 
     private static string? PickMovement(List<TrackLayerCandidate> candidates)
     {
-        // Several Bassline tracks resolve to the one with the most notes.
+        // Several bass tracks resolve to the one with the most notes.
         TrackLayerCandidate? declared = candidates
-            .Where(c => c.Type == TrackType.Bassline)
+            .Where(c => c.Name.Contains("bass", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(c => c.Notes.Count)
             .FirstOrDefault();
         if (declared is not null)
@@ -76,7 +77,8 @@ public static class TrackLayerSuggester
         float best = float.NegativeInfinity;
         foreach (TrackLayerCandidate candidate in candidates)
         {
-            // Only Lead and Stab tracks qualify, so a take without them gets a null direction.
+            // Only pitched tracks qualify (not drums or audio clips), so a take without one gets a
+            // null direction.
             if (candidate.TrackId == movementId || !IsMelodic(candidate.Type))
             {
                 continue;
@@ -98,14 +100,9 @@ public static class TrackLayerSuggester
     }
 
     private static bool IsMelodic(TrackType type) =>
-        type is TrackType.Lead or TrackType.Stab;
+        type is not (TrackType.Drums or TrackType.AudioClip);
 
-    private static float TypeBonus(TrackType type) => type switch
-    {
-        TrackType.Lead => 0.5f,
-        TrackType.Stab => 0.5f,
-        _ => 0f,
-    };
+    private static float TypeBonus(TrackType type) => IsMelodic(type) ? 0.5f : 0f;
 
     private static float MidFraction(IReadOnlyList<NoteEvent> notes) =>
         Fraction(notes, n => n.MidiNote >= RegisterBands.LowMidi(RegisterBand.Mid) &&

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using Tortarix.Generative.Arrangement;
-using Tortarix.Generative.Palette;
 using Tortarix.Genre.Model;
 using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Scales;

@@ -43,8 +43,8 @@ public static class RoleStateMachine
 
         var roles = new HarmonicRole[length];
 
-        // Erste Rolle: mit 85 % Wahrscheinlichkeit Tonika, sonst CR.
-        roles[0] = random.NextDouble() < 0.85 ? HarmonicRole.T : HarmonicRole.CR;
+        // Erste Rolle: mit 85 % Wahrscheinlichkeit Tonika, sonst TSubst.
+        roles[0] = random.NextDouble() < 0.85 ? HarmonicRole.T : HarmonicRole.TSubst;
 
         Span<float> logits = stackalloc float[5];
         for (var i = 1; i < length; i++)

@@ -25,7 +25,7 @@ public sealed class AtmosphereRecipe : IGeneratedTrackRecipe
         // The pitch range passed here lets the shimmer stay inside LowMidi to HighMidi even when
         // an octave up would leave it.
         return GeneratedTrackResult.Of(SustainedDerivation.Build(
-            context.MasterNotes, context.LengthTicks, octaveOffset: 12, velocityScale: 0.5f,
+            context.MasterNotes, context.LengthTicks, semitoneOffset: 12, velocityScale: 0.5f,
             context.LowMidi, context.HighMidi));
     }
 }

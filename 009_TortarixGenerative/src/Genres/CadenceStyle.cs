@@ -13,5 +13,9 @@ public enum CadenceStyle
     Authentic,
     Plagal,
     Modal,
-    LoopVamp
+    LoopVamp,
+    // Like LoopVamp, these three leave the drawn role walk as it is (RoleStateMachine has no arm).
+    Evaded,
+    Ambient,
+    Trance
 }

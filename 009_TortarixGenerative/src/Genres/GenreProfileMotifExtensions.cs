@@ -3,7 +3,6 @@ namespace Tortarix.Generative.Genres;
 using Tortarix.Genre;
 using Tortarix.Genre.Model;
 using Tortarix.Generative.Motif;
-using Tortarix.Generative.Rhythm;
 using System.Collections.Immutable;
 
 /// <summary>

@@ -11,5 +11,11 @@ public enum GrooveBackbone
     FourOnFloor,
     Backbeat,
     Breakbeat,
-    Halftime
+    Halftime,
+    // The four below pin nothing beyond the downbeat kick (GrooveConstraints has no arm for them):
+    // the ride carries jazz time, and syncopated, off-beat and softened grooves are not locked to a grid.
+    Ride,
+    Syncopated,
+    OffBeat,
+    Softened
 }

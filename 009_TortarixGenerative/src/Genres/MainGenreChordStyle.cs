@@ -60,7 +60,7 @@ public sealed record MainGenreChordStyle(
 
     /// <summary>Where no genre is named, the composite dimension's defaults stand unchanged.</summary>
     private static readonly MainGenreChordStyle Neutral = new(
-        CadenceStyle.DominantTonic,
+        CadenceStyle.Authentic,
         PreDominantApproach.Moderate,
         Triads);
 
@@ -72,12 +72,12 @@ public sealed record MainGenreChordStyle(
     /// </summary>
     private static readonly Dictionary<MainGenre, MainGenreChordStyle> Lookup = new()
     {
-        [MainGenre.Pop] = new(CadenceStyle.DominantTonic, PreDominantApproach.Moderate, Triads),
+        [MainGenre.Pop] = new(CadenceStyle.Authentic, PreDominantApproach.Moderate, Triads),
         [MainGenre.Jazz] = new(CadenceStyle.Plagal, PreDominantApproach.Heavy, JazzSevenths),
-        [MainGenre.Classical] = new(CadenceStyle.DominantTonic, PreDominantApproach.Heavy, Triads),
-        [MainGenre.Metal] = new(CadenceStyle.DominantTonic, PreDominantApproach.Light, Triads),
+        [MainGenre.Classical] = new(CadenceStyle.Authentic, PreDominantApproach.Heavy, Triads),
+        [MainGenre.Metal] = new(CadenceStyle.Authentic, PreDominantApproach.Light, Triads),
         [MainGenre.HipHop] = new(CadenceStyle.Evaded, PreDominantApproach.Light, Triads),
-        [MainGenre.Rnb] = new(CadenceStyle.Evaded, PreDominantApproach.Moderate, Triads),
+        [MainGenre.RAndB] = new(CadenceStyle.Evaded, PreDominantApproach.Moderate, Triads),
         [MainGenre.Funk] = new(CadenceStyle.Evaded, PreDominantApproach.Light, Triads),
         [MainGenre.Reggae] = new(CadenceStyle.Evaded, PreDominantApproach.Moderate, Triads),
         [MainGenre.Ambient] = new(CadenceStyle.Ambient, PreDominantApproach.Moderate, LushTonics),

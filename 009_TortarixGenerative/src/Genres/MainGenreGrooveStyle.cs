@@ -29,7 +29,7 @@ public sealed record MainGenreGrooveStyle(
     /// one array instead of building their own.
     /// </summary>
     private static readonly ImmutableArray<DrumVoiceRole> StandardKit =
-        [DrumVoiceRole.Kick, DrumVoiceRole.Snare, DrumVoiceRole.ClosedHat, DrumVoiceRole.OpenHat];
+        [DrumVoiceRole.Kick, DrumVoiceRole.Snare, DrumVoiceRole.HiHatClosed, DrumVoiceRole.HiHatOpen];
 
     /// <summary>
     /// Ride carries the time here, so there are no hats at all.
@@ -41,16 +41,16 @@ public sealed record MainGenreGrooveStyle(
     /// Adds a crash to the standard kit for section accents.
     /// </summary>
     private static readonly ImmutableArray<DrumVoiceRole> RockKit =
-        [DrumVoiceRole.Kick, DrumVoiceRole.Snare, DrumVoiceRole.ClosedHat, DrumVoiceRole.OpenHat, DrumVoiceRole.Crash];
+        [DrumVoiceRole.Kick, DrumVoiceRole.Snare, DrumVoiceRole.HiHatClosed, DrumVoiceRole.HiHatOpen, DrumVoiceRole.Crash];
 
     /// <summary>
     /// Drops the snare; a shaker and ride fill the upper register instead.
     /// </summary>
     private static readonly ImmutableArray<DrumVoiceRole> PercKit =
-        [DrumVoiceRole.Kick, DrumVoiceRole.ClosedHat, DrumVoiceRole.Ride, DrumVoiceRole.Shaker];
+        [DrumVoiceRole.Kick, DrumVoiceRole.HiHatClosed, DrumVoiceRole.Ride, DrumVoiceRole.Percussion];
 
     /// <summary>Anything not listed is rendered as a plain four-on-the-floor.</summary>
-    private static readonly MainGenreGrooveStyle Neutral = new(GrooveBackbone.Straight, 4, 2, 8, 0.55f, 0.6f, StandardKit);
+    private static readonly MainGenreGrooveStyle Neutral = new(GrooveBackbone.FourOnFloor, 4, 2, 8, 0.55f, 0.6f, StandardKit);
 
     /// <summary>
     /// Genres missing from this table fall back to Neutral in For, and HasStyle reports false for
@@ -60,23 +60,23 @@ public sealed record MainGenreGrooveStyle(
     {
         // --- club ----------------------------------------------------------------------
         // Straight quarters, an open hat on the offbeat, and the kick sitting still.
-        [MainGenre.House] = new(GrooveBackbone.Straight, 4, 2, 8, 0.5f, 0.55f, StandardKit),
-        [MainGenre.Techno] = new(GrooveBackbone.Straight, 4, 0, 8, 0.4f, 0.6f, StandardKit),
-        [MainGenre.Trance] = new(GrooveBackbone.Straight, 4, 2, 16, 0.55f, 0.6f, StandardKit),
-        [MainGenre.Trap] = new(GrooveBackbone.Break, 4, 2, 16, 0.5f, 0.55f, StandardKit),
+        [MainGenre.House] = new(GrooveBackbone.FourOnFloor, 4, 2, 8, 0.5f, 0.55f, StandardKit),
+        [MainGenre.Techno] = new(GrooveBackbone.FourOnFloor, 4, 0, 8, 0.4f, 0.6f, StandardKit),
+        [MainGenre.Trance] = new(GrooveBackbone.FourOnFloor, 4, 2, 16, 0.55f, 0.6f, StandardKit),
+        [MainGenre.HipHop] = new(GrooveBackbone.Breakbeat, 4, 2, 16, 0.5f, 0.55f, StandardKit),
         // --- rock family -----------------------------------------------------------------
-        [MainGenre.Rock] = new(GrooveBackbone.Straight, 4, 2, 8, 0.45f, 0.6f, RockKit),
-        [MainGenre.Metal] = new(GrooveBackbone.Straight, 8, 2, 8, 0.3f, 0.7f, RockKit),
+        [MainGenre.Rock] = new(GrooveBackbone.FourOnFloor, 4, 2, 8, 0.45f, 0.6f, RockKit),
+        [MainGenre.Metal] = new(GrooveBackbone.FourOnFloor, 8, 2, 8, 0.3f, 0.7f, RockKit),
         [MainGenre.Jazz] = new(GrooveBackbone.Ride, 4, 2, 8, 0.65f, 0.5f, RideKit),
         // Funk's kick and snare interlock (Syncopated) instead of being locked to a grid.
         [MainGenre.Funk] = new(GrooveBackbone.Syncopated, 4, 2, 16, 0.5f, 0.55f, StandardKit),
         // --- Latin / reggae -----------------------------------------------------------------
         [MainGenre.Reggae] = new(GrooveBackbone.OffBeat, 4, 2, 8, 0.5f, 0.5f, StandardKit),
-        [MainGenre.Salsa] = new(GrooveBackbone.OffBeat, 8, 2, 8, 0.4f, 0.6f, PercKit),
+        [MainGenre.Latin] = new(GrooveBackbone.OffBeat, 8, 2, 8, 0.4f, 0.6f, PercKit),
         // --- everything else -------------------------------------------------------------
-        [MainGenre.Pop] = new(GrooveBackbone.Straight, 4, 2, 8, 0.4f, 0.55f, StandardKit),
-        [MainGenre.Dance] = new(GrooveBackbone.Straight, 4, 2, 8, 0.4f, 0.6f, StandardKit),
-        [MainGenre.RnB] = new(GrooveBackbone.Softened, 4, 2, 8, 0.65f, 0.5f, StandardKit),
+        [MainGenre.Pop] = new(GrooveBackbone.FourOnFloor, 4, 2, 8, 0.4f, 0.55f, StandardKit),
+        [MainGenre.Dance] = new(GrooveBackbone.FourOnFloor, 4, 2, 8, 0.4f, 0.6f, StandardKit),
+        [MainGenre.RAndB] = new(GrooveBackbone.Softened, 4, 2, 8, 0.65f, 0.5f, StandardKit),
         [MainGenre.Soul] = new(GrooveBackbone.Softened, 4, 2, 8, 0.6f, 0.5f, StandardKit),
         [MainGenre.Gospel] = new(GrooveBackbone.Syncopated, 4, 2, 8, 0.55f, 0.55f, StandardKit),
         [MainGenre.World] = new(GrooveBackbone.Syncopated, 4, 2, 8, 0.4f, 0.55f, PercKit),

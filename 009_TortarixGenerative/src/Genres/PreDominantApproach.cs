@@ -18,4 +18,9 @@ public enum PreDominantApproach
 
     /// <summary>Supertonic pre-dominant (ii).</summary>
     IiChord,
+
+    /// <summary>How much pre-dominant colour a genre uses, as MainGenreChordStyle grades it.</summary>
+    Light,
+    Moderate,
+    Heavy,
 }

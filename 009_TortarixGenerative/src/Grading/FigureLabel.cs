@@ -17,5 +17,6 @@ public enum FigureLabel
     Anticipation,
     UnresolvedLeap,
     UnexplainedDissonance,
+    ChangingTone,
     Pending,
 }

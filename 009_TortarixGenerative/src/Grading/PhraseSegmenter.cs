@@ -137,7 +137,7 @@ public static class PhraseSegmenter
             return;
 
         PitchClass tonic = key.Scale.Root;
-        PitchClass dominant = key.Scale.GetDegree(6);
+        PitchClass dominant = key.Scale.GetDegree(5);
 
         for (int i = 0; i < notes.Count - 1; i++)
         {

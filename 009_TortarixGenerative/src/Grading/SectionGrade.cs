@@ -7,9 +7,9 @@ namespace Tortarix.Generative.Grading;
 /// <param name="Notes">One grade per note, parallel to the section's note list.</param>
 /// <param name="Phrases">The phrase segmentation, covering the whole section.</param>
 /// <param name="Findings">Findings (note and phrase) for the whole section.</param>
-/// <param name="ChordsPresent">Whether the section had a chord track; when false, harmonic grading was skipped.</param>
+/// <param name="HarmonicAveragingEligible">Whether the section had chords and a key to grade against; when false, harmonic grading was skipped.</param>
 public sealed record SectionGrade(
     IReadOnlyList<NoteGrade> Notes,
     IReadOnlyList<PhraseRange> Phrases,
     IReadOnlyList<PhraseFinding> Findings,
-    bool ChordsPresent);
+    bool HarmonicAveragingEligible);

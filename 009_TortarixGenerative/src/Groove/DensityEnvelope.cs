@@ -21,7 +21,6 @@ public static class DensityEnvelope
         SectionRole.Outro => 0.25f,
         SectionRole.Transition => 0.4f,
         SectionRole.Interlude => 0.65f,
-        SectionRole.Link => 0.45f,
         _ => 0.6f,
     };
 }

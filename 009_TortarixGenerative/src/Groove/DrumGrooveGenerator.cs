@@ -138,7 +138,7 @@ public sealed class DrumGrooveGenerator
         var pattern = new DrumPattern((DrumVoice[])voices.Clone(), StepsPerBar, _options.Map) { Name = "Fill" };
         var kick = IndexOf(pattern, DrumVoiceRole.Kick);
         var snare = IndexOf(pattern, DrumVoiceRole.Snare);
-        var hat = IndexOf(pattern, DrumVoiceRole.ClosedHat);
+        var hat = IndexOf(pattern, DrumVoiceRole.HiHatClosed);
 
         if (kick >= 0)
         {

@@ -97,7 +97,7 @@ public static class GrooveConstraints
             return;
         }
         // Ride stands in only when no closed hat exists.
-        int hat = IndexOf(pattern, DrumVoiceRole.ClosedHat);
+        int hat = IndexOf(pattern, DrumVoiceRole.HiHatClosed);
         if (hat < 0)
         {
             hat = IndexOf(pattern, DrumVoiceRole.Ride);

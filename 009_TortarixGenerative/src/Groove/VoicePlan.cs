@@ -40,18 +40,16 @@ public sealed record VoicePlan(
     private static VoicePlan For(DrumVoiceRole role, MainGenreGrooveStyle style)
     {
         // Snare and clap share the style's snare hit count and rotation 4, with the clap slightly
-        // less dense. Open hat, stab and clave use fixed hit counts that ignore the style. Any
+        // less dense. The open hat uses a fixed hit count that ignores the style. Any
         // role not listed falls back to 4 hits, no rotation, bias 0.6.
         return role switch
         {
             DrumVoiceRole.Kick => new VoicePlan(role, style.KickHits, 0, 1.0f),
             DrumVoiceRole.Snare => new VoicePlan(role, style.SnareHits, 4, 1.0f),
             DrumVoiceRole.Clap => new VoicePlan(role, style.SnareHits, 4, 0.9f),
-            DrumVoiceRole.ClosedHat => new VoicePlan(role, style.HatHits, 0, 1.2f),
-            DrumVoiceRole.OpenHat => new VoicePlan(role, 4, 2, 0.5f),
-            DrumVoiceRole.HandPercussion => new VoicePlan(role, style.HatHits, 0, 1.0f),
-            DrumVoiceRole.Stab => new VoicePlan(role, 1, 0, 0.3f),
-            DrumVoiceRole.Clave => new VoicePlan(role, 5, 1, 0.8f),
+            DrumVoiceRole.HiHatClosed => new VoicePlan(role, style.HatHits, 0, 1.2f),
+            DrumVoiceRole.HiHatOpen => new VoicePlan(role, 4, 2, 0.5f),
+            DrumVoiceRole.Percussion => new VoicePlan(role, style.HatHits, 0, 1.0f),
             _ => new VoicePlan(role, 4, 0, 0.6f),
         };
     }

@@ -14,4 +14,5 @@ public enum DegreeFunction
     LeadingTone,
     PassingTone,
     Chromatic,
+    Predominant,
 }

@@ -300,7 +300,7 @@ internal sealed class Parser
 
         string? index = null;
         // "as" is recognised only right after the count expression; without it the RepeatStmt has
-        // a null Index.
+        // a null IndexVar.
         if (IsKeyword("as"))
         {
             Advance();
@@ -511,7 +511,7 @@ internal sealed class Parser
         if (Check(TokenType.Newline)) { Advance(); }
     }
 
-    static string Describe(Token tok) => tok.Type == TokenType.Eof ? "end of script" : tok.Text;
+    static string Describe(Token tok) => tok.Type switch { TokenType.Eof => "end of script", TokenType.Newline => "end of line", _ => tok.Text };
 }
 
 // ----------------------------------------------------------------------------
@@ -549,8 +549,8 @@ internal abstract record Stmt(int Line);
 
 internal sealed record VarDecl(string Name, Expr Value, int Line) : Stmt(Line);
 internal sealed record IfStmt(Expr Condition, IReadOnlyList<Stmt> Then, IReadOnlyList<Stmt> Else, int Line) : Stmt(Line);
-internal sealed record RepeatStmt(Expr Count, string? Index, IReadOnlyList<Stmt> Body, int Line) : Stmt(Line);
-internal sealed record ExprStmt(Expr Value, int Line) : Stmt(Line);
+internal sealed record RepeatStmt(Expr Count, string? IndexVar, IReadOnlyList<Stmt> Body, int Line) : Stmt(Line);
+internal sealed record ExprStmt(Expr Expression, int Line) : Stmt(Line);
 
 internal abstract record Expr(int Line);
 
@@ -560,4 +560,4 @@ internal sealed record BoolLit(bool Value, int Line) : Expr(Line);
 internal sealed record VarRef(string Name, int Line) : Expr(Line);
 internal sealed record Unary(string Op, Expr Operand, int Line) : Expr(Line);
 internal sealed record Binary(string Op, Expr Left, Expr Right, int Line) : Expr(Line);
-internal sealed record Call(string Callee, IReadOnlyList<Expr> Args, int Line) : Expr(Line);
+internal sealed record Call(string Name, IReadOnlyList<Expr> Args, int Line) : Expr(Line);

@@ -1,7 +1,7 @@
 namespace Tortarix.Generative.Scripting;
 
 /// <summary>What kind of thing a name in the script is.</summary>
-public enum ScriptSymbolKind { Keyword, Handler, Function, Value }
+public enum ScriptSymbolKind { Keyword, Handler, Function, Value, Command }
 
 /// <summary>
 /// One thing a script can use — a keyword, a handler, a built-in function, or a preset

@@ -6,6 +6,47 @@ namespace Tortarix.Generative.Selection;
 public static class SoftmaxSelection
 {
     /// <summary>
+    /// Picks an index into <paramref name="scores"/>, read as log-weights: a softmax over
+    /// score / temperature, then a roulette draw. A low temperature approaches the greedy pick and
+    /// a temperature of zero or less is the greedy pick. Requires at least one score.
+    /// </summary>
+    public static int Pick(ReadOnlySpan<float> scores, float temperature, Random random)
+    {
+        if (temperature <= 0f)
+        {
+            return Argmax(scores, random);
+        }
+
+        // Subtracting the maximum keeps every exponent at or below zero, so nothing overflows.
+        float max = scores[0];
+        for (int i = 1; i < scores.Length; i++)
+        {
+            max = Math.Max(max, scores[i]);
+        }
+
+        var weights = new double[scores.Length];
+        double total = 0;
+        for (int i = 0; i < scores.Length; i++)
+        {
+            weights[i] = Math.Exp((scores[i] - max) / temperature);
+            total += weights[i];
+        }
+
+        double roll = random.NextDouble() * total;
+        for (int i = 0; i < weights.Length; i++)
+        {
+            roll -= weights[i];
+            if (roll < 0)
+            {
+                return i;
+            }
+        }
+
+        // Rounding can leave a sliver of the roll after the last weight.
+        return Argmax(scores, random);
+    }
+
+    /// <summary>
     /// Requires at least one score. Equal maxima are chosen uniformly at random; a unique maximum
     /// consumes no random draw.
     /// </summary>

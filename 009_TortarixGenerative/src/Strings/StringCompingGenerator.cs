@@ -57,7 +57,7 @@ public static class StringCompingGenerator
         // DynamicEnd and DynamicCurve are ignored here, and the level is a fixed mezzo-forte.
         if (preset.Rhythm.IsDefaultOrEmpty)
         {
-            BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MezzoForte, DynamicLevel.MezzoForte, DynamicCurve.Linear);
+            BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MF, DynamicLevel.MF, Sequencer.Wind.DynamicCurve.Linear);
         }
         else
         {
@@ -98,32 +98,32 @@ public static class StringCompingGenerator
         switch (style)
         {
             case StringCompingStyle.SustainedPad:
-                pattern.ToneColor = BowToneColor.Normal;
-                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MezzoForte, DynamicLevel.MezzoForte, DynamicCurve.Linear);
+                pattern.ToneColor = BowToneColor.Arco;
+                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MF, DynamicLevel.MF, Sequencer.Wind.DynamicCurve.Linear);
                 break;
             case StringCompingStyle.RhythmicStab:
-                pattern.ToneColor = BowToneColor.Normal;
+                pattern.ToneColor = BowToneColor.Arco;
                 BuildRhythmicStabStrokes(chords, voicings, pattern);
                 break;
             case StringCompingStyle.Tremolo:
                 pattern.ToneColor = BowToneColor.Tremolo;
-                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MezzoPiano, DynamicLevel.Forte, DynamicCurve.Exponential);
+                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MP, DynamicLevel.F, Sequencer.Wind.DynamicCurve.Exponential);
                 break;
             case StringCompingStyle.PizzicatoRhythm:
                 pattern.ToneColor = BowToneColor.Pizzicato;
                 BuildPizzicatoStrokes(chords, voicings, pattern, rng);
                 break;
             case StringCompingStyle.ArcoOstinato:
-                pattern.ToneColor = BowToneColor.Normal;
+                pattern.ToneColor = BowToneColor.Arco;
                 BuildOstinatoStrokes(chords, voicings, pattern, key);
                 break;
             case StringCompingStyle.SwellPad:
-                pattern.ToneColor = BowToneColor.Normal;
+                pattern.ToneColor = BowToneColor.Arco;
                 BuildSwellStrokes(chords, voicings, pattern);
                 break;
             default:
-                pattern.ToneColor = BowToneColor.Normal;
-                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MezzoForte, DynamicLevel.MezzoForte, DynamicCurve.Linear);
+                pattern.ToneColor = BowToneColor.Arco;
+                BuildSustainedStrokes(chords, voicings, pattern, DynamicLevel.MF, DynamicLevel.MF, Sequencer.Wind.DynamicCurve.Linear);
                 break;
         }
 
@@ -142,8 +142,8 @@ public static class StringCompingGenerator
             var stroke = new BowStroke
             {
                 StartTick = chords[0].StartTick,
-                Direction = BowDirection.Push,
-                Dynamics = new DynamicEnvelope { Start = DynamicLevel.MezzoPiano, End = DynamicLevel.MezzoPiano },
+                Direction = BowDirection.UpBow,
+                Dynamics = new DynamicEnvelope { Start = DynamicLevel.MP, End = DynamicLevel.MP },
             };
 
             for (int i = 0; i < chords.Count; i++)
@@ -155,7 +155,7 @@ public static class StringCompingGenerator
                 // join between the previous chord's note and this one.
                 if (i > 0)
                 {
-                    stroke.SetTransition(i - 1, BowingStyle.Normal);
+                    stroke.SetTransition(i - 1, BowingStyle.Legato);
                 }
             }
 
@@ -184,8 +184,8 @@ public static class StringCompingGenerator
             var stroke = new BowStroke
             {
                 StartTick = slot.StartTick,
-                Direction = i % 2 == 0 ? BowDirection.Push : BowDirection.Pull,
-                Dynamics = new DynamicEnvelope { Start = DynamicLevel.MezzoPiano, End = DynamicLevel.MezzoPiano },
+                Direction = i % 2 == 0 ? BowDirection.UpBow : BowDirection.DownBow,
+                Dynamics = new DynamicEnvelope { Start = DynamicLevel.MP, End = DynamicLevel.MP },
             };
 
             // The figure is a run of 120-tick notes, so one cycle is 480 ticks. A note is written
@@ -227,8 +227,8 @@ public static class StringCompingGenerator
                 var stroke = new BowStroke
                 {
                     StartTick = slot.StartTick,
-                    Direction = BowDirection.Push,
-                    Dynamics = new DynamicEnvelope { Start = DynamicLevel.MezzoForte, End = DynamicLevel.MezzoForte },
+                    Direction = BowDirection.UpBow,
+                    Dynamics = new DynamicEnvelope { Start = DynamicLevel.MF, End = DynamicLevel.MF },
                 };
 
                 // A 120-tick pluck on every 240-tick step, leaving a 120-tick rest between plucks.
@@ -266,7 +266,7 @@ public static class StringCompingGenerator
                 var stroke = new BowStroke
                 {
                     StartTick = slot.StartTick,
-                    Direction = i % 2 == 0 ? BowDirection.Push : BowDirection.Pull,
+                    Direction = i % 2 == 0 ? BowDirection.UpBow : BowDirection.DownBow,
                     Dynamics = new DynamicEnvelope
                     {
                         Start = preset.DynamicStart,
@@ -358,8 +358,8 @@ public static class StringCompingGenerator
                 var stroke = new BowStroke
                 {
                     StartTick = slot.StartTick,
-                    Direction = BowDirection.Push,
-                    Dynamics = new DynamicEnvelope { Start = DynamicLevel.Forte, End = DynamicLevel.Forte },
+                    Direction = BowDirection.UpBow,
+                    Dynamics = new DynamicEnvelope { Start = DynamicLevel.F, End = DynamicLevel.F },
                 };
 
                 foreach (long offset in stabPositions)
@@ -396,7 +396,7 @@ public static class StringCompingGenerator
         BowedStringsPattern pattern,
         DynamicLevel dynStart,
         DynamicLevel dynEnd,
-        DynamicCurve dynCurve)
+        Sequencer.Wind.DynamicCurve dynCurve)
     {
         // Each voice gets its own stroke with sustained notes through the progression
         for (int voiceIdx = 0; voiceIdx < VoiceCount; voiceIdx++)
@@ -406,7 +406,7 @@ public static class StringCompingGenerator
             var stroke = new BowStroke
             {
                 StartTick = chords[0].StartTick,
-                Direction = BowDirection.Push,
+                Direction = BowDirection.UpBow,
                 Dynamics = new DynamicEnvelope { Start = dynStart, End = dynEnd, Curve = dynCurve },
             };
 
@@ -420,7 +420,7 @@ public static class StringCompingGenerator
 
                 if (chordIdx > 0)
                 {
-                    stroke.SetTransition(chordIdx - 1, BowingStyle.Normal);
+                    stroke.SetTransition(chordIdx - 1, BowingStyle.Legato);
                 }
             }
 
@@ -452,12 +452,12 @@ public static class StringCompingGenerator
                 var stroke = new BowStroke
                 {
                     StartTick = slot.StartTick,
-                    Direction = BowDirection.Push,
+                    Direction = BowDirection.UpBow,
                     Dynamics = new DynamicEnvelope
                     {
                         Start = DynamicLevel.Silence,
-                        End = DynamicLevel.Forte,
-                        Curve = DynamicCurve.Exponential,
+                        End = DynamicLevel.F,
+                        Curve = Sequencer.Wind.DynamicCurve.Exponential,
                     },
                 };
                 stroke.AddNote(new NoteEvent(pitch, slot.StartTick, duration, 0.75f));
@@ -471,12 +471,12 @@ public static class StringCompingGenerator
                     var decay = new BowStroke
                     {
                         StartTick = slot.StartTick + duration,
-                        Direction = BowDirection.Pull,
+                        Direction = BowDirection.DownBow,
                         Dynamics = new DynamicEnvelope
                         {
-                            Start = DynamicLevel.Forte,
+                            Start = DynamicLevel.F,
                             End = DynamicLevel.Silence,
-                            Curve = DynamicCurve.Logarithmic,
+                            Curve = Sequencer.Wind.DynamicCurve.Logarithmic,
                         },
                     };
                     decay.AddNote(new NoteEvent(pitch, slot.StartTick + duration, remaining, 0.75f));
@@ -491,27 +491,25 @@ public static class StringCompingGenerator
     /// </summary>
     private static BowingStyle MapBowStrokeType(BowStrokeType type) => type switch
     {
-        BowStrokeType.Down => BowingStyle.Normal,
-        BowStrokeType.Up => BowingStyle.Detache,
-        BowStrokeType.Sustain => BowingStyle.Tremolo,
-        BowStrokeType.Onset => BowingStyle.Staccato,
-        BowStrokeType.Pizzicato => BowingStyle.Tremolo,
+        BowStrokeType.Slur => BowingStyle.Legato,
+        BowStrokeType.Staccato or BowStrokeType.Spiccato => BowingStyle.Staccato,
+        BowStrokeType.Marcato => BowingStyle.Accent,
         _ => BowingStyle.Detache,
     };
 
     /// <summary>
-    /// Each articulation and its short alias map to the same tone colour. Null and unlisted values
-    /// give Normal.
+    /// Related articulations (the two tremolos, the two col legno strokes) map to the same tone
+    /// colour. Null and unlisted values give Arco.
     /// </summary>
     private static BowToneColor MapToneMode(StringArticulation? mode) => mode switch
     {
-        StringArticulation.Pizzicato or StringArticulation.Pizz => BowToneColor.Pizzicato,
-        StringArticulation.Tremolo or StringArticulation.BowTremolo => BowToneColor.Tremolo,
-        StringArticulation.Harmonics => BowToneColor.Harmonic,
-        StringArticulation.Ponticello or StringArticulation.Pont => BowToneColor.Ponticello,
-        StringArticulation.Sul_Tasto or StringArticulation.Sul => BowToneColor.SulTasto,
-        StringArticulation.ColLegno => BowToneColor.ColLegno,
-        _ => BowToneColor.Normal,
+        StringArticulation.Pizzicato => BowToneColor.Pizzicato,
+        StringArticulation.Tremolo or StringArticulation.BowedTremolo => BowToneColor.Tremolo,
+        StringArticulation.Harmonics => BowToneColor.Harmonics,
+        StringArticulation.SulPonticello => BowToneColor.SulPonticello,
+        StringArticulation.SulTasto => BowToneColor.SulTasto,
+        StringArticulation.ColLegnoBattuto or StringArticulation.ColLegnoTratto => BowToneColor.ColLegno,
+        _ => BowToneColor.Arco,
     };
 
     private static Note ResolvePitch(StringCompingPreset preset, Note[] voicing, int voice, int rhythmIndex, Theory.Harmonies.Chord chord)

@@ -27,17 +27,17 @@ public sealed record StringCompingPreset
     /// <summary>
     /// The dynamic curve type for the envelope.
     /// </summary>
-    public DynamicCurve DynamicCurve { get; init; } = DynamicCurve.Linear;
+    public Sequencer.Wind.DynamicCurve DynamicCurve { get; init; } = Sequencer.Wind.DynamicCurve.Linear;
 
     /// <summary>
     /// Ending dynamic level.
     /// </summary>
-    public DynamicLevel DynamicEnd { get; init; } = DynamicLevel.MezzoForte;
+    public DynamicLevel DynamicEnd { get; init; } = DynamicLevel.MF;
 
     /// <summary>
     /// Starting dynamic level.
     /// </summary>
-    public DynamicLevel DynamicStart { get; init; } = DynamicLevel.MezzoForte;
+    public DynamicLevel DynamicStart { get; init; } = DynamicLevel.MF;
 
     /// <summary>
     /// Note durations expressed in subdivisions.
@@ -48,7 +48,7 @@ public sealed record StringCompingPreset
 
     /// <summary>
     /// Overall tone color mapped from <see cref="StringArticulation"/>.
-    /// A null value maps to <see cref="BowToneColor.Normal"/>.
+    /// A null value maps to <see cref="BowToneColor.Arco"/>.
     /// </summary>
     public StringArticulation? ToneMode { get; init; }
 

@@ -163,10 +163,9 @@ public sealed class CallResponseGenerator : IMelodyGenerator
         var shiftedResponse = responseNotes
             .Select(n =>
             {
-                var shifted = n;
                 // The response was generated with tick 0 as its own start, so each start is offset
                 // by callLength to place it after the call.
-                shifted.StartTick = n.StartTick + callLength;
+                var shifted = n with { StartTick = n.StartTick + callLength };
                 return shifted;
             })
             .ToList();
@@ -231,8 +230,7 @@ public sealed class CallResponseGenerator : IMelodyGenerator
         var shiftedResponse = responseNotes
             .Select(n =>
             {
-                var shifted = n;
-                shifted.StartTick = n.StartTick + callLength;
+                var shifted = n with { StartTick = n.StartTick + callLength };
                 return shifted;
             })
             .ToList();

@@ -146,9 +146,6 @@ public sealed class ChordToneLockTransform(ChordToneLockOptions? options = null)
             return note;
         }
 
-        // note is a local copy, so this changes only the returned event.
-        note.Note = best;
-
-        return note;
+        return note with { Note = best };
     }
 }

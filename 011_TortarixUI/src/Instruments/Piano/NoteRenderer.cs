@@ -313,7 +313,7 @@ public sealed class NoteRenderer
             var ng = grade.Notes[i];
 
             // Strip along the bottom edge for notes flagged as poor.
-            if (ng.Status == GradeStatus.Poor)
+            if (ng.Status == GradeStatus.Unexplained)
             {
                 // A 3 px strip sits inside the note's bottom edge so it does not spill into the
                 // next row.

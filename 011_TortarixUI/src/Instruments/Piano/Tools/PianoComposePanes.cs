@@ -260,10 +260,10 @@ internal sealed class PianoComposePanes : IComposePanes
                 _toolbar.ShowError("Add chords to the chord strip first — bass lines are built from the chord progression.");
                 return;
             }
-            // A null rng leaves the choice of randomness to BassPatternGenerator. The line
+            // A null random leaves the choice of randomness to BassPatternGenerator. The line
             // replaces everything from tick 0 across the full pattern length.
             var notes = BassPatternGenerator.Generate(
-                chords, type, pattern.LengthTicks, _compositionService.Key, rng: null);
+                chords, type, pattern.LengthTicks, _compositionService.Key, random: null);
             _editor.ReplaceNotesFrom(0L, notes);
         }
         catch (Exception ex) { _toolbar.ShowError("Apply failed: " + ex.Message); }
