@@ -14,7 +14,9 @@ public enum SfzFilterType
     Hpf2p = 2,
     Hpf1p = 3,
     Bpf2p = 4,
-    Brf2p = 5
+    Brf2p = 5,
+    /// <summary>No filter. Outside 0..5 so the native sampler, which receives the number, treats the stage as off.</summary>
+    None = -1
 }
 
 /// <summary>
@@ -152,7 +154,16 @@ public enum OpCodeType
     Width = 95,
     AmpegReleaseShape = 96,
     AmpegDynamic = 97,
-    FilegDepth = 98
+    FilegDepth = 98,
+    SampleCount = 99,
+    OffsetCc = 100,
+    OffsetCcSfz = 101,
+    FilterRandom = 102,
+    GlobalTune = 103,
+    BendSmooth = 104,
+    MidiTransposition = 105,
+    Cc = 106,
+    Label = 107
 }
 
 /// <summary>

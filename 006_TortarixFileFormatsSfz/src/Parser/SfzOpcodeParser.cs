@@ -332,6 +332,9 @@ namespace Tortarix.FileFormats.Sfz.Parser
             "ampeg_release_shape" => OpCodeType.AmpegReleaseShape,
             "ampeg_dynamic" => OpCodeType.AmpegDynamic,
             "fileg_depth" => OpCodeType.FilegDepth,
+            "fil_random" => OpCodeType.FilterRandom,
+            "global_tune" => OpCodeType.GlobalTune,
+            "bend_smooth" => OpCodeType.BendSmooth,
             _ => null
         };
 

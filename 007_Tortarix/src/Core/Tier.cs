@@ -7,5 +7,6 @@ public enum Tier
 {
     Hosted,
     Linked,
-    Community
+    Community,
+    Free
 }
