@@ -42,7 +42,7 @@ internal sealed class InstrumentLoader : IInstrumentLoader
 
         switch (instrument.FormatType)
         {
-            case InstrumentFormatType.BuiltIn:
+            case InstrumentFormatType.Synth:
                 // Ids without the "builtin:" prefix fall through to the synth engine; the prefix
                 // decides which of the two owns the track.
                 if (instrument.Id.StartsWith("builtin:", StringComparison.Ordinal))
@@ -62,7 +62,7 @@ internal sealed class InstrumentLoader : IInstrumentLoader
                     }
                 }
                 break;
-            case InstrumentFormatType.Vst3:
+            case InstrumentFormatType.Vst:
                 Logger.Debug($"[Load] Loading VST3 for '{track.Name}': {instrument.Id}");
                 track.NativeTrackId = _vst3Provider.LoadPlugin(instrument.Id);
                 Logger.Debug($"[Load] VST3 result for '{track.Name}': NativeTrackId={track.NativeTrackId}{(track.NativeTrackId <= 0 ? " (FAILED)" : "")}");
@@ -422,7 +422,7 @@ internal sealed class InstrumentLoader : IInstrumentLoader
     /// </summary>
     public void Activate(Track track, IInstrumentLibrary library)
     {
-        if (track.Type == TrackType.AudioClip || track.Type == TrackType.RecordingClip)
+        if (track.Type == TrackType.AudioClip || track.Type == TrackType.Voice)
         {
             // No instrument, no state to restore — the track's own sample does
             // everything Activate would do.

@@ -27,8 +27,8 @@ public static class AudioEffectPresets
             new PresetInfo("Glued", 2, new[] { 0.35f, 1f, 0.192f, 0.583f, 0.125f }),
             new PresetInfo("Transparent", 3, new[] { 0.2f, 0f, 0.04f, 0.063f, 0.125f }),
         },
-        // No presets for U-No.
-        AudioEffectSlot.UNo => Array.Empty<PresetInfo>(),
+        // No presets for Tone.
+        AudioEffectSlot.Tone => Array.Empty<PresetInfo>(),
         AudioEffectSlot.Chorus => new[]
         {
             new PresetInfo("Subtle", 0, new[] { 0.15f, 0.3f }),
@@ -36,7 +36,7 @@ public static class AudioEffectPresets
             new PresetInfo("Ensemble", 2, new[] { 0.7f, 0.5f }),
             new PresetInfo("Vintage", 3, new[] { 0.4f, 0.45f }),
         },
-        AudioEffectSlot.BlockDelay => new[]
+        AudioEffectSlot.Delay => new[]
         {
             new PresetInfo("Slap", 0, new[] { 0.05f, 0.1f, 0.4f }),
             new PresetInfo("Echo", 1, new[] { 0.35f, 0.4f, 0.35f }),
@@ -52,62 +52,62 @@ public static class AudioEffectPresets
             new PresetInfo("Plate", 4, new[] { 0.5f, 0.35f, 0.35f, 0f, 0.15f, 0.7f, 0.15f, 0.9f, 0f, 0f }),
             new PresetInfo("Cave", 5, new[] { 0.95f, 0.45f, 0.8f, 0.25f, 0.75f, 0.45f, 0.1f, 0.7f, 0f, 0f }),
         },
-        AudioEffectSlot.Distortion => new[]
+        AudioEffectSlot.Saturation => new[]
         {
             new PresetInfo("Warm", 0, new[] { 0.2f, 0.5f }),
             new PresetInfo("Crunch", 1, new[] { 0.55f, 0.6f }),
             new PresetInfo("Fuzz", 2, new[] { 0.8f, 0.7f }),
             new PresetInfo("Tape", 3, new[] { 0.35f, 0.45f }),
         },
-        AudioEffectSlot.LoFi => new[]
+        AudioEffectSlot.Bitcrusher => new[]
         {
             new PresetInfo("Retro Console", 0, new[] { 0.3f, 0.5f }),
             new PresetInfo("Lo-Fi Radio", 1, new[] { 0.5f, 0.4f }),
             new PresetInfo("Glitch", 2, new[] { 0.8f, 0.6f }),
             new PresetInfo("Telephone", 3, new[] { 0.6f, 0.5f }),
         },
-        AudioEffectSlot.Flanger => new[]
+        AudioEffectSlot.Phaser => new[]
         {
             new PresetInfo("Slow Sweep", 0, new[] { 0.15f, 0.5f, 0.5f }),
             new PresetInfo("Fast Jet", 1, new[] { 0.7f, 0.7f, 0.5f }),
             new PresetInfo("Subtle", 2, new[] { 0.2f, 0.3f, 0.35f }),
             new PresetInfo("Deep", 3, new[] { 0.3f, 0.8f, 0.6f }),
         },
-        AudioEffectSlot.Phaser => new[]
+        AudioEffectSlot.AutoPan => new[]
         {
             new PresetInfo("Gentle Sway", 0, new[] { 0.15f, 0.4f }),
             new PresetInfo("Fast Tremolo", 1, new[] { 0.7f, 0.8f }),
             new PresetInfo("Wide Sweep", 2, new[] { 0.3f, 0.9f }),
         },
-        AudioEffectSlot.Stereo => new[]
+        AudioEffectSlot.StereoWidener => new[]
         {
             new PresetInfo("Subtle", 0, new[] { 0.3f }),
             new PresetInfo("Wide", 1, new[] { 0.75f }),
             new PresetInfo("Mono", 2, new[] { 0.0f }),
         },
-        AudioEffectSlot.VstxRay => new[]
+        AudioEffectSlot.Vinyl => new[]
         {
             new PresetInfo("Dusty Record", 0, new[] { 0.5f, 0.2f, 0.4f }),
             new PresetInfo("Old Radio", 1, new[] { 0.3f, 0.5f, 0.6f }),
             new PresetInfo("Tape Deck", 2, new[] { 0.1f, 0.15f, 0.5f }),
             new PresetInfo("Gramophone", 3, new[] { 0.7f, 0.4f, 0.7f }),
         },
-        AudioEffectSlot.ComeOnDude => new[]
+        AudioEffectSlot.Gate => new[]
         {
             new PresetInfo("House Chop", 0, new[] { 0.4f, 0.8f, 0.7f }),
             new PresetInfo("Half-Time Pulse", 1, new[] { 0.2f, 0.7f, 0.6f }),
             new PresetInfo("Trance Gate", 2, new[] { 0.6f, 1.0f, 0.8f }),
             new PresetInfo("Glitch", 3, new[] { 0.8f, 0.9f, 0.7f }),
         },
-        // No presets for Sidekick.
-        AudioEffectSlot.Sidekick => Array.Empty<PresetInfo>(),
-        AudioEffectSlot.DubMaster => new[]
+        // No presets for Volume.
+        AudioEffectSlot.Volume => Array.Empty<PresetInfo>(),
+        AudioEffectSlot.Scratch => new[]
         {
             new PresetInfo("Baby", 0, new[] { 0.5f, 0f, 0f, 0.6f, 0.6666667f }),
             new PresetInfo("Transformer Cuts", 1, new[] { 1f, 0f, 0.6666667f, 0.8f, 1f }),
             new PresetInfo("Wild Scribble", 2, new[] { 1f, 0.5f, 1f, 1f, 0.33333334f }),
         },
-        AudioEffectSlot.Harmonizer => new[]
+        AudioEffectSlot.Pitch => new[]
         {
             new PresetInfo("Octave Up", 0, new[] { 1f, 0.5f, 1f }),
             new PresetInfo("Octave Down", 1, new[] { 0f, 0.5f, 1f }),
@@ -123,14 +123,14 @@ public static class AudioEffectPresets
             new PresetInfo("High-Pass", 4, new[] { 0.33f, 0.2f, 1f, 0.5f }),
             new PresetInfo("Band-Pass", 5, new[] { 0.5f, 0.4f, 1f, 1f }),
         },
-        AudioEffectSlot.Overdrive => new[]
+        AudioEffectSlot.Wah => new[]
         {
             new PresetInfo("Boomerang", 0, new[] { 0.15f, 0.7f, 0.85f }),
             new PresetInfo("Funky", 1, new[] { 0.5f, 0.8f, 0.9f }),
             new PresetInfo("Subtle", 2, new[] { 0.1f, 0.4f, 0.6f }),
             new PresetInfo("Cry Baby", 3, new[] { 0.4f, 1f, 1f }),
         },
-        AudioEffectSlot.Stepper => new[]
+        AudioEffectSlot.Sidekick => new[]
         {
             new PresetInfo("Quarter Pulse", 0, new[] { 0f, 0.2f, 0.7f, 0f, 0.4f, 0.8f, 1f }),
             new PresetInfo("Eighth Pulse", 1, new[] { 0.16666667f, 0.4f, 0.7f, 0f, 0.4f, 0.8f, 1f }),

@@ -40,6 +40,7 @@ public enum MacroKind
 /// Format specifier for the readout — "F1" shows one decimal place, "0" an integer. Formatting
 /// uses CultureInfo.InvariantCulture, so the readout is the same text everywhere.
 /// </param>
+/// <param name="IsLogarithmic">The control maps its display range geometrically.</param>
 public sealed record MacroDescriptor(
     string Label,
     MacroKind Kind,
@@ -51,7 +52,8 @@ public sealed record MacroDescriptor(
     float DisplayMin = 0f,
     float DisplayMax = 100f,
     bool Advanced = false,
-    string DisplayFormat = "0")
+    string DisplayFormat = "0",
+    bool IsLogarithmic = false)
 {
     /// <summary>The readout for a value, e.g. "45 %" or "350 ms".</summary>
     /// <remarks>

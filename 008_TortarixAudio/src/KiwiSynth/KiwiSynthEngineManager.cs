@@ -114,17 +114,17 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
             new InstrumentInfo(
     NewSynthId,
                 "KiwiSynth — New synth",
-                InstrumentFormatType.VST3Synth,
+                InstrumentFormatType.Synth,
                 string.Empty,
-                GeneralMidiFamily.Synth,
+                GeneralMidiFamily.SynthLead,
                 "Tortarix",
                 "Synth",
                 string.Empty,
                 Tier.Free,
                 string.Empty,
                 "Blank KiwiSynth — start from scratch",
-                HasUi: true,
-                Keywords: ["synth"]),
+                StarterKit: false,
+                Tags: ["synth"]),
         ];
 
         // Prefer loading .sfz presets from disk so the library can grow
@@ -188,7 +188,7 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
             _instrumentCache.Add(new InstrumentInfo(
                 id,
                 "KiwiSynth — " + name,
-                InstrumentFormatType.VST3Synth,
+                InstrumentFormatType.Synth,
                 string.Empty,
                 MapCategory(kiwiCategory),
                 "Tortarix",
@@ -197,8 +197,8 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
                 Tier.Free,
                 string.Empty,
                 "KiwiSynth " + name,
-                HasUi: true,
-                Keywords: keywords.ToArray()));
+                StarterKit: false,
+                Tags: keywords.ToArray()));
         }
 
         return _instrumentCache;
@@ -214,7 +214,7 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
 
         // A nonzero result or a null buffer means no snapshot; the buffer is native memory and
         // must go back through Free.
-        if (NativeKiwiSynth.InstrumentCaptureJson(engine, name, category, out nint ptr, out nuint len) != 0
+        if (NativeKiwiSynth.PresetCaptureJson(engine, name, category, out nint ptr, out nuint len) != 0
             || ptr == 0)
         {
             return null;
@@ -519,7 +519,7 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
         DestroyEditor(trackId);
 
         Logger.Debug($"[KiwiSynth] EditorCreate: trackId={trackId}, engine=0x{engine:X}, parentHandle=0x{parentHandle:X}, instrumentList=0x{_instrumentList:X}, preset='{currentPresetName ?? "<none>"}'");
-        Logger.Fatal($"[KiwiSynth] DIAGNOSTIC: calling kw_editor_create (trackId={trackId}, engine=0x{engine:X}, parent=0x{parentHandle:X}, list=0x{_instrumentList:X})", null);
+        Logger.Debug($"[KiwiSynth] DIAGNOSTIC: calling kw_editor_create (trackId={trackId}, engine=0x{engine:X}, parent=0x{parentHandle:X}, list=0x{_instrumentList:X})");
         nint view;
         try
         {
@@ -527,10 +527,10 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
         }
         catch (Exception ex)
         {
-            Logger.Fatal("[KiwiSynth] DIAGNOSTIC: kw_editor_create threw before returning", ex);
+            Logger.Debug($"[KiwiSynth] DIAGNOSTIC: kw_editor_create threw before returning: {ex}");
             throw;
         }
-        Logger.Fatal($"[KiwiSynth] DIAGNOSTIC: kw_editor_create returned 0x{view:X}", null);
+        Logger.Debug($"[KiwiSynth] DIAGNOSTIC: kw_editor_create returned 0x{view:X}");
         if (view == 0)
         {
             Logger.Warn($"[KiwiSynth] EditorCreate returned null view for trackId={trackId}");
@@ -570,16 +570,16 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
         // Matching is case-insensitive and any unlisted category maps to Synth.
         return category.ToLowerInvariant() switch
         {
-            "bass" => GeneralMidiFamily.SynthBass,
-            "lead" => GeneralMidiFamily.Synth,
+            "bass" => GeneralMidiFamily.Bass,
+            "lead" => GeneralMidiFamily.SynthLead,
             "pad" => GeneralMidiFamily.SynthPad,
             "keys" or "piano" => GeneralMidiFamily.Piano,
             "organ" => GeneralMidiFamily.Organ,
             "strings" => GeneralMidiFamily.Strings,
             "guitar" => GeneralMidiFamily.Guitar,
-            "pluck" => GeneralMidiFamily.Synth,
+            "pluck" => GeneralMidiFamily.SynthLead,
             "drums" or "percussion" => GeneralMidiFamily.Drums,
-            _ => GeneralMidiFamily.Synth,
+            _ => GeneralMidiFamily.SynthLead,
         };
     }
 

@@ -19,7 +19,7 @@ internal sealed partial class KiwiSynthMidiOutput : Tortarix.Sequencer.Midi.IMid
     public IReadOnlySet<Tortarix.Sequencer.Midi.Articulation> GetSupportedArticulations(Tortarix.Sequencer.Model.Track track)
         => new HashSet<Tortarix.Sequencer.Midi.Articulation>();
 
-    public (int Low, int High)? GetKeyRange(string instrumentId) => null;
+    public (int Min, int Max)? GetKeyRange(string instrumentId) => null;
 
     public IReadOnlyList<Tortarix.Sequencer.Midi.DrumSound> GetDrumMapping(string instrumentId)
         => [];
@@ -28,14 +28,14 @@ internal sealed partial class KiwiSynthMidiOutput : Tortarix.Sequencer.Midi.IMid
         => [];
 
     public void NoteOn(int trackId, string instrumentId, int midiNote, float velocity,
-        Tortarix.Sequencer.Midi.Articulation articulation = Tortarix.Sequencer.Midi.Articulation.None,
+        Tortarix.Sequencer.Midi.Articulation articulation = Tortarix.Sequencer.Midi.Articulation.Sustain,
         long durationTicks = 0)
     {
         // Durations reach the engine in samples, not ticks, so the conversion happens here at send
         // time using the current tempo.
         var evt = new Tortarix.Native.KwMidiEvent
         {
-            Type   = (int)Tortarix.Native.KwMidiEventType.NoteOn,
+            Type   = Tortarix.Native.NativeKiwiSynth.MidiNoteOn,
             Channel   = 0,
             Data1     = (byte)midiNote,
             Value     = velocity,
@@ -71,7 +71,7 @@ internal sealed partial class KiwiSynthMidiOutput : Tortarix.Sequencer.Midi.IMid
         // Note off carries no duration and zero velocity.
         var evt = new Tortarix.Native.KwMidiEvent
         {
-            Type   = (int)Tortarix.Native.KwMidiEventType.NoteOff,
+            Type   = Tortarix.Native.NativeKiwiSynth.MidiNoteOff,
             Channel   = 0,
             Data1     = (byte)midiNote,
             Value     = 0f,
@@ -86,7 +86,7 @@ internal sealed partial class KiwiSynthMidiOutput : Tortarix.Sequencer.Midi.IMid
         // The 0..127 controller value is scaled to 0..1, so 64 becomes about 0.504.
         var evt = new Tortarix.Native.KwMidiEvent
         {
-            Type   = (int)Tortarix.Native.KwMidiEventType.ControlChange,
+            Type   = Tortarix.Native.NativeKiwiSynth.MidiCC,
             Channel   = 0,
             Data1     = controller,
             Value     = value / 127f,
@@ -105,7 +105,7 @@ internal sealed partial class KiwiSynthMidiOutput : Tortarix.Sequencer.Midi.IMid
         // Data1 is unused for pitch bend; the whole amount travels in Value.
         var evt = new Tortarix.Native.KwMidiEvent
         {
-            Type   = (int)Tortarix.Native.KwMidiEventType.PitchBend,
+            Type   = Tortarix.Native.NativeKiwiSynth.MidiPitchBend,
             Channel   = 0,
             Data1     = 0,
             Value     = normalized,

@@ -13,7 +13,7 @@ public static class KiwipulseInstrument
     public static InstrumentInfo Info { get; } = new(
         Id,
         "Kiwipulse",
-        InstrumentFormatType.Preset,
+        InstrumentFormatType.Kiwipulse,
         string.Empty,
         GeneralMidiFamily.Drums,
         "Tortarix",
@@ -22,6 +22,6 @@ public static class KiwipulseInstrument
         Tier.Free,
         string.Empty,
         "Drum sounds designed as an anatomy: something that hits, meeting something that rings, in a room",
-        HasUi: false,
-        Keywords: ["drums", "kiwipulse", "sound design"]);
+        StarterKit: false,
+        Tags: ["drums", "kiwipulse", "sound design"]);
 }

@@ -28,7 +28,7 @@ internal sealed partial class KiwipulseMidiOutput : IMidiOutput, IPerHitSoundOut
 
     /// <inheritdoc />
     public void NoteOn(int trackId, string instrumentId, int midiNote, float velocity,
-        Articulation articulation = Articulation.None, long durationTicks = 0)
+        Articulation articulation = Articulation.Sustain, long durationTicks = 0)
     {
         // A track whose session has no kit loaded drops every hit silently.
         IKiwipulseSession session = _host.SessionForRenderId(trackId);

@@ -8,7 +8,7 @@ namespace Tortarix.Audio.Kiwipulse;
 /// One track's Kiwipulse engine, behind the managed handle. Every reference to the handle goes
 /// through <see cref="Ptr"/>.
 /// </summary>
-internal sealed class NativeKiwipulseSession : IKiwipulseSession
+internal sealed class NativeKiwipulseSession : IKiwipulseSession, IDisposable
 {
     /// <summary>The editor focuses its default track.</summary>
     private const int DefaultFocusTrack = -1;
@@ -78,7 +78,7 @@ internal sealed class NativeKiwipulseSession : IKiwipulseSession
             for (var track = 0; track < 8; track++)
             {
                 var info = NewTrackInfo();
-                if (NativeKiwipulse.GetTrackInfo(Ptr, track, ref info) != KpResult.KpResultOk)
+                if (NativeKiwipulse.GetTrackInfo(Ptr, track, ref info) != KpResult.Ok)
                 {
                     break;
                 }
@@ -309,7 +309,7 @@ internal sealed class NativeKiwipulseSession : IKiwipulseSession
 
     private static void CheckOn(KiwipulseEngineHandle handle, KpResult result, string what)
     {
-        if (result == KpResult.KpResultOk)
+        if (result == KpResult.Ok)
         {
             return;
         }
@@ -324,12 +324,12 @@ internal sealed class NativeKiwipulseSession : IKiwipulseSession
         var engine = handle.DangerousGetHandle();
         // A failing query or a size of zero or less gives an empty message rather than a second
         // exception while reporting the first.
-        if (NativeKiwipulse.GetLastError(engine, null, 0, out var size) != KpResult.KpResultOk || size <= 0)
+        if (NativeKiwipulse.GetLastError(engine, null, 0, out var size) != KpResult.Ok || size <= 0)
         {
             return string.Empty;
         }
         var buffer = new byte[size];
-        if (NativeKiwipulse.GetLastError(engine, buffer, buffer.Length, out var copied) != KpResult.KpResultOk)
+        if (NativeKiwipulse.GetLastError(engine, buffer, buffer.Length, out var copied) != KpResult.Ok)
         {
             return string.Empty;
         }

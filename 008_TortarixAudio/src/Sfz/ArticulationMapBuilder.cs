@@ -100,7 +100,7 @@ public static class ArticulationMapBuilder
         if (normalised.StartsWith("col legno")) return Articulation.ColLegno;
         // These substring matches come last, so a label that also matches an earlier rule keeps
         // that rule's articulation.
-        if (Has("fret") || Has("squeak") || Has("string noise")) return Articulation.Sforzato;
+        if (Has("fret") || Has("squeak") || Has("string noise")) return Articulation.FretNoise;
 
         return null;
     }

@@ -9,10 +9,10 @@ namespace Tortarix.Audio.Sfz;
 public interface ISfzInstrumentProvider
 {
     ArticulationMap GetArticulationMap(string instrumentId);
-    (int Low, int High) GetBendRange(string instrumentId);
+    (int BendUp, int BendDown) GetBendRange(string instrumentId);
     IReadOnlyList<InstrumentParameter> GetCcParameters(string instrumentId);
     IReadOnlyList<DrumSound> GetDrumMapping(string instrumentId);
-    (int Low, int High)? GetKeyRange(string instrumentId);
+    (int Min, int Max)? GetKeyRange(string instrumentId);
     int GetSustainCc(string instrumentId);
     /// <summary>
     /// liveCcState maps CC numbers to current values and may be null, in which case no live

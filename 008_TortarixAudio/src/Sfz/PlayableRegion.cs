@@ -3,7 +3,7 @@ using Tortarix.FileFormats.Sfz.DTO;
 namespace Tortarix.Audio.Sfz;
 
 public record ResolvedFilter(
-    SfzFilterType Type = SfzFilterType.Lpf2Pole,
+    SfzFilterType Type = SfzFilterType.Lpf2p,
     float CutoffHz = 0f,
     float ResonanceDb = 0f,
     int Keycenter = 60,

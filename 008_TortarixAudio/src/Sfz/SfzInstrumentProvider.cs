@@ -52,7 +52,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 }
 
                 if (!SfzRegionMatcher.RegionMatches(region, group, headerDirectives,
-                    midiNote, velocity, mergedCcState, isRelease: true))
+                    midiNote, velocity, mergedCcState, forRelease: true))
                 {
                     continue;
                 }
@@ -64,15 +64,16 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                             + SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.GlobalVolume)
                             + SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.MasterVolume);
                 var pan = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Pan);
-                // A delay of 0.02 s is used when no level sets one. The main path below uses the
+                // A release of 0.02 s is used when no level sets one. The main path below uses the
                 // same default.
-                var delay = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Delay, 0.02f);
+                var release = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.AmpegRelease, 0.02f);
+                var rtDecay = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.RtDecay);
                 var offset = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Offset);
                 var amp = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.AmpVeltrack, 100f);
 
                 // Without a pitch_keycenter the played note is treated as the center, so the
                 // sample plays at its recorded pitch.
-                var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeycenter)
+                var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
                                     ?? midiNote;
                 var regionLoopMode = SfzOpcodeReader.GetLoopMode(region.Opcodes);
                 var groupLoopMode = SfzOpcodeReader.GetLoopMode(group.Opcodes);
@@ -90,9 +91,8 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 // keytrack and tuning fields. They do not apply keyswitches, round-robin or
                 // crossfades.
                 results.Add(new ResolvedRegion(
-                    resolvedSamplePath, pan, volume, pitchKeycenter, delay, effectiveLoopMode, loopStartFromRegion, loopEndFromRegion, amp,
-                    null, null, 0f, 0, -1, 0f, 0, offset,
-                    null, null, null, 0f, 60, 0f, null, 0f, 0f, 0f, 100f, 0f, null));
+                    resolvedSamplePath, pan, volume, pitchKeycenter, release, effectiveLoopMode, loopStartFromRegion, loopEndFromRegion, amp,
+                    Offset: (int)offset, RtDecay: rtDecay));
             }
         }
 
@@ -176,7 +176,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 }
 
                 if (!SfzRegionMatcher.RegionMatches(region, group, headerDirectives,
-                    midiNote, velocity, mergedCcState, isRelease: false))
+                    midiNote, velocity, mergedCcState, forRelease: false))
                 {
                     continue;
                 }
@@ -223,7 +223,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                             + (headerDirectives is not null
                                 ? SfzOpcodeReader.GetFloatDirect(headerDirectives, OpCodeType.MasterVolume) : 0f);
 
-                var amount = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Amount, 100f);
+                var amount = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Amplitude, 100f);
                 if (amount > 0f && amount < 100f)
                 {
                     // The amount percentage becomes a dB offset. For example, 50 gives 20 ×
@@ -247,7 +247,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                     volume += 20f * MathF.Log10(xfGain);
                 }
 
-                var volumeRandom = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.VolumeRandom);
+                var volumeRandom = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.AmpRandom);
                 if (volumeRandom > 0f)
                 {
                     // The cut lies between 0 and volumeRandom dB. For example, a shared value of
@@ -264,7 +264,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
 
                 var velCurve = SfzOpcodeReader.CollectVelocityCurve(region.Opcodes, group.Opcodes, headerDirectives);
 
-                var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeycenter)
+                var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
                                     ?? midiNote;
 
                 var regionLoopMode = SfzOpcodeReader.GetLoopMode(region.Opcodes);
@@ -280,27 +280,27 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 // The CC value is truncated toward zero by the cast.
                 var offsetCc = (int)SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.OffsetCc);
                 var offsetCcSfz = SfzOpcodeReader.GetInt(region, OpCodeType.OffsetCcSfz) ?? -1;
-                var filterType = SfzOpcodeReader.GetFilType(region.Opcodes, OpCodeType.FilterType)
-                                 ?? SfzOpcodeReader.GetFilType(group.Opcodes, OpCodeType.FilterType)
-                                 ?? (headerDirectives is not null ? SfzOpcodeReader.GetFilType(headerDirectives, OpCodeType.FilterType) : null)
-                                 ?? SfzFilterType.Off;
-                var filterCutoff = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.FilterCutoff);
-                var filterResonance = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.FilterResonance);
-                var filterKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.FilterKeycenter)
-                                      ?? SfzOpcodeReader.GetInt(group, OpCodeType.FilterKeycenter)
-                                      ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.FilterKeycenter) : null)
+                var filterType = SfzOpcodeReader.GetFilType(region.Opcodes, OpCodeType.FilType)
+                                 ?? SfzOpcodeReader.GetFilType(group.Opcodes, OpCodeType.FilType)
+                                 ?? (headerDirectives is not null ? SfzOpcodeReader.GetFilType(headerDirectives, OpCodeType.FilType) : null)
+                                 ?? SfzFilterType.None;
+                var filterCutoff = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Cutoff);
+                var filterResonance = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Resonance);
+                var filterKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.FilKeycenter)
+                                      ?? SfzOpcodeReader.GetInt(group, OpCodeType.FilKeycenter)
+                                      ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.FilKeycenter) : null)
                                       ?? 60;
-                var filterVeltrack = SfzOpcodeReader.GetInt(region, OpCodeType.FilterVeltrack)
-                                     ?? SfzOpcodeReader.GetInt(group, OpCodeType.FilterVeltrack)
-                                     ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.FilterVeltrack) : null)
+                var filterVeltrack = SfzOpcodeReader.GetInt(region, OpCodeType.FilVeltrack)
+                                     ?? SfzOpcodeReader.GetInt(group, OpCodeType.FilVeltrack)
+                                     ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.FilVeltrack) : null)
                                      ?? 0;
                 var filterRandom = SfzOpcodeReader.GetInt(region, OpCodeType.FilterRandom)
                                    ?? SfzOpcodeReader.GetInt(group, OpCodeType.FilterRandom)
                                    ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.FilterRandom) : null)
                                    ?? 0;
-                var group_ = SfzOpcodeReader.GetInt(region, OpCodeType.Group)
-                             ?? SfzOpcodeReader.GetInt(group, OpCodeType.Group)
-                             ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.Group) : null)
+                var group_ = SfzOpcodeReader.GetInt(region, OpCodeType.ExclusiveGroup)
+                             ?? SfzOpcodeReader.GetInt(group, OpCodeType.ExclusiveGroup)
+                             ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.ExclusiveGroup) : null)
                              ?? 0;
                 var offBy = SfzOpcodeReader.GetInt(region, OpCodeType.OffBy)
                             ?? SfzOpcodeReader.GetInt(group, OpCodeType.OffBy)
@@ -325,15 +325,15 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 midiTransposition += transpose * 100f + tune;
 
                 // Microtuning
-                var scaleTuning = SfzOpcodeReader.GetInt(region, OpCodeType.ScaleTuning)
-                                  ?? SfzOpcodeReader.GetInt(group, OpCodeType.ScaleTuning)
-                                  ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.ScaleTuning) : null)
+                var scaleTuning = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeytrack)
+                                  ?? SfzOpcodeReader.GetInt(group, OpCodeType.PitchKeytrack)
+                                  ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.PitchKeytrack) : null)
                                   ?? 100;
                 // At 100 cents per key the scale is standard and no correction is needed. Other
                 // values stretch or compress the distance from the pitch keycenter.
                 if (scaleTuning != 100)
                 {
-                    var noteForScale = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeycenter)
+                    var noteForScale = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
                                        ?? midiNote;
                     // For example, scale tuning 50 at note 64 with keycenter 60 gives (0.5 − 1) ×
                     // 4 × 100 = −200 cents. With no keycenter the played note is its own center,
@@ -341,9 +341,9 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                     midiTransposition += (scaleTuning / 100f - 1f) * (midiNote - noteForScale) * 100f;
                 }
 
-                var polyphony = SfzOpcodeReader.GetInt(region, OpCodeType.Polyphony)
-                                ?? SfzOpcodeReader.GetInt(group, OpCodeType.Polyphony)
-                                ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.Polyphony) : null)
+                var polyphony = SfzOpcodeReader.GetInt(region, OpCodeType.NotePolyphony)
+                                ?? SfzOpcodeReader.GetInt(group, OpCodeType.NotePolyphony)
+                                ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.NotePolyphony) : null)
                                 ?? 0;
                 var offset = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Offset);
 
@@ -364,21 +364,21 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
 
                 // Velocity-switched (crossfade por velocity layered)
                 var velCrossfade = new ResolvedVelCrossfade(
-                    SfzOpcodeReader.GetInt(region, OpCodeType.XfoutLovel)
-                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfoutLovel)
-                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfoutLovel) : null)
+                    XfInLoVel: SfzOpcodeReader.GetInt(region, OpCodeType.XfInLoVel)
+                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfInLoVel)
+                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfInLoVel) : null)
                         ?? 0,
-                    SfzOpcodeReader.GetInt(region, OpCodeType.XfinLovel)
-                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfinLovel)
-                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfinLovel) : null)
+                    XfInHiVel: SfzOpcodeReader.GetInt(region, OpCodeType.XfInHiVel)
+                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfInHiVel)
+                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfInHiVel) : null)
                         ?? 0,
-                    SfzOpcodeReader.GetInt(region, OpCodeType.XfinHivel)
-                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfinHivel)
-                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfinHivel) : null)
+                    XfOutLoVel: SfzOpcodeReader.GetInt(region, OpCodeType.XfOutLoVel)
+                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfOutLoVel)
+                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfOutLoVel) : null)
                         ?? 127,
-                    SfzOpcodeReader.GetInt(region, OpCodeType.XfoutHivel)
-                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfoutHivel)
-                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfoutHivel) : null)
+                    XfOutHiVel: SfzOpcodeReader.GetInt(region, OpCodeType.XfOutHiVel)
+                        ?? SfzOpcodeReader.GetInt(group, OpCodeType.XfOutHiVel)
+                        ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.XfOutHiVel) : null)
                         ?? 127);
 
                 if (velCrossfade.IsActive)
@@ -412,7 +412,7 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                     // method.
                     midiTransposition += pitchVeltrack * velocity;
                 }
-                var fineTune = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.FineTune);
+                var fineTune = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Pitch);
                 if (fineTune != 0f)
                 {
                     midiTransposition += fineTune;
@@ -423,12 +423,12 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 var bendSmooth = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.BendSmooth);
 
                 // fil2 resonant filter
-                var filter2Type = SfzOpcodeReader.GetFilType(region.Opcodes, OpCodeType.FilterType2)
-                                  ?? SfzOpcodeReader.GetFilType(group.Opcodes, OpCodeType.FilterType2)
-                                  ?? (headerDirectives is not null ? SfzOpcodeReader.GetFilType(headerDirectives, OpCodeType.FilterType2) : null)
-                                  ?? SfzFilterType.Off;
-                var filter2Cutoff = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.FilterCutoff2);
-                var filter2Resonance = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.FilterResonance2);
+                var filter2Type = SfzOpcodeReader.GetFilType(region.Opcodes, OpCodeType.Fil2Type)
+                                  ?? SfzOpcodeReader.GetFilType(group.Opcodes, OpCodeType.Fil2Type)
+                                  ?? (headerDirectives is not null ? SfzOpcodeReader.GetFilType(headerDirectives, OpCodeType.Fil2Type) : null)
+                                  ?? SfzFilterType.None;
+                var filter2Cutoff = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Cutoff2);
+                var filter2Resonance = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Resonance2);
 
                 // EQ opcodes
                 var eq1Gain = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Eq1Gain);
@@ -441,15 +441,23 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 var eq3Freq = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Eq3Freq, 5000f);
                 var eq3Bw = SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Eq3Bw, 1f);
 
-                results.Add(new ResolvedRegion(resolvedSamplePath, SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Pan), volume,
-                    pitchKeycenter, SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, OpCodeType.Delay, 0.02f), effectiveLoopMode, loopStartFromRegion, loopEndFromRegion, amp,
-                    velCurve, sampleCount, offsetRandom, offsetCc, offsetCcSfz, midiTransposition, polyphony, offset,
-                    new ResolvedFilter(filterType, filterCutoff, filterResonance, filterKeycenter, filterVeltrack, filterRandom), new ResolvedVoiceGroup(group_, offBy, offMode, offTime),
-                    new ResolvedEq(new EqBand(eq1Freq, eq1Bw, eq1Gain), new EqBand(eq2Freq, eq2Bw, eq2Gain), new EqBand(eq3Freq, eq3Bw, eq3Gain)),
-                    ampKeytrack, ampKeycenter, rtDecay,
-                    velCrossfade.IsActive ? velCrossfade : null,
-                    pitchRandom, pitchVeltrack, globalTune, pitchKeytrack, bendSmooth,
-                    filter2Cutoff > 0f ? new ResolvedFilter(filter2Type, filter2Cutoff, filter2Resonance, 60, 0, 0) : null));
+                // The sample count, the offset CCs, pitch_keytrack (applied above as the scale
+                // tuning) and bend_smooth have no field here; global_tune is added to the cents.
+                float Read(OpCodeType type, float fallback = 0f) => SfzOpcodeReader.GetFloat(region, group, headerDirectives, mergedCcState, type, fallback);
+                results.Add(new ResolvedRegion(resolvedSamplePath, Read(OpCodeType.Pan), volume,
+                    pitchKeycenter, Read(OpCodeType.AmpegRelease, 0.02f), effectiveLoopMode, loopStartFromRegion, loopEndFromRegion, amp,
+                    VelocityCurve: velCurve, NotePolyphony: polyphony, AmpegHold: Read(OpCodeType.AmpegHold),
+                    Offset: (int)offset, End: (int)Read(OpCodeType.End, -1f), PitchCents: midiTransposition + globalTune,
+                    OffsetRandom: (int)offsetRandom, RtDecay: rtDecay,
+                    Filter: new ResolvedFilter(filterType, filterCutoff, filterResonance, filterKeycenter,
+                        Keytrack: (int)Read(OpCodeType.FilKeytrack), Veltrack: filterVeltrack),
+                    VoiceGroup: new ResolvedVoiceGroup(group_, offBy, offMode, offTime),
+                    Eq: new ResolvedEq(new EqBand(eq1Freq, eq1Bw, eq1Gain), new EqBand(eq2Freq, eq2Bw, eq2Gain), new EqBand(eq3Freq, eq3Bw, eq3Gain)),
+                    AmpKeytrack: ampKeytrack, AmpKeycenter: ampKeycenter, Delay: Read(OpCodeType.Delay),
+                    VelCrossfade: velCrossfade.IsActive ? velCrossfade : null,
+                    PitchRandom: pitchRandom, PitchVeltrack: pitchVeltrack, DelayRandom: Read(OpCodeType.DelayRandom),
+                    Width: Read(OpCodeType.Width, 100f), AmpegReleaseShape: Read(OpCodeType.AmpegReleaseShape),
+                    Filter2: filter2Cutoff > 0f ? new ResolvedFilter(filter2Type, filter2Cutoff, filter2Resonance, 60, 0, 0) : null));
             }
         }
 
@@ -523,13 +531,13 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 }
                 else
                 {
-                    lokey = SfzOpcodeReader.GetInt(region, OpCodeType.Lokey)
-                            ?? SfzOpcodeReader.GetInt(group, OpCodeType.Lokey)
-                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.Lokey) : null)
+                    lokey = SfzOpcodeReader.GetInt(region, OpCodeType.LoKey)
+                            ?? SfzOpcodeReader.GetInt(group, OpCodeType.LoKey)
+                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.LoKey) : null)
                             ?? 0;
-                    hikey = SfzOpcodeReader.GetInt(region, OpCodeType.Hikey)
-                            ?? SfzOpcodeReader.GetInt(group, OpCodeType.Hikey)
-                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.Hikey) : null)
+                    hikey = SfzOpcodeReader.GetInt(region, OpCodeType.HiKey)
+                            ?? SfzOpcodeReader.GetInt(group, OpCodeType.HiKey)
+                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.HiKey) : null)
                             ?? 127;
                 }
 
@@ -610,8 +618,8 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
         {
             // Only groups and their headers are searched, not regions. The first value found wins,
             // and CC 64 is the default.
-            var sustainCc = SfzOpcodeReader.GetInt(group, OpCodeType.CcSustainLo)
-                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.CcSustainLo) : null);
+            var sustainCc = SfzOpcodeReader.GetInt(group, OpCodeType.SustainCc)
+                            ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.SustainCc) : null);
             if (sustainCc.HasValue)
             {
                 return sustainCc.Value;

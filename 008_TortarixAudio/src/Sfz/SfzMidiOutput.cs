@@ -66,7 +66,7 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
     public IReadOnlySet<Articulation> GetSupportedArticulations(Track track)
         => _provider.GetArticulationMap(track.InstrumentId ?? string.Empty).SupportedArticulations;
 
-    public (int low, int high)? GetKeyRange(string instrumentId)
+    public (int Min, int Max)? GetKeyRange(string instrumentId)
         => _provider.GetKeyRange(instrumentId);
 
     public IReadOnlyList<DrumSound> GetDrumMapping(string instrumentId)
@@ -239,9 +239,9 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
         var eq = region.EffectiveEq;
         return new SampleEq
         {
-            Band1 = new EqBand { Freq = eq.Band1.Freq, Bw = eq.Band1.Bw, Gain = eq.Band1.Gain },
-            Band2 = new EqBand { Freq = eq.Band2.Freq, Bw = eq.Band2.Bw, Gain = eq.Band2.Gain },
-            Band3 = new EqBand { Freq = eq.Band3.Freq, Bw = eq.Band3.Bw, Gain = eq.Band3.Gain }
+            Band1 = new Vst3.EqBand { Freq = eq.Band1.Freq, Bw = eq.Band1.Bw, Gain = eq.Band1.Gain },
+            Band2 = new Vst3.EqBand { Freq = eq.Band2.Freq, Bw = eq.Band2.Bw, Gain = eq.Band2.Gain },
+            Band3 = new Vst3.EqBand { Freq = eq.Band3.Freq, Bw = eq.Band3.Bw, Gain = eq.Band3.Gain }
         };
     }
 
@@ -359,7 +359,7 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
             // No masking cap, OR new note's velocity ≥ previous note: stop the previous
             // voice and let the new voices take the slot.
             foreach (var stale in previous.Voices)
-                _player.Stop(trackId, stale.Path, midiNote, releaseSeconds: 0f);
+                _player.Stop(trackId, stale.Path, midiNote, fadeSeconds: 0f);
             return activeVoices;
         }
 
@@ -419,7 +419,7 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
         {
             Log.Debug($"[SfzMidiOutput] NoteOff: note={midiNote} stopping {note.Voices.Count} sample(s): {string.Join(", ", note.Voices.Select(v => Path.GetFileName(v.Path)))}");
             foreach (var av in note.Voices)
-                _player.Stop(trackId, av.Path, midiNote, releaseSeconds: 0f);
+                _player.Stop(trackId, av.Path, midiNote, fadeSeconds: 0f);
             // Release-trigger regions use the note's original NoteOn velocity, not the
             // NoteOff velocity.
             velocity = note.Velocity;

@@ -64,21 +64,8 @@ public interface IVoiceEngine : IDisposable
     /// <summary>
     /// Renders the take.
     /// </summary>
-    VoiceRender Render();
+    VoiceRender? Render();
 
     /// <summary>Cancels the work in progress.</summary>
     void Cancel();
-}
-
-/// <summary>
-/// Acquires the transformation engine for this platform; a missing engine is reported through
-/// <see cref="IsEngineAvailable"/>.
-/// </summary>
-public interface IVoiceEngineFactory
-{
-    /// <summary>
-    /// Check this before calling Create.
-    /// </summary>
-    bool IsEngineAvailable { get; }
-    IVoiceEngine Create();
 }

@@ -250,7 +250,7 @@ internal sealed partial class NativeVoiceEngine : IVoiceEngine
 
     private static VkTimbreEngine ToNativeTimbre(VoiceTimbre source) => source switch
     {
-        VoiceTimbre.PsolaNatural => VkTimbreEngine.PsolaNatural,
+        VoiceTimbre.Natural => VkTimbreEngine.PsolaNatural,
         VoiceTimbre.Vocoder => VkTimbreEngine.Vocoder,
         _ => VkTimbreEngine.PsolaNatural,
     };

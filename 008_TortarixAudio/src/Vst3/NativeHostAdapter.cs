@@ -187,7 +187,7 @@ internal sealed class NativeHostAdapter : INativeHost, KiwiSynth.IGeneratedMidiS
         int count;
         try
         {
-            count = NativeHost.GetPluginKeyswitches(nativeTrackId, buf, 128);
+            count = Math.Min(NativeHost.GetPluginKeyswitches(nativeTrackId, buf, 128), 128);
         }
         catch (EntryPointNotFoundException)
         {
@@ -355,7 +355,7 @@ internal sealed class NativeHostAdapter : INativeHost, KiwiSynth.IGeneratedMidiS
         int count;
         try
         {
-            count = NativeHost.DrainGeneratedMidi(_generatedMidiScratch, buffer.Length);
+            count = Math.Min(NativeHost.DrainGeneratedMidi(_generatedMidiScratch, buffer.Length), buffer.Length);
         }
         catch (EntryPointNotFoundException)
         {
@@ -427,11 +427,11 @@ internal sealed class NativeHostAdapter : INativeHost, KiwiSynth.IGeneratedMidiS
         _midiCCCallback = (controller, value, userData) =>
             MidiCCReceived?.Invoke((byte)controller, (byte)value);
 
-        var ok = NativeHost.OpenMidiInput(deviceIndex, _midiCallback) == 1;
+        var ok = NativeHost.OpenMidiInput(deviceIndex, _midiCallback, 0) == 1;
         // The CC callback is only registered after the note input opens, so a failed open leaves
         // no CC handler installed.
         if (ok)
-            NativeHost.SetMidiCCCallback(_midiCCCallback);
+            NativeHost.SetMidiCCCallback(_midiCCCallback, 0);
         return ok;
     }
 

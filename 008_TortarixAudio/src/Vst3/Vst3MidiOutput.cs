@@ -39,7 +39,7 @@ public sealed class Vst3MidiOutput : IMidiOutput, IInstrumentCapabilities
     public IReadOnlySet<Articulation> GetSupportedArticulations(Track track)
         => _config.GetMap(ResolveKey(track)).SupportedArticulations;
 
-    public (int min, int max)? GetKeyRange(string instrumentId) => null;
+    public (int Min, int Max)? GetKeyRange(string instrumentId) => null;
 
     public IReadOnlyList<DrumSound> GetDrumMapping(string instrumentId)
         => Array.Empty<DrumSound>();
@@ -74,7 +74,7 @@ public sealed class Vst3MidiOutput : IMidiOutput, IInstrumentCapabilities
         => _host.GetPluginKeyswitches(nativeTrackId);
 
     public void NoteOn(int trackId, string instrumentId, int midiNote, float velocity,
-                       Articulation articulation = Articulation.Sustained,
+                       Articulation articulation = Articulation.Sustain,
                        long durationTicks = 0)
     {
         var map = _config.GetMap(ResolveKey(trackId, instrumentId));

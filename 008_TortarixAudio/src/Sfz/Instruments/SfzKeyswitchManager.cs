@@ -24,7 +24,7 @@ internal sealed class SfzKeyswitchManager
 
         foreach (var pi in SfzFileCache.AllGroups(sfz))
         {
-            var ks = SfzOpcodeReader.GetInt(pi, OpCodeType.Sw_default);
+            var ks = SfzOpcodeReader.GetInt(pi, OpCodeType.SwDefault);
             if (!ks.HasValue) continue;
             _keyswitchState[instrumentId] = ks.Value;
             return ks.Value;
@@ -41,9 +41,9 @@ internal sealed class SfzKeyswitchManager
     {
         foreach (var group in SfzFileCache.AllGroups(sfz))
         {
-            var lo = SfzOpcodeReader.GetInt(group, OpCodeType.Sw_lokey);
+            var lo = SfzOpcodeReader.GetInt(group, OpCodeType.SwLoKey);
             if (lo.HasValue)
-                return (lo, SfzOpcodeReader.GetInt(group, OpCodeType.Sw_hikey));
+                return (lo, SfzOpcodeReader.GetInt(group, OpCodeType.SwHiKey));
         }
 
         return (null, null);
@@ -55,8 +55,8 @@ internal sealed class SfzKeyswitchManager
     /// </summary>
     public static bool KeyswitchMatches(SfzGroup group, IReadOnlyList<OpCode>? masterOpcodes, int currentKeyswitch)
     {
-        var value = SfzOpcodeReader.GetInt(group, OpCodeType.Sw_last)
-                    ?? (masterOpcodes == null ? (int?)null : SfzOpcodeReader.GetInt(masterOpcodes, OpCodeType.Sw_last));
+        var value = SfzOpcodeReader.GetInt(group, OpCodeType.SwLast)
+                    ?? (masterOpcodes == null ? (int?)null : SfzOpcodeReader.GetInt(masterOpcodes, OpCodeType.SwLast));
 
         return value.HasValue ? value.Value == currentKeyswitch : currentKeyswitch < 0;
     }
@@ -87,12 +87,12 @@ internal sealed class SfzKeyswitchManager
     {
         foreach (var g in SfzFileCache.AllGroups(sfz))
         {
-            if (SfzOpcodeReader.GetInt(g, OpCodeType.Sw_last) == midiNote) return true;
+            if (SfzOpcodeReader.GetInt(g, OpCodeType.SwLast) == midiNote) return true;
         }
 
         foreach (var m in sfz.Masters)
         {
-            if (SfzOpcodeReader.GetInt(m.Opcodes, OpCodeType.Sw_last) == midiNote) return true;
+            if (SfzOpcodeReader.GetInt(m.Opcodes, OpCodeType.SwLast) == midiNote) return true;
         }
 
         return false;

@@ -95,7 +95,7 @@ internal static class SfzOpcodeReader
     /// </param>
     public static float GetFloat(
         SfzRegion region, SfzGroup group, IReadOnlyList<OpCode>? masterOpcodes,
-        IReadOnlyDictionary<int, float>? ccState, OpCodeType type, float fallback)
+        IReadOnlyDictionary<int, float>? ccState, OpCodeType type, float fallback = 0f)
     {
         // The first level that defines the opcode wins outright, with its own value and modifiers;
         // the fallback is used only when no level defines it, and it starts with an empty modifier
@@ -147,7 +147,7 @@ internal static class SfzOpcodeReader
     /// Returns the effective float value from an opcode list without CC modifiers or inheritance.
     /// Handles both <see cref="FloatOpCode"/> and <see cref="IntOpCode"/>.
     /// </summary>
-    public static float GetFloatDirect(IReadOnlyList<OpCode> opcodes, OpCodeType type, float fallback)
+    public static float GetFloatDirect(IReadOnlyList<OpCode> opcodes, OpCodeType type, float fallback = 0f)
     {
         // A float opcode takes precedence over an int opcode of the same type; the int is widened
         // to float.
@@ -183,15 +183,15 @@ internal static class SfzOpcodeReader
     }
 
     /// <summary>Reads the first <see cref="IntOpCode"/> with the given type from a region, group, or flat opcode list.</summary>
-    public static int? GetInt(SfzRegion region, OpCodeType type) =>
+    public static int? GetInt(this SfzRegion region, OpCodeType type) =>
         region.Opcodes.OfType<IntOpCode>().FirstOrDefault(o => o.Type == type)?.Value;
 
     /// <inheritdoc cref="GetInt(SfzRegion, OpCodeType)"/>
-    public static int? GetInt(SfzGroup group, OpCodeType type) =>
+    public static int? GetInt(this SfzGroup group, OpCodeType type) =>
         group.Opcodes.OfType<IntOpCode>().FirstOrDefault(o => o.Type == type)?.Value;
 
     /// <inheritdoc cref="GetInt(SfzRegion, OpCodeType)"/>
-    public static int? GetInt(IReadOnlyList<OpCode> opcodes, OpCodeType type) =>
+    public static int? GetInt(this IReadOnlyList<OpCode> opcodes, OpCodeType type) =>
         opcodes.OfType<IntOpCode>().FirstOrDefault(o => o.Type == type)?.Value;
 
     /// <summary>Returns the loop mode from the first <see cref="LoopModeOpCode"/> present, or <c>null</c>.</summary>
@@ -203,14 +203,14 @@ internal static class SfzOpcodeReader
         opcodes.OfType<OffModeOpCode>().FirstOrDefault()?.Value;
 
     /// <summary>Returns the trigger from the first <see cref="TriggerOpCode"/> in the given opcodes, or <c>null</c>.</summary>
-    public static Trigger? GetTrigger(SfzRegion region) =>
+    public static Trigger? GetTrigger(this SfzRegion region) =>
         GetTrigger(region.Opcodes);
 
     /// <inheritdoc cref="GetTrigger(SfzRegion)"/>
-    public static Trigger? GetTrigger(SfzGroup group) =>
+    public static Trigger? GetTrigger(this SfzGroup group) =>
         GetTrigger(group.Opcodes);
 
     /// <inheritdoc cref="GetTrigger(SfzRegion)"/>
-    public static Trigger? GetTrigger(IReadOnlyList<OpCode> opcodes) =>
+    public static Trigger? GetTrigger(this IReadOnlyList<OpCode> opcodes) =>
         opcodes.OfType<TriggerOpCode>().FirstOrDefault()?.Value;
 }

@@ -89,8 +89,8 @@ internal static class SfzCrossfadeCalculator
         var curveType = opcodes.OfType<XfCcCurveOpCode>().FirstOrDefault()?.Value ?? XfCcCurveType.Power;
 
         // xfin_locc/xfin_hicc
-        var xfInLoCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.CcXfInLoValue);
-        var xfInHiCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.CcXfInHiValue);
+        var xfInLoCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.XfInLoCc);
+        var xfInHiCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.XfInHiCc);
 
         if (xfInLoCc is not null && xfInHiCc is not null)
         {
@@ -103,8 +103,8 @@ internal static class SfzCrossfadeCalculator
         }
 
         // xfout_locc/xfout_hicc
-        var xfOutLoCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.CcXfOutLoValue);
-        var xfOutHiCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.CcXfOutHiValue);
+        var xfOutLoCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.XfOutLoCc);
+        var xfOutHiCc = opcodes.OfType<CcConditionOpCode>().FirstOrDefault(o => o.Type == OpCodeType.XfOutHiCc);
         if (xfOutLoCc is not null && xfOutHiCc is not null)
         {
             var rawCc = ccState?.TryGetValue(xfOutLoCc.CcNumber, out var ccVal) == true ? ccVal : 0f;

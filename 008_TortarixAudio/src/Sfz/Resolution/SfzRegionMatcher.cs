@@ -25,12 +25,12 @@ internal static class SfzRegionMatcher
             // Truncation maps 1.0 to 127 and 0.999 to 126.
             var ccIntValue = (int)(currentValue * 127);
 
-            if (opcode.Type == OpCodeType.CcLocc && ccIntValue < condition.Value)
+            if (opcode.Type == OpCodeType.LoCc && ccIntValue < condition.Value)
             {
                 return false;
             }
 
-            if (opcode.Type == OpCodeType.CcHicc && ccIntValue > condition.Value)
+            if (opcode.Type == OpCodeType.HiCc && ccIntValue > condition.Value)
             {
                 return false;
             }
@@ -73,13 +73,13 @@ internal static class SfzRegionMatcher
 
         // Each range bound falls back separately through region, group and master, then to the
         // full 0..127.
-        var lokey = region.GetInt(OpCodeType.Lokey)
-                    ?? group.GetInt(OpCodeType.Lokey)
-                    ?? masterOpcodes?.GetInt(OpCodeType.Lokey)
+        var lokey = region.GetInt(OpCodeType.LoKey)
+                    ?? group.GetInt(OpCodeType.LoKey)
+                    ?? masterOpcodes?.GetInt(OpCodeType.LoKey)
                     ?? 0;
-        var hikey = region.GetInt(OpCodeType.Hikey)
-                    ?? group.GetInt(OpCodeType.Hikey)
-                    ?? masterOpcodes?.GetInt(OpCodeType.Hikey)
+        var hikey = region.GetInt(OpCodeType.HiKey)
+                    ?? group.GetInt(OpCodeType.HiKey)
+                    ?? masterOpcodes?.GetInt(OpCodeType.HiKey)
                     ?? 127;
 
         var key = region.GetInt(OpCodeType.Key)
@@ -98,13 +98,13 @@ internal static class SfzRegionMatcher
             return false;
         }
 
-        var lovel = region.GetInt(OpCodeType.Lovel)
-                    ?? group.GetInt(OpCodeType.Lovel)
-                    ?? masterOpcodes?.GetInt(OpCodeType.Lovel)
+        var lovel = region.GetInt(OpCodeType.LoVel)
+                    ?? group.GetInt(OpCodeType.LoVel)
+                    ?? masterOpcodes?.GetInt(OpCodeType.LoVel)
                     ?? 0;
-        var hivel = region.GetInt(OpCodeType.Hivel)
-                    ?? group.GetInt(OpCodeType.Hivel)
-                    ?? masterOpcodes?.GetInt(OpCodeType.Hivel)
+        var hivel = region.GetInt(OpCodeType.HiVel)
+                    ?? group.GetInt(OpCodeType.HiVel)
+                    ?? masterOpcodes?.GetInt(OpCodeType.HiVel)
                     ?? 127;
 
         // Velocity is scaled to 0..127 by truncation before the inclusive range test.

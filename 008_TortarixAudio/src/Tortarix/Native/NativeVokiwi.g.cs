@@ -18,42 +18,42 @@ namespace Tortarix.Native
 
 
 
-        [LibraryImport(LibName, EntryPoint = "vk_abi_version", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_abi_version")]
         internal static partial int AbiVersionOf();
 
-        [LibraryImport(LibName, EntryPoint = "vk_destroy", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_destroy")]
         internal static partial void Destroy(
             nint engine);
 
-        [LibraryImport(LibName, EntryPoint = "vk_set_take", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_set_take")]
         internal static partial VkResult SetTake(
             nint engine,
             float* samples,
             long numFrames,
             double sampleRate);
 
-        [LibraryImport(LibName, EntryPoint = "vk_set_tempo", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_set_tempo")]
         internal static partial VkResult SetTempo(
             nint engine,
             double bpm);
 
-        [LibraryImport(LibName, EntryPoint = "vk_analyze", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_analyze")]
         internal static partial VkResult Analyze(
             nint engine);
 
-        [LibraryImport(LibName, EntryPoint = "vk_set_note_correction", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_set_note_correction")]
         internal static partial VkResult SetNoteCorrection(
             nint engine,
             int index,
             float weight);
 
-        [LibraryImport(LibName, EntryPoint = "vk_render", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_render")]
         internal static partial VkResult Render(
             nint engine,
             double startBeat,
             double lengthBeats);
 
-        [LibraryImport(LibName, EntryPoint = "vk_cancel", ExactSpelling = true)]
+        [LibraryImport(LibName, EntryPoint = "vk_cancel")]
         internal static partial void Cancel(
             nint engine);
 

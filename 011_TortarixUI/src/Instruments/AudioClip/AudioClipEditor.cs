@@ -495,7 +495,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
 
       // Stop previous preview
       if (_previewClipId > 0) {
-        output.StopClip(_previewTrackId, _previewClipId, 0);
+        output.StopClip(_previewTrackId, _previewClipId, 0, FadeCurve.Linear);
       }
 
       var nativeClipId = output.LoadClip(clip.FilePath);

@@ -41,6 +41,7 @@ internal sealed class TransportService : ITransportControl
         bus.Subscribe<ProjectLoadedMessage>(_ =>
         {
             _audio.Timing.Bpm = _projectService.Project.Bpm;
+            _audio.KiwiSynthManager.SetBpm(_projectService.Project.Bpm, IsPlaying);
             foreach (var track in _projectService.Project.Tracks)
             {
                 // A NativeTrackId of zero or less means the track has no native host track, so
@@ -56,6 +57,7 @@ internal sealed class TransportService : ITransportControl
         bus.Subscribe<BpmChangedMessage>(msg =>
         {
             _audio.Timing.Bpm = msg.Bpm;
+            _audio.KiwiSynthManager.SetBpm(msg.Bpm, IsPlaying);
             // Passes the current playing state so a tempo change made during playback doesn't stop
             // the Kiwipulse transport.
             _audio.Kiwipulse.SetTransport(msg.Bpm, IsPlaying);
@@ -157,6 +159,7 @@ internal sealed class TransportService : ITransportControl
         // stop point. Zero clears any earlier stop point.
         _stopAtTick = stopAtTick;
         _audio.Timing.Bpm = bpm;
+        _audio.KiwiSynthManager.SetBpm(bpm, isPlaying: true);
         if (_audio.NativeHostAvailable)
             _audio.Host.SetTempo(bpm);
         // Hits queued for the earlier tempo or position are dropped before the transport restarts.

@@ -1,0 +1,6 @@
+namespace Tortarix.Audio.KiwiSynth;
+
+internal sealed partial class KiwiSynthMidiOutput
+{
+    private readonly KiwiSynthEngineManager _manager;
+}
