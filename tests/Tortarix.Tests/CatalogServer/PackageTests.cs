@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Options;
+using Tortarix.Audio;
 using Tortarix.Catalog;
 using Tortarix.Catalog.Instruments;
 using Tortarix.Catalog.Instruments.Models;
@@ -7,7 +8,8 @@ using Tortarix.Catalog.Utils.Online;
 using Tortarix.CatalogServer;
 using Tortarix.Core;
 using Tortarix.Core.Instruments;
-using Tortarix.FileFormats.Sfz;
+using Tortarix.Sequencer.Model;
+using Tortarix.Tests.Audio;
 using Xunit;
 
 namespace Tortarix.Tests.CatalogServer;
@@ -62,9 +64,16 @@ public class PackageTests : IDisposable
         Assert.Equal(InstrumentFormatType.Sfz, installed.FormatType);
         Assert.Equal(entry.Files[0].SizeBytes, progress.Seen[^1].BytesReceived);
         Assert.Equal(progress.Seen[^1].TotalBytes, progress.Seen[^1].BytesReceived);
-        var region = new SfzParser().Parse(installed.InstrumentPath).Groups.Single().Regions.Single();
-        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(installed.InstrumentPath)!, region.Sample)));
         Assert.Empty(library.GetByFamily(GeneralMidiFamily.Drums));
+
+        // The installed instrument plays its sample through the SFZ engine.
+        var (host, record) = RecordingHost.Create();
+        using var audio = new AudioService(host);
+        var track = new Track("Keys");
+        audio.InstrumentLoader.Load(track, installed);
+        audio.MidiOutput.NoteOn(track.NativeTrackId, installed.Id, 64, 0.8f);
+        var played = Assert.Single(record.Of("PlaySample"));
+        Assert.Equal("sine-c4.wav", Path.GetFileName(record.Loaded[(int)played[1]! - 1]));
     }
 
     [Fact]
