@@ -143,7 +143,7 @@ class Program
 
     internal static string GetCachePath() =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "Tortarix", "plugin-cache.json");
 
     internal static int RunLoad(string[] args)
