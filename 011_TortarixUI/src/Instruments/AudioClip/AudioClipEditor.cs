@@ -152,7 +152,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
       var seconds = ReadWavDurationSeconds(filePath);
       if (seconds > 0) {
         // seconds → ticks: 1 second = (bpm/60)×480 ticks
-        return (long)(seconds * (bpm / 60.0) * SequencerClock.TicksPerQuarterNote);
+        return (long)(seconds * (bpm / 60.0) * SequencerClock.QuarterNote);
       }
     } catch { }
     // Any failure or non-positive duration, including a file that is not WAV, gives a fixed
@@ -358,7 +358,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
         var deltaTicks = (long)((pos.X - _dragOffsetX) * TicksPerPixel);
         // Duration never drops below a sixteenth note before snapping, measured against the length
         // at press time.
-        var newDuration = Math.Max(SequencerClock.TicksPerQuarterNote / 4, _resizeOriginalDuration + deltaTicks);
+        var newDuration = Math.Max(SequencerClock.QuarterNote / 4, _resizeOriginalDuration + deltaTicks);
         _dragClip.DurationTicks = Snap(newDuration);
         InvalidateVisual();
       } else {
@@ -511,7 +511,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
     }
 
     private static long Snap(long tick) {
-      var grid = SequencerClock.TicksPerQuarterNote / 4;
+      var grid = SequencerClock.QuarterNote / 4;
       // Rounds to the nearest sixteenth-note grid of 120 ticks: 179 becomes 120, 180 becomes 240.
       return (tick + grid / 2) / grid * grid;
     }

@@ -102,7 +102,7 @@ internal sealed class ContourGenerationService
 
         // Locked notes are handed to the generator relative to the start of the selected region.
         var relativeLocked = lockedNotes is { Count: > 0 }
-            ? lockedNotes.Select(n => { n.StartTick -= startTick; return n; }).ToList()
+            ? lockedNotes.Select(n => n with { StartTick = n.StartTick - startTick }).ToList()
             : new List<NoteEvent>();
 
         var selectedNotes = mode == ContourMode.Chords
@@ -111,7 +111,7 @@ internal sealed class ContourGenerationService
 
         // Shift notes to absolute pattern positions.
         var absoluteNotes = selectedNotes
-            .Select(n => { n.StartTick += startTick; return n; })
+            .Select(n => n with { StartTick = n.StartTick + startTick })
             .ToList();
 
         AddPreviewNotes(pattern, absoluteNotes, generationId);
@@ -232,7 +232,7 @@ internal sealed class ContourGenerationService
             var duration = System.Math.Min(beatTicks, spanTicks - beatTick);
 
             foreach (var note in voicing)
-                results.Add(new NoteEvent(note, beatTick, duration, velocity: 0.8f));
+                results.Add(new NoteEvent(note, beatTick, duration, Velocity: 0.8f));
         }
         return results;
     }

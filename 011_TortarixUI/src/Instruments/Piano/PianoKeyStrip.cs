@@ -501,7 +501,7 @@ public sealed class PianoKeyStrip : Control
         else
         {
             Tortarix.Core.Logger.Debug($"[PianoKeyStrip] NoteOn midi={midiNote} trackId={TrackId} instrumentId='{InstrumentId}' midiOutput={MidiOutput.GetType().Name}");
-            MidiOutput.NoteOn(TrackId, InstrumentId, midiNote, velocity: 0.75f, Articulation.Legato, offset: 0L);
+            MidiOutput.NoteOn(TrackId, InstrumentId, midiNote, velocity: 0.75f, Articulation.Legato, durationTicks: 0L);
         }
 
         NoteRequested?.Invoke(midiNote);

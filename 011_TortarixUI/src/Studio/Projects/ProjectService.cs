@@ -230,7 +230,7 @@ public sealed class ProjectService
                 SourceTrackId: master.Id,
                 RecipeId: recipeId,
                 Script: null,
-                GeneratedTrackNumber: trackNumber),
+                Seed: trackNumber),
         };
 
         // Rebuild runs before the sequencer registration, so the engine first sees the track with
