@@ -97,8 +97,8 @@ public class VokiwiStandInTests
         engine.SetVoices([new VoiceLayer
         {
             IntervalSemitones = 12,
-            Formant = [new VoiceFormantPoint(0, 0)],
-            Level = [new VoiceGainPoint(0, 0.5), new VoiceGainPoint(2.5, 0.5)],
+            Formant = [new VoiceFormantPoint(0, 3)],
+            Level = [new VoiceGainPoint(0, 0.5)],
         }]);
         float[] voice = Render(engine).Zip(lead, (all, alone) => all - alone).ToArray();
 
