@@ -9,6 +9,9 @@ using Xunit;
 namespace Tortarix.Tests.Audio;
 
 /// <summary>AudioService on the native host stand-in that the build places beside the tests.</summary>
+/// <remarks>The host is one per process: the classes that start it share a collection, so that one
+/// test's shutdown does not end another's tracks.</remarks>
+[Collection("Native host")]
 public class StandInHostTests
 {
     private const int Rate = 48000, Block = 2400;
@@ -22,7 +25,7 @@ public class StandInHostTests
         return (audio, track);
     }
 
-    private static float Peak(INativeHost host)
+    internal static float Peak(INativeHost host)
     {
         var l = new float[Block];
         var r = new float[Block];
