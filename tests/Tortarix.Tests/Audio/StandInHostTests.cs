@@ -9,6 +9,7 @@ using Xunit;
 namespace Tortarix.Tests.Audio;
 
 /// <summary>AudioService on the native host stand-in that the build places beside the tests.</summary>
+[Collection("Native host")] // one host per process: its tests take turns
 public class StandInHostTests
 {
     private const int Rate = 48000, Block = 2400;
