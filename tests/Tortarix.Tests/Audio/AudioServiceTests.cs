@@ -39,7 +39,7 @@ public class AudioServiceTests
         audio.MidiOutput.SendCC(sfz.NativeTrackId, "keys", 11, 127);
         audio.MidiOutput.PitchBend(sfz.NativeTrackId, "keys", 8191);
 
-        // KiwiSynth and Kiwipulse are absent here, so their notes reach no host call.
+        // No track loaded a KiwiSynth or Kiwipulse instrument, so their notes reach no host call.
         Assert.Equal(["NoteOn", "SendCC", "PitchBend", "LoadSample", "PlaySample", "SetSampleExpression", "SetSamplePitchBend"],
             record.Calls.Select(c => c.Name).Where(n => n != "GetHostSampleRate" && n != "GetCurrentProgramName"));
         Assert.Equal([3, 64, 0.5f, 0], record.Of("NoteOn")[0]);
