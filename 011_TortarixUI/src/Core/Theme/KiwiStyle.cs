@@ -114,7 +114,7 @@ public static class KiwiStyle
         {
             switch (type)
             {
-                case TrackType.Piano:
+                case TrackType.Melodic:
                     DrawPianoIcon(dc, brush);
                     break;
                 case TrackType.Guitar:
@@ -126,7 +126,7 @@ public static class KiwiStyle
                 case TrackType.Wind:
                     DrawWindIcon(dc, brush);
                     break;
-                case TrackType.Strings:
+                case TrackType.BowedStrings:
                     DrawStringsIcon(dc, brush);
                     break;
                 default:
@@ -277,7 +277,7 @@ public static class KiwiStyle
     {
         // ToImmutable gives a frozen brush that can be shared between controls and render passes.
         // Color.Parse throws on text it cannot read as a colour.
-        return new SolidColorBrush(Color.Parse(hex)).ToImmutable();
+        return (ISolidColorBrush)new SolidColorBrush(Color.Parse(hex)).ToImmutable();
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ public static class KiwiStyle
     public static ISolidColorBrush MakeBrush(string hex, byte alpha)
     {
         var c = Color.Parse(hex);
-        return new SolidColorBrush(Color.FromArgb(alpha, c.R, c.G, c.B)).ToImmutable();
+        return (ISolidColorBrush)new SolidColorBrush(Color.FromArgb(alpha, c.R, c.G, c.B)).ToImmutable();
     }
 
     public static IPen MakePen(string hex, double thickness = 1)

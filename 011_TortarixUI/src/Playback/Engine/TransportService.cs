@@ -5,7 +5,6 @@ using Tortarix.Projects;
 using Tortarix.Sequencer.Model;
 using Tortarix.Sequencer.Playback;
 using Tortarix.UI.Core.Services;
-using Tortarix.UI.Shared.Contacts;
 using Tortarix.UI.Studio.Projects;
 using System;
 using System.Collections.Generic;
@@ -122,7 +121,7 @@ internal sealed class TransportService : ITransportControl
     {
         _compositionService.Stop();
         _audio.Kiwipulse.FlushQueuedHits();
-        _audio.Kiwipulse.SetTransport(_projectService.Project.Bpm, isPlaying: false);
+        _audio.Kiwipulse.SetTransport(_projectService.Project.Bpm, playing: false);
         // Solo flags are cleared after the composition service stops, so the full mix is never
         // heard while playback winds down.
         RestoreTempSolo();
@@ -164,7 +163,7 @@ internal sealed class TransportService : ITransportControl
             _audio.Host.SetTempo(bpm);
         // Hits queued for the earlier tempo or position are dropped before the transport restarts.
         _audio.Kiwipulse.FlushQueuedHits();
-        _audio.Kiwipulse.SetTransport(bpm, isPlaying: true);
+        _audio.Kiwipulse.SetTransport(bpm, playing: true);
         _compositionService.Play(bpm, loop, fromTick);
         _playheadTimer.Start();
     }

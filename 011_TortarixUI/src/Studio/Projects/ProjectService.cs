@@ -70,8 +70,8 @@ public sealed class ProjectService
         return section;
     }
 
-    /// <summary>Adds a new empty track. Type defaults to <see cref="TrackType.Audio"/>.</summary>
-    public Track AddTrack(string? name = null, TrackType type = TrackType.Audio)
+    /// <summary>Adds a new empty track. Type defaults to <see cref="TrackType.Melodic"/>.</summary>
+    public Track AddTrack(string? name = null, TrackType type = TrackType.Melodic)
     {
         // The number is used up even when a name is passed in, so numbering can skip values.
         int trackNumber = Project.NextTrackNumber++;
@@ -103,7 +103,7 @@ public sealed class ProjectService
 
         // Clip tracks need stable registry ids — set it before AddTrack so
         // the sequencer can hand them to the processor's registration buffer.
-        if (type is TrackType.AudioClip or TrackType.MidiClip)
+        if (type is TrackType.AudioClip)
         {
             // The ids come from a static counter shared by every ProjectService instance and every
             // project, starting after 20000. Interlocked keeps two concurrent adds from getting
@@ -199,7 +199,7 @@ public sealed class ProjectService
     /// <summary>Whether tracks of <paramref name="type"/> can have layers.</summary>
     public static bool IsLayerableType(TrackType type)
     {
-        return type is TrackType.Audio or TrackType.Wind or TrackType.Strings;
+        return type is TrackType.Melodic or TrackType.Wind or TrackType.BowedStrings;
     }
 
     /// <summary>
@@ -294,8 +294,8 @@ public sealed class ProjectService
     }
 
     /// <summary>
-    /// Splits a <see cref="TrackType.DrumMachine"/> master by piece: creates a
-    /// new <see cref="TrackType.DrumMachine"/> channel that captures only the
+    /// Splits a <see cref="TrackType.Drums"/> master by piece: creates a
+    /// new <see cref="TrackType.Drums"/> channel that captures only the
     /// specified <paramref name="role"/>'s hits from the kit. The kit stays
     /// unchanged in the timeline and event graph — the new channel is an
     /// independent track you can route separately.
@@ -304,7 +304,7 @@ public sealed class ProjectService
     {
         var track = new Track(name)
         {
-            Type = TrackType.DrumMachine,
+            Type = TrackType.Drums,
             Volume = kit.Volume,
             InstrumentId = kit.InstrumentId,
             PluginName = kit.PluginName,
@@ -694,7 +694,8 @@ public sealed class ProjectService
         {
             // Layer tracks have no placements (they re-host the leader's events
             // via the Process-time injection), so skip pattern creation entirely.
-            if (track.Type == TrackType.Audio) continue;
+            // Audio-clip tracks keep no per-section pattern either: their clips are placed freely.
+            if (track.Type == TrackType.AudioClip) continue;
             if (track.Derivation is LayerDerivation) continue;
 
             foreach (var section in Project.Structure.Sections)
