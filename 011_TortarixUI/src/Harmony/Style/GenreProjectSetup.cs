@@ -98,7 +98,7 @@ public sealed class GenreProjectSetup
                         project, definitions, track, PatternPresetKeys.WindPhrase,
                         patternStore.GetWindPhrasePreset, ApplyWindPhrasePreset);
                     break;
-                case TrackType.Strings:
+                case TrackType.BowedStrings:
                     ApplySectionPresets<StringBowingPresetDefinition, BowedStringsPattern>(
                         project, definitions, track, PatternPresetKeys.StringBowing,
                         patternStore.GetStringBowingPreset, ApplyStringBowingPreset);
@@ -117,7 +117,7 @@ public sealed class GenreProjectSetup
         if (preset.ToneMode is { } toneMode)
             bp.ToneColor = MapStringToneMode(toneMode);
 
-        var stroke = new BowStroke { StartTick = 0, Direction = Sequencer.BowedStrings.BowDirection.Down };
+        var stroke = new BowStroke { StartTick = 0, Direction = Sequencer.BowedStrings.BowDirection.DownBow };
         long currentStart = 0;
 
         for (int i = 0; i < preset.Rhythm.Length; i++)
@@ -146,7 +146,7 @@ public sealed class GenreProjectSetup
 
         if (preset.DynamicStart is { } ds) stroke.Dynamics.Start = ds;
         if (preset.DynamicEnd is { } de) stroke.Dynamics.End = de;
-        if (preset.DynamicCurve is { } dc) stroke.Dynamics.Curve = dc;
+        if (preset.DynamicCurve is { } dc) stroke.Dynamics.Curve = (Sequencer.Wind.DynamicCurve)dc;
 
         // The pattern is replaced with a single stroke, even when every duration was skipped and
         // the stroke has no notes. The early return above leaves the pattern untouched only when
@@ -202,7 +202,7 @@ public sealed class GenreProjectSetup
 
         if (preset.DynamicStart is { } ds) phrase.Dynamics.Start = ds;
         if (preset.DynamicEnd is { } de) phrase.Dynamics.End = de;
-        if (preset.DynamicCurve is { } dc) phrase.Dynamics.Curve = dc;
+        if (preset.DynamicCurve is { } dc) phrase.Dynamics.Curve = (Sequencer.Wind.DynamicCurve)dc;
 
         // Any existing phrases are discarded, and the pattern ends up holding exactly one phrase.
         wp.Phrases.Clear();
@@ -279,8 +279,10 @@ public sealed class GenreProjectSetup
             AddDefaultSkeleton(project);
         }
 
-        // Create instrument tracks (sync) then populate placements if requested.
-        if (mode == ArrangementMode.WriteYourOwn)
+        // Create instrument tracks (sync) then populate placements if requested. The two modes
+        // follow the startup dialog's hints: Sections sets up the genre's instrument tracks to fill
+        // in; FreeForm starts with an empty timeline.
+        if (mode == ArrangementMode.Sections)
             CreateInstrumentTracks(project, profile);
 
         // Guard: ensure at least one track exists so placements aren't empty.
@@ -288,7 +290,7 @@ public sealed class GenreProjectSetup
             project.Tracks.Add(new Track("Melody"));
 
         // Populate arrangement placements.
-        if (mode != ArrangementMode.Skeleton)
+        if (mode != ArrangementMode.FreeForm)
         {
             foreach (var track in project.Tracks)
             {
@@ -340,7 +342,9 @@ public sealed class GenreProjectSetup
             throw new InvalidOperationException(
                 "Cannot create instrument tracks when tracks already exist.");
 
-        var addedTrackTypes = new HashSet<TrackType>();
+        // Keyed by track type and family: bass and keys share the Melodic type and still get a
+        // track each.
+        var addedTrackTypes = new HashSet<(TrackType, GeneralMidiFamily)>();
 
         // Signature instruments come first, and only the first three are taken. Their track types
         // then block typical instruments of the same type below, so each type gets at most one
@@ -354,12 +358,12 @@ public sealed class GenreProjectSetup
                 GeneralMidiProgram = info.GeneralMidiProgram,
                 Volume = Track.DefaultVolume(trackType)
             });
-            addedTrackTypes.Add(trackType);
+            addedTrackTypes.Add((trackType, info.Family));
         }
 
         var remaining = profile.TypicalInstruments
             .Select(i => (Info: i, TrackType: TrackTypeFromFamily(i.Family, i.GeneralMidiProgram)))
-            .GroupBy(x => x.TrackType);
+            .GroupBy(x => (x.TrackType, x.Info.Family));
 
         foreach (var group in remaining)
         {
@@ -368,11 +372,12 @@ public sealed class GenreProjectSetup
             if (addedTrackTypes.Contains(group.Key)) continue;
 
             var info = PickByWeight(group.Select(x => x.Info));
+            var type = group.Key.TrackType;
             project.Tracks.Add(new Track(info.Name)
             {
-                Type = group.Key,
+                Type = type,
                 GeneralMidiProgram = info.GeneralMidiProgram,
-                Volume = Track.DefaultVolume(group.Key)
+                Volume = Track.DefaultVolume(type)
             });
             addedTrackTypes.Add(group.Key);
         }
@@ -419,9 +424,10 @@ public sealed class GenreProjectSetup
             }
             else if (track.Type == TrackType.Drums)
             {
-                id = _matcher.FindBestMatch(GeneralMidiFamily.DrumsSfx, track.Name);
+                id = _matcher.FindBestMatch(GeneralMidiFamily.Drums, track.Name);
             }
-            else if (track.Type == TrackType.Bass)
+            // Bass tracks have no track type of their own; a bass track is told by its name.
+            else if (track.Name.Contains("bass", StringComparison.OrdinalIgnoreCase))
             {
                 // No GM program on a bass track — try matching by name keyword against the bass family.
                 id = _matcher.FindBestMatch(GeneralMidiFamily.Bass, track.Name);
@@ -444,7 +450,7 @@ public sealed class GenreProjectSetup
                 }
 
                 // Fallback: directly target a piano if no shared instrument was found and the track wants piano or organ
-                if (track.Type == TrackType.Keyboard && id is null)
+                if (track.Type == TrackType.Melodic && id is null)
                 {
                     id = _matcher.FindBestMatch(GeneralMidiFamily.Piano, "piano");
                 }
@@ -488,7 +494,7 @@ public sealed class GenreProjectSetup
 
         foreach (var group in profile.TypicalInstruments
                      .GroupBy(i => i.Family)
-                     .Where(g => g.Key != GeneralMidiFamily.Unpitched))
+                     .Where(g => g.Key != GeneralMidiFamily.Drums))
         {
             var info = PickByWeight(group);
             var id = _matcher.FindBestMatch(info);
@@ -540,13 +546,13 @@ public sealed class GenreProjectSetup
     {
         return family switch
         {
-            GeneralMidiFamily.Bass => TrackType.Bass,
-            GeneralMidiFamily.Strings or GeneralMidiFamily.Ensemble => TrackType.Strings,
-            GeneralMidiFamily.Ethnic when gmProgram >= 33 && gmProgram <= 38 => TrackType.Bass, // electric bass range
+            GeneralMidiFamily.Bass => TrackType.Melodic,
+            GeneralMidiFamily.Strings or GeneralMidiFamily.Ensemble => TrackType.BowedStrings,
+            GeneralMidiFamily.Ethnic when gmProgram >= 33 && gmProgram <= 38 => TrackType.Melodic, // electric bass range
             GeneralMidiFamily.Reed or GeneralMidiFamily.Pipe => TrackType.Wind,
-            GeneralMidiFamily.Piano => TrackType.Keyboard,
-            GeneralMidiFamily.DrumsSfx => TrackType.Drums,
-            _ => TrackType.Keyboard
+            GeneralMidiFamily.Piano => TrackType.Melodic,
+            GeneralMidiFamily.Drums => TrackType.Drums,
+            _ => TrackType.Melodic
         };
     }
 
@@ -640,31 +646,27 @@ public sealed class GenreProjectSetup
 
     private static BowingStyle MapBowingStyle(BowStrokeType type) => type switch
     {
-        BowStrokeType.Push => BowingStyle.Retake,
-        BowStrokeType.Slur => BowingStyle.Circular,
-        BowStrokeType.Detache => BowingStyle.Normal,
-        BowStrokeType.Staccato => BowingStyle.Spiccato,
-        BowStrokeType.Legato => BowingStyle.Circular,
-        _ => BowingStyle.Normal
+        BowStrokeType.Slur => BowingStyle.Legato,
+        BowStrokeType.Detache => BowingStyle.Detache,
+        BowStrokeType.Staccato or BowStrokeType.Spiccato => BowingStyle.Staccato,
+        BowStrokeType.Marcato => BowingStyle.Accent,
+        _ => BowingStyle.Detache
     };
 
     private static BowToneColor MapStringToneMode(StringArticulation mode) => mode switch
     {
-        StringArticulation.Sul        or StringArticulation.SulOltre    => BowToneColor.Sul,
-        StringArticulation.Flautando  or StringArticulation.Harmonic    => BowToneColor.Bright,
-        StringArticulation.Tasto      or StringArticulation.SulTasto    => BowToneColor.Warm,
-        StringArticulation.Tremolo                                      => BowToneColor.Round,
-        StringArticulation.Jete                                         => BowToneColor.Percussive,
-        StringArticulation.Col        or StringArticulation.Legno       => BowToneColor.Dark,
-        _                                                               => BowToneColor.Ordinary
+        StringArticulation.SulPonticello                                       => BowToneColor.SulPonticello,
+        StringArticulation.Flautando       or StringArticulation.Harmonics     => BowToneColor.Harmonics,
+        StringArticulation.SulTasto                                            => BowToneColor.SulTasto,
+        StringArticulation.Tremolo         or StringArticulation.BowedTremolo  => BowToneColor.Tremolo,
+        StringArticulation.ColLegnoBattuto or StringArticulation.ColLegnoTratto => BowToneColor.ColLegno,
+        _                                                                      => BowToneColor.Arco
     };
 
     private static ToneMode MapWindToneMode(WindArticulation mode) => mode switch
     {
-        WindArticulation.Flutter => ToneMode.Flutter,
-        WindArticulation.Doit    => ToneMode.Bend,
-        WindArticulation.Growl   => ToneMode.Growl,
-        _                        => ToneMode.Ordinary
+        WindArticulation.FlutterTongue => ToneMode.Flutter,
+        _                              => ToneMode.Full
     };
 
     /// <summary>

@@ -7,6 +7,7 @@ using Tortarix.Audio;
 using Tortarix.Audio.Vst3;
 using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core.Controls;
+using Track = Tortarix.Sequencer.Model.Track;
 
 namespace Tortarix.UI.Library.Plugins;
 

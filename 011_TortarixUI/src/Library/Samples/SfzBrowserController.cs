@@ -196,21 +196,19 @@ internal sealed class SfzBrowserController
         {
             // Files that aren't in the library get a one-off entry whose id is the file path.
             var adHoc = new InstrumentInfo(
-                id: sfzPath,
-                name: Path.GetFileNameWithoutExtension(sfzPath),
-                formatType: InstrumentFormatType.SamplerInstrument,
-                path: sfzPath,
-                generalFamily: GeneralMidiFamily.Unknown,
-                genreTags: "",
-                instrumentTags: "",
-                description: "",
-                tier: Tier.Free,
-                sourceLibrary: "",
-                attribution: "",
-                requiresNativeHost: false,
-                mappedFromGmPrograms: Array.Empty<string>(),
-                generalMidiProgram: null,
-                drumKit: null);
+                Id: sfzPath,
+                Name: Path.GetFileNameWithoutExtension(sfzPath),
+                FormatType: InstrumentFormatType.Sfz,
+                InstrumentPath: sfzPath,
+                MidiFamily: GeneralMidiFamily.Unknown,
+                Vendor: "",
+                Category: "",
+                License: "",
+                Tier: Tier.Free,
+                Attribution: "",
+                Description: "",
+                StarterKit: false,
+                Tags: []);
             _loader.Load(track, adHoc);
             _onInstrumentAssigned(track);
         }

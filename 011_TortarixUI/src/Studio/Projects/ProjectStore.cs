@@ -135,7 +135,9 @@ internal sealed class ProjectStore
         }
 
         var outPath = file.Path.LocalPath;
-        var format = AudioExportFormat.Wav;
+        var format = Path.GetExtension(outPath).Equals(".mp3", StringComparison.OrdinalIgnoreCase)
+            ? AudioExportFormat.Mp3
+            : AudioExportFormat.Wav;
 
         await _offlineRender.ExportAsync(outPath, format, exportAll.Value, progress, ct);
     }
@@ -250,11 +252,11 @@ internal sealed class ProjectStore
             }
 
             var track = _projectService.AddTrack(t.Name,
-                t.IsDrumChannel ? TrackType.Drum : TrackType.Melodic);
+                t.IsDrumChannel ? TrackType.Drums : TrackType.Melodic);
 
             if (t.GmProgram is { } program)
             {
-                var family = program.FamilyFromProgram();
+                var family = GeneralMidiFamilyExtensions.FamilyFromProgram(program);
                 track.InstrumentId = _instrumentMatcher.FindBestMatch(family, t.Name, null);
             }
 

@@ -540,12 +540,12 @@ public class App : Application
         SetBrush("CheckBoxCheckBackgroundFillChecked", KiwiPalette.Primary);
         SetBrush("CheckBoxCheckBackgroundFillCheckedPointerOver", KiwiPalette.Good);
         SetBrush("CheckBoxCheckBackgroundFillCheckedPressed", KiwiPalette.Overlay1);
-        // Only brushes already present in Resources as SolidColorBrush are recoloured; SetBrush
-        // skips a key it cannot find, so a key not declared in App.axaml changes nothing.
-        SetBrush("ToggleButtonCheckedBackground", KiwiPalette.Surface);
-        SetBrush("ToggleButtonCheckedBackgroundPointerOver", KiwiPalette.Overlay1);
-        SetBrush("ToggleButtonCheckedBorderBrush", KiwiPalette.Primary);
-        SetBrush("ToggleButtonCheckedForeground", KiwiPalette.Text);
+        // Only brushes already present in Resources as SolidColorBrush are recoloured; these are
+        // the Fluent keys App.axaml declares.
+        SetBrush("ToggleButtonBackgroundChecked", KiwiPalette.Surface);
+        SetBrush("ToggleButtonBackgroundCheckedPointerOver", KiwiPalette.Overlay1);
+        SetBrush("ToggleButtonBorderBrushChecked", KiwiPalette.Primary);
+        SetBrush("ToggleButtonForegroundChecked", KiwiPalette.Text);
         SetBrush("ButtonBackground", KiwiPalette.Surface);
         SetBrush("ButtonBackgroundPointerOver", KiwiPalette.Overlay0);
         SetBrush("ButtonBackgroundPressed", KiwiPalette.Overlay1);

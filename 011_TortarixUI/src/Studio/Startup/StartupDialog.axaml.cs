@@ -97,7 +97,7 @@ public partial class StartupDialog : Window
 	void SetupExperienceQuestion(NewProjectPanel panel)
 	{
 		this.Experience = StartingExperience.NewToMusicSoftware;
-		panel.Mode = ArrangementMode.LoopBased;
+		panel.Mode = ArrangementMode.Sections;
 
 		var toggle = new KiwiToggleGroup();
 		toggle.SetItems(["No, I'm new to this", "Yes, I've used a DAW"]);
@@ -106,8 +106,8 @@ public partial class StartupDialog : Window
 			// Index 0 is the first toggle label; any other index counts as knowing another DAW.
 			this.Experience = index == 0
 				? StartingExperience.NewToMusicSoftware
-				: StartingExperience.KnowsAnotherDaw;
-			panel.Mode = index == 0 ? ArrangementMode.LoopBased : ArrangementMode.DawClassic;
+				: StartingExperience.UsedMusicSoftware;
+			panel.Mode = index == 0 ? ArrangementMode.Sections : ArrangementMode.FreeForm;
 			this.UpdateExperienceHint();
 		};
 		this.FindControl<ContentControl>("ExperienceToggleHost")!.Content = toggle;
