@@ -47,7 +47,8 @@ public sealed class PlaybackSequencer : IDisposable
     public IPatternSource? PatternSource
     {
         get => _scheduleBuilder.PatternSource;
-        set => _scheduleBuilder.PatternSource = value;
+        // Null puts the project's own patterns back (CompositionService.Stop clears a draft source).
+        set => _scheduleBuilder.PatternSource = value ?? ProjectPatternSource.Instance;
     }
 
     public double Bpm { get => Clock.Bpm; set => Clock.Bpm = value; }

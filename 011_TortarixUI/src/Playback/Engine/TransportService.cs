@@ -95,6 +95,9 @@ internal sealed class TransportService : ITransportControl
 
     public bool IsPlaying => _compositionService.IsPlaying;
 
+    /// <summary>The project's tempo (the recording count-in beats to it).</summary>
+    public double Bpm => _projectService.Project.Bpm;
+
     public void ToggleTrackSolo(Track track, long fromTick = 0, long stopAtTick = 0)
     {
         // Every Toggle method only stops when something is playing, whatever started it. It never
