@@ -34,12 +34,15 @@ public class CompositionServiceTests
     {
         using var studio = new TestStudio(("Keys", TrackType.Melodic));
         var verse = studio.Project.Structure.Sections[1];
+        long verseStart = studio.Composition.SectionStartTick(verse);
+        // A note through the verse keeps playback going past the first ticks.
+        ((Pattern)studio.Project.Tracks[0].GetPlacementAt(verseStart)!.Pattern)
+            .AddNote(new NoteEvent(new Tortarix.Theory.Core.Note(Tortarix.Theory.Core.PitchClass.C, 4), 960, verse.LengthTicks - 960));
         studio.Composition.SelectSection(verse);
         Assert.True(studio.Composition.AbsolutePlayheadTick < 0);
 
         studio.Composition.Play(120, null, 480);
         await Task.Delay(50);
-        long verseStart = studio.Composition.SectionStartTick(verse);
         Assert.True(studio.Composition.IsPlaying);
         Assert.InRange(studio.Composition.AbsolutePlayheadTick, verseStart + 480, verseStart + 480 + 960);
         Assert.InRange(studio.Composition.RelativePlayheadTick, 480, 480 + 960);

@@ -17,7 +17,8 @@ public static class UiSession
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    public static Task Run(Func<Task> body) => Session.Value.Dispatch(body, CancellationToken.None);
+    public static Task Run(Func<Task> body) =>
+        Session.Value.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
     public static Task Run(Action body) => Session.Value.Dispatch(body, CancellationToken.None);
 
