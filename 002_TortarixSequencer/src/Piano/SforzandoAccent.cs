@@ -7,5 +7,7 @@ public enum SforzandoAccent
 {
     Sf,
     Sfz,
-    Sffz
+    Sffz,
+    /// <summary>Sforzando-piano: the fallback accent of the piano preset mapper; no boost.</summary>
+    Sfp
 }

@@ -71,7 +71,7 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
             // Auditions are capped at 480 ticks, so drawing a long note does not hold a sound for
             // its whole length. The same cap is used for preview, re-click and candidate audition.
             var dur = Math.Min(note.DurationTicks, 480L);
-            output.NoteOn(TrackId, id, note.MidiNote, 0.75f, Articulation.Normal, dur);
+            output.NoteOn(TrackId, id, note.MidiNote, 0.75f, Articulation.Sustain, dur);
         };
     }
 
@@ -432,7 +432,7 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
             {
                 var note = Interaction.SelectedNote.Value;
                 var dur = Math.Min(note.DurationTicks, 480L);
-                MidiOutput?.NoteOn(TrackId, InstrumentId, note.MidiNote, note.Velocity, Articulation.Normal, dur);
+                MidiOutput?.NoteOn(TrackId, InstrumentId, note.MidiNote, note.Velocity, Articulation.Sustain, dur);
             }
         }
 
@@ -598,12 +598,12 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
         if (sorted.Count == 0) return;
         _editorServices.NoteEffects.ApplyStutterProgression(
             Pattern, sorted, startSubdivisions, endSubdivisions,
-            velocityDecay: 0.3f, velocityScale: 0.8f, StutterVelocityCurve.LinearDecay);
+            velocityDecay: 0.3f, gatePercent: 0.8f, StutterVelocityCurve.Linear);
         InvalidateVisual();
     }
 
     private void ApplyUniformStutter(int subdivisions, float decay = 0.3f,
-        StutterVelocityCurve curve = StutterVelocityCurve.LinearDecay)
+        StutterVelocityCurve curve = StutterVelocityCurve.Linear)
     {
         if (Pattern is null) return;
         var service = _editorServices.NoteEffects;
@@ -662,7 +662,7 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
         var inst = InstrumentId;
         if (string.IsNullOrEmpty(inst)) return;
         var dur = Math.Min(candidate.DurationTicks, 480L);
-        output.NoteOn(TrackId, inst, candidate.MidiNote, 0.7f, Articulation.Normal, dur);
+        output.NoteOn(TrackId, inst, candidate.MidiNote, 0.7f, Articulation.Sustain, dur);
     }
 
     private MelodyCandidate? HitTestCandidate(Point pos, PianoRollViewport vp)
@@ -789,9 +789,9 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
             var val = c;
             var label = c switch
             {
-                StutterVelocityCurve.LinearDecay => "Decay (Linear)",
-                StutterVelocityCurve.EchoDecay => "Decay (Echo)",
-                StutterVelocityCurve.BuildUp => "Build-Up",
+                StutterVelocityCurve.Linear => "Decay (Linear)",
+                StutterVelocityCurve.Exponential => "Decay (Echo)",
+                StutterVelocityCurve.Ramp => "Build-Up",
                 _ => c.ToString()
             };
             var item = new MenuItem { Header = label };
@@ -823,7 +823,7 @@ public sealed partial class NoteGrid : Control, INoteEditTarget, INoteGridContex
     {
         _previewMidiNote = midiNote;
         var dur = Math.Min(DrawDuration, 480L);
-        MidiOutput?.NoteOn(TrackId, InstrumentId, midiNote, 0.75f, Articulation.Normal, dur);
+        MidiOutput?.NoteOn(TrackId, InstrumentId, midiNote, 0.75f, Articulation.Sustain, dur);
     }
 
     private void RemoveEffectsFromSelected()

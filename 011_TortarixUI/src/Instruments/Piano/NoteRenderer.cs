@@ -535,7 +535,7 @@ public sealed class NoteRenderer
     private void DrawHumanizationOverlay(DrawingContext ctx, PianoRollViewport vp,
         Pattern pattern, int noteIndex, NoteEvent ev, double gridHeight)
     {
-        var effects = pattern.EffectLayer.Get(noteIndex, EffectStage.Humanization);
+        var effects = pattern.EffectLayer.Get(noteIndex, EffectStage.Transform);
         HumanizationEffect? hum = null;
         foreach (var eff in effects)
         {

@@ -120,9 +120,9 @@ internal static class PianoArticulationEditService
 
     internal static double AttackToMultiplier(AttackCharacter character) => character switch
     {
-        AttackCharacter.Hammered => 0.75,
-        AttackCharacter.Smooth => 1.00,
-        AttackCharacter.Percussive => 1.20,
+        AttackCharacter.Gentle => 0.75,
+        AttackCharacter.Neutral => 1.00,
+        AttackCharacter.Sharp => 1.20,
         _ => 1.00,
     };
 
@@ -138,20 +138,20 @@ internal static class PianoArticulationEditService
     };
 
     /// <summary>
-    /// At t=0.5, Accelerando gives 0.25 and Ritardando gives 0.75.
+    /// At t=0.5, EaseIn gives 0.25 and EaseOut gives 0.75.
     /// </summary>
     private static double ApplyCurve(double t, DynamicCurve curve) => curve switch
     {
-        DynamicCurve.Accelerando => t * t,
-        DynamicCurve.Ritardando => 1 - (1 - t) * (1 - t),
+        DynamicCurve.EaseIn => t * t,
+        DynamicCurve.EaseOut => 1 - (1 - t) * (1 - t),
         _ => t,
     };
 
     private static float SforzandoMultiplier(SforzandoAccent accent) => accent switch
     {
-        SforzandoAccent.Slight => 1.30f,
-        SforzandoAccent.Marked => 1.60f,
-        SforzandoAccent.Heavy => 2.00f,
+        SforzandoAccent.Sf => 1.30f,
+        SforzandoAccent.Sfz => 1.60f,
+        SforzandoAccent.Sffz => 2.00f,
         _ => 1.00f,
     };
 
@@ -159,9 +159,9 @@ internal static class PianoArticulationEditService
     {
         return mode switch
         {
-            TimingMode.Normalized => sectionStart + (long)(offset * sectionLength),
-            TimingMode.Beats => sectionStart + (long)(offset * TicksPerBeat),
-            TimingMode.Seconds => sectionStart + (long)(offset * bpm * TicksPerBeat / 60000.0),
+            TimingMode.SectionFraction => sectionStart + (long)(offset * sectionLength),
+            TimingMode.RelativeBeat => sectionStart + (long)(offset * TicksPerBeat),
+            TimingMode.AbsoluteMs => sectionStart + (long)(offset * bpm * TicksPerBeat / 60000.0),
             _ => sectionStart,
         };
     }

@@ -72,7 +72,7 @@ internal sealed class PianoEditor : MelodicEditorBase
         _organPresetCombo.IsVisible = false;
 
         var chordDockSlot = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        var header = BuildHeader("", extra: chordDockSlot);
+        var header = BuildHeader("", tonePanel: chordDockSlot);
 
         _composeStrip = new ComposeToolStrip();
         _composeStrip.AddTool(new CandidateModeTool(this));
@@ -139,9 +139,10 @@ internal sealed class PianoEditor : MelodicEditorBase
         set { Grid.ShowGuides = value; RefreshAll(); }
     }
 
-    protected override TrackType EditorTrackType => TrackType.Piano;
+    protected override TrackType EditorTrackType => TrackType.Melodic;
+    // Voice tracks are edited here too: their melody is the grid's pattern (ApplyTrackData).
     protected override bool HandlesTrackType(TrackType trackType) =>
-        trackType is TrackType.Piano or TrackType.Organ;
+        trackType is TrackType.Melodic or TrackType.Voice;
 
     internal HarmonicChordStrip ChordStrip { get; }
 
@@ -243,7 +244,8 @@ internal sealed class PianoEditor : MelodicEditorBase
             ChordRhythmStyle.Block,
             startTick, Pattern.LengthTicks,
             CurrentOctave,
-            startTick > 0 ? Pattern : null);
+            startTick > 0 ? Pattern : null,
+            null);
 
         // An empty result leaves the pattern untouched instead of clearing everything from
         // startTick.
@@ -388,7 +390,7 @@ internal sealed class PianoEditor : MelodicEditorBase
         Pattern.AddNote(evt);
         Recorder.Record(new AddNoteCommand(evt));
         if (playAudio)
-            Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, evt.MidiNote, velocity, Articulation.Normal, duration);
+            Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, evt.MidiNote, velocity, Articulation.Sustain, duration);
 
         RaiseNoteAdded(evt);
         EnsureInsertVisible();
@@ -414,7 +416,7 @@ internal sealed class PianoEditor : MelodicEditorBase
                 // Callers return before this when Pattern is null, so it is non-null here.
                 Pattern!.AddNote(n);
                 if (playAudio)
-                    Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, n.MidiNote, n.Velocity, Articulation.Normal, n.DurationTicks);
+                    Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, n.MidiNote, n.Velocity, Articulation.Sustain, n.DurationTicks);
                 RaiseNoteAdded(n);
             }
         });
@@ -501,7 +503,7 @@ internal sealed class PianoEditor : MelodicEditorBase
 
     protected override void UpdateSnapLabel() { }
 
-    protected override (int Min, int Max) GetDefaultPlayableRange(Track track)
+    protected override (int Low, int High) GetDefaultPlayableRange(Track track)
     {
         // Default ±2 octaves around the track's base octave.
         var baseC = (track.Octave + 1) * 12;

@@ -16,15 +16,15 @@ internal static class PianoPatternMapper
         kind ?? ArticulationKind.Legato;
 
     /// <summary>
-    /// Any timing mode other than Strict or GridIn becomes GridOut, including values added later to
-    /// the enum.
+    /// The catalog and sequencer enums hold the same three modes, so they map name for name; any
+    /// other value becomes SectionFraction.
     /// </summary>
     public static TimingMode MapTimingMode(ArticulationTimingMode mode) =>
         mode switch
         {
-            ArticulationTimingMode.Strict => TimingMode.Strict,
-            ArticulationTimingMode.GridIn => TimingMode.GridIn,
-            _ => TimingMode.GridOut,
+            ArticulationTimingMode.AbsoluteMs => TimingMode.AbsoluteMs,
+            ArticulationTimingMode.RelativeBeat => TimingMode.RelativeBeat,
+            _ => TimingMode.SectionFraction,
         };
 
     public static PianoArticulationPattern MapToSequencerPattern(PianoArticulationPatternDefinition def)
@@ -43,7 +43,8 @@ internal static class PianoPatternMapper
                     sectionEvents.Add(new PedalChangeEvent(
                         pedal.Offset,
                         pedal.Pedal?.Sustain,
-                        pedal.Pedal?.Soft));
+                        pedal.Pedal?.Soft,
+                        Sostenuto: null));
                     break;
                 case ArticulationEvent.Sforzando sfz:
                     sectionEvents.Add(new SforzandoEvent(sfz.Offset, ParseSforzando(sfz.Accent)));
@@ -61,7 +62,7 @@ internal static class PianoPatternMapper
             {
                 Articulation = MapArticulation(def.Feel.Articulation),
                 Dynamic = def.Feel.Dynamic,
-                AttackCharacter = def.Feel.AttackCharacter ?? AttackCharacter.PianoAttack,
+                AttackCharacter = def.Feel.AttackCharacter ?? AttackCharacter.Neutral,
                 DynamicShape = shape is null
                     ? null
                     : new PianoDynamicShape

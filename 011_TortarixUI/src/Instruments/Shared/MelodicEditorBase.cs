@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Tortarix.Audio;
 using Tortarix.Catalog.Patterns;
-using Tortarix.Catalog.Sounds;
 using Tortarix.Core;
 using Tortarix.Generative.Grading;
 using Tortarix.Projects;
@@ -21,9 +20,7 @@ using Tortarix.UI.Instruments.Drums;
 using Tortarix.UI.Instruments.Piano;
 using Tortarix.UI.Instruments.Shared;
 using Tortarix.UI.Playback.Engine;
-using Tortarix.UI.Projects;
 using Tortarix.UI.Studio.Projects;
-using Tortarix.UI.Studio.Protocols.CompositionServer;
 using Tortarix.Core.Instruments;
 using AvaloniaInput = Avalonia.Input;
 
@@ -290,7 +287,11 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
 
     public string InstrumentId => Grid.InstrumentId;
     public long InsertCursorTick => Grid.InsertCursorTick;
-    public long PlaybackCursorTick { get; set; }
+    public long PlaybackCursorTick
+    {
+        get => Grid.NoteGrid.PlaybackCursorTick;
+        set => Grid.NoteGrid.PlaybackCursorTick = value;
+    }
     public long PlayheadTick { get => Grid.PlayheadTick; set { OnPlayheadTickSet(value); Grid.PlayheadTick = value; } }
     public long DrawDuration { get => Grid.DrawDuration; set => Grid.DrawDuration = value; }
     public event Action<long>? DrawDurationChanged;
@@ -368,7 +369,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
         var removed = pattern.Events.Where(n => n.StartTick >= fromTick).ToArray();
         // Incoming ticks are relative, so a note at 0 with fromTick 1920 lands at 1920; each event
         // is copied before shifting.
-        var added = notes.Select(n => { var x = n; x.StartTick = n.StartTick + fromTick; return x; }).ToArray();
+        var added = notes.Select(n => n with { StartTick = n.StartTick + fromTick }).ToArray();
 
         var cmd = new PartialReplaceCommand(removed, added);
         cmd.Execute(pattern);
@@ -399,6 +400,9 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
     {
         Focus();
     }
+
+    /// <summary>Hands the keys back to the grid (after a header picker took focus); the editor receives them for it.</summary>
+    protected void FocusGrid() => FocusEditor();
 
     public long GetFromTick() => PlaybackCursorTick;
     public long GetStopAtTick() => InsertCursorTick;
@@ -525,7 +529,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
     /// the first layout. The template only rejects notes outside this band, so a wider
     /// generation range would silently land nothing on screen.
     /// </summary>
-    public (int Start, int End) GenerationMidiRange
+    public (int Min, int Max) GenerationMidiRange
     {
         get
         {
@@ -560,7 +564,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
         Recorder.Record(new AddNoteCommand(ev));
 
         if (playAudio)
-            Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, velocity, Articulation.Normal, duration);
+            Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, velocity, Articulation.Sustain, duration);
 
         NoteAdded?.Invoke(ev);
         SyncStrips();
@@ -590,7 +594,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
                 batch[i] = ev;
                 AddNoteToCurrentGroup(ev);
                 if (playAudio)
-                    Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, velocity, Articulation.Normal, duration);
+                    Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, velocity, Articulation.Sustain, duration);
             }
         });
 
@@ -631,7 +635,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
                 AddNoteToCurrentGroup(ev);
                 // Arpeggio notes always sound on insert, each with its own velocity and length,
                 // unlike chords which honour playAudio.
-                Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, ev.Velocity, Articulation.Normal, ev.DurationTicks);
+                Grid.NoteGrid.MidiOutput?.NoteOn(Grid.NoteGrid.TrackId, Grid.InstrumentId, ev.MidiNote, ev.Velocity, Articulation.Sustain, ev.DurationTicks);
             }
         });
 
@@ -673,6 +677,8 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
     {
         Grid.InstrumentId = track.InstrumentId ?? "";
         Grid.TrackId = track.NativeTrackId;
+        // Typed and inserted notes land in the track's octave, which the hint bar writes back.
+        Grid.HintBar.Octave = track.Octave;
         var range = InstrumentRangeService.ComputePlayableRange(Capabilities, track.InstrumentId, track.Octave);
         // A null computed range falls back to the subclass default, which is (-1, -1) here and
         // disables clamping.

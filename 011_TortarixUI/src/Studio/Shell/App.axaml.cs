@@ -221,6 +221,7 @@ public class App : Application
         services.AddSingleton<GenreDefaultsApplier>();
         services.AddSingleton<InstrumentActivationService>();
         services.AddSingleton<CatalogKeyswitchService>();
+        services.AddSingleton<Tortarix.Sequencer.Effects.NoteEffectService>();
         services.AddSingleton(sp => new EditorServices
         {
             Recommendations = sp.GetRequiredService<Tortarix.UI.Harmony.Melody.RecommendationService>(),
@@ -228,6 +229,7 @@ public class App : Application
             ChordStrip = sp.GetRequiredService<Tortarix.UI.Harmony.Chords.HarmonicChordStripService>(),
             ChordPreview = sp.GetRequiredService<Tortarix.UI.Playback.Engine.ChordPreviewService>(),
             GeneratedMidiRouting = sp.GetRequiredService<Tortarix.UI.Playback.Engine.GeneratedMidiRoutingService>(),
+            NoteEffects = sp.GetRequiredService<Tortarix.Sequencer.Effects.NoteEffectService>(),
         });
         services.AddSingleton<AppSettingsService>();
         services.AddSingleton<AutoSaveService>();

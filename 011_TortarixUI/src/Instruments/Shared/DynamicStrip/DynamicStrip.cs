@@ -258,11 +258,11 @@ internal sealed class DynamicStrip : KiwiControl<DynamicStripViewModel>
     private static double LevelToNormalized(DynamicLevel level) => level switch
     {
         DynamicLevel.Silence => 0.0,
-        DynamicLevel.Pianissimo => 0.2,
-        DynamicLevel.Piano => 0.4,
-        DynamicLevel.Mezzo => 0.6,
-        DynamicLevel.Forte => 0.8,
-        DynamicLevel.Fortissimo => 1.0,
+        DynamicLevel.PP => 0.2,
+        DynamicLevel.P => 0.4,
+        DynamicLevel.MF => 0.6,
+        DynamicLevel.F => 0.8,
+        DynamicLevel.FF => 1.0,
         _ => 0.6
     };
 
@@ -290,11 +290,11 @@ internal sealed class DynamicStrip : KiwiControl<DynamicStripViewModel>
         return normalized switch
         {
             < 0.1 => DynamicLevel.Silence,
-            < 0.3 => DynamicLevel.Pianissimo,
-            < 0.5 => DynamicLevel.Piano,
-            < 0.7 => DynamicLevel.Mezzo,
-            < 0.9 => DynamicLevel.Forte,
-            _ => DynamicLevel.Fortissimo
+            < 0.3 => DynamicLevel.PP,
+            < 0.5 => DynamicLevel.P,
+            < 0.7 => DynamicLevel.MF,
+            < 0.9 => DynamicLevel.F,
+            _ => DynamicLevel.FF
         };
     }
 

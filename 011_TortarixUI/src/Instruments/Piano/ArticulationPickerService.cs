@@ -1,0 +1,31 @@
+using Tortarix.Sequencer.Midi;
+using Tortarix.Sequencer.Model;
+
+namespace Tortarix.UI.Instruments.Piano;
+
+/// <summary>The articulation picker's actions on the selected notes of a pattern.</summary>
+internal static class ArticulationPickerService
+{
+    /// <summary>Sets each note's articulation; null returns it to Auto (the track profile's default).</summary>
+    public static void ApplyToNotes(Pattern pattern, List<NoteEvent> notes, Articulation? articulation)
+    {
+        foreach (var note in notes)
+        {
+            var index = pattern.IndexOf(note);
+            if (index >= 0) pattern.SetNoteArticulation(index, articulation);
+        }
+    }
+
+    /// <summary>The menu label of an articulation; those not listed show their enum name.</summary>
+    public static string FormatArticulation(Articulation articulation) => articulation switch
+    {
+        Articulation.Sustain => "Sustain",
+        Articulation.SlideUp => "Slide Up",
+        Articulation.SlideDown => "Slide Down",
+        Articulation.ColLegno => "Col Legno",
+        Articulation.FretNoise => "Fret Noise",
+        Articulation.SulTasto => "Sul Tasto",
+        Articulation.SulPonticello => "Sul Ponticello",
+        _ => articulation.ToString(),
+    };
+}
