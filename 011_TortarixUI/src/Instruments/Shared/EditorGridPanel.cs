@@ -11,7 +11,7 @@ namespace Tortarix.UI.Instruments.Shared;
 /// viewport, the velocity lane under the grid and the keyboard hint bar at the bottom. It passes
 /// the editor's state down to its parts and raises the grid's note events as its own.
 /// </summary>
-internal sealed class EditorGridPanel : Grid
+internal sealed class EditorGridPanel : DockPanel
 {
     private MusicalKey _currentKey = MusicalKey.CMajor;
 
@@ -23,13 +23,15 @@ internal sealed class EditorGridPanel : Grid
         VelocityLane = new VelocityLane(NoteGrid) { IsVisible = false };
         HintBar = new KeyboardHintBar(() => DrawDuration);
 
-        ColumnDefinitions = new ColumnDefinitions("Auto,*");
-        RowDefinitions = new RowDefinitions("*,Auto,Auto");
-        Add(KeyStrip, 0, 0);
-        Add(NoteGrid, 0, 1);
-        Add(VelocityLane, 1, 1);
-        Add(HintBar, 2, 0);
-        SetColumnSpan(HintBar, 2);
+        // Docking gives every part a finite size (the grid and the strip take all they are offered):
+        // the hint bar across the bottom, the strip on the left, the lane under the grid only.
+        SetDock(HintBar, Dock.Bottom);
+        SetDock(KeyStrip, Dock.Left);
+        SetDock(VelocityLane, Dock.Bottom);
+        Children.Add(HintBar);
+        Children.Add(KeyStrip);
+        Children.Add(VelocityLane);
+        Children.Add(NoteGrid);
 
         NoteGrid.NoteAdded += n => NoteAdded?.Invoke(n);
         NoteGrid.NoteRemoved += n => NoteRemoved?.Invoke(n);
@@ -148,12 +150,5 @@ internal sealed class EditorGridPanel : Grid
         NoteGrid.InvalidateVisual();
         KeyStrip.InvalidateVisual();
         VelocityLane.InvalidateVisual();
-    }
-
-    private void Add(Control control, int row, int column)
-    {
-        SetRow(control, row);
-        SetColumn(control, column);
-        Children.Add(control);
     }
 }
