@@ -63,7 +63,7 @@ internal sealed class ChordSuggestionPanel : Avalonia.Controls.Control
 
         List<(Chord Chord, SuggestionRating Rating)> suggestions;
         // Ratings, once present, filter out chords whose root has no rating; otherwise every
-        // diatonic chord is shown as Strong.
+        // diatonic chord is shown as Good.
         if (rec.ChordRatings is { } raw)
             suggestions = BuildSuggestions(raw, CurrentKey, preferred, ChordComplexity);
         else
@@ -123,7 +123,7 @@ internal sealed class ChordSuggestionPanel : Avalonia.Controls.Control
         foreach (Chord chord in key.DiatonicChords(complexity))
         {
             if (preferred.Length == 0 || preferred.Contains(chord.Quality))
-                list.Add((chord, SuggestionRating.Strong));
+                list.Add((chord, SuggestionRating.Good));
         }
         return list;
     }

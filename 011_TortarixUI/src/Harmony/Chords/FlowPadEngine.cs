@@ -178,13 +178,13 @@ internal sealed class FlowPadEngine
             // The root distance wraps around the octave: C (0) and B (11) are 1 apart, not 11.
             var distance = SemitoneDistance(lastRoot, (int)rec.Chord.Root);
             // Only roots more than 4 semitones away are demoted, and each is demoted by one step:
-            // Primary becomes OffScale and OffScale becomes Risky. Any other rating is kept.
+            // Good becomes Neutral and Neutral becomes Poor. Any other rating is kept.
             if (distance > OctaveProximityThreshold)
             {
                 var demoted = rec.Rating switch
                 {
-                    SuggestionRating.Primary => SuggestionRating.OffScale,
-                    SuggestionRating.OffScale => SuggestionRating.Risky,
+                    SuggestionRating.Good => SuggestionRating.Neutral,
+                    SuggestionRating.Neutral => SuggestionRating.Poor,
                     _ => rec.Rating,
                 };
                 adjusted.Add(rec with { Rating = demoted });
@@ -217,8 +217,8 @@ internal sealed class FlowPadEngine
         for (var i = 0; i < diatonic.Length; i++)
         {
             var chord = diatonic[i];
-            // A diatonic root that the rater leaves out counts as Risky.
-            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Risky;
+            // A diatonic root that the rater leaves out counts as Poor.
+            var rating = ratings.TryGetValue(chord.Root, out var r) ? r : SuggestionRating.Poor;
             var degree = ChordFormatting.FormatRomanNumeral(i + 1, chord.Quality);
             recs.Add(new ChordRecommendation(chord, rating, degree));
         }
@@ -243,14 +243,14 @@ internal sealed class FlowPadEngine
         return key.Scale.IsMinor
             ? _chordComplexity switch
               {
-                  ChordComplexity.FourNote => Chord.Major7th(root),
-                  ChordComplexity.FiveNote => Chord.Major9th(root),
+                  ChordComplexity.Sevenths => Chord.Major7th(root),
+                  ChordComplexity.Ninths => Chord.Major9th(root),
                   _ => Chord.Major(root),
               }
             : _chordComplexity switch
               {
-                  ChordComplexity.FourNote => Chord.Minor7th(root),
-                  ChordComplexity.FiveNote => Chord.Minor9th(root),
+                  ChordComplexity.Sevenths => Chord.Minor7th(root),
+                  ChordComplexity.Ninths => Chord.Minor9th(root),
                   _ => Chord.Minor(root),
               };
     }
@@ -286,11 +286,11 @@ internal sealed class FlowPadEngine
         var result = new List<ChordRecommendation>(recommendations.Count);
         foreach (var rec in recommendations)
         {
-            // Only Primary suggestions are demoted here, and a match needs both root and quality
+            // Only Good suggestions are demoted here, and a match needs both root and quality
             // to be equal. The same root with a different quality keeps its rating.
-            if (rec.Rating == SuggestionRating.Primary && _recentSelections.Any(r => r.Root == rec.Chord.Root && r.Quality == rec.Chord.Quality))
+            if (rec.Rating == SuggestionRating.Good && _recentSelections.Any(r => r.Root == rec.Chord.Root && r.Quality == rec.Chord.Quality))
             {
-                result.Add(rec with { Rating = SuggestionRating.OffScale });
+                result.Add(rec with { Rating = SuggestionRating.Neutral });
             }
             else
             {
@@ -321,7 +321,7 @@ internal sealed class FlowPadEngine
         {
             // The engine gets the pad's own last chord, which replaces whatever LastChord the
             // caller's context carries.
-            var effectiveContext = Context.Value with { LastChord = _lastChord };
+            var effectiveContext = Context with { LastChord = _lastChord };
             return Engine.RecommendChords(effectiveContext, Traits);
         }
 
@@ -456,10 +456,10 @@ internal sealed class FlowPadEngine
             }
 
             var chord = _cells[i].Chord!;
-            // A chord that no recommendation names is shown as OffScale, not left unrated.
+            // A chord that no recommendation names is shown as Neutral, not left unrated.
             _cells[i].Rating = ratingMap.TryGetValue((chord.Root, chord.Quality), out var rating)
                 ? rating
-                : SuggestionRating.OffScale;
+                : SuggestionRating.Neutral;
         }
     }
 }

@@ -32,11 +32,29 @@ public sealed class HarmonicChordStripService
 
         // A track change carries its section too, so switching tracks can move the
         // section-relative origin used by every section-scoped call.
-        bus.Subscribe<SectionChangedMessage>(msg => _openSection = msg.Section);
-        bus.Subscribe<TrackChangedMessage>(msg => _openSection = msg.Section);
+        bus.Subscribe<SectionChangedMessage>(msg => OpenSection = msg.Section);
+        bus.Subscribe<TrackChangedMessage>(msg => OpenSection = msg.Section);
         // An empty project leaves no open section, so section calls fall back to song time with an
         // offset of 0.
-        bus.Subscribe<ProjectLoadedMessage>(msg => _openSection = msg.Project.Structure.Sections.FirstOrDefault());
+        bus.Subscribe<ProjectLoadedMessage>(msg => OpenSection = msg.Project.Structure.Sections.FirstOrDefault());
+        bus.Subscribe<SectionListChangedMessage>(_ => SectionsChanged?.Invoke());
+    }
+
+    /// <summary>Raised when the open section or the song's section list changes.</summary>
+    public event Action? SectionsChanged;
+
+    /// <summary>The song's sections in order, for views of the song's structure.</summary>
+    public IReadOnlyList<SectionRegion> Sections => _projectService.Project.Structure.Sections;
+
+    /// <summary>The section the section-scoped calls work in; null when none is open.</summary>
+    public SectionRegion? OpenSection
+    {
+        get => _openSection;
+        private set
+        {
+            _openSection = value;
+            SectionsChanged?.Invoke();
+        }
     }
 
     public IReadOnlyList<HarmonicSlot> CurrentProgression => Chords.Slots;
@@ -104,7 +122,7 @@ public sealed class HarmonicChordStripService
         Key = key;
         // Overrides the open section set by messages until the next section, track or project-load
         // message arrives.
-        _openSection = section;
+        OpenSection = section;
 
         _bus.Publish(new HarmonicProgressionChangedMessage(CurrentProgression));
     }
@@ -185,14 +203,14 @@ public sealed class HarmonicChordStripService
         // Without an edit index the chord being rated follows the last chord of the section, as
         // when appending.
         int prevIndex = (editIndex.HasValue ? editIndex.Value - 1 : progression.Count - 1);
-        // No previous chord in the section: every diatonic triad root is Strong and the tonic is
-        // raised to Ideal.
+        // No previous chord in the section: every diatonic triad root is Good, the tonic too (the
+        // rating scale has no rank above Good to set it apart).
         if (prevIndex < 0)
         {
             Dictionary<PitchClass, SuggestionRating> all = [];
             foreach (var chord in Key.DiatonicTriads)
-                all[chord.Root] = SuggestionRating.Strong;
-            all[Key.Scale.Root] = SuggestionRating.Ideal;
+                all[chord.Root] = SuggestionRating.Good;
+            all[Key.Scale.Root] = SuggestionRating.Good;
             return all;
         }
         return ChordSuggestionEngine.Rate(Key, progression[prevIndex].Chord);
@@ -252,7 +270,7 @@ public sealed class HarmonicChordStripService
 
         foreach (Track track in _projectService.Project.Tracks)
         {
-            if (track.Type != TrackType.Melody) continue;
+            if (track.Type != TrackType.Melodic) continue;
 
             // Only the placement found at the bar start is scanned; notes are compared in
             // pattern-local ticks, hence subtracting the placement start.

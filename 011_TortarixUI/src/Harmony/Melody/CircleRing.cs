@@ -6,7 +6,6 @@ using Tortarix.Genre;
 using Tortarix.Theory.Core;
 using Tortarix.Theory.Harmonies;
 using Tortarix.Theory.Scales;
-using Tortarix.UI.Controls;
 using AvaloniaBrush = Avalonia.Media.IBrush;
 
 namespace Tortarix.UI.Harmony.Melody;

@@ -79,9 +79,9 @@ public sealed class RecommendationService
 
         int? bestIndex = null;
         long bestDelta = long.MaxValue;
-        // Lower enum values rank higher here (Great before OK before Avoid). Starting at Avoid
-        // lets an Avoid entry win only when nothing better is present.
-        var bestRating = SuggestionRating.Avoid;
+        // Lower enum values rank higher here (Good before Neutral before Poor). Starting at Poor
+        // lets a Poor entry win only when nothing better is present.
+        var bestRating = SuggestionRating.Poor;
 
         for (var i = 0; i < DurationRatings.Count; i++)
         {
@@ -564,14 +564,14 @@ public sealed class RecommendationService
         {
             gridFit = DurationRatings[index].Rating switch
             {
-                SuggestionRating.Great => 1.0f,
-                SuggestionRating.OK => 0.5f,
-                SuggestionRating.Avoid => 0.0f,
+                SuggestionRating.Good => 1.0f,
+                SuggestionRating.Neutral => 0.5f,
+                SuggestionRating.Poor => 0.0f,
                 _ => 0.0f
             };
         }
 
-        // The weights add up to 1, so a Great rating at the target with a learned weight of 1
+        // The weights add up to 1, so a Good rating at the target with a learned weight of 1
         // scores 1.0.
         return (learnedWeight * 0.4f) + (contourFit * 0.35f) + (gridFit * 0.25f);
     }
@@ -627,7 +627,7 @@ public sealed class RecommendationService
     }
 
     // --- Duration selection ---
-    // Only Great and OK durations are presented to the user.
+    // Only Good and Neutral durations are presented to the user.
 
     private int? MapDurationToPanelIndex(long durationTicks)
     {
@@ -638,9 +638,9 @@ public sealed class RecommendationService
 
         foreach (var rec in DurationRatings)
         {
-            // Ratings above OK (Avoid) are skipped, so a suggestion never points at a hidden
+            // Ratings above Neutral (Poor) are skipped, so a suggestion never points at a hidden
             // duration.
-            if (rec.DurationTicks != durationTicks || rec.Rating > SuggestionRating.OK)
+            if (rec.DurationTicks != durationTicks || rec.Rating > SuggestionRating.Neutral)
             {
                 continue;
             }

@@ -12,7 +12,6 @@ using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Harmonies;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Theme;
-using Tortarix.UI.Instruments.Automation;
 using Tortarix.UI.Instruments.Shared;
 
 namespace Tortarix.UI.Instruments.Contour;

@@ -14,8 +14,6 @@ using Tortarix.Theory.Harmonies;
 using Tortarix.Theory.Scales;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Harmony.Style;
-using Tortarix.UI.Instruments.Automation;
-using Tortarix.UI.Instruments.Pattern;
 using Tortarix.UI.Instruments.Shared;
 
 namespace Tortarix.UI.Instruments.Contour;

@@ -28,6 +28,8 @@ using AvTextWrapping = Avalonia.Media.TextWrapping;
 
 namespace Tortarix.UI.Instruments.Generated;
 
+using Track = Tortarix.Sequencer.Model.Track;
+
 /// <summary>
 /// The generated track's script editor, a view over the project model and its own preview.
 ///
@@ -52,7 +54,7 @@ internal sealed class GeneratedTrackEditor : ContentControl, IPatternEditor
     private readonly TextBlock _console;
     private readonly TextBlock _argHint;
     private readonly KiwiComboBox _handlerPicker;
-    private readonly InstrumentSelector _instrumentPicker;
+    private readonly InstrumentNavigatorButton _instrumentPicker;
     private readonly TextBlock _sourceLabel;
     private readonly Panel _recipePanel;
     private readonly TextBlock _recipeTitle;
@@ -120,7 +122,7 @@ internal sealed class GeneratedTrackEditor : ContentControl, IPatternEditor
         _playhead = new PlayheadObserver(_composition, OnPlayheadTick, 16);
 
         // The track getter is called later, after LoadTrack has set _current.
-        _instrumentPicker = new InstrumentSelector(instrumentLibrary, instrumentLoader, projects, () => _current!, TrackType.Melodic)
+        _instrumentPicker = new InstrumentNavigatorButton(instrumentLibrary, instrumentLoader, projects, () => _current!, TrackType.Melodic)
         {
             VerticalAlignment = VerticalAlignment.Center,
         };

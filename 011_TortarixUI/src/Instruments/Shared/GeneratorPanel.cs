@@ -428,7 +428,7 @@ internal sealed class GeneratorPanel : IGeneratorFeedback {
     // that handler would see the state change as "peer went off" and redundantly re-call ClosePane.
     VM.ActivePane = ComposePane.None;
     for (var i = 0; i < _peerButtons.Length; i++) {
-      if (_peerButtons[i].IsChecked) {
+      if (_peerButtons[i].IsChecked == true) {
         _peerButtons[i].SuppressEvents = true;
         _peerButtons[i].IsChecked = false;
         _peerButtons[i].SuppressEvents = false;

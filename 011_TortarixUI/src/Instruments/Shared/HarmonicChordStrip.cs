@@ -16,6 +16,7 @@ using Tortarix.UI.Core.Services;
 using Tortarix.UI.Core.Theme;
 using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Instruments.Piano;
+using Tortarix.UI.Instruments.Shared.ComposeTools;
 using Tortarix.UI.Playback.Engine;
 using Tortarix.UI.Studio.Projects;
 
@@ -325,7 +326,7 @@ internal sealed class HarmonicChordStrip : KiwiControl<HarmonicChordStripViewMod
         _playheadPen = KiwiStyle.MakePen(KiwiPalette.Poor, 2);
     }
 
-    protected override void OnViewModelChanged(string propertyName) =>
+    protected override void OnViewModelChanged(string? propertyName) =>
         InvalidateVisual();
 
     /// <summary>Closes the chord selector popup and clears the selection.</summary>
@@ -742,9 +743,9 @@ internal sealed class HarmonicChordStrip : KiwiControl<HarmonicChordStripViewMod
 
         var complexityOptions = new (string Label, ChordComplexity Value)[]
         {
-            ("Triads", ChordComplexity.Triad),
-            ("7ths", ChordComplexity.Seventh),
-            ("9ths", ChordComplexity.Extended)
+            ("Triads", ChordComplexity.Triads),
+            ("7ths", ChordComplexity.Sevenths),
+            ("9ths", ChordComplexity.Ninths)
         };
 
         var complexityRow = new StackPanel

@@ -86,7 +86,7 @@ internal sealed class InstrumentNavigator : Border
         };
         _filterBar.Children.Add(MakeFilterButton("All", null));
         _filterBar.Children.Add(MakeFilterButton("SFZ", InstrumentFormatType.Sfz));
-        _filterBar.Children.Add(MakeFilterButton("VST3", InstrumentFormatType.Vst3));
+        _filterBar.Children.Add(MakeFilterButton("VST3", InstrumentFormatType.Vst));
         _filterBar.Children.Add(MakeFilterButton("Synth", InstrumentFormatType.Synth));
 
         _recentList = new StackPanel { Spacing = 2 };
@@ -285,7 +285,7 @@ internal sealed class InstrumentNavigator : Border
         var isFavorite = favoriteIds.Contains(inst.Id);
         // A plugin name is passed to the favorites store only for VST3 instruments; other formats
         // store null.
-        string? pluginName = inst.FormatType == InstrumentFormatType.Vst3
+        string? pluginName = inst.FormatType == InstrumentFormatType.Vst
             ? inst.Name
             : null;
 
@@ -319,7 +319,7 @@ internal sealed class InstrumentNavigator : Border
         {
             Text = inst.Name + inst.FormatType switch
             {
-                InstrumentFormatType.Vst3 => " [VST3]",
+                InstrumentFormatType.Vst => " [VST3]",
                 InstrumentFormatType.Synth => " [Synth]",
                 _ => ""
             },
@@ -757,7 +757,7 @@ internal sealed class InstrumentNavigator : Border
         };
         // VST3 and synth recents show the format as subtitle; other formats show the vendor, and
         // the line is omitted when that is empty.
-        var subtitle = recent.FormatType is InstrumentFormatType.Vst3
+        var subtitle = recent.FormatType is InstrumentFormatType.Vst
             ? "VST3"
             : recent.FormatType is InstrumentFormatType.Synth
                 ? "Synth"

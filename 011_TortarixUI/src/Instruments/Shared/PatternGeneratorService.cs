@@ -330,10 +330,10 @@ internal sealed class PatternGeneratorService
     {
         // A pattern track gets no conditioning. Only non-pattern tracks borrow the first pattern
         // track in the project as control input.
-        if (track.Type == TrackType.Pattern) return null;
+        if (track.Type == TrackType.Melodic) return null;
 
         Track? other = project.Tracks.FirstOrDefault(t =>
-            !ReferenceEquals(t, track) && t.Type == TrackType.Pattern);
+            !ReferenceEquals(t, track) && t.Type == TrackType.Melodic);
         if (other is null) return null;
 
         Pattern? otherPattern = _compositionService
@@ -590,7 +590,7 @@ internal sealed class PatternGeneratorService
         {
             // The reference is the first other pattern track in the project. The same rule is used
             // in BuildControlsBase64.
-            Track? melodicTrack = project.Tracks.FirstOrDefault(t => !ReferenceEquals(t, track) && t.Type == TrackType.Pattern);
+            Track? melodicTrack = project.Tracks.FirstOrDefault(t => !ReferenceEquals(t, track) && t.Type == TrackType.Melodic);
             if (melodicTrack is not null)
             {
                 var events = (cs.FindPlacement(section, melodicTrack)?.Pattern as Pattern)?.Events?.ToList();
@@ -701,7 +701,7 @@ internal sealed class PatternGeneratorService
             ChordQuality.Dominant7      => "7",
             ChordQuality.Minor7         => "m7",
             ChordQuality.Major7         => "M7",
-            ChordQuality.HalfDiminished => "m7b5",
+            ChordQuality.HalfDiminished7 => "m7b5",
             ChordQuality.Sus2           => "sus2",
             ChordQuality.Sus4           => "sus4",
             ChordQuality.Diminished     => "dim",

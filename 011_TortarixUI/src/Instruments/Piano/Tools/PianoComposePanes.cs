@@ -4,7 +4,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Tortarix.Core.Model;
 using Tortarix.Catalog.Patterns;
 using Tortarix.Generative;
 using Tortarix.Generative.Background;
@@ -17,7 +16,6 @@ using Tortarix.UI.Harmony.Background;
 using Tortarix.UI.Harmony.Grading;
 using Tortarix.UI.Harmony.Melody;
 using Tortarix.UI.Harmony.Style;
-using Tortarix.UI.Instruments.Genesis;
 using Tortarix.UI.Instruments.Shared;
 using Tortarix.UI.Instruments.Shared.ComposeTools;
 using Tortarix.UI.Studio.Projects;
@@ -311,9 +309,9 @@ internal sealed class PianoComposePanes : IComposePanes
                 _toolbar.ShowError("Type a description first.");
                 return;
             }
-            // With replaceAll false, the description-based builder is not asked to replace the
-            // whole pattern.
-            await _patternGeneration.RunFromDescriptionAsync(_toolbar, _editor, replaceAll: false);
+            // With isResume false, the description-based builder replaces the notes its result
+            // covers rather than appending after the last note.
+            await _patternGeneration.RunFromDescriptionAsync(_toolbar, _editor, isResume: false);
         }
         catch (Exception ex) { _toolbar.ShowError("Apply failed: " + ex.Message); }
     }
@@ -508,9 +506,9 @@ internal sealed class PianoComposePanes : IComposePanes
 
             var notes = ChordProgressionApplier.Build(
                 progression, _editor.CurrentKey, vm.ChordRhythmStyle,
-                startTick: 0L, patternLengthTicks: pattern.LengthTicks,
-                octave: _editor.CurrentOctave, syncToPattern: null,
-                genreName: _genreService.ActiveGenre);
+                startTick: 0L, endTickExclusive: pattern.LengthTicks,
+                defaultOctave: _editor.CurrentOctave, pattern: null,
+                genre: _genreService.ActiveGenre);
             // An empty build leaves the pattern untouched rather than clearing it with an empty
             // replacement.
             if (notes.Count == 0) return;
@@ -711,13 +709,13 @@ internal sealed class PianoComposePanes : IComposePanes
                 _editor.ApplyOrganComping(_resumeSelectedProgression, organPreset, startTick);
                 return;
             }
-            // Unlike Boilerplate, which passes null, this passes the pattern as syncToPattern, so
+            // Unlike Boilerplate, which passes null, this passes the pattern, so
             // the chords are built against the notes already there.
             var notes = ChordProgressionApplier.Build(
                 _resumeSelectedProgression, _editor.CurrentKey, vm.ChordRhythmStyle,
-                startTick: startTick, patternLengthTicks: pattern.LengthTicks,
-                octave: _editor.CurrentOctave, syncToPattern: pattern,
-                genreName: _genreService.ActiveGenre);
+                startTick: startTick, endTickExclusive: pattern.LengthTicks,
+                defaultOctave: _editor.CurrentOctave, pattern: pattern,
+                genre: _genreService.ActiveGenre);
             // An empty build returns without touching the notes after the cursor.
             if (notes.Count == 0) return;
 
@@ -725,11 +723,9 @@ internal sealed class PianoComposePanes : IComposePanes
             // takes RELATIVE ticks, so we have to subtract startTick back out.
             var relNotes = notes.Select(n =>
             {
-                // Assigning StartTick on a copy and returning it only works if the note is a value
-                // type. If the note type were a reference type, this would rewrite the notes Build
-                // returned instead of copying them.
-                var rel = n;
-                rel.StartTick = n.StartTick - startTick;
+                // NoteEvent is a record with init-only ticks, so the shifted note is a copy and the
+                // notes Build returned stay as they are.
+                var rel = n with { StartTick = n.StartTick - startTick };
                 return rel;
             });
             // The projection is lazy, so the subtraction runs only when ReplaceNotesFrom
