@@ -15,7 +15,7 @@ internal static class ProgressionFixer
     /// <summary>
     /// Up to <paramref name="max"/> fixes, best first; none when every chord is in the key.
     /// Fix n swaps each stray chord for its n-th best diatonic stand-in: most shared tones, then
-    /// the nearest root, then the same chord size (triad, seventh, ninth).
+    /// the same chord size (triad, seventh, ninth), then the nearest root.
     /// </summary>
     public static List<ProgressionSuggestion> Suggest(MusicalKey key, List<Chord> chords, int max)
     {
@@ -65,8 +65,8 @@ internal static class ProgressionFixer
                 SizeDifference: Math.Abs(c.Intervals.Length - chord.Intervals.Length)))
             .Where(c => c.Shared > 0 || c.RootDistance <= 2)
             .OrderByDescending(c => c.Shared)
-            .ThenBy(c => c.RootDistance)
             .ThenBy(c => c.SizeDifference)
+            .ThenBy(c => c.RootDistance)
             .Select(c => c.Chord);
         // One stand-in per root keeps the fixes apart: C and Cmaj7 count as the same move.
         return [.. candidates.DistinctBy(c => c.Root)];

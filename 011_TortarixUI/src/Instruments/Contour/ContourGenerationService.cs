@@ -15,6 +15,7 @@ using Tortarix.Theory.Scales;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Harmony.Style;
 using Tortarix.UI.Instruments.Shared;
+using Tortarix.UI.Instruments.Shared.ComposeTools;
 
 namespace Tortarix.UI.Instruments.Contour;
 
@@ -255,7 +256,9 @@ internal sealed class ContourGenerationService
         if (hasLocked)
             pipeline = pipeline.WithLockedNotes(lockedNotes);
 
-        var chords = _compositionService.ChordProgression;
+        // The contour spans the editor's pattern, so it follows the section's chords in section
+        // ticks, not the song's.
+        var chords = ChordProgressionResolver.SectionChords(_compositionService);
         if (chords is { Count: > 0 })
             pipeline = pipeline.WithChords(chords);
 

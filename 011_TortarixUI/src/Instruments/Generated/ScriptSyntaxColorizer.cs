@@ -15,14 +15,15 @@ internal sealed class ScriptSyntaxColorizer : DocumentColorizingTransformer
 {
     private static HashSet<string> BuildKeywords()
     {
-        // Keywords come first, and command words are added to this same set.
+        // Keywords come first, and handler words are added to this same set.
         HashSet<string> keywords = ScriptVocabulary.All
             .Where(s => s.Kind == ScriptSymbolKind.Keyword)
             .Select(s => s.Name)
             .ToHashSet();
 
-        // Every word of a command's name counts as a keyword.
-        foreach (ScriptSymbol symbol in ScriptVocabulary.All.Where(s => s.Kind == ScriptSymbolKind.Command))
+        // Every word of a handler's name ("on source_note") counts as a keyword; the vocabulary
+        // lists no symbol of kind Command.
+        foreach (ScriptSymbol symbol in ScriptVocabulary.All.Where(s => s.Kind == ScriptSymbolKind.Handler))
             foreach (string part in symbol.Name.Split(' '))
                 keywords.Add(part);
         return keywords;

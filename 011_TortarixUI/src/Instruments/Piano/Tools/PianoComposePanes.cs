@@ -250,7 +250,9 @@ internal sealed class PianoComposePanes : IComposePanes
                 _toolbar.ShowError("No pattern loaded.");
                 return;
             }
-            var chords = _compositionService.ChordProgression;
+            // The pattern starts at the section's start, so the line follows the section's
+            // chords in section ticks, not the song's.
+            var chords = ChordProgressionResolver.SectionChords(_compositionService);
             // A null or empty progression is reported instead of being passed to the generator,
             // because bass lines are derived chord by chord.
             if (chords is null || chords.Count == 0)

@@ -1,7 +1,9 @@
 using Tortarix.Catalog.Patterns;
+using Tortarix.Sequencer.Model;
 using Tortarix.Sequencer;
 using Tortarix.Theory.Harmonies;
 using Tortarix.Theory.Scales;
+using Tortarix.UI.Core.Services;
 
 namespace Tortarix.UI.Instruments.Shared.ComposeTools;
 
@@ -50,5 +52,20 @@ internal static class ChordProgressionResolver
         var recommended = all.Where(p => p.Genres.Any(g => g.Equals(genreName, StringComparison.OrdinalIgnoreCase))).OrderBy(p => p.Name).ToList();
         var others = all.Where(p => !recommended.Contains(p)).OrderBy(p => p.Name).ToList();
         return (recommended, others);
+    }
+
+    /// <summary>
+    /// The song's chords overlapping the open section, in section ticks: what an editor's
+    /// generators follow, since its pattern starts at the section's start. A chord begun before
+    /// the section comes with a negative start.
+    /// </summary>
+    public static IReadOnlyList<HarmonicSlot> SectionChords(CompositionService composition)
+    {
+        if (composition.CurrentSection is not { } section) return composition.ChordProgression;
+        long start = composition.SectionStartTick(section);
+        long end = start + section.LengthTicks;
+        return [.. composition.ChordProgression
+            .Where(s => s.StartTick < end && s.EndTick > start)
+            .Select(s => s with { StartTick = s.StartTick - start })];
     }
 }

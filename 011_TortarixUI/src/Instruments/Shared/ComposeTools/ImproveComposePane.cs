@@ -94,14 +94,5 @@ internal sealed class ImproveComposePane : IComposeTool
             : $"{grade.Notes.Count} notes, {unexplained} unexplained — score {average:P0}.";
     }
 
-    /// <summary>The song's chords overlapping the open section, in section ticks.</summary>
-    private IReadOnlyList<HarmonicSlot> SectionChords()
-    {
-        if (_composition.CurrentSection is not { } section) return _composition.ChordProgression;
-        long start = _composition.SectionStartTick(section);
-        long end = start + section.LengthTicks;
-        return [.. _composition.ChordProgression
-            .Where(s => s.StartTick < end && s.EndTick > start)
-            .Select(s => s with { StartTick = s.StartTick - start })];
-    }
+    private IReadOnlyList<HarmonicSlot> SectionChords() => ChordProgressionResolver.SectionChords(_composition);
 }
