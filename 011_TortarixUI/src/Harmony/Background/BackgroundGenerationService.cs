@@ -29,7 +29,6 @@ internal sealed class BackgroundGenerationService
     /// <summary>The other tracks of the open section, with their notes there, as direction/movement choices.</summary>
     public IReadOnlyList<TrackLayerCandidate> CollectCandidates()
     {
-        var section = _composition.CurrentSection;
         return [.. _composition.Tracks
             .Where(t => !ReferenceEquals(t, _composition.CurrentTrack))
             .Select(t => new TrackLayerCandidate(t.Id, t.Name, t.Type, NotesOf(t)))];
