@@ -32,7 +32,7 @@ public class ChordStripTests
         var fixes = strip.GetFixSuggestions();
         Assert.InRange(fixes.Count, 2, 5);
         Assert.Equal(Chord.Minor(PitchClass.E), fixes[0].Chords[5]);
-        Assert.All(fixes, f => Assert.Equal(1, f.Chords.Where((c, i) => c != studio.Project.Chords.Slots[i].Chord).Count()));
+        Assert.All(fixes, f => Assert.Single(f.Chords.Where((c, i) => c != studio.Project.Chords.Slots[i].Chord)));
         strip.ApplyFix(fixes[0]);
         Assert.Equal(new HarmonicSlot(Chord.Minor(PitchClass.E), 4 * Bar + 480, 480), studio.Project.Chords.Slots[5]);
         Assert.Empty(strip.GetFixSuggestions());
