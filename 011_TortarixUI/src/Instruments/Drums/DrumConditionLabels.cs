@@ -16,7 +16,7 @@ internal static class DrumConditionLabels
         DrumStepConditionKind.Always,
         DrumStepConditionKind.FirstPass,
         DrumStepConditionKind.LastBar,
-        DrumStepConditionKind.SomePasses
+        DrumStepConditionKind.EveryNth
     ];
 
     /// <summary>
@@ -26,7 +26,7 @@ internal static class DrumConditionLabels
     {
         DrumStepConditionKind.FirstPass => "First pass only",
         DrumStepConditionKind.LastBar => "Last bar only",
-        DrumStepConditionKind.SomePasses => "Every few passes",
+        DrumStepConditionKind.EveryNth => "Every few passes",
         _ => "Every pass"
     };
 
@@ -46,7 +46,7 @@ internal static class DrumConditionLabels
         {
             DrumStepConditionKind.FirstPass => "1st",
             DrumStepConditionKind.LastBar => "lst",
-            DrumStepConditionKind.SomePasses => $"{Math.Max(1, (int)condition.Nth)}:{Math.Max(1, (int)condition.Of)}",
+            DrumStepConditionKind.EveryNth => $"{Math.Max(1, (int)condition.Nth)}:{Math.Max(1, (int)condition.Of)}",
             _ => ""
         };
         // The "!" prefix appears only when a rule exists, so an inverted Always shows no "!".

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Tortarix.Core;
-using Tortarix.Catalog.Drums;
 using Tortarix.Sequencer.Model;
 
 namespace Tortarix.UI.Instruments.Drums;

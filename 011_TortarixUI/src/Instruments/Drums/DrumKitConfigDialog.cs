@@ -15,6 +15,7 @@ using Tortarix.UI.Core.Theme;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Track = Tortarix.Sequencer.Model.Track;
 
 internal sealed class DrumKitConfigDialog : Window
 {
@@ -193,10 +194,10 @@ internal sealed class DrumKitConfigDialog : Window
         // Plays at 75% velocity for 480 ticks.
         _midiOutput.NoteOn(
             trackId: _track.NativeTrackId,
-            presetId: presetId,
-            note: midiNote,
+            instrumentId: presetId,
+            midiNote: midiNote,
             velocity: 0.75f,
-            articulation: Articulation.Default,
+            articulation: Articulation.Sustain,
             durationTicks: 480);
     }
 
@@ -459,7 +460,7 @@ internal sealed class DrumKitConfigDialog : Window
             DrumVoiceRole.Crash => "💥 Crash",
             DrumVoiceRole.Ride => "⚪ Ride",
             DrumVoiceRole.Clap => "👏 Clap",
-            DrumVoiceRole.RimShot => "♩ Rimshot",
+            DrumVoiceRole.Rimshot => "♩ Rimshot",
             DrumVoiceRole.Cowbell => "♩ Cowbell",
             DrumVoiceRole.Percussion => "♩ Percussion",
             _ => $"♩ {role}",

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -223,7 +224,7 @@ internal sealed class DrumPatternPicker : DockPanel, IPatternEditor, IMelodyRece
     /// Groups patterns into recommended (matching genre) and the rest, each sorted by name
     /// Returns lists in display order.
     /// </summary>
-    internal static (List<DrumPatternDefinition> Recommended, List<DrumPatternDefinition> Rest)
+    internal static (List<DrumPatternDefinition> Recommended, List<DrumPatternDefinition> Others)
         GroupByGenre(IReadOnlyList<DrumPatternDefinition> allPatterns, string? genreName)
     {
         if (string.IsNullOrEmpty(genreName))
@@ -517,6 +518,6 @@ internal sealed class DrumPatternPicker : DockPanel, IPatternEditor, IMelodyRece
 
         int midiNote = pattern.Voices[voiceIndex].MidiNote;
         // Each preview hit is sent with a fixed length of 480 ticks.
-        _midiOutput.NoteOn(track.NativeTrackId, instrumentId, midiNote, velocity, Articulation.None, 480L);
+        _midiOutput.NoteOn(track.NativeTrackId, instrumentId, midiNote, velocity, Articulation.Sustain, 480L);
     }
 }

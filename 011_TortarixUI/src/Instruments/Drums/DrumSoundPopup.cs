@@ -54,7 +54,7 @@ internal sealed class DrumSoundPopup
         }
 
         // No default value here: "Its own drum" already acts as the reset.
-        _popup = new ParamPopup(panel, placementTarget, hasDefault: false);
+        _popup = new ParamPopup(panel, placementTarget, kiwiChrome: false);
         Refresh();
     }
 

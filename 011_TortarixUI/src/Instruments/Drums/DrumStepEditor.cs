@@ -736,7 +736,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
             {
                 _transport.Stop();
             }
-            else if (VM.ActiveTab != DrumEditTab.Pattern && VM.ActivePattern is { } pat)
+            else if (VM.ActiveTab != DrumStepEditorViewModel.Tab.Groove && VM.ActivePattern is { } pat)
             {
                 // Preview the active pattern as an override over the editable pattern's grid.
                 var editable = VM.Pattern!;

@@ -1200,6 +1200,9 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
         }
 
         ActiveAccentIndex = index;
+        // From one accent to another the tab stays, but the layer shown changes: announce it.
+        if (ActiveTab == DrumStepEditorViewModel.Tab.Accent)
+            OnPropertyChanged(nameof(ActiveTab));
         ActiveTab = DrumStepEditorViewModel.Tab.Accent;
     }
 
