@@ -6,12 +6,13 @@ namespace Tortarix.UI.Instruments.Drums.Kiwipulse;
 
 /// <summary>
 /// Keeps a Kiwipulse drum track's voices in step with its session's kit: one lane per kit drum,
-/// on the drum's note, so the patterns play the kit's pads. A kit is taken over once per kit
+/// on the drum's note, so the patterns play the kit's pads. A kit is read once per session and kit
 /// generation.
 /// </summary>
 public sealed class KiwipulseKitSync
 {
-    private readonly Dictionary<string, uint> _generations = [];
+    /// <summary>The session and kit generation last taken over, per track id.</summary>
+    private readonly Dictionary<string, (IKiwipulseSession Session, uint Generation)> _taken = [];
 
     /// <summary>
     /// Takes the session's kit into the track's drum config and rebuilds every drum pattern of the
@@ -21,8 +22,8 @@ public sealed class KiwipulseKitSync
     {
         if (!session.HasKit) return false;
         uint generation = session.KitGeneration;
-        if (_generations.TryGetValue(track.Id, out var seen) && seen == generation) return false;
-        _generations[track.Id] = generation;
+        if (_taken.TryGetValue(track.Id, out var taken) && taken == (session, generation)) return false;
+        _taken[track.Id] = (session, generation);
 
         var voices = session.Drums.Select(d => new DrumVoice(RoleOf(d), d.MidiNote, d.Name)).ToList();
         var config = track.GetConfig<DrumTrackConfig>() ?? new DrumTrackConfig();
