@@ -687,7 +687,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
 
     // ---- View model ----
 
-    protected override void OnViewModelChanged(string propertyName)
+    protected override void OnViewModelChanged(string? propertyName)
     {
         if (propertyName is nameof(DrumStepEditorViewModel.Pattern)
             or nameof(DrumStepEditorViewModel.ActiveTab)
