@@ -15,7 +15,13 @@ public enum MacroKind
     Toggle,
 
     /// <summary>A small fixed set of named approaches to choose between.</summary>
-    Selector
+    Selector,
+
+    /// <summary>A rhythmic volume gate; the effect popup offers to automate it.</summary>
+    TranceGate,
+
+    /// <summary>A periodic filter or pitch wobble; the effect popup offers to automate it.</summary>
+    Wobble
 }
 
 /// <summary>

@@ -118,9 +118,9 @@ internal sealed class AutoPanVisualizer : EffectHeroControl
             KiwiStyle.UITypeface);
         dc.DrawText(readout, new Point(PlotRight - readout.Width, (TopArea - readout.Height) / 2));
 
-        FormattedText left = KiwiStyle.FormatText("Left", 11, sub);
+        FormattedText left = KiwiStyle.FormatText("Left", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(left, new Point(PlotLeft, PlotTop - 1));
-        FormattedText right = KiwiStyle.FormatText("Right", 11, sub);
+        FormattedText right = KiwiStyle.FormatText("Right", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(right, new Point(PlotLeft, PlotBottom - right.Height + 1));
     }
 
@@ -257,9 +257,9 @@ internal sealed class BitcrusherVisualizer : EffectHeroControl
             13, KiwiStyle.MakeBrush(KiwiPalette.Active.TextPrimary), KiwiStyle.UITypeface);
         dc.DrawText(readout, new Point(PlotRight - readout.Width, (TopArea - readout.Height) / 2));
 
-        FormattedText left = KiwiStyle.FormatText("Clean", 11, sub);
+        FormattedText left = KiwiStyle.FormatText("Clean", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(left, new Point(PlotLeft, PlotBottom + 4));
-        FormattedText right = KiwiStyle.FormatText("Crushed", 11, sub);
+        FormattedText right = KiwiStyle.FormatText("Crushed", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(right, new Point(PlotRight - right.Width, PlotBottom + 4));
     }
 
@@ -390,9 +390,9 @@ internal sealed class ChorusVisualizer : EffectHeroControl
             13, KiwiStyle.MakeBrush(KiwiPalette.Active.TextPrimary), KiwiStyle.UITypeface);
         dc.DrawText(readout, new Point(PlotRight - readout.Width, (TopArea - readout.Height) / 2));
 
-        FormattedText left = KiwiStyle.FormatText("Subtle", 11, sub);
+        FormattedText left = KiwiStyle.FormatText("Subtle", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(left, new Point(PlotLeft, PlotBottom + 4));
-        FormattedText right = KiwiStyle.FormatText("Lush", 11, sub);
+        FormattedText right = KiwiStyle.FormatText("Lush", 11, sub, KiwiStyle.NormalTypeface);
         dc.DrawText(right, new Point(PlotRight - right.Width, PlotBottom + 4));
     }
 

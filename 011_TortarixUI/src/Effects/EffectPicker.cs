@@ -32,13 +32,13 @@ internal sealed class EffectPicker
             RowSpacing = 12,
         };
 
-        // Filter | Pitch / EQ | Distortion
-        AddCategoryCard(grid, EffectCategory.Filters, row: 0, column: 0, vms, onToggle);
+        // Shape | Color / Space | Character
+        AddCategoryCard(grid, EffectCategory.Shape, row: 0, column: 0, vms, onToggle);
         // Each category has a fixed cell in the two-by-two grid; a category with no matching view
         // models leaves its cell empty, so the other cards don't shift.
-        AddCategoryCard(grid, EffectCategory.Pitch, row: 0, column: 1, vms, onToggle);
-        AddCategoryCard(grid, EffectCategory.Eq, row: 1, column: 0, vms, onToggle);
-        AddCategoryCard(grid, EffectCategory.Distortion, row: 1, column: 1, vms, onToggle);
+        AddCategoryCard(grid, EffectCategory.Color, row: 0, column: 1, vms, onToggle);
+        AddCategoryCard(grid, EffectCategory.Space, row: 1, column: 0, vms, onToggle);
+        AddCategoryCard(grid, EffectCategory.Character, row: 1, column: 1, vms, onToggle);
 
         var frame = new Border { Child = grid, Padding = new Thickness(16) };
         // Persistent, so toggling several effects in a row doesn't dismiss the catalog.

@@ -40,7 +40,7 @@ internal sealed class EffectPopup
         // "whole mix", whatever the level says.
         var headerText = isMaster
             ? "Applied to the whole mix"
-            : vm.Level == EffectLevel.Master
+            : vm.Level == EffectLevel.Instrument
                 ? "Applied to all sections"
                 : $"Applied to {sectionName} only";
         var header = new TextBlock

@@ -123,10 +123,16 @@ internal sealed class EffectStrip : UserControl
         _cardPanel.PointerReleased += OnCardPanelPointerReleased;
 
         // Track changed — reload effects
-        bus.Subscribe<Projects.TrackChangedMessage>(msg => LoadFromModel(msg.Track, msg.Section));
+        bus.Subscribe<Projects.TrackChangedMessage>(msg =>
+        {
+            if (msg.Section is not null) LoadFromModel(msg.Track, msg.Section);
+        });
 
         // Section changed — composition context switched, reload for new section
-        bus.Subscribe<Projects.SectionChangedMessage>(msg => LoadFromModel(msg.Track, msg.Section));
+        bus.Subscribe<Projects.SectionChangedMessage>(msg =>
+        {
+            if (msg.Track is not null) LoadFromModel(msg.Track, msg.Section);
+        });
 
         // Project loaded — reload for the current track and section
         bus.Subscribe<Projects.ProjectLoadedMessage>(_ => LoadCurrent());
@@ -446,9 +452,9 @@ internal sealed class EffectStrip : UserControl
             heroOwnedMacros = hero.OwnedMacros;
         }
 
-        _popup = new EffectPopup(vm, () => OnCardChanged(slot), card, sectionName, _bus, ownsMacro0: false,
-            extraContent: heroExtras, extraAction: BuildAuditionButton(), heroControl: heroOwnedControl,
-            heroOwnedMacros: heroOwnedMacros);
+        _popup = new EffectPopup(vm, () => OnCardChanged(slot), card, sectionName, _bus,
+            extraRow: heroExtras, headerExtra: BuildAuditionButton(), hero: heroOwnedControl,
+            hiddenMacros: heroOwnedMacros);
         _popup.Closed += (_, _) =>
         {
             // Closing rebuilds the panel because edits in the popup, such as disabling the effect,

@@ -100,7 +100,7 @@ internal sealed class EqualizerVisualizer : EffectHeroControl
         {
             ctx.BeginFigure(points[0], isFilled: false);
             for (int i = 1; i < points.Length; i++) ctx.LineTo(points[i]);
-            ctx.EndFigure(isFilled: false);
+            ctx.EndFigure(isClosed: false);
         }
         dc.DrawGeometry(null, new Pen(accentBrush, 2), lineGeom);
 

@@ -98,7 +98,7 @@ internal sealed class FilterVisualizer : EffectHeroControl
             ctx.BeginFigure(new Point(PlotLeft, PlotBottom), isFilled: true);
             foreach (var p in points) ctx.LineTo(p);
             ctx.LineTo(new Point(PlotRight, PlotBottom));
-            ctx.EndFigure(isFilled: true);
+            ctx.EndFigure(isClosed: true);
         }
         dc.DrawGeometry(fillBrush, null, fillGeom);
 
@@ -108,7 +108,7 @@ internal sealed class FilterVisualizer : EffectHeroControl
         {
             ctx.BeginFigure(points[0], isFilled: false);
             for (int i = 1; i < points.Length; i++) ctx.LineTo(points[i]);
-            ctx.EndFigure(isFilled: false);
+            ctx.EndFigure(isClosed: false);
         }
         dc.DrawGeometry(null, new Pen(accentBrush, 2), lineGeom);
 

@@ -93,7 +93,7 @@ internal sealed class GateVisualizer : EffectHeroControl
                 ctx.LineTo(new Point(x0 + slot, coolTopY));
                 ctx.LineTo(new Point(x0 + slot, topY));
             }
-            ctx.EndFigure(isFilled: false);
+            ctx.EndFigure(isClosed: false);
         }
         dc.DrawGeometry(null, new Pen(accentBrush, 2), waveGeom);
 

@@ -22,7 +22,8 @@ internal sealed class ParamPopup
     /// Builds a styled border container for the popup content.
     /// The 'Content' control should be sized to fit (e.g. a KiwiSlider of height 24).
     /// </summary>
-    public ParamPopup(Control content, Control placementTarget, bool kiwiChrome = false)
+    /// <remarks>A persistent popup stays open on clicks elsewhere; Escape or Close still closes it.</remarks>
+    public ParamPopup(Control content, Control placementTarget, bool kiwiChrome = false, bool persistent = false)
     {
         _placementTarget = placementTarget;
         var inset = new Border
@@ -60,7 +61,7 @@ internal sealed class ParamPopup
             Child              = chrome,
             PlacementTarget    = placementTarget,
             Placement          = PlacementMode.Top,
-            IsLightDismissEnabled = true,
+            IsLightDismissEnabled = !persistent,
         };
 
         // Attaching the popup as a logical child of the window, or of the target itself when it

@@ -54,7 +54,7 @@ internal sealed record ArrangeOptions
     public int? MelodyMotifNotes { get; init; }
 
     /// <summary>Which bass instrument plays (sub, bass line, or bass groove).</summary>
-    public MelodicGrooveVoice BassVoice { get; init; } = MelodicGrooveVoice.SubBass;
+    public MelodicGrooveVoice BassVoice { get; init; } = MelodicGrooveVoice.Bass;
 
     /// <summary>Bass onset rate — the <see cref="Levels.Bass"/> anchor
     /// (<c>0.0</c>–<c>1.0</c>, default <c>1.0</c>).</summary>

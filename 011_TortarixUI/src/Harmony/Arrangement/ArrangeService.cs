@@ -72,7 +72,7 @@ internal sealed class ArrangeService
 
    public IReadOnlyList<Track> DrumTracks()
    {
-      return _composition.Tracks.Where(t => t.Type == TrackType.Drum).ToList();
+      return _composition.Tracks.Where(t => t.Type == TrackType.Drums).ToList();
    }
 
    public IReadOnlyList<Track> TracksFor(ArrangeLayer layer)
@@ -104,7 +104,7 @@ internal sealed class ArrangeService
          ArrangeLayer.Melody => this.ResolveMelodyTrack(melodic)?.Id,
          ArrangeLayer.Bass => melodic.FirstOrDefault(t => this.FamilyOf(t) == GeneralMidiFamily.Bass)?.Id,
          ArrangeLayer.Groove => this.DrumTracks().FirstOrDefault()?.Id,
-         ArrangeLayer.Background => melodic.FirstOrDefault(t => this.FamilyOf(t) == GeneralMidiFamily.Pad)?.Id,
+         ArrangeLayer.Background => melodic.FirstOrDefault(t => this.FamilyOf(t) == GeneralMidiFamily.SynthPad)?.Id,
          _ => null,
       };
    }
@@ -116,7 +116,7 @@ internal sealed class ArrangeService
    public Track CreateTrack(ArrangeLayer layer)
    {
       GeneralMidiFamily family = FamilyForLayer(layer);
-      TrackType type = layer == ArrangeLayer.Groove ? TrackType.Drum : TrackType.Melodic;
+      TrackType type = layer == ArrangeLayer.Groove ? TrackType.Drums : TrackType.Melodic;
       Track track = _projectService.AddTrack(NameForLayer(layer), type);
 
       // Instrument search goes from plugins of the Tortarix vendor, to any plugin, to any
@@ -584,7 +584,7 @@ internal sealed class ArrangeService
 
    private static bool IsBassOrPad(GeneralMidiFamily family)
    {
-      return family == GeneralMidiFamily.Bass || family == GeneralMidiFamily.Pad;
+      return family == GeneralMidiFamily.Bass || family == GeneralMidiFamily.SynthPad;
    }
 
    private static GeneralMidiFamily FamilyForLayer(ArrangeLayer layer)
@@ -593,8 +593,8 @@ internal sealed class ArrangeService
       {
          ArrangeLayer.Bass => GeneralMidiFamily.Bass,
          ArrangeLayer.Groove => GeneralMidiFamily.Drums,
-         ArrangeLayer.Background => GeneralMidiFamily.Pad,
-         _ => GeneralMidiFamily.Lead,
+         ArrangeLayer.Background => GeneralMidiFamily.SynthPad,
+         _ => GeneralMidiFamily.SynthLead,
       };
    }
 
@@ -612,7 +612,7 @@ internal sealed class ArrangeService
    private Tortarix.Core.Instruments.InstrumentInfo? FindKiwiSynthPreset(GeneralMidiFamily family)
    {
       return _instrumentLibrary.GetAll().FirstOrDefault(i =>
-         i.FormatType == InstrumentFormatType.Plugin &&
+         i.FormatType == InstrumentFormatType.Synth &&
          i.Vendor == "Tortarix" &&
          i.MidiFamily == family);
    }
@@ -620,7 +620,7 @@ internal sealed class ArrangeService
    private Tortarix.Core.Instruments.InstrumentInfo? FindAnySynth(GeneralMidiFamily family)
    {
       return _instrumentLibrary.GetAll().FirstOrDefault(i =>
-         i.FormatType == InstrumentFormatType.Plugin &&
+         i.FormatType is InstrumentFormatType.Vst or InstrumentFormatType.Synth &&
          i.MidiFamily == family);
    }
 
@@ -632,7 +632,7 @@ internal sealed class ArrangeService
    private Pattern? ResolvePattern(string trackId, long sectionStart)
    {
       Track? track = _projectService.Project.Tracks.FirstOrDefault(t => t.Id == trackId);
-      Placement? placement = track?.GetPlacementAt(sectionStart);
+      PatternPlacement? placement = track?.GetPlacementAt(sectionStart);
       return placement?.Pattern as Pattern;
    }
 

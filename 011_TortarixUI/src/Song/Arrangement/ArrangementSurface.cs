@@ -617,7 +617,7 @@ internal sealed class ArrangementSurface : Control
     double cursorX = TickToX(displayTick, colX);
     if (cursorX < 0) return;
 
-    KiwiStyle.DrawPlaybackCursor(ctx, cursorX, Bounds.Height, forceHead: true, ArrangementCursorPen, ArrangementCursorPen.Brush);
+    KiwiStyle.DrawPlaybackCursor(ctx, cursorX, Bounds.Height, triangleAtTop: true, ArrangementCursorPen, ArrangementCursorPen.Brush);
   }
 
   private void DrawRowHeaders(DrawingContext ctx)

@@ -362,7 +362,7 @@ internal sealed class FreeFormArrangementSurface : Control
         long displayTick = absoluteTick >= 0 ? absoluteTick : _compositionService.ArrangementCursorTick;
         double x = TickToX(displayTick);
         if (x < HeaderColWidth) { return; }
-        Tortarix.UI.Core.Theme.KiwiStyle.DrawPlaybackCursor(ctx, x, Bounds.Height, drawHandle: true, CursorPen, CursorPen.Brush);
+        Tortarix.UI.Core.Theme.KiwiStyle.DrawPlaybackCursor(ctx, x, Bounds.Height, triangleAtTop: true, CursorPen, CursorPen.Brush);
     }
 
     private void DrawDragGhost(DrawingContext ctx)
@@ -732,7 +732,7 @@ internal sealed class FreeFormArrangementSurface : Control
         long defaultBars = (int)Math.Min(TrailingBars, gapToNext / SequencerClock.TicksPerBar);
         long lengthTicks = defaultBars * SequencerClock.TicksPerBar;
 
-        Pattern pattern = TrackPatternFactory.CreateFresh(track, track.Name, lengthTicks);
+        ITrackPattern pattern = TrackPatternFactory.CreateFresh(track, track.Name, lengthTicks);
         var placement = new PatternPlacement(pattern, startTick);
         track.AddPlacement(placement);
         _selectedPlacement = placement;

@@ -41,12 +41,12 @@ static class PatternAnalyzer
     /// </summary>
     internal static string TypeIcon(TrackType type) => type switch {
         TrackType.Guitar => "\ud83c\udfb8",
-        TrackType.Drum => "\ud83e\udd41",
-        TrackType.Sax => "\ud83c\udfb7",
-        TrackType.Strings => "\ud83c\udfbb",
-        TrackType.Audio => "\ud83d\udd0a",
-        TrackType.Vocal => "\ud83c\udfa4",
-        TrackType.Synth => "\u2728",
+        TrackType.Drums => "\ud83e\udd41",
+        TrackType.Wind => "\ud83c\udfb7",
+        TrackType.BowedStrings => "\ud83c\udfbb",
+        TrackType.AudioClip => "\ud83d\udd0a",
+        TrackType.Voice => "\ud83c\udfa4",
+        TrackType.Generated => "\u2728",
         _ => "\ud83c\udfb9",
     };
 }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -5,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core.Theme;
+using Track = Tortarix.Sequencer.Model.Track;
 
 namespace Tortarix.UI.Song.Arrangement;
 

@@ -8,48 +8,35 @@ using Tortarix.Core;
 using Tortarix.Core.Effects;
 using Tortarix.Projects;
 using Tortarix.Sequencer.Model;
-using Tortarix.UI.Controls.DAW;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Studio.Projects;
 
 namespace Tortarix.UI.Song.Mix;
 
-internal sealed class MasterMixerViewModel : ViewModelBase, IMessageReceiver
+/// <summary>
+/// What the master mixer tab and the track mixer overlay share: the track list, the selection,
+/// volume, mute and solo, and the master effects.
+/// </summary>
+internal abstract class MixerViewModelBase : ViewModelBase, IMessageReceiver
 {
-    private readonly CompositionService _compositionService;
-    private readonly AudioEffectService _effectService;
-    private readonly ProjectService _projectService;
-    private readonly Tortarix.Audio.Mix.MixHarmonizeService _harmonizeService;
+    protected readonly CompositionService _compositionService;
+    protected readonly AudioEffectService _effectService;
+    protected readonly ProjectService _projectService;
     private Track? _selectedTrack;
-    private List<Track> _tracks;
-    private bool _advanced = true;
-    private bool _harmonizing;
-    private string _harmonizeStatus = "";
-    private bool _active;
-    private IDisposable? _meterSub;
+    protected List<Track> _tracks;
 
-    public MasterMixerViewModel(
-        ProjectService projectService,
-        CompositionService compositionService,
-        AudioEffectService effectService,
-        MixMeteringService metering,
-        Tortarix.Audio.Mix.MixHarmonizeService harmonizeService)
+    protected MixerViewModelBase(ProjectService projectService, CompositionService compositionService, AudioEffectService effectService)
     {
         _projectService = projectService;
         _compositionService = compositionService;
         _effectService = effectService;
-        Metering = metering;
-        _harmonizeService = harmonizeService;
 
         // This is a snapshot of the project's track list. It is replaced in RefreshTracks when the
         // project loads or the track list changes.
         _tracks = new List<Track>(projectService.Project.Tracks);
         _selectedTrack = compositionService.CurrentTrack;
     }
-
-    /// <summary>Live per-track levels and spectrum.</summary>
-    public MixMeteringService Metering { get; }
 
     public MasterEffectStore MasterEffects => _projectService.Project.MasterEffects;
     public AudioEffectService EffectService => _effectService;
@@ -62,18 +49,79 @@ internal sealed class MasterMixerViewModel : ViewModelBase, IMessageReceiver
         private set => Set(ref _selectedTrack, value);
     }
 
-    public bool Advanced
-    {
-        get => _advanced;
-        set => Set(ref _advanced, value);
-    }
-
-    public void Receive(IMessageBus bus)
+    public virtual void Receive(IMessageBus bus)
     {
         bus.Subscribe<ProjectLoadedMessage>(_ => RefreshTracks());
         bus.Subscribe<TrackListChangedMessage>(_ => RefreshTracks());
         bus.Subscribe<TrackChangedMessage>(m => { SelectedTrack = m.Track; });
         bus.Subscribe<InstrumentAssignedMessage>(_ => OnPropertyChanged(nameof(Tracks)));
+    }
+
+    public void SelectTrack(Track track)
+    {
+        SelectedTrack = track;
+        _compositionService.SelectTrack(track);
+    }
+
+    public void SetVolume(Track track, float gain)
+    {
+        // Gain is clamped to 0..1 and pan to -1..1 before reaching the project, so out-of-range
+        // slider values cannot be stored.
+        _projectService.SetTrackVolume(track, Math.Clamp(gain, 0f, 1f));
+        OnPropertyChanged(nameof(Tracks));
+    }
+
+    public void ToggleMute(Track track)
+    {
+        // Mute is flipped directly on the track, whereas solo goes through the project service.
+        track.Muted = !track.Muted;
+        OnPropertyChanged(nameof(Tracks));
+    }
+
+    public void ToggleSolo(Track track)
+    {
+        _projectService.SetTrackSolo(track, !track.Solo);
+        OnPropertyChanged(nameof(Tracks));
+    }
+
+    private void RefreshTracks()
+    {
+        _tracks = new List<Track>(_projectService.Project.Tracks);
+        // Re-syncs the selection with the composition service, because the previously selected
+        // track may no longer exist.
+        SelectedTrack = _compositionService.CurrentTrack;
+        OnPropertyChanged(nameof(Tracks));
+    }
+}
+
+internal sealed class MasterMixerViewModel : MixerViewModelBase
+{
+    private readonly Tortarix.Audio.Mix.MixHarmonizeService _harmonizeService;
+    private bool _advanced = true;
+    private bool _harmonizing;
+    private string _harmonizeStatus = "";
+    private bool _active;
+    private IDisposable? _meterSub;
+
+    public MasterMixerViewModel(
+        ProjectService projectService,
+        CompositionService compositionService,
+        AudioEffectService effectService,
+        MixMeteringService metering,
+        Tortarix.Audio.Mix.MixHarmonizeService harmonizeService)
+        : base(projectService, compositionService, effectService)
+    {
+        Metering = metering;
+        _harmonizeService = harmonizeService;
+    }
+
+    /// <summary>Live per-track levels and spectrum.</summary>
+    public MixMeteringService Metering { get; }
+
+    public bool Advanced
+    {
+        get => _advanced;
+        set => Set(ref _advanced, value);
     }
 
     /// <summary>Starts metering while active and stops it when inactive.</summary>
@@ -131,36 +179,9 @@ internal sealed class MasterMixerViewModel : ViewModelBase, IMessageReceiver
         }
     }
 
-    public void SelectTrack(Track track)
-    {
-        SelectedTrack = track;
-        _compositionService.SelectTrack(track);
-    }
-
-    public void SetVolume(Track track, float gain)
-    {
-        // Gain is clamped to 0..1 and pan to -1..1 before reaching the project, so out-of-range
-        // slider values cannot be stored.
-        _projectService.SetTrackVolume(track, Math.Clamp(gain, 0f, 1f));
-        OnPropertyChanged(nameof(Tracks));
-    }
-
     public void SetPan(Track track, float pan)
     {
         _projectService.SetTrackPan(track, Math.Clamp(pan, -1f, 1f));
-        OnPropertyChanged(nameof(Tracks));
-    }
-
-    public void ToggleMute(Track track)
-    {
-        // Mute is flipped directly on the track, whereas solo goes through the project service.
-        track.Muted = !track.Muted;
-        OnPropertyChanged(nameof(Tracks));
-    }
-
-    public void ToggleSolo(Track track)
-    {
-        _projectService.SetTrackSolo(track, !track.Solo);
         OnPropertyChanged(nameof(Tracks));
     }
 
@@ -261,15 +282,6 @@ internal sealed class MasterMixerViewModel : ViewModelBase, IMessageReceiver
             dict[$"Macro{i}"] = macros[i].Default;
         }
         return dict;
-    }
-
-    private void RefreshTracks()
-    {
-        _tracks = new List<Track>(_projectService.Project.Tracks);
-        // Re-syncs the selection with the composition service, because the previously selected
-        // track may no longer exist.
-        SelectedTrack = _compositionService.CurrentTrack;
-        OnPropertyChanged(nameof(Tracks));
     }
 }
 

@@ -11,6 +11,7 @@ using Tortarix.UI.Core;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Theme;
 using Tortarix.UI.Song.Arrangement;
+using Tortarix.UI.Studio.Projects;
 
 namespace Tortarix.UI.Song.Mix {
    /// <summary>
@@ -66,9 +67,6 @@ namespace Tortarix.UI.Song.Mix {
       internal event Action<Track>? BreakLayerLinkRequested;
       internal event Action<SectionRegion, Track>? OpenEditorRequested;
       internal event Action<Track>? RemoveTrackRequested;
-
-      private static bool IsLayerableType(TrackType type) =>
-         type is TrackType.Instrument or TrackType.Pattern or TrackType.Drums;
 
       protected override void Draw(DrawingContext dc) {
          var bounds = Bounds;
@@ -237,7 +235,7 @@ namespace Tortarix.UI.Song.Mix {
                soloR.Y + (ButtonSize - sText.Height) / 2.0));
 
             // FX button
-            bool hasEffects = track.EffectStore.Chain.Effects.Any(e => e.Enabled && e.Slot.GetLevel() == EffectLevel.Track);
+            bool hasEffects = track.EffectStore.Chain.Effects.Any(e => e.Enabled && e.Slot.GetLevel() == EffectLevel.Instrument);
             IBrush fxBg = hasEffects ? _fxActiveBrush :
                (isHover && VM.HoverZone == HitZone.Effects ? _hoverBrush : _inputBrush);
             IBrush fxGlyph = hasEffects ? _glyphOnFillBrush : _subTextBrush;
@@ -512,14 +510,14 @@ namespace Tortarix.UI.Song.Mix {
                // Layering is offered only for layerable types that are not already layers.
                // Breaking the link is offered only for layers. A track therefore gets at most one
                // of the two actions.
-               System.Action? layerAction = track.Derivation is not LayerDerivation && IsLayerableType(track.Type) ?
+               System.Action? layerAction = track.Derivation is not LayerDerivation && ProjectService.IsLayerableType(track.Type) ?
                   () => AddLayerRequested?.Invoke(track) : null;
                System.Action? breakAction = track.Derivation is LayerDerivation ?
                   () => BreakLayerLinkRequested?.Invoke(track) : null;
                new RenameTrackFlyout(this, track, InvalidateVisual,
-                  onRemove: () => RemoveTrackRequested?.Invoke(track),
+                  onDelete: () => RemoveTrackRequested?.Invoke(track),
                   onAddLayer: layerAction,
-                  onBreakLink: breakAction).Show();
+                  onBreakLayerLink: breakAction).Show();
                break;
             case HitZone.InstrumentSettings:
                SelectTrack(track);
@@ -586,9 +584,9 @@ namespace Tortarix.UI.Song.Mix {
             if (!nameRow.Contains(pos)) return;
 
             new RenameTrackFlyout(this, tracks[i], InvalidateVisual,
-               onRemove: () => RemoveTrackRequested?.Invoke(tracks[i]),
+               onDelete: () => RemoveTrackRequested?.Invoke(tracks[i]),
                onAddLayer: null,
-               onBreakLink: null).Show();
+               onBreakLayerLink: null).Show();
             e.Handled = true;
             return;
          }
