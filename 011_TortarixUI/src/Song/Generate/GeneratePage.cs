@@ -288,10 +288,10 @@ internal sealed class GeneratePage : UserControl
     /// </summary>
     private sealed class PlanStrip(GeneratePageViewModel vm) : Control
     {
-        private const double BarWidth = 10, MinWidth = 56, H = 64;
+        private const double BarWidth = 10, MinColWidth = 56, H = 64;
 
         protected override Size MeasureOverride(Size availableSize) =>
-            new(vm.Plan.Sections.Sum(s => Math.Max(s.Bars * BarWidth, MinWidth)), H);
+            new(vm.Plan.Sections.Sum(s => Math.Max(s.Bars * BarWidth, MinColWidth)), H);
 
         public override void Render(DrawingContext dc)
         {
@@ -303,7 +303,7 @@ internal sealed class GeneratePage : UserControl
             for (int i = 0; i < vm.Plan.Sections.Length; i++)
             {
                 var plan = vm.Plan.Sections[i];
-                double w = Math.Max(plan.Bars * BarWidth, MinWidth), chartH = H - 18;
+                double w = Math.Max(plan.Bars * BarWidth, MinColWidth), chartH = H - 18;
                 var cell = new Rect(x + 1, 0, w - 2, H);
                 dc.DrawRectangle(KiwiStyle.MakeBrush(KiwiPalette.Active.SurfaceRaised), null, cell, 4, 4);
                 dc.FillRectangle(tension, new Rect(x + 6, chartH * (1 - plan.Tension), 8, chartH * plan.Tension));
