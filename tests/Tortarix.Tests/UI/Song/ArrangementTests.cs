@@ -1,0 +1,72 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Tortarix.Projects;
+using Tortarix.Sequencer;
+using Tortarix.Sequencer.Model;
+using Tortarix.UI.Core.Services;
+using Tortarix.UI.Song.Arrangement;
+using Xunit;
+
+namespace Tortarix.Tests.UI.Song;
+
+public class ArrangementTests
+{
+    private static ArrangementHost Host(TestStudio studio, ArrangementMode mode) => new(
+        new ArrangementGrid(studio.Projects, studio.Composition, studio.Bus),
+        new FreeFormArrangementGrid(studio.Projects, studio.Composition, studio.Bus),
+        new ArrangementModeService(mode));
+
+    [Fact]
+    public Task Grid_AddsATrack_RenamesIt_AndOpensACellsEditor() => UiSession.Run(() =>
+    {
+        using var studio = new TestStudio(("Keys", TrackType.Melodic));
+        var host = Host(studio, ArrangementMode.Sections);
+        host.AddTrackRequested += () => studio.Projects.AddTrack();
+        var opened = new List<(SectionRegion, Track)>();
+        host.OpenEditorRequested += (section, track) => opened.Add((section, track));
+        var window = SongUi.Show(host);
+        var surface = Assert.IsType<ArrangementGrid>(host.ActiveView).Surface;
+
+        // Rows start at y = 28 and are 48 high; "+ Track" sits under the last one; columns start at x = 110, 112 wide.
+        SongUi.Click(window, surface, new Point(50, 100));
+        var added = Assert.Single(studio.Project.Tracks.Skip(1));
+
+        SongUi.DoubleClick(window, surface, new Point(30, 100));
+        var name = SongUi.All<TextBox>(window).Single();
+        name.Text = "Pads";
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.Equal("Pads", added.Name);
+
+        SongUi.DoubleClick(window, surface, new Point(270, 100));
+        var verse = studio.Project.Structure.Sections[1];
+        Assert.Equal((verse, added), Assert.Single(opened));
+        Assert.Same(added, studio.Composition.CurrentTrack);
+        Assert.Same(verse, studio.Composition.CurrentSection);
+    });
+
+    [Fact]
+    public Task FreeForm_AddsAClipAfterTheSongAndMovesIt() => UiSession.Run(() =>
+    {
+        using var studio = new TestStudio(("Keys", TrackType.Melodic));
+        var host = Host(studio, ArrangementMode.FreeForm);
+        var opened = new List<PatternPlacement>();
+        host.OpenClipRequested += (_, placement) => opened.Add(placement);
+        var window = SongUi.Show(host);
+        var surface = Assert.IsType<FreeFormArrangementGrid>(host.ActiveView).Surface;
+        long bar = SequencerClock.TicksPerBar;
+        double X(double bars) => 110 + bars * 28;
+
+        // The three sections fill bars 0–12; a double click on bar 14 of the lane adds a 4-bar clip there.
+        SongUi.DoubleClick(window, surface, new Point(X(14.2), 50));
+        var clip = Assert.Single(opened);
+        Assert.Equal(14 * bar, clip.StartTick);
+        Assert.Equal(4 * bar, clip.LengthTicks);
+        Assert.Contains(clip, studio.Project.Tracks[0].Placements);
+
+        // Grabbed one bar in and dropped four bars later, it snaps to bar 18.
+        SongUi.Drag(window, SongUi.At(window, surface, new Point(X(15), 50)), SongUi.At(window, surface, new Point(X(19), 50)));
+        Assert.Equal(18 * bar, clip.StartTick);
+    });
+}
