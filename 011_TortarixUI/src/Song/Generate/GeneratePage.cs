@@ -128,7 +128,7 @@ internal sealed class GeneratePage : UserControl
         regenerate.Click += (_, _) => VM.Generate(layer);
 
         var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        head.Children.Add(new TextBlock { Text = layer.ToString(), Width = 90, FontSize = 14, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(KiwiPalette.Active.TextPrimary) });
+        head.Children.Add(new TextBlock { Text = layer.ToString(), Width = 104, FontSize = 14, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(KiwiPalette.Active.TextPrimary) });
         head.Children.Add(combo);
         head.Children.Add(regenerate);
 

@@ -143,7 +143,7 @@ internal sealed class MasterMixerView : UserControl
             Meter = new MeterView(() => track is null ? vm.Metering.Master
                 : vm.Metering.Tracks.TryGetValue(track.NativeTrackId, out var s) ? s : null);
 
-            var stack = new StackPanel { Spacing = 6, Width = 96 };
+            var stack = new StackPanel { Spacing = 6, Width = 124 };
             var name = new Button
             {
                 Content = track?.Name ?? "Master",
@@ -194,7 +194,7 @@ internal sealed class MasterMixerView : UserControl
                 };
                 _eq.Add((macro, knob));
             }
-            var eqRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center };
+            var eqRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
             foreach (var (_, knob) in _eq) eqRow.Children.Add(knob);
             _advancedRows.Children.Add(eqRow);
             stack.Children.Add(_advancedRows);
@@ -212,6 +212,7 @@ internal sealed class MasterMixerView : UserControl
             _root = new Border
             {
                 Child = stack,
+                VerticalAlignment = VerticalAlignment.Top,
                 Padding = new Thickness(8),
                 CornerRadius = new CornerRadius(8),
                 Background = KiwiStyle.MakeBrush(KiwiPalette.Active.SurfaceRaised),

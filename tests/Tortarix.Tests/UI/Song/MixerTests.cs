@@ -36,7 +36,7 @@ public class MixerTests
     });
 
     [Fact]
-    public Task MasterMixer_ShowsTheLevelsTheHostMeasures() => UiSession.Run(async () =>
+    public Task MasterMixer_ShowsTheLevelsTheHostMeasures() => UiSession.Run(() =>
     {
         using var studio = new TestStudio(("Keys", TrackType.Melodic));
         var host = studio.Audio.Host;
@@ -55,7 +55,7 @@ public class MixerTests
         var keys = studio.Project.Tracks[0];
         keys.NativeTrackId = host.CreateSynth("sine");
         host.NoteOn(keys.NativeTrackId, 69, 1f);
-        await Task.Delay(150);
+        Thread.Sleep(150); // the host renders on its own clock thread
         vm.IsActive = true;
         metering.PollOnce();
 
