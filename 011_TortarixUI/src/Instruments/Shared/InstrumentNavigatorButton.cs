@@ -109,7 +109,7 @@ internal sealed class InstrumentNavigatorButton : StackPanel
         // The routing row belongs to one track, so it is rebuilt for each.
         while (_flyoutContent.Children.Count > 1) _flyoutContent.Children.RemoveAt(1);
         if (track is not null && _routing is not null)
-            _flyoutContent.Children.Add(new EditorStripHelpers.GeneratedMidiRoutingStrip(track, _projects, _routing));
+            _flyoutContent.Children.Add(new GeneratedMidiRoutingStrip(track, _projects, _routing));
     }
 
     private void Assign(InstrumentInfo info, byte[]? recentState)

@@ -11,12 +11,11 @@ namespace Tortarix.UI.Instruments.Shared;
 
 /// <summary>
 /// The MIDI recording controls on the transport bar: REC (from the active editor's playback cursor,
-/// overdubbing or replacing), count-in, metronome and input quantise. REC follows the recording
+/// overdubbing or replacing), count-in and input quantise. REC follows the recording
 /// service's mode, so it clears when recording stops elsewhere.
 /// </summary>
 internal sealed class RecordingToolbar : StackPanel
 {
-    private const int CountInBeats = 4;
     private static readonly (string Label, long Ticks)[] QuantizeSteps =
         [("Q off", 0), ("Q 1/16", SequencerClock.SixteenthNote), ("Q 1/8", SequencerClock.EighthNote), ("Q 1/4", SequencerClock.QuarterNote)];
 
@@ -36,21 +35,17 @@ internal sealed class RecordingToolbar : StackPanel
         ToolTip.SetTip(_rec, "Record MIDI input into this track from the playback cursor");
         _rec.Toggled += on =>
         {
-            if (on) _recording.StartRecording(_mode!.SelectedIndex == 1 ? RecordingMode.Replace : RecordingMode.Overdub,
-                ActiveEditor?.GetFromTick() ?? 0);
+            if (on) _ = _recording.StartRecordingAsync(_mode!.SelectedIndex == 1 ? RecordingMode.Replace : RecordingMode.Overdub);
             else _recording.StopRecording();
         };
 
         _mode = new KiwiComboBox { Items = { "Overdub", "Replace" }, SelectedIndex = 0, FontSize = 13 };
         ToolTip.SetTip(_mode, "Overdub keeps the notes already there; Replace clears what you record over");
 
-        var countIn = new KiwiIconToggle { Icon = "1-2-3-4" };
+        var countIn = new KiwiIconToggle { Icon = "1-2-3-4", IsChecked = recording.CountIn };
         ToolTip.SetTip(countIn, "Count in one bar before recording");
-        countIn.Toggled += on => _recording.CountInBeats = on ? CountInBeats : 0;
+        countIn.Toggled += on => _recording.CountIn = on;
 
-        var metronome = new KiwiIconToggle { Icon = "♩" };
-        ToolTip.SetTip(metronome, "Metronome while recording");
-        metronome.Toggled += on => _recording.MetronomeEnabled = on;
 
         var quantize = new KiwiComboBox { FontSize = 13, SelectedIndex = -1 };
         foreach (var (label, _) in QuantizeSteps) quantize.Items.Add(label);
@@ -62,7 +57,6 @@ internal sealed class RecordingToolbar : StackPanel
         Children.Add(_rec);
         Children.Add(_mode);
         Children.Add(countIn);
-        Children.Add(metronome);
         Children.Add(quantize);
 
         bus.Subscribe<RecordingModeChangedMessage>(msg =>
