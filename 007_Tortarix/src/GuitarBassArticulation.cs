@@ -71,4 +71,6 @@ public enum GuitarBassArticulation
     Ghost,
     [System.Text.Json.Serialization.JsonStringEnumMemberName("sforzando")]
     Sforzando,
+    [System.Text.Json.Serialization.JsonStringEnumMemberName("bow")]
+    Bow,
 }

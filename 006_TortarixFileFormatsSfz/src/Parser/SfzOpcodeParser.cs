@@ -335,6 +335,10 @@ namespace Tortarix.FileFormats.Sfz.Parser
             "fil_random" => OpCodeType.FilterRandom,
             "global_tune" => OpCodeType.GlobalTune,
             "bend_smooth" => OpCodeType.BendSmooth,
+            // A group's articulation switch: the number that selects it and the articulation's
+            // name, read together by the audio part's articulation map.
+            "cc" => OpCodeType.Cc,
+            "label" => OpCodeType.Label,
             _ => null
         };
 
@@ -515,7 +519,7 @@ namespace Tortarix.FileFormats.Sfz.Parser
                 OpCodeType.FilType or OpCodeType.Fil2Type => ParseFilType(value, mapped.Value),
                 OpCodeType.Sample or OpCodeType.GlobalLabel or OpCodeType.MasterLabel or
                     OpCodeType.GroupLabel or OpCodeType.RegionLabel or OpCodeType.DefaultPath or
-                    OpCodeType.SwLabel => new StringOpCode(mapped.Value, value),
+                    OpCodeType.SwLabel or OpCodeType.Label => new StringOpCode(mapped.Value, value),
                 // Note-valued opcodes: accept numeric or note-name (e.g. C4, Bb4, C#-1)
                 OpCodeType.LoKey or OpCodeType.HiKey or OpCodeType.Key or OpCodeType.PitchKeyCenter or
                     OpCodeType.SwLoKey or OpCodeType.SwHiKey or OpCodeType.SwLast or OpCodeType.SwDefault or

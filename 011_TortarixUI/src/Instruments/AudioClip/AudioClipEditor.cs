@@ -25,6 +25,8 @@ using Tortarix.UI.Studio.Projects;
 
 namespace Tortarix.UI.Instruments.AudioClip;
 
+using AudioClip = Tortarix.Sequencer.Model.AudioClip;
+
 internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardReceiver {
 
   private readonly Button _addClipButton;
@@ -112,7 +114,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
   internal async Task AddClipAtAsync(long startTick) {
     // Clips can only be added once an audio-clip track, section and pattern have been received.
     if (_pattern is null || _track is null || _sectionId is null) return;
-    var topLevel = GetTopLevel(this);
+    var topLevel = TopLevel.GetTopLevel(this);
     if (topLevel is null) return;
 
     var storageProvider = topLevel.StorageProvider;
@@ -128,8 +130,12 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
 
     // A cancelled picker returns an empty list and adds nothing.
     if (result.Count == 0) return;
-    var path = result[0].Path.LocalPath;
+    AddClip(result[0].Path.LocalPath, startTick);
+  }
 
+  /// <summary>Adds the audio file as a clip at <paramref name="startTick"/>, as long as the file says it lasts.</summary>
+  internal void AddClip(string path, long startTick) {
+    if (_pattern is null) return;
     var durationTicks = ReadFileDurationTicks(path, _projectService.Project.Bpm);
 
     var clip = new AudioClip(path, startTick) {
@@ -146,23 +152,36 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
     _timeline.InvalidateVisual();
   }
 
-  /// <summary>Fast WAV duration via RIFF header — no decode, no file handle held.</summary>
+  /// <summary>Fast duration from the file's header — no decode, no file handle held.</summary>
   private static long ReadFileDurationTicks(string filePath, double bpm) {
     try {
-      var seconds = ReadWavDurationSeconds(filePath);
+      var seconds = ReadDurationSeconds(filePath);
       if (seconds > 0) {
         // seconds → ticks: 1 second = (bpm/60)×480 ticks
         return (long)(seconds * (bpm / 60.0) * SequencerClock.QuarterNote);
       }
     } catch { }
-    // Any failure or non-positive duration, including a file that is not WAV, gives a fixed
+    // Any failure or non-positive duration, including a format not read below, gives a fixed
     // four-bar clip length.
     return SequencerClock.TicksPerBar * 4L; // fallback
   }
 
-  private static double ReadWavDurationSeconds(string filePath) {
+  /// <summary>The offered formats, told apart by their first four bytes.</summary>
+  private static double ReadDurationSeconds(string filePath) {
     using var fs = File.OpenRead(filePath);
     using var br = new System.IO.BinaryReader(fs);
+    var magic = System.Text.Encoding.ASCII.GetString(br.ReadBytes(4));
+    fs.Position = 0;
+    return magic switch {
+      "RIFF" => ReadWavDurationSeconds(fs, br),
+      "FORM" => ReadAiffDurationSeconds(fs, br),
+      "fLaC" => ReadFlacDurationSeconds(br),
+      "OggS" => ReadOggDurationSeconds(fs, br),
+      _ => -1
+    };
+  }
+
+  private static double ReadWavDurationSeconds(FileStream fs, BinaryReader br) {
     if (new string(br.ReadChars(4)) != "RIFF") return -1;
     br.ReadInt32();
     if (new string(br.ReadChars(4)) != "WAVE") return -1;
@@ -190,6 +209,8 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
       } else {
         fs.Seek(size, System.IO.SeekOrigin.Current);
       }
+      // A chunk of odd size is followed by a pad byte before the next header.
+      if ((size & 1) == 1) fs.Seek(1, System.IO.SeekOrigin.Current);
     }
     // A missing fmt or data chunk, or zero fields, returns -1, which makes the caller fall back to
     // its default length.
@@ -199,6 +220,59 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
     // at 44100 Hz, 2 channels, 16 bits gives 1764000 / (44100 × 2 × 2) = 10 seconds.
     return (double)dataSize / (sampleRate * numChannels * bytesPerSample);
   }
+
+  /// <summary>AIFF: frame count and rate (an 80-bit float) of the big-endian COMM chunk.</summary>
+  private static double ReadAiffDurationSeconds(FileStream fs, BinaryReader br) {
+    fs.Position = 12;
+    while (fs.Position <= fs.Length - 8) {
+      var id = System.Text.Encoding.ASCII.GetString(br.ReadBytes(4));
+      var size = (long)BigEndian(br.ReadBytes(4));
+      if (id == "COMM") {
+        br.ReadBytes(2);
+        var frames = BigEndian(br.ReadBytes(4));
+        br.ReadBytes(2);
+        var rate = br.ReadBytes(10);
+        var exponent = (int)(BigEndian(rate[..2]) & 0x7FFF) - 16383 - 63;
+        var rateHz = BigEndian(rate[2..]) * Math.Pow(2, exponent);
+        return rateHz > 0 ? frames / rateHz : -1;
+      }
+      fs.Seek(size + (size & 1), SeekOrigin.Current);
+    }
+    return -1;
+  }
+
+  /// <summary>FLAC: total samples and rate from the STREAMINFO block that opens the metadata.</summary>
+  private static double ReadFlacDurationSeconds(BinaryReader br) {
+    var header = br.ReadBytes(8 + 10 + 8);
+    if (header.Length < 26 || (header[4] & 0x7F) != 0) return -1;
+    var packed = BigEndian(header[18..26]);
+    var rate = (long)(packed >> 44);
+    var samples = (long)(packed & 0xFFFFFFFFFUL);
+    return rate > 0 ? (double)samples / rate : -1;
+  }
+
+  /// <summary>Ogg (Vorbis or Opus): the last page's granule position over the stream's rate.</summary>
+  private static double ReadOggDurationSeconds(FileStream fs, BinaryReader br) {
+    var first = br.ReadBytes((int)Math.Min(fs.Length, 4096));
+    var vorbis = IndexOf(first, "\u0001vorbis"u8);
+    double rate = vorbis >= 0 && vorbis + 15 < first.Length ? BitConverter.ToUInt32(first, vorbis + 12)
+        : IndexOf(first, "OpusHead"u8) >= 0 ? 48000 : 0;
+    fs.Position = Math.Max(0, fs.Length - 65536);
+    var tail = br.ReadBytes(65536);
+    for (var i = tail.Length - 14; i >= 0; i--) {
+      if (tail[i] == 'O' && tail[i + 1] == 'g' && tail[i + 2] == 'g' && tail[i + 3] == 'S')
+        return rate > 0 ? BitConverter.ToInt64(tail, i + 6) / rate : -1;
+    }
+    return -1;
+  }
+
+  private static ulong BigEndian(byte[] bytes) {
+    ulong value = 0;
+    foreach (var b in bytes) value = value << 8 | b;
+    return value;
+  }
+
+  private static int IndexOf(byte[] data, ReadOnlySpan<byte> tag) => data.AsSpan().IndexOf(tag);
 
   public bool HandleKeyDown(KeyEventArgs e) {
     if (e.Key == Key.Space) {

@@ -235,7 +235,7 @@ internal sealed class GuitarEditorViewModel(
         _currentPattern.PerBarStrumOverrides[bar] = new StrumPattern(barName, (StrumStep[])steps.Clone());
 
         var activeSteps = 0;
-        foreach (var s in steps) if (s.Direction != StrumDirection.Skip) activeSteps++;
+        foreach (var s in steps) if (s.Direction != StrumDirection.None) activeSteps++;
         Tortarix.Core.Logger.Debug($"[guitar] SetBarSteps bar={bar} name={barName} pattern={_currentPattern.Name} " +
                           $"hash={_currentPattern.GetHashCode():X} activeSteps={activeSteps} " +
                           $"overrideCount={_currentPattern.PerBarStrumOverrides.Count}");

@@ -282,7 +282,7 @@ internal sealed class StrumStepEditorOverlay : StackPanel
         {
             _steps[index] = new StrumStep(StrumDirection.Down, 63, 0.8f)
             {
-                Technique = GuitarBassArticulation.OpenStrings,
+                Technique = GuitarBassArticulation.Sustain,
             };
             RenderCell(cell, index);
             NotifyStepChanged();
@@ -385,11 +385,11 @@ internal sealed class StrumStepEditorOverlay : StackPanel
             var current = _steps[index];
             if (current.Direction == StrumDirection.None)
                 current = new StrumStep(StrumDirection.Down, 63, 0.8f);
-            // This toggles between Hold and Decay. Any other sustain value, if present, switches
+            // This toggles between Hold and Default. Any other sustain value, if present, switches
             // to Hold because it is not equal to Hold.
             _steps[index] = current with
                 {
-                    Sustain = current.Sustain == SustainMode.Hold ? SustainMode.Decay : SustainMode.Hold,
+                    Sustain = current.Sustain == SustainMode.Hold ? SustainMode.Default : SustainMode.Hold,
                 };
                 RenderCell(anchor, index);
                 NotifyStepChanged();
@@ -481,15 +481,15 @@ internal sealed class StrumStepEditorOverlay : StackPanel
         if (!active) return "";
         return t switch
         {
-            GuitarBassArticulation.OpenStrings => "O",
+            GuitarBassArticulation.Sustain => "O",
             GuitarBassArticulation.PalmMute => "PM",
-            GuitarBassArticulation.Mute => "M",
+            GuitarBassArticulation.Muted => "M",
             GuitarBassArticulation.Scratch => "X",
             GuitarBassArticulation.Slap => "S",
-            GuitarBassArticulation.Harmonics => "H",
+            GuitarBassArticulation.NaturalHarmonic => "H",
             GuitarBassArticulation.SlideUp => "S↑",
             GuitarBassArticulation.SlideDown => "S↓",
-            GuitarBassArticulation.LegatoPull => "L",
+            GuitarBassArticulation.PullOff => "L",
             GuitarBassArticulation.Bow => "B",
             _ => "",
         };
@@ -497,7 +497,7 @@ internal sealed class StrumStepEditorOverlay : StackPanel
 
     private static IBrush TechniqueBrush(GuitarBassArticulation t) => t switch
     {
-        GuitarBassArticulation.Mute => Brush.Parse(KiwiPalette.Active.TextSecondary),
+        GuitarBassArticulation.Muted => Brush.Parse(KiwiPalette.Active.TextSecondary),
         GuitarBassArticulation.PalmMute => Brush.Parse(KiwiPalette.Active.TextSecondary),
         GuitarBassArticulation.Scratch => Brush.Parse(KiwiPalette.Active.TextSecondary),
         GuitarBassArticulation.Slap => Brush.Parse(KiwiPalette.Poor),

@@ -471,7 +471,7 @@ internal sealed class KeyswitchConfigDialog : Window
     private void OnAuditionNoteClicked(int midi)
     {
         // Play the selected articulation on the clicked note so the user can compare.
-        var articulation = _selectedArticulation ?? Articulation.Normal;
+        var articulation = _selectedArticulation ?? Articulation.Sustain;
         PlayAudition(midi, articulation);
     }
 
@@ -487,7 +487,7 @@ internal sealed class KeyswitchConfigDialog : Window
     {
         // -1 tells SetKeyswitchMap that Normal is unbound. For example, a map with Normal on 24
         // passes 24 as the reset note.
-        var normalNote = _workingMap.TryGetValue(Articulation.Normal, out var n) ? n : -1;
+        var normalNote = _workingMap.TryGetValue(Articulation.Sustain, out var n) ? n : -1;
         _capabilities.SetKeyswitchMap(_track, _workingMap, normalNote);
     }
 
@@ -515,7 +515,7 @@ internal sealed class KeyswitchConfigDialog : Window
     {
         ArticulationFamily.GuitarBass => "Guitar / Bass",
         ArticulationFamily.Strings => "Strings",
-        ArticulationFamily.Winds => "Wind",
+        ArticulationFamily.Wind => "Wind",
         ArticulationFamily.Keys => "Keys (piano, organ, mallets)",
         _ => family.ToString(),
     };
@@ -525,7 +525,7 @@ internal sealed class KeyswitchConfigDialog : Window
     /// </summary>
     private static string FormatArticulationName(Articulation art) => art switch
     {
-        Articulation.Normal => "Normal (Sustain)",
+        Articulation.Sustain => "Normal (Sustain)",
         Articulation.Mute => "Mute",
         Articulation.SlideUp => "Slide Up",
         Articulation.SlideDown => "Slide Down",
@@ -536,7 +536,7 @@ internal sealed class KeyswitchConfigDialog : Window
         Articulation.Flutter => "Flutter",
         Articulation.Pizzicato => "Pizzicato",
         Articulation.ColLegno => "Col Legno",
-        Articulation.FingerNoise => "Fret Noise",
+        Articulation.FretNoise => "Fret Noise",
         Articulation.Tremolo => "Tremolo",
         Articulation.SulTasto => "Sul Tasto",
         Articulation.SulPonticello => "Sul Ponticello",

@@ -112,7 +112,7 @@ internal sealed class StringsEditor : MelodicEditorBase
         OnPlayheadVisualize = active => _neckView.SetActiveNotes(active);
     }
 
-    protected override TrackType EditorTrackType => TrackType.Strings;
+    protected override TrackType EditorTrackType => TrackType.BowedStrings;
 
     internal StringsEditorViewModel ViewModel => _vm;
 
@@ -263,11 +263,11 @@ internal sealed class StringsEditor : MelodicEditorBase
     private static readonly (BowToneColor Mode, string Label, string Description)[] ToneColors =
     [
         (BowToneColor.Arco,     "Arco",     "Normal bowing — smooth, sustained tone"),
-        (BowToneColor.SulPont,  "Sul Pont.","Bow near the bridge — glassy, harmonic-rich tone"),
+        (BowToneColor.SulPonticello,  "Sul Pont.","Bow near the bridge — glassy, harmonic-rich tone"),
         (BowToneColor.SulTasto, "Sul Tasto","Bow over the fingerboard — soft, mellow tone"),
         (BowToneColor.Tremolo,  "Tremolo",  "Rapid repeated bowing — shimmering, dramatic effect"),
         (BowToneColor.Pizzicato,"Pizz.",    "Pluck the string — short, percussive tone"),
-        (BowToneColor.Harmonic, "Harm.",    "Touch the string lightly — pure, bell-like overtone"),
+        (BowToneColor.Harmonics, "Harm.",    "Touch the string lightly — pure, bell-like overtone"),
         (BowToneColor.ColLegno, "Col Legno","Strike with the wood of the bow — dry, percussive tap"),
     ];
 
@@ -339,14 +339,14 @@ internal sealed class StringsEditor : MelodicEditorBase
     /// </summary>
     private static Articulation ToneColorArticulation(BowToneColor color) => color switch
     {
-        BowToneColor.Arco     => Articulation.Normal,
-        BowToneColor.SulPont  => Articulation.SulPont,
+        BowToneColor.Arco     => Articulation.Sustain,
+        BowToneColor.SulPonticello  => Articulation.SulPonticello,
         BowToneColor.SulTasto => Articulation.SulTasto,
         BowToneColor.Tremolo  => Articulation.Tremolo,
-        BowToneColor.Pizzicato => Articulation.Pizz,
-        BowToneColor.Harmonic => Articulation.Harmonic,
+        BowToneColor.Pizzicato => Articulation.Pizzicato,
+        BowToneColor.Harmonics => Articulation.Harmonic,
         BowToneColor.ColLegno => Articulation.ColLegno,
-        _ => Articulation.Normal,
+        _ => Articulation.Sustain,
     };
 
     private void OnTransitionCycleRequested(int strokeIndex, int transIndex)

@@ -72,7 +72,7 @@ public sealed class VoiceStackPanel : StackPanel
         if (_pattern == null) return;
         _pattern.Voices.Add(new VoiceLayer
         {
-            Base = VoiceBase.Record,
+            Base = VoiceBase.Sung,
             IntervalSemitones = 4,
             GainDb = -6.0f,
             Pan = _pattern.Voices.Count % 2 == 0 ? -0.4f : 0.4f,
@@ -171,9 +171,9 @@ public sealed class VoiceStackPanel : StackPanel
     {
         var box = new KiwiComboBox { FontSize = 13, MinWidth = 110 };
         box.Items.Add(new ComboBoxItem { Content = "Natural", Tag = VoiceTimbre.Natural });
-        box.Items.Add(new ComboBoxItem { Content = "Robot", Tag = VoiceTimbre.Robot });
+        box.Items.Add(new ComboBoxItem { Content = "Robot", Tag = VoiceTimbre.Vocoder });
         // Any timbre other than Robot displays as Natural.
-        box.SelectedIndex = voice.Timbre == VoiceTimbre.Robot ? 1 : 0;
+        box.SelectedIndex = voice.Timbre == VoiceTimbre.Vocoder ? 1 : 0;
 
         box.SelectionChanged += (_, _) =>
         {
@@ -183,10 +183,10 @@ public sealed class VoiceStackPanel : StackPanel
             voice.Timbre = timbre;
             // Robot reads best as a made voice; switching to it seeds a clear buzz and
             // rebuilds so the character picker can drop away.
-            if (timbre == VoiceTimbre.Robot)
+            if (timbre == VoiceTimbre.Vocoder)
             {
                 // Switching back to Natural leaves Base and CarrierNoiseMix as Robot set them.
-                voice.Base = VoiceBase.Melodize;
+                voice.Base = VoiceBase.Melody;
                 voice.CarrierNoiseMix = 0.15f;
             }
             Rebuild();

@@ -104,8 +104,8 @@ public sealed class VoiceTakePanel : StackPanel
             VerticalAlignment = VerticalAlignment.Center,
             [ToolTip.TipProperty] = "What the voice is tuned towards",
         };
-        _mode.Items.Add(ModeItem("Tune to key", VoiceTargetMode.Key, "Snaps to the nearest note in the key, keeping your phrasing. Can't fix a wrong note."));
-        _mode.Items.Add(ModeItem("Follow the piano roll", VoiceTargetMode.PianoRoll, "The voice conforms to the notes you draw. This is how a wrong note gets fixed."));
+        _mode.Items.Add(ModeItem("Tune to key", VoiceTargetMode.Auto, "Snaps to the nearest note in the key, keeping your phrasing. Can't fix a wrong note."));
+        _mode.Items.Add(ModeItem("Follow the piano roll", VoiceTargetMode.Score, "The voice conforms to the notes you draw. This is how a wrong note gets fixed."));
         _mode.SelectionChanged += (_, _) => ApplyMode();
 
         _strength = new KiwiComboBox
@@ -207,7 +207,7 @@ public sealed class VoiceTakePanel : StackPanel
 
         // Only piano-roll mode follows drawn notes; in key mode a note edit doesn't change what
         // the take is tuned to.
-        if (pattern.Params.TargetMode != VoiceTargetMode.PianoRoll)
+        if (pattern.Params.TargetMode != VoiceTargetMode.Score)
             return;
 
         // Cancelling the earlier token makes its pending delay throw, so only the newest schedule
@@ -246,7 +246,7 @@ public sealed class VoiceTakePanel : StackPanel
 
         // Index 1 is the piano-roll item and 0 the key item, matching the order the items are
         // added in the constructor.
-        _mode.SelectedIndex = _pattern is not null && _pattern.Params.TargetMode == VoiceTargetMode.PianoRoll ? 1 : 0;
+        _mode.SelectedIndex = _pattern is not null && _pattern.Params.TargetMode == VoiceTargetMode.Score ? 1 : 0;
 
         // The enum value is used directly as the index, so it relies on VoiceTuningStrength's
         // values matching the order the strength items are added.
