@@ -39,7 +39,8 @@ public class AudioClipEditorTests
         var pattern = (AudioClipPattern)loops.GetPlacementAt(studio.Composition.SectionStartTick(verse))!.Pattern;
 
         // One second at 120 bpm is two beats.
-        editor.AddClip(WriteWav(), 0);
+        var wav = WriteWav();
+        editor.AddClip(wav, 0);
         var clip = Assert.Single(pattern.Clips);
         Assert.Equal(960, clip.DurationTicks);
 
@@ -57,5 +58,6 @@ public class AudioClipEditorTests
         Assert.True(clip.Processing!.Reversed);
         Assert.True(ClipPlayback.From(clip, clip.TrimStartFrames, clip.TrimEndFrames).Reversed);
         window.Close();
+        Directory.Delete(Path.GetDirectoryName(wav)!, true);
     });
 }

@@ -43,6 +43,7 @@ public class KeyswitchMapTests
         Assert.Equal(24, map.DefaultKeyswitch);
         Assert.Equal(26, map.GetKeyswitch(Articulation.Pizzicato));
         Assert.Equal(new CcTrigger(32, 14), map.GetTrigger(Articulation.SulTasto));
+        Directory.Delete(root, true);
     });
 
     [Fact]

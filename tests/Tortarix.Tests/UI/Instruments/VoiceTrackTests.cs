@@ -46,7 +46,8 @@ public class VoiceTrackTests
         var pattern = (VoicePattern)vocals.GetPlacementAt(studio.Composition.SectionStartTick(studio.Project.Structure.Sections[1]))!.Pattern;
         var voice = new VoiceTrackService(new VoiceEngineFactory());
 
-        voice.ImportTake(pattern, WriteTake(), studio.Project.Bpm);
+        var take = WriteTake();
+        voice.ImportTake(pattern, take, studio.Project.Bpm);
 
         Assert.True(voice.IsEngineAvailable);
         Assert.Equal([57, 64], pattern.Melody.EventsOrdered().Select(n => n.Note.MidiNote));
@@ -60,5 +61,6 @@ public class VoiceTrackTests
         var retuned = WavAudio.ReadMono(pattern.Rendered.FilePath).Samples;
         Assert.InRange(Frequency(retuned, 0.4, 1.1), 244, 250);
         Assert.InRange(Frequency(retuned, 1.4, 2.1), 327, 333);
+        Directory.Delete(Path.GetDirectoryName(take)!, true);
     });
 }
