@@ -66,6 +66,8 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
     /// <summary>The AUTO trigger row (LOCK ON, continue/extend).</summary>
     public Control AutoControls => _lockOnClickController.AutoControls;
     public AudioClipEditor AudioClipEditor { get; }
+    /// <summary>The audio host's effect controls, through which the effects coordinator applies the selection's chain.</summary>
+    internal AudioEffectService AudioEffects { get; }
     public GeneratedTrackEditor GeneratedTrackEditor { get; }
     public DrumPatternPicker DrumPatternPicker { get; }
     public GuitarEditorV2 GuitarEditorV2 { get; }
@@ -102,6 +104,7 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
         KiwipulseKitSync kiwipulseKitSync)
     {
         _generatorService = generatorService;
+        AudioEffects = audioEffectService;
         _voiceTakePanel = new VoiceTakePanel(voiceTrackService, audioCapture, compositionService, audio.Sequencer);
         _voiceTakePanel.Connect(bus);
 
@@ -150,7 +153,7 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch,
         };
         _composeAssistContent = new DockPanel { Children = { theoryScroll } };
-        _composeAssistPanel = new ToggleablePanel("Compose", _composeAssistContent, collapsedPanelWidth: 340);
+        _composeAssistPanel = new ToggleablePanel("Compose", _composeAssistContent, expandedWidth: 340);
         // Only a melodic editor shows a keyboard hint. The hint is visible while the compose panel
         // is expanded.
         _composeAssistPanel.CollapsedChanged += collapsed =>
@@ -171,6 +174,7 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
         EffectStrip = effectStrip;
 
         _generatorPanel = new GeneratorPanel();
+        _lockOnClickController.Attach(_generatorPanel.VM);
         _generatorPanel.SetContourPane(_contourPanel);
         _contourCoordinator = new ContourCoordinator(PianoEditor, _contourPanel, _generatorPanel);
         SfzCcStrip sfzCcStrip = new(instrumentCapabilities, audio.MidiOutput, compositionService, bus);
@@ -298,11 +302,11 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
                 _layout.EditorContent.Content = WindEditor;
                 ActiveEditor = WindEditor;
                 break;
-            case TrackType.Strings:
+            case TrackType.BowedStrings:
                 _layout.EditorContent.Content = StringsEditor;
                 ActiveEditor = StringsEditor;
                 break;
-            case TrackType.Drum:
+            case TrackType.Drums:
                 _layout.EditorContent.Content = DrumPatternPicker;
                 ActiveEditor = DrumPatternPicker;
                 break;
@@ -314,7 +318,7 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
                 _layout.EditorContent.Content = GeneratedTrackEditor;
                 ActiveEditor = GeneratedTrackEditor;
                 break;
-            case TrackType.PianoRoll:
+            case TrackType.Melodic:
             case TrackType.Voice:
                 // The content is assigned only when it differs, so moving between piano-roll and
                 // voice tracks keeps the same control in place.
@@ -341,7 +345,7 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
         // The compose-assist panel is only shown for melodic editors. Keyboard routing below
         // relies on this visibility to decide whether the theory panel may take keys.
         _theoryHost.IsVisible = ActiveEditor is IMelodicEditor;
-        _layout.ApplyChrome(ActiveEditor is DrumPatternPicker or GuitarEditorV2);
+        _layout.ApplyChrome(ActiveEditor is Drums.DrumPatternPicker or Guitar.GuitarEditorV2);
         EffectStrip.ActiveEditor = ActiveEditor;
         if (RecordingToolbar is { } toolbar)
         {
