@@ -44,6 +44,7 @@ internal sealed class WindEditor : MelodicEditorBase
     /// <summary>The wind pattern the grid's flat copy was built from; edits map back only onto it.</summary>
     private WindPattern? _gridSource;
     private int _selectedPhraseIndex = -1;
+    private bool _rebuilding;
 
     public WindEditor(
         ProjectService projectService,
@@ -140,7 +141,15 @@ internal sealed class WindEditor : MelodicEditorBase
         foreach (var phrase in _pattern.Phrases)
             foreach (var note in phrase.Notes)
                 flat.AddNote(note);
+        // A new grid pattern clears the grid's selection; the notes that are still there stay
+        // selected (a note just drawn keeps its resize drag), and the phrase selection stays.
+        var selection = Grid.NoteGrid.Interaction.Selection;
+        var kept = selection.SelectedNotes.Where(flat.Events.Contains).ToList();
+        _rebuilding = true;
         Grid.Pattern = flat;
+        if (kept.Count == 1) selection.SetSingleSelection(kept[0]);
+        else if (kept.Count > 1) selection.SelectNotes(kept);
+        _rebuilding = false;
         Grid.CurrentKey = CompositionService.Key;
         Grid.RefreshAll();
     }
@@ -249,6 +258,7 @@ internal sealed class WindEditor : MelodicEditorBase
 
     private void OnSelectionChanged()
     {
+        if (_rebuilding) return;
         var interaction = Grid.NoteGrid.Interaction;
         var note = interaction.SelectedNote ?? interaction.SelectedNotes.FirstOrDefault();
         if (interaction.SelectedNote is null && interaction.SelectedNotes.Count == 0)

@@ -1,0 +1,52 @@
+using Avalonia.Controls;
+using Tortarix.Audio.Effects;
+using Tortarix.Core.Effects;
+using Tortarix.Sequencer.Model;
+using Tortarix.Tests.Audio;
+using Xunit;
+
+namespace Tortarix.Tests.UI.Hosting;
+
+/// <summary>The editor host as the main window composes it, driven by the composition service's selection.</summary>
+[Collection("Native host")]
+public class EditorHostTests
+{
+    [Fact]
+    public Task SelectingATrack_ShowsTheEditorForItsType_WhichLoadsTheTracksSection() => UiSession.Run(() =>
+    {
+        using var bench = new HostBench(("Keys", TrackType.Melodic), ("Beat", TrackType.Drums), ("Flute", TrackType.Wind));
+        var host = bench.CreateHost(new AudioEffectService(bench.Studio.Audio.Host));
+        var tracks = bench.Studio.Project.Tracks;
+        var editors = new Control[] { host.PianoEditor, host.DrumPatternPicker, host.WindEditor };
+
+        foreach (var i in new[] { 1, 2, 0 })
+        {
+            bench.Studio.Composition.SelectTrack(tracks[i]);
+            Assert.Same(editors[i], host.ActiveEditor);
+            Assert.All(editors, e => Assert.Equal(ReferenceEquals(e, editors[i]), TopLevel.GetTopLevel(e) == bench.Window));
+            if (i == 2) Assert.Same(bench.Studio.Composition.CurrentData, host.WindEditor.WindPattern);
+        }
+    });
+
+    [Fact]
+    public Task ASwitch_AppliesTheTracksEffectChainWithTheSectionsOverrides() => UiSession.Run(() =>
+    {
+        using var bench = new HostBench(("Keys", TrackType.Melodic), ("Pad", TrackType.Melodic));
+        var (native, record) = RecordingHost.Create();
+        bench.CreateHost(new AudioEffectService(native));
+        var pad = bench.Studio.Project.Tracks[1];
+        pad.NativeTrackId = 7;
+        var sections = bench.Studio.Project.Structure.Sections;
+        pad.EffectStore.Set(AudioEffectSlot.Reverb, new AudioEffectSettings { Slot = AudioEffectSlot.Reverb, Enabled = true });
+        var verse = pad.GetPlacementAt(bench.Studio.Composition.SectionStartTick(sections[1]))!;
+        verse.Effects.Set(AudioEffectSlot.Reverb, new AudioEffectSettings { Slot = AudioEffectSlot.Reverb, Enabled = false });
+        verse.Effects.Set(AudioEffectSlot.Delay, new AudioEffectSettings { Slot = AudioEffectSlot.Delay, Enabled = true });
+        float Enabled(AudioEffectSlot slot) => (float)record.Of("SetEffectParam").Last(a => (int)a[0]! == 7 && (int)a[1]! == (int)slot * 16)[2]!;
+
+        // The verse turns the track's reverb off and a delay on; the chorus has only the track's chain.
+        bench.Studio.Composition.OpenEditor(sections[1], pad);
+        Assert.Equal((0f, 1f, 0f), (Enabled(AudioEffectSlot.Reverb), Enabled(AudioEffectSlot.Delay), Enabled(AudioEffectSlot.Chorus)));
+        bench.Studio.Composition.SelectSection(sections[2]);
+        Assert.Equal((1f, 0f), (Enabled(AudioEffectSlot.Reverb), Enabled(AudioEffectSlot.Delay)));
+    });
+}
