@@ -194,6 +194,8 @@ internal sealed class WindEditor : MelodicEditorBase
     protected override void AddNoteToCurrentGroup(NoteEvent note)
     {
         if (_pattern is null || _selectedPhraseIndex < 0 || _selectedPhraseIndex >= _pattern.Phrases.Count) return;
+        // A redraw in between may already have mapped the grid's new note into a phrase.
+        if (Find(note).Phrase is not null) return;
         var phrase = _pattern.Phrases[_selectedPhraseIndex];
         phrase.InsertNote(phrase.Notes.Count(n => n.StartTick <= note.StartTick), note);
         phrase.StartTick = phrase.Notes[0].StartTick;

@@ -61,6 +61,7 @@ internal sealed class AutomationLaneController
         bus.Subscribe<TrackChangedMessage>(_ => Refresh());
         bus.Subscribe<SectionChangedMessage>(_ => Refresh());
         bus.Subscribe<AutomationLanesChangedMessage>(_ => Refresh());
+        Refresh();
     }
 
     public Control Panel { get; }

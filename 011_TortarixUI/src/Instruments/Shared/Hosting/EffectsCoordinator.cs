@@ -75,7 +75,8 @@ internal sealed class EffectsCoordinator
 
     private void ApplyTrackEffects(Track? track, SectionRegion? section)
     {
-        if (track is null || section is null || track.NativeTrackId <= 0) return;
+        // During playback the sequencer applies each section's effects as it reaches it.
+        if (track is null || section is null || track.NativeTrackId <= 0 || _composition.IsPlaying) return;
         if (_composition.FindPlacement(section, track) is not { } placement) return;
 
         var effects = _host.AudioEffects;
