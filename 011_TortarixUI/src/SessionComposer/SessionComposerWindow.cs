@@ -167,7 +167,7 @@ internal sealed class SessionComposerWindow : Window
         _pedalRouter.Mode = _vm.PedalMode;
 
         // Recording must exist before the QWERTY input below subscribes its handler to it.
-        _sessionRecording = App.Build<SessionRecordingService>(_midiOutput, _vm);
+        _sessionRecording = Tortarix.UI.Studio.Shell.App.Build<SessionRecordingService>(_midiOutput, _vm);
         _sessionRecording.Start(_vm.LoopBars);
 
         // Copies the ghost notes into a list here, because ComputeInstrumentCenter below reads

@@ -1,5 +1,7 @@
 using Avalonia.OpenGL;
 using Tortarix.Sequencer.Model;
+// Avalonia's GlConsts lacks the blend and strip constants; the scene's own table has them all.
+using GlConsts = Tortarix.UI.SessionComposer.Scene3D.GlConstants;
 
 namespace Tortarix.UI.SessionComposer.Scene3D;
 
