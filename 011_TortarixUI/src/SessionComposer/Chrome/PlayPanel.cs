@@ -36,6 +36,7 @@ internal sealed class PlayPanel : DockPanel
         _bus = bus;
         _composition = composition;
         _projectService = projectService;
+        Background = KiwiStyle.MakeBrush(KiwiPalette.Active.Bg);
 
         _status = new TextBlock
         {
@@ -58,7 +59,7 @@ internal sealed class PlayPanel : DockPanel
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(KiwiStyle.PanelPadding),
         };
-        buttons.Children.Add(ActionButton("⏯ Play/Pause", () => PlayPauseRequested?.Invoke()));
+        buttons.Children.Add(ActionButton("Play / Pause", () => PlayPauseRequested?.Invoke()));
         buttons.Children.Add(ActionButton("⟲ Restart", () => ActionInvoked?.Invoke(RecordingPedalAction.Restart)));
         buttons.Children.Add(ActionButton("● Punch in/out", () => ActionInvoked?.Invoke(RecordingPedalAction.PunchInOut)));
         buttons.Children.Add(ActionButton("↶ Undo take", () => ActionInvoked?.Invoke(RecordingPedalAction.UndoLastTake)));
@@ -115,15 +116,16 @@ internal sealed class PlayPanel : DockPanel
     private sealed class QwertyKeyStrip(SessionComposerViewModel vm) : KiwiControl<SessionComposerViewModel>(vm)
     {
         private static readonly bool[] Black = [false, true, false, true, false, false, true, false, true, false, true, false];
-        private IBrush _white = Brushes.White, _black = Brushes.Black, _held = Brushes.Green, _label = Brushes.Gray;
+        private IBrush _white = Brushes.White, _black = Brushes.Black, _held = Brushes.Green, _whiteLabel = Brushes.Black, _blackLabel = Brushes.Gray;
         private IPen _edge = new Pen(Brushes.Gray);
 
         protected override void OnThemeChanged()
         {
-            _white = KiwiStyle.MakeBrush(KiwiPalette.Active.SurfaceRaised);
-            _black = KiwiStyle.MakeBrush(KiwiPalette.Active.Bg);
+            _white = KiwiStyle.MakeBrush(KiwiPalette.Active.TextSecondary);
+            _black = KiwiStyle.MakeBrush(KiwiPalette.Active.Surface);
             _held = KiwiStyle.MakeBrush(KiwiPalette.Active.Accent);
-            _label = KiwiStyle.MakeBrush(KiwiPalette.Active.TextSecondary);
+            _whiteLabel = KiwiStyle.MakeBrush(KiwiPalette.Active.Bg);
+            _blackLabel = KiwiStyle.MakeBrush(KiwiPalette.Active.TextSecondary);
             _edge = KiwiStyle.MakePen(KiwiPalette.Active.Border);
         }
 
@@ -139,11 +141,12 @@ internal sealed class PlayPanel : DockPanel
                 // Black keys sit a little higher than white ones.
                 var rect = new Rect(offset * width + 1, black ? 0 : 6, width - 2, Bounds.Height - 6);
                 dc.DrawRectangle(held.Contains(midi) ? _held : black ? _black : _white, _edge, rect, 4, 4);
-                var letter = Text(QwertyPianoLayout.LabelForOffset(offset) ?? "", KiwiStyle.FontSmall, _label, bold: true);
+                var label = black ? _blackLabel : _whiteLabel;
+                var letter = Text(QwertyPianoLayout.LabelForOffset(offset) ?? "", KiwiStyle.FontSmall, label, bold: true);
                 dc.DrawText(letter, new Point(rect.Center.X - letter.Width / 2, rect.Bottom - letter.Height - 4));
                 if (midi % 12 == 0)
                 {
-                    var name = Text($"C{midi / 12 - 1}", KiwiStyle.FontTiny, _label);
+                    var name = Text($"C{midi / 12 - 1}", KiwiStyle.FontTiny, label);
                     dc.DrawText(name, new Point(rect.Center.X - name.Width / 2, rect.Top + 4));
                 }
             }

@@ -30,7 +30,7 @@ internal sealed class SessionChromeBar : Border
 
         _metronome = new KiwiIconToggle { Icon = "♩ Click", IsChecked = vm.IsMetronomeEnabled };
         _metronome.Toggled += on => _vm.IsMetronomeEnabled = on;
-        _fullscreen = new KiwiIconToggle { Icon = "⛶", IsChecked = vm.IsFullscreen };
+        _fullscreen = new KiwiIconToggle { Icon = "Full screen", IsChecked = vm.IsFullscreen };
         _fullscreen.Toggled += on =>
         {
             if (TopLevel.GetTopLevel(this) is Window window)

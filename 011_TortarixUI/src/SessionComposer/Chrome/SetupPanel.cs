@@ -44,7 +44,7 @@ internal sealed class SetupPanel : Border
         generator.SelectionChanged += (_, _) => { if (generator.SelectedItem is MelodyApproach a) _vm.GeneratorType = a; };
         var suggestions = Toggle("Show suggestions", vm.SuggestionEnabled, on => _vm.SuggestionEnabled = on);
 
-        var ghostVolume = new KiwiSlider(0, 1) { Value = vm.GhostTrackVolume, Width = 220, LeftLabel = "Ghost track", RightLabel = "" };
+        var ghostVolume = new KiwiSlider(0, 1) { Value = vm.GhostTrackVolume, Width = 220 };
         ghostVolume.ValueChanged = v => _vm.GhostTrackVolume = (float)v;
 
         var metronome = Toggle("Metronome", vm.IsMetronomeEnabled, on => _vm.IsMetronomeEnabled = on);

@@ -47,7 +47,7 @@ internal static class SynthwaveRenderer
 
     /// <summary>
     /// Issues the synthwave draw for a single frame. Caller is inside
-    /// <see cref="OpenGlControlBase.OnRender"/> with a current context.
+    /// <see cref="Avalonia.OpenGL.Controls.OpenGlControlBase.OnOpenGlRender"/> with a current context.
     /// </summary>
     public static void Render(ref Frame f)
     {

@@ -16,6 +16,9 @@ public static class Program
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
+            // EGL first: the default GLX-only choice refuses software GL (Mesa llvmpipe), which
+            // left the Session Composer's 3D view blank; Software stays the last fallback.
+            .With(new X11PlatformOptions { RenderingMode = [X11RenderingMode.Egl, X11RenderingMode.Glx, X11RenderingMode.Software] })
             .With(new FontManagerOptions
             {
                 DefaultFamilyName = "avares://Tortarix.UI/Assets/Fonts/InterVariable.ttf#Inter Variable"
