@@ -81,16 +81,26 @@ internal sealed class PlayPanel : DockPanel
         long loopTicks = vm.LoopBars > 0 ? Math.Min(vm.LoopBars * SequencerClock.TicksPerBar, sectionTicks) : sectionTicks;
         Children.Add(new SynthwaveOpenGlControl(vm, composition, loopTicks, vsGhostSemitones));
 
-        vm.PropertyChanged += (_, _) => ShowStatus();
         ShowStatus();
-        AttachedToVisualTree += (_, _) => _bus.Subscribe<GhostNotesChangedMessage>(OnGhostNotesChanged);
-        DetachedFromVisualTree += (_, _) => _bus.Unsubscribe<GhostNotesChangedMessage>(OnGhostNotesChanged);
+        // The view model outlives the panel (one per session), so the panel listens only while shown.
+        AttachedToVisualTree += (_, _) =>
+        {
+            _vm.PropertyChanged += OnViewModelChanged;
+            _bus.Subscribe<GhostNotesChangedMessage>(OnGhostNotesChanged);
+        };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            _vm.PropertyChanged -= OnViewModelChanged;
+            _bus.Unsubscribe<GhostNotesChangedMessage>(OnGhostNotesChanged);
+        };
     }
 
     public event Action? KeepRequested;
     public event Action? DiscardRequested;
     public event Action<RecordingPedalAction>? ActionInvoked;
     public event Action? PlayPauseRequested;
+
+    private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => ShowStatus();
 
     private void OnGhostNotesChanged(GhostNotesChangedMessage msg) => _vm.GhostNotes = msg.GhostNotes;
 
