@@ -1,5 +1,7 @@
 using Avalonia.OpenGL;
 using Tortarix.Sequencer.Model;
+// Avalonia's GlConsts lacks the blend and strip constants; the scene's own table has them all.
+using GlConsts = Tortarix.UI.SessionComposer.Scene3D.GlConstants;
 
 namespace Tortarix.UI.SessionComposer.Scene3D;
 
@@ -45,7 +47,7 @@ internal static class SynthwaveRenderer
 
     /// <summary>
     /// Issues the synthwave draw for a single frame. Caller is inside
-    /// <see cref="OpenGlControlBase.OnRender"/> with a current context.
+    /// <see cref="Avalonia.OpenGL.Controls.OpenGlControlBase.OnOpenGlRender"/> with a current context.
     /// </summary>
     public static void Render(ref Frame f)
     {
