@@ -28,7 +28,6 @@ using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Services;
-using Tortarix.UI.Core.Settings;
 using Tortarix.UI.Core.Theme;
 using Tortarix.UI.Harmony.Arrangement;
 using Tortarix.UI.Harmony.Style;
@@ -185,7 +184,7 @@ public partial class MainWindow : Window
             _transport, fxService, patternGen, _genreService, editorServices, _bus,
             _recording, _midiInput,
             meter, harmonyService, drumPieceService, arrangementService,
-            arrangeService, voiceTrackService, _voiceEngines, audioCapture,
+            arrangeService, voiceTrackService, audioCapture,
             kiwipulseHost, kiwipulseKitSync, arrangementMode);
         _keyboardTunnel.SetEditorReceiver(_ui.EditorHost);
 
@@ -461,7 +460,7 @@ public partial class MainWindow : Window
 
     private static KiwiIconToggle MakeWorkspaceTabToggle(string tooltip, Geometry icon, bool isFirst)
     {
-        var path = new Path
+        var path = new Avalonia.Controls.Shapes.Path
         {
             Data          = icon,
             Stroke        = Brush.Parse(KiwiPalette.Text),
@@ -553,7 +552,7 @@ public partial class MainWindow : Window
     private async System.Threading.Tasks.Task OnAddGeneratedTrackAsync()
     {
         var eligible = _projectService.Project.Tracks
-            .Where(t => t.Derivation is not GeneratedDerivation && t.Type == TrackType.Instrument)
+            .Where(t => t.Derivation is not GeneratedDerivation && t.Type == TrackType.Melodic)
             .ToList();
 
         // With no plain instrument tracks to derive from, the request ends without opening the

@@ -1,4 +1,5 @@
 using System;
+using Avalonia.Controls;
 using Tortarix.Audio;
 using Tortarix.Audio.Effects;
 using Tortarix.Audio.Kiwipulse;

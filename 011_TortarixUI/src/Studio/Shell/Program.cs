@@ -16,9 +16,11 @@ public static class Program
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
+            // Inter comes from the Avalonia.Fonts.Inter package; no font file ships with the app.
+            .WithInterFont()
             .With(new FontManagerOptions
             {
-                DefaultFamilyName = "avares://Tortarix.UI/Assets/Fonts/InterVariable.ttf#Inter Variable"
+                DefaultFamilyName = "fonts:Inter#Inter"
             })
             .LogToTrace(LogEventLevel.Warning);
 
