@@ -278,7 +278,19 @@ public class App : Application
                 if (screenshot != null)
                     await RunScreenshotAsync(screenshot, desktop);
                 else
-                    await InitializeAsync(desktop);
+                {
+                    try
+                    {
+                        await InitializeAsync(desktop);
+                    }
+                    catch
+                    {
+                        // InitializeAsync has logged the failure; the app ends rather than leaving
+                        // only the splash open.
+                        Environment.ExitCode = 1;
+                        desktop.Shutdown(1);
+                    }
+                }
             });
         }
         base.OnFrameworkInitializationCompleted();

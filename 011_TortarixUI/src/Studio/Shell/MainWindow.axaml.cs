@@ -45,6 +45,8 @@ using Tortarix.UI.Studio;
 using Tortarix.UI.Studio.Projects;
 using Tortarix.UI.Studio.Settings;
 using Tortarix.UI.Studio.Startup;
+using Tortarix.UI.Studio.Updates;
+using Track = Tortarix.Sequencer.Model.Track;
 
 namespace Tortarix.UI.Studio.Shell;
 
@@ -127,6 +129,8 @@ public partial class MainWindow : Window
         services.GetRequiredService<GeneratedMidiRoutingService>();
         services.GetRequiredService<GeneratedTrackService>();
         services.GetRequiredService<AudioDeviceRecoveryService>();
+        services.GetRequiredService<SidekickTriggerService>();
+        services.GetRequiredService<PlaybackEffectService>().Attach(_audio.Sequencer);
         var profiles = services.GetRequiredService<GenreProfileLibrary>();
         var patternStore = services.GetRequiredService<PatternStore>();
         var startupProject = ProjectStore.ResolveStartupProject(startupResult, profiles, patternStore);
@@ -187,6 +191,14 @@ public partial class MainWindow : Window
             arrangeService, voiceTrackService, audioCapture,
             kiwipulseHost, kiwipulseKitSync, arrangementMode);
         _keyboardTunnel.SetEditorReceiver(_ui.EditorHost);
+
+        // The background update check announces a newer release; installing it is the user's call.
+        if (services.GetService<IAppUpdateService>() is { } updates)
+            _bus.Subscribe<AppUpdateAvailableMessage>(async _ =>
+            {
+                if (await new UpdatePromptDialog().ShowDialog<bool>(this))
+                    await updates.DownloadAndApplyAsync();
+            });
 
         // Title shows the track and its newly assigned instrument.
         _bus.Subscribe<InstrumentAssignedMessage>(msg =>
@@ -285,7 +297,7 @@ public partial class MainWindow : Window
         _bus.Subscribe<ProjectLoadedMessage>(msg =>
         {
             Title = $"Tortarix — {msg.Project.Name}";
-            SetLabel("WindowTitle", msg.Project.Name);
+            SetLabel("WindowTitleText", msg.Project.Name);
         });
         KiwiPalette.ThemeChanged += () => InvalidateVisual();
 

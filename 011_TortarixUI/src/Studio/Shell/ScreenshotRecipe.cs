@@ -27,7 +27,7 @@ internal sealed record ScreenshotRecipe(
     public static readonly IReadOnlyList<ScreenshotRecipe> All =
     [
         new("arrangement-sections", Arrangement, null,
-            "The song laid out in sections, across every track", ArrangementMode.Sectioned),
+            "The song laid out in sections, across every track", ArrangementMode.Sections),
         new("arrangement-freeform", Arrangement, null,
             "The same song as clips on a continuous timeline", ArrangementMode.FreeForm),
         new("mixer", Mix, null, "The mixing surface with every channel"),
@@ -35,7 +35,7 @@ internal sealed record ScreenshotRecipe(
         new("editor-melodic", Editors, TrackType.Melodic, "The piano roll with a melody"),
         new("editor-drums", Editors, TrackType.Drums, "The drum grid with a beat"),
         new("editor-guitar", Editors, TrackType.Guitar, "The guitar page: chord strip, pattern and fretboard"),
-        new("editor-strings", Editors, TrackType.Strings, "The string editor with its bowing controls"),
+        new("editor-strings", Editors, TrackType.BowedStrings, "The string editor with its bowing controls"),
         new("editor-wind", Editors, TrackType.Wind, "The wind editor with its phrases and articulation strip")
     ];
 
