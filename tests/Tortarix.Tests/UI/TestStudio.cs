@@ -9,6 +9,10 @@ using Tortarix.UI.Core.Services;
 using Tortarix.UI.Playback.Engine;
 using Tortarix.UI.Studio.Projects;
 
+// The native host stand-in is one per process, and the studio's tests use it from every class:
+// they take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tortarix.Tests.UI;
 
 /// <summary>
