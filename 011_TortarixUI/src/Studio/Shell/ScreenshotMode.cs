@@ -146,12 +146,13 @@ internal sealed class ScreenshotMode
         if (width < 1 || height < 1)
             throw new InvalidOperationException($"Window measured {width}x{height} — nothing to capture.");
 
-        // The DPI scales with the pixel size, for example 96 × 2 = 192, so the bitmap renders the
-        // same layout at higher density.
+        // The window is drawn stretched over a bitmap Scale times its size, so the same layout
+        // renders at higher density. (A bitmap of 96 × Scale DPI is scaled twice on X11.)
         var pixelSize = new PixelSize(width * Scale, height * Scale);
-        double dpi = 96d * Scale;
-        using var bitmap = new RenderTargetBitmap(pixelSize, new Vector(dpi, dpi));
-        bitmap.Render(window);
+        using var bitmap = new RenderTargetBitmap(pixelSize);
+        using (var ctx = bitmap.CreateDrawingContext())
+            ctx.DrawRectangle(new Avalonia.Media.VisualBrush(window) { Stretch = Avalonia.Media.Stretch.Fill },
+                null, new Rect(0, 0, pixelSize.Width, pixelSize.Height));
 
         // The parent folder of the output path is created if it doesn't exist. A bare file name
         // has no directory to create.
