@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 
 namespace Tortarix.Tests.UI;
@@ -15,6 +16,7 @@ public static class UiSession
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Tortarix.UI.Studio.Shell.App>()
         .UseSkia()
+        .UseManagedSystemDialogs()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static Task Run(Func<Task> body) =>
