@@ -28,7 +28,6 @@ using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Services;
-using Tortarix.UI.Core.Settings;
 using Tortarix.UI.Core.Theme;
 using Tortarix.UI.Harmony.Arrangement;
 using Tortarix.UI.Harmony.Style;
@@ -46,6 +45,8 @@ using Tortarix.UI.Studio;
 using Tortarix.UI.Studio.Projects;
 using Tortarix.UI.Studio.Settings;
 using Tortarix.UI.Studio.Startup;
+using Tortarix.UI.Studio.Updates;
+using Track = Tortarix.Sequencer.Model.Track;
 
 namespace Tortarix.UI.Studio.Shell;
 
@@ -128,6 +129,8 @@ public partial class MainWindow : Window
         services.GetRequiredService<GeneratedMidiRoutingService>();
         services.GetRequiredService<GeneratedTrackService>();
         services.GetRequiredService<AudioDeviceRecoveryService>();
+        services.GetRequiredService<SidekickTriggerService>();
+        services.GetRequiredService<PlaybackEffectService>().Attach(_audio.Sequencer);
         var profiles = services.GetRequiredService<GenreProfileLibrary>();
         var patternStore = services.GetRequiredService<PatternStore>();
         var startupProject = ProjectStore.ResolveStartupProject(startupResult, profiles, patternStore);
@@ -185,9 +188,17 @@ public partial class MainWindow : Window
             _transport, fxService, patternGen, _genreService, editorServices, _bus,
             _recording, _midiInput,
             meter, harmonyService, drumPieceService, arrangementService,
-            arrangeService, voiceTrackService, _voiceEngines, audioCapture,
+            arrangeService, voiceTrackService, audioCapture,
             kiwipulseHost, kiwipulseKitSync, arrangementMode);
         _keyboardTunnel.SetEditorReceiver(_ui.EditorHost);
+
+        // The background update check announces a newer release; installing it is the user's call.
+        if (services.GetService<IAppUpdateService>() is { } updates)
+            _bus.Subscribe<AppUpdateAvailableMessage>(async _ =>
+            {
+                if (await new UpdatePromptDialog().ShowDialog<bool>(this))
+                    await updates.DownloadAndApplyAsync();
+            });
 
         // Title shows the track and its newly assigned instrument.
         _bus.Subscribe<InstrumentAssignedMessage>(msg =>
@@ -286,7 +297,7 @@ public partial class MainWindow : Window
         _bus.Subscribe<ProjectLoadedMessage>(msg =>
         {
             Title = $"Tortarix — {msg.Project.Name}";
-            SetLabel("WindowTitle", msg.Project.Name);
+            SetLabel("WindowTitleText", msg.Project.Name);
         });
         KiwiPalette.ThemeChanged += () => InvalidateVisual();
 
@@ -461,7 +472,7 @@ public partial class MainWindow : Window
 
     private static KiwiIconToggle MakeWorkspaceTabToggle(string tooltip, Geometry icon, bool isFirst)
     {
-        var path = new Path
+        var path = new Avalonia.Controls.Shapes.Path
         {
             Data          = icon,
             Stroke        = Brush.Parse(KiwiPalette.Text),
@@ -553,7 +564,7 @@ public partial class MainWindow : Window
     private async System.Threading.Tasks.Task OnAddGeneratedTrackAsync()
     {
         var eligible = _projectService.Project.Tracks
-            .Where(t => t.Derivation is not GeneratedDerivation && t.Type == TrackType.Instrument)
+            .Where(t => t.Derivation is not GeneratedDerivation && t.Type == TrackType.Melodic)
             .ToList();
 
         // With no plain instrument tracks to derive from, the request ends without opening the

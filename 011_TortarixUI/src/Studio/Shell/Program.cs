@@ -19,9 +19,11 @@ public static class Program
             // EGL first: the default GLX-only choice refuses software GL (Mesa llvmpipe), which
             // left the Session Composer's 3D view blank; Software stays the last fallback.
             .With(new X11PlatformOptions { RenderingMode = [X11RenderingMode.Egl, X11RenderingMode.Glx, X11RenderingMode.Software] })
+            // Inter comes from the Avalonia.Fonts.Inter package; no font file ships with the app.
+            .WithInterFont()
             .With(new FontManagerOptions
             {
-                DefaultFamilyName = "avares://Tortarix.UI/Assets/Fonts/InterVariable.ttf#Inter Variable"
+                DefaultFamilyName = "fonts:Inter#Inter"
             })
             .LogToTrace(LogEventLevel.Warning);
 
