@@ -6,21 +6,24 @@ using Tortarix.Theory.Harmonies;
 using Tortarix.UI.Instruments.Contour;
 using Xunit;
 
+using Tortarix.Tests.UI.Hosting;
+
 namespace Tortarix.Tests.UI.Harmony;
 
+[Collection("Native host")]
 public class ContourTests
 {
     [Fact]
     public Task ARisingContourLaysChordsClimbingTheScaleAndCancelTakesThemBack() => UiSession.Run(() =>
     {
-        using var studio = new TestStudio(("Keys", TrackType.Melodic));
+        using var bench = new HostBench(("Keys", TrackType.Melodic));
+        var studio = bench.Studio;
+        var editor = bench.CreateHost(new Tortarix.Audio.Effects.AudioEffectService(studio.Audio.Host)).PianoEditor;
         studio.Composition.OpenEditor(studio.Project.Structure.Sections[1], studio.Project.Tracks[0]);
         var pattern = (Pattern)studio.Composition.CurrentData!;
-        var (editor, _) = EditorDouble.Over(pattern);
         var canvas = new ContourCanvasViewModel();
         canvas.LoadPreset(ContourPreset.Rising);
-        // Chord mode reads no genre.
-        var service = new ContourGenerationService(studio.Composition, null!);
+        var service = new ContourGenerationService(studio.Composition, bench.Genre);
 
         var notes = service.Generate(canvas.BuildContour(), ContourMode.Chords, editor, 48, 84, "rise");
 

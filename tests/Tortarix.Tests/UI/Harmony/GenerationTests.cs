@@ -15,8 +15,11 @@ using Tortarix.UI.Harmony.Melody;
 using Tortarix.UI.Instruments.Shared;
 using Xunit;
 
+using Tortarix.Tests.UI.Hosting;
+
 namespace Tortarix.Tests.UI.Harmony;
 
+[Collection("Native host")]
 public class GenerationTests
 {
     private static Pattern VersePattern(TestStudio studio)
@@ -26,28 +29,33 @@ public class GenerationTests
         return (Pattern)studio.Composition.CurrentData!;
     }
 
+    /// <summary>The piano roll of the editor host, open on the verse of the first track.</summary>
+    private static (IMelodicEditor Editor, Pattern Verse) PianoOnVerse(HostBench bench)
+    {
+        var editor = bench.CreateHost(new Tortarix.Audio.Effects.AudioEffectService(bench.Studio.Audio.Host)).PianoEditor;
+        return (editor, VersePattern(bench.Studio));
+    }
+
     [Fact]
     public Task AMelodyFlavourFillsTheSectionInKeyAndKeepsTheLockedNotes() => UiSession.Run(() =>
     {
-        using var studio = new TestStudio(("Lead", TrackType.Melodic));
-        var strip = new HarmonicChordStripService(studio.Bus, studio.Projects);
-        var pattern = VersePattern(studio);
+        using var bench = new HostBench(("Lead", TrackType.Melodic));
+        var (editor, pattern) = PianoOnVerse(bench);
         var locked = new NoteEvent(new Note(PitchClass.Cs, 5), 960, 480);
         pattern.AddNote(locked);
         pattern.SetNoteLocked(0, true);
-        var (editor, recorded) = EditorDouble.Over(pattern);
 
-        new MelodyGenerationService(studio.Projects, strip).GenerateFromChords(editor, MelodyApproach.Stepwise, 0, pattern.LengthTicks);
+        new MelodyGenerationService(bench.Studio.Projects, bench.Services.ChordStrip).GenerateFromChords(editor, MelodyApproach.Stepwise, 0, pattern.LengthTicks);
 
-        var (from, notes) = Assert.Single(recorded.Replaced);
-        Assert.Equal(0, from);
+        var notes = pattern.Events;
+        var (low, high) = editor.GenerationMidiRange;
         Assert.Contains(locked, notes);
         var line = notes.Where(n => n != locked).ToList();
         Assert.True(line.Count >= 8);
         Assert.All(line, n =>
         {
             Assert.InRange(n.StartTick, 0, pattern.LengthTicks - 1);
-            Assert.InRange(n.MidiNote, 60, 84);
+            Assert.InRange(n.MidiNote, low, high);
             Assert.True(MusicalKey.CMajor.Scale.Contains(n.Note.Pitch));
             Assert.False(n.StartTick < locked.EndTick && n.EndTick > locked.StartTick);
         });
@@ -84,19 +92,15 @@ public class GenerationTests
     [Fact]
     public Task GradingMarksChordTonesAndTheStrayNote() => UiSession.Run(() =>
     {
-        using var studio = new TestStudio(("Lead", TrackType.Melodic));
-        var strip = new HarmonicChordStripService(studio.Bus, studio.Projects);
-        var pattern = VersePattern(studio);
+        using var bench = new HostBench(("Lead", TrackType.Melodic));
+        var (editor, pattern) = PianoOnVerse(bench);
         // Bar 1 (C major): C, E, then a held F# leaping away; bar 2 (F major): A.
         pattern.AddNote(new NoteEvent(new Note(PitchClass.C, 5), 0, 480));
         pattern.AddNote(new NoteEvent(new Note(PitchClass.E, 5), 480, 480));
         pattern.AddNote(new NoteEvent(new Note(PitchClass.Fs, 4), 960, 960));
         pattern.AddNote(new NoteEvent(new Note(PitchClass.A, 5), 1920, 960));
-        var (editor, recorded) = EditorDouble.Over(pattern);
+        var grade = new MelodyGradingService(bench.Services.ChordStrip).Grade(editor);
 
-        var grade = new MelodyGradingService(strip).Grade(editor);
-
-        Assert.Same(grade, recorded.Grade);
         Assert.Equal(4, grade.Notes.Count);
         Assert.True(grade.HarmonicAveragingEligible);
         Assert.Equal(GradeStatus.Unexplained, grade.Notes[2].Status);
