@@ -4,8 +4,9 @@
  * loads no plug-in code. It keeps ids, tracks, held notes, loaded samples and clips, plug-in state
  * and settings as the calls describe them; renders offline (and on a clock thread standing in for
  * the device) by mixing one plain sine voice per sounding note with the WAV data of playing samples
- * and clips; computes meters and spectra from what it renders; lists one output device; and scans
- * a .vst3 file or bundle by reading its name and path only.
+ * and clips; computes meters and spectra from what it renders; lists one output device; reads MIDI
+ * input from raw MIDI ports or the file TORTARIX_MIDI_INPUT names; and scans a .vst3 file or
+ * bundle by reading its name and path only.
  *
  * Every export takes the one mutex, so calls from the UI, the scheduler, thread-pool continuations
  * and the clock thread may overlap. Returned strings and states are malloc'd; the caller frees them
@@ -14,9 +15,12 @@
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
+#include <fcntl.h>
+#include <glob.h>
 #include <libgen.h>
 #include <limits.h>
 #include <math.h>
+#include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -776,11 +780,86 @@ EXPORT int KS_GetTrackSpectrum(int track, float* bins, int n) {
 }
 EXPORT void KS_GetMasterSpectrum(float* bins, int n) { LOCK; if (bins && n > 0) spectrum(g_masterRing, g_masterRingPos, bins, n); UNLOCK; }
 
-/* -- MIDI input: the stand-in has no MIDI device -- */
-EXPORT char* KS_GetMidiInputDevices(void) { return dup_string(""); }
-EXPORT int KS_OpenMidiInput(int index, MidiNoteCallback cb, void* ud) { (void)index; LOCK; g_noteCallback = cb; g_noteUd = ud; UNLOCK; return 0; }
+/* -- MIDI input: the file or FIFO that TORTARIX_MIDI_INPUT names, then the machine's raw MIDI
+ * ports (/dev/snd/midiC*D*); the open one is read as a stream of MIDI bytes on a reader thread,
+ * and its note-ons, note-offs and controllers go to the callbacks. -- */
+#define MAX_MIDI_INPUTS 16
+static char g_midiPaths[MAX_MIDI_INPUTS][PATH_MAX]; static int g_midiCount;
+static int g_midiFd = -1; static pthread_t g_midiThread; static volatile int g_midiRunning;
+
+static void list_midi_inputs(void) {
+    g_midiCount = 0;
+    const char* named = getenv("TORTARIX_MIDI_INPUT");
+    if (named && *named) snprintf(g_midiPaths[g_midiCount++], PATH_MAX, "%s", named);
+    glob_t ports;
+    if (glob("/dev/snd/midiC*D*", 0, NULL, &ports) == 0) {
+        for (size_t i = 0; i < ports.gl_pathc && g_midiCount < MAX_MIDI_INPUTS; i++)
+            snprintf(g_midiPaths[g_midiCount++], PATH_MAX, "%s", ports.gl_pathv[i]);
+        globfree(&ports);
+    }
+}
+
+EXPORT char* KS_GetMidiInputDevices(void) {
+    list_midi_inputs();
+    char names[MAX_MIDI_INPUTS * PATH_MAX] = "";
+    for (int i = 0; i < g_midiCount; i++) {
+        if (i) strcat(names, ";");
+        strcat(names, g_midiPaths[i]);
+    }
+    return dup_string(names);
+}
+
+static void* midi_thread(void* unused) {
+    (void)unused;
+    unsigned char status = 0, data[2], b;
+    int have = 0, need = 0;
+    while (g_midiRunning) {
+        struct pollfd pfd = { g_midiFd, POLLIN, 0 };
+        if (poll(&pfd, 1, 50) <= 0) continue;
+        /* A FIFO with no writer reads as end of file until one opens it again. */
+        if (read(g_midiFd, &b, 1) != 1) { usleep(20000); continue; }
+        if (b >= 0xF8) continue;                       /* real-time bytes interleave freely */
+        if (b & 0x80) {                                /* a status byte; system messages are skipped */
+            status = b < 0xF0 ? b : 0; have = 0;
+            need = ((b & 0xF0) == 0xC0 || (b & 0xF0) == 0xD0) ? 1 : 2;
+            continue;
+        }
+        if (!status) continue;
+        data[have++] = b;                              /* running status keeps the last status */
+        if (have < need) continue;
+        have = 0;
+        LOCK;
+        MidiNoteCallback note = g_noteCallback; MidiCCCallback cc = g_ccCallback;
+        void *noteUd = g_noteUd, *ccUd = g_ccUd;
+        UNLOCK;
+        int type = status & 0xF0;
+        if ((type == 0x90 || type == 0x80) && note)
+            note(data[0], data[1] / 127.0f, type == 0x90 && data[1] > 0, noteUd);
+        else if (type == 0xB0 && cc)
+            cc(data[0], data[1], ccUd);
+    }
+    return NULL;
+}
+
+EXPORT void KS_CloseMidiInput(void) {
+    if (g_midiRunning) { g_midiRunning = 0; pthread_join(g_midiThread, NULL); }
+    if (g_midiFd >= 0) { close(g_midiFd); g_midiFd = -1; }
+    LOCK; g_noteCallback = NULL; g_ccCallback = NULL; UNLOCK;
+}
+
+EXPORT int KS_OpenMidiInput(int index, MidiNoteCallback cb, void* ud) {
+    KS_CloseMidiInput();
+    list_midi_inputs();
+    if (index < 0 || index >= g_midiCount) return 0;
+    g_midiFd = open(g_midiPaths[index], O_RDONLY | O_NONBLOCK);
+    if (g_midiFd < 0) return 0;
+    LOCK; g_noteCallback = cb; g_noteUd = ud; UNLOCK;
+    g_midiRunning = 1;
+    pthread_create(&g_midiThread, NULL, midi_thread, NULL);
+    return 1;
+}
+
 EXPORT void KS_SetMidiCCCallback(MidiCCCallback cb, void* ud) { LOCK; g_ccCallback = cb; g_ccUd = ud; UNLOCK; }
-EXPORT void KS_CloseMidiInput(void) { LOCK; g_noteCallback = NULL; g_ccCallback = NULL; UNLOCK; }
 
 /* -- generated MIDI: nothing generates notes here -- */
 EXPORT void KS_SetGeneratedMidiCaptureEnabled(int enabled) { LOCK; g_generatedCapture = enabled; UNLOCK; }

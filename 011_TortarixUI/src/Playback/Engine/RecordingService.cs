@@ -5,6 +5,7 @@ using Tortarix.Projects;
 using Tortarix.Sequencer;
 using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
+using Tortarix.Sequencer.Playback;
 using Tortarix.Theory.Core;
 using Tortarix.UI.Core.Services;
 
@@ -125,8 +126,11 @@ internal sealed class RecordingService
     {
         SetMode(mode);
         _takeTime.Restart();
-        // Relative to the selected section: its start to its end.
-        _transport.Play(0, _pattern!.LengthTicks);
+        // Relative to the selected section: its start to its end. The sequencer stops by itself
+        // once nothing is left to play, which in an empty section is at once; a loop reaching past
+        // the stop point keeps its clock running until the take reaches the section's end.
+        long length = _pattern!.LengthTicks;
+        _transport.Play(0, length, new LoopRegion(0, 2 * length));
     }
 
     private void StopCountIn()

@@ -128,6 +128,53 @@ public class PlaybackEngineTests
         Assert.False(studio.Transport.IsPlaying);
     });
 
+    [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] private static extern int unsetenv(string name);
+
+    [Fact]
+    public Task Recording_TakesTheKeysPlayedOnTheHostsMidiInput() => UiSession.Run(async () =>
+    {
+        // The host stand-in reads MIDI input from the FIFO TORTARIX_MIDI_INPUT names, as from a port.
+        var fifo = Path.Combine(Path.GetTempPath(), $"tortarix-midi-{Guid.NewGuid():N}");
+        System.Diagnostics.Process.Start("mkfifo", fifo).WaitForExit();
+        // .NET keeps its own copy of the environment on Unix; the native host reads the C one.
+        setenv("TORTARIX_MIDI_INPUT", fifo, 1);
+        try
+        {
+            using var studio = new TestStudio(("Keys", TrackType.Melodic));
+            var input = new MidiInputService(studio.Audio.Host);
+            var recording = new RecordingService(studio.Composition, studio.Transport, input,
+                studio.Audio.MidiOutput, studio.Bus) { CountIn = false };
+            studio.Composition.OpenEditor(studio.Project.Structure.Sections[1], studio.Project.Tracks[0]);
+            var pattern = (Pattern)studio.Composition.CurrentData!;
+
+            Assert.Equal([fifo], input.GetAvailableDevices());
+            await recording.StartRecordingAsync();
+            Assert.True(input.IsOpen);
+            await using (var keys = new FileStream(fifo, FileMode.Open, FileAccess.Write))
+            {
+                keys.Write([0x90, 64, 100]);     // E4 down
+                keys.Flush();
+                await Task.Delay(300);
+                keys.Write([64, 0]);             // running status: note-on at velocity 0 lets it go
+                keys.Flush();
+                await Task.Delay(200);
+            }
+            recording.StopRecording();
+
+            var note = Assert.Single(pattern.Events);
+            Assert.Equal(64, note.MidiNote);
+            Assert.Equal(100 / 127f, note.Velocity, 3);
+            Assert.InRange(note.DurationTicks, 120, 600); // about 300 ms at 120 bpm
+            input.Close();
+        }
+        finally
+        {
+            unsetenv("TORTARIX_MIDI_INPUT");
+            File.Delete(fifo);
+        }
+    });
+
     [Fact]
     public Task ChordPreview_SoundsTheChordTonesUntilStopped() => UiSession.Run(() =>
     {
