@@ -518,7 +518,10 @@ EXPORT int KS_Init(void) {
     return 1;
 }
 
+EXPORT void KS_CloseMidiInput(void);
+
 EXPORT void KS_Shutdown(void) {
+    KS_CloseMidiInput();
     LOCK;
     int running = g_initialized; g_initialized = 0; g_clockRunning = 0;
     UNLOCK;

@@ -20,9 +20,19 @@ public abstract class KiwiControl<TVm> : Control where TVm : INotifyPropertyChan
     protected KiwiControl(TVm vm)
     {
         VM = vm;
-        vm.PropertyChanged += (_, e) => OnViewModelChanged(e.PropertyName);
-        AttachedToVisualTree += (_, _) => KiwiPalette.ThemeChanged += HandleThemeChanged;
-        DetachedFromVisualTree += (_, _) => KiwiPalette.ThemeChanged -= HandleThemeChanged;
+        // Both subscriptions last while the control is shown: a view model may outlive its
+        // control (a popup card), and a theme switched while detached is applied on return.
+        AttachedToVisualTree += (_, _) =>
+        {
+            vm.PropertyChanged += HandleViewModelChanged;
+            KiwiPalette.ThemeChanged += HandleThemeChanged;
+            HandleThemeChanged();
+        };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            vm.PropertyChanged -= HandleViewModelChanged;
+            KiwiPalette.ThemeChanged -= HandleThemeChanged;
+        };
     }
 
     public TVm VM { get; }
@@ -53,6 +63,8 @@ public abstract class KiwiControl<TVm> : Control where TVm : INotifyPropertyChan
     protected static FormattedText Text(string text, double size, IBrush brush, bool bold = false) =>
         new(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             bold ? KiwiStyle.UITypeface : KiwiStyle.NormalTypeface, size, brush);
+
+    private void HandleViewModelChanged(object? sender, PropertyChangedEventArgs e) => OnViewModelChanged(e.PropertyName);
 
     private void HandleThemeChanged()
     {

@@ -57,6 +57,12 @@ public sealed class KiwiKnob : KiwiControl<KiwiKnobViewModel>
         ValueChanged?.Invoke(value);
     }
 
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        base.OnPointerCaptureLost(e);
+        _dragging = false;
+    }
+
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);

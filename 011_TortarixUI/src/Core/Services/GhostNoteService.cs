@@ -19,9 +19,11 @@ public sealed class GhostNoteService
         if (track.GhostNoteSourceTrackId is { } sourceId)
         {
             var source = project.Tracks.FirstOrDefault(t => t.Id == sourceId);
-            return source?.GetPlacementAt(start)?.Pattern is Pattern pattern
-                ? pattern.Events.Where(n => n.StartTick < section.LengthTicks).ToList()
-                : [];
+            if (source?.GetPlacementAt(start) is not { Pattern: Pattern pattern } placement) return [];
+            // The pattern's ticks count from its placement, which may start before the section.
+            long offset = placement.StartTick - start;
+            return pattern.Events.Select(n => n with { StartTick = n.StartTick + offset })
+                .Where(n => n.StartTick >= 0 && n.StartTick < section.LengthTicks).ToList();
         }
 
         var notes = new List<NoteEvent>();

@@ -14,12 +14,14 @@ internal sealed class PlaybackEffectService
     private readonly AudioEffectService _effects;
     // The section settings last sent per track and slot; a note's override returns to them.
     private readonly Dictionary<(int TrackId, AudioEffectSlot Slot), AudioEffectSettings> _sectionSettings = [];
+    private PlaybackSequencer? _sequencer;
 
     public PlaybackEffectService(INativeHost host) => _effects = new AudioEffectService(host);
 
     /// <summary>Takes the sequencer's effect callbacks.</summary>
     public void Attach(PlaybackSequencer sequencer)
     {
+        _sequencer = sequencer;
         sequencer.OnSectionEffectChange = ApplySectionEffects;
         sequencer.OnAutomationEvent = _effects.SetParam;
         sequencer.OnNoteEffectApply = ApplyNoteEffects;
@@ -49,8 +51,10 @@ internal sealed class PlaybackEffectService
 
     private void RevertNoteEffects(int trackId, IReadOnlyList<AudioEffectSlot> slots)
     {
-        // A slot no section effect set is switched off (null settings).
+        // A slot no section effect set returns to the track's own setting, or off (null) without one.
+        var track = _sequencer?.Tracks.FirstOrDefault(t => t.NativeTrackId == trackId);
         foreach (var slot in slots)
-            _effects.ApplyEffect(trackId, slot, _sectionSettings.GetValueOrDefault((trackId, slot)));
+            _effects.ApplyEffect(trackId, slot,
+                _sectionSettings.GetValueOrDefault((trackId, slot)) ?? track?.EffectStore.Get(slot));
     }
 }

@@ -346,9 +346,9 @@ public sealed class GenreProjectSetup
         // track each.
         var addedTrackTypes = new HashSet<(TrackType, GeneralMidiFamily)>();
 
-        // Signature instruments come first, and only the first three are taken. Their track types
-        // then block typical instruments of the same type below, so each type gets at most one
-        // track from the typical list.
+        // Signature instruments come first, and only the first three are taken. Their track type and
+        // family then block typical instruments of the same type and family below, so each gets at
+        // most one track from the typical list.
         foreach (var info in profile.SignatureInstruments.Take(3))
         {
             var trackType = TrackTypeFromFamily(info.Family, info.GeneralMidiProgram);
@@ -367,8 +367,8 @@ public sealed class GenreProjectSetup
 
         foreach (var group in remaining)
         {
-            // A type is skipped when a signature instrument already supplied it. Two signature
-            // instruments of the same type can still both produce tracks.
+            // A type and family is skipped when a signature instrument already supplied it. Two
+            // signature instruments of the same type and family can still both produce tracks.
             if (addedTrackTypes.Contains(group.Key)) continue;
 
             var info = PickByWeight(group.Select(x => x.Info));
@@ -426,8 +426,9 @@ public sealed class GenreProjectSetup
             {
                 id = _matcher.FindBestMatch(GeneralMidiFamily.Drums, track.Name);
             }
-            // Bass tracks have no track type of their own; a bass track is told by its name.
-            else if (track.Name.Contains("bass", StringComparison.OrdinalIgnoreCase))
+            // Bass tracks have no track type of their own; a melodic track named for a bass is one
+            // (a double bass or a bassoon has its own track type).
+            else if (track.Type == TrackType.Melodic && track.Name.Contains("bass", StringComparison.OrdinalIgnoreCase))
             {
                 // No GM program on a bass track — try matching by name keyword against the bass family.
                 id = _matcher.FindBestMatch(GeneralMidiFamily.Bass, track.Name);

@@ -64,12 +64,15 @@ internal sealed class ChordPreviewService
             foreach (var slot in slots)
             {
                 if (slot.StartTick > tick) await Task.Delay(_audio.Timing.TicksToMs(slot.StartTick - tick), preview.Token);
+                // A delay that ended just before the cancel still resumes: a newer preview owns the notes then.
+                preview.Token.ThrowIfCancellationRequested();
                 foreach (var note in slot.Chord.Voicing(octave))
                 {
                     _audio.MidiOutput.NoteOn(track.NativeTrackId, track.InstrumentId!, note.MidiNote, Velocity);
                     _sounding.Add((track, note.MidiNote));
                 }
                 await Task.Delay(_audio.Timing.TicksToMs(slot.DurationTicks), preview.Token);
+                preview.Token.ThrowIfCancellationRequested();
                 ReleaseAll();
                 tick = slot.EndTick;
             }

@@ -18,6 +18,15 @@ internal sealed unsafe partial class LameMp3FileWriter : IAudioFileWriter
     {
         _lame = lame_init();
         if (_lame == 0) throw new InvalidOperationException("The MP3 encoder could not start.");
+        try
+        {
+            _stream = File.Create(path);
+        }
+        catch
+        {
+            lame_close(_lame);
+            throw;
+        }
         lame_set_in_samplerate(_lame, sampleRate);
         lame_set_num_channels(_lame, 2);
         lame_set_VBR(_lame, 0); // vbr_off
@@ -26,9 +35,9 @@ internal sealed unsafe partial class LameMp3FileWriter : IAudioFileWriter
         if (lame_init_params(_lame) < 0)
         {
             lame_close(_lame);
+            _stream.Dispose();
             throw new InvalidOperationException($"The MP3 encoder refused {sampleRate} Hz at {bitrateKbps} kbit/s.");
         }
-        _stream = File.Create(path);
     }
 
     public void WriteStereoBlock(float[] left, float[] right, int sampleCount)

@@ -556,10 +556,10 @@ public class App : Application
         SetBrush("CheckBoxCheckBackgroundFillCheckedPressed", KiwiPalette.Overlay1);
         // Only brushes already present in Resources as SolidColorBrush are recoloured; these are
         // the Fluent keys App.axaml declares.
-        SetBrush("ToggleButtonBackgroundChecked", KiwiPalette.Surface);
-        SetBrush("ToggleButtonBackgroundCheckedPointerOver", KiwiPalette.Overlay1);
+        SetBrush("ToggleButtonBackgroundChecked", KiwiPalette.Primary);
+        SetBrush("ToggleButtonBackgroundCheckedPointerOver", KiwiPalette.Good);
         SetBrush("ToggleButtonBorderBrushChecked", KiwiPalette.Primary);
-        SetBrush("ToggleButtonForegroundChecked", KiwiPalette.Text);
+        SetBrush("ToggleButtonForegroundChecked", KiwiPalette.Crust);
         SetBrush("ButtonBackground", KiwiPalette.Surface);
         SetBrush("ButtonBackgroundPointerOver", KiwiPalette.Overlay0);
         SetBrush("ButtonBackgroundPressed", KiwiPalette.Overlay1);
