@@ -45,12 +45,8 @@ internal sealed class EffectCardViewModel : ViewModelBase
     public string Badge { get => _badge; set => Set(ref _badge, value); }
 
     public float Macro0 => GetMacro(0);
-    public float Macro1 => GetMacro(1);
     public float Macro2 => GetMacro(2);
     public float Macro3 => GetMacro(3);
-    public float Macro4 => GetMacro(4);
-    public float Macro5 => GetMacro(5);
-    public float Macro6 => GetMacro(6);
 
     public float GetMacro(int index) => index >= 0 && index < _macros.Length ? _macros[index] : 0f;
 

@@ -9,6 +9,7 @@ using Tortarix.Sequencer.Model;
 using Tortarix.Sequencer.Playback;
 using Tortarix.Theory.Core;
 using Tortarix.UI.Core.Services;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Playback.Engine;
 
 namespace Tortarix.UI.SessionComposer;
@@ -28,6 +29,7 @@ namespace Tortarix.UI.SessionComposer;
 internal sealed class SessionRecordingService
 {
     private readonly IMessageBus _bus;
+    private readonly HarmonicChordStripService _chordStrip;
     private readonly CompositionService _composition;
     private readonly Dictionary<int, InProgressNote> _held = [];
     private readonly MidiInputService _midiInput;
@@ -47,8 +49,10 @@ internal sealed class SessionRecordingService
     private Track? _track;
 
     public SessionRecordingService(CompositionService composition, TransportService transport,
-        MidiInputService midiInput, IMidiOutput output, IMessageBus bus, SessionComposerViewModel vm)
+        MidiInputService midiInput, IMidiOutput output, IMessageBus bus, HarmonicChordStripService chordStrip,
+        SessionComposerViewModel vm)
     {
+        _chordStrip = chordStrip;
         _composition = composition;
         _transport = transport;
         _midiInput = midiInput;
@@ -65,8 +69,7 @@ internal sealed class SessionRecordingService
         _track = _composition.CurrentTrack;
         var section = _composition.CurrentSection;
         _sectionStart = section is null ? 0 : _composition.SectionStartTick(section);
-        long sectionLength = section?.LengthTicks ?? SequencerClock.TicksPerBar * Math.Max(1, loopBars);
-        _loopTicks = loopBars > 0 ? Math.Min(loopBars * SequencerClock.TicksPerBar, sectionLength) : sectionLength;
+        _loopTicks = LoopTicks(section, loopBars);
         // Only note patterns take recorded notes (drum and guitar patterns have their own editors);
         // on another kind the session still plays and shows what is played.
         _pattern = _composition.ResolveForEditing(section, _track).GetAwaiter().GetResult() as Pattern;
@@ -79,6 +82,13 @@ internal sealed class SessionRecordingService
         SetPunchedIn(true);
         PlayLoop();
         _timer.Start();
+    }
+
+    /// <summary>The loop a session plays: the chosen bars within the section, or all of it.</summary>
+    public static long LoopTicks(SectionRegion? section, int loopBars)
+    {
+        long sectionLength = section?.LengthTicks ?? SequencerClock.TicksPerBar * Math.Max(1, loopBars);
+        return loopBars > 0 ? Math.Min(loopBars * SequencerClock.TicksPerBar, sectionLength) : sectionLength;
     }
 
     public void Stop()
@@ -281,8 +291,12 @@ internal sealed class SessionRecordingService
         }
         if (_ghostPattern is not null)
         {
-            var ghost = new Pattern(_ghostPattern.Name, _ghostPattern.LengthTicks);
+            // A clone keeps the effects and note properties; its notes are put back in the same
+            // order, scaled, so the index-keyed entries stay with them.
+            var ghost = (Pattern)_ghostPattern.Clone();
+            ghost.Clear();
             foreach (var note in _ghostPattern.Events) ghost.AddNote(note with { Velocity = note.Velocity * _vm.GhostTrackVolume });
+            ghost.TrailingRestTicks = _ghostPattern.TrailingRestTicks;
             swaps[_ghostPattern] = ghost;
         }
         _source.Swaps = swaps;
@@ -291,14 +305,10 @@ internal sealed class SessionRecordingService
     /// <summary>Candidate notes for the loop from the chosen generator, within the QWERTY span around the ghost notes.</summary>
     private IReadOnlyList<NoteEvent> Suggest()
     {
-        var chords = _composition.ChordProgression
-            .Where(s => s.EndTick > _sectionStart && s.StartTick < _sectionStart + _loopTicks)
-            .Select(s =>
-            {
-                long from = Math.Max(s.StartTick, _sectionStart);
-                long to = Math.Min(s.EndTick, _sectionStart + _loopTicks);
-                return new HarmonicSlot(s.Chord, from - _sectionStart, to - from);
-            })
+        // The section's chords (section-relative), clipped to the loop.
+        var chords = _chordStrip.SectionProgression
+            .Where(s => s.StartTick < _loopTicks)
+            .Select(s => new HarmonicSlot(s.Chord, Math.Max(0, s.StartTick), Math.Min(s.EndTick, _loopTicks) - Math.Max(0, s.StartTick)))
             .ToList();
         var ghost = _composition.GhostNotes.Select(n => n.MidiNote).OrderBy(m => m).ToList();
         int centre = ghost.Count > 0 ? ghost[ghost.Count / 2] : 66;

@@ -53,7 +53,7 @@ internal sealed record ArrangeOptions
     /// <c>null</c> keeps the profile's.</summary>
     public int? MelodyMotifNotes { get; init; }
 
-    /// <summary>Which bass instrument plays (sub, bass line, or bass groove).</summary>
+    /// <summary>Which voice the bass layer plays (bass, arpeggio or chord stab).</summary>
     public MelodicGrooveVoice BassVoice { get; init; } = MelodicGrooveVoice.Bass;
 
     /// <summary>Bass onset rate — the <see cref="Levels.Bass"/> anchor

@@ -75,10 +75,8 @@ internal sealed class PlayPanel : DockPanel
         SetDock(keys, Dock.Bottom);
         Children.Add(keys);
 
-        var section = composition.CurrentSection;
-        long sectionTicks = section?.LengthTicks ?? SequencerClock.TicksPerBar;
-        // The loop the recording service plays: the chosen bars within the section, or all of it.
-        long loopTicks = vm.LoopBars > 0 ? Math.Min(vm.LoopBars * SequencerClock.TicksPerBar, sectionTicks) : sectionTicks;
+        // The loop the recording service plays.
+        long loopTicks = SessionRecordingService.LoopTicks(composition.CurrentSection, vm.LoopBars);
         Children.Add(new SynthwaveOpenGlControl(vm, composition, loopTicks, vsGhostSemitones));
 
         ShowStatus();

@@ -83,7 +83,14 @@ internal sealed class SetupPanel : Border
             Foreground = KiwiStyle.MakeBrush(KiwiPalette.Active.Bg),
             Focusable = false,
         };
-        start.Click += (_, _) => StartRequested?.Invoke();
+        start.Click += (_, _) =>
+        {
+            // The session plays on the same window: a key pressed there must not become the pedal.
+            if (_learning) TopLevel.GetTopLevel(this)?.RemoveHandler(KeyDownEvent, OnLearnKey);
+            _learning = false;
+            ShowPedalKey();
+            StartRequested?.Invoke();
+        };
 
         var body = new StackPanel { Spacing = KiwiStyle.SectionSpacing, MinWidth = 420 };
         body.Children.Add(Row("Loop", loop));
@@ -104,9 +111,10 @@ internal sealed class SetupPanel : Border
         if (_pedalKey is { } key) source.Bind(key, 1);
     }
 
-    /// <summary>The next key pressed becomes the pedal key (Escape cancels).</summary>
+    /// <summary>The next key pressed becomes the pedal key (Escape cancels); QWERTY piano keys are passed over.</summary>
     private void OnLearnKey(object? sender, KeyEventArgs e)
     {
+        if (QwertyPianoLayout.KeyToOffset.ContainsKey(e.Key)) return;
         ((Interactive)sender!).RemoveHandler(KeyDownEvent, OnLearnKey);
         _learning = false;
         if (e.Key != Key.Escape) _pedalKey = e.Key;

@@ -83,6 +83,8 @@ internal sealed class GeneratePageViewModel : ViewModelBase, IMessageReceiver
             ArrangeLayer.Groove => Selection with { GrooveTrackId = trackId },
             _ => Selection with { BackgroundTrackId = trackId },
         };
+        // Carries the staged layer over to the new track, or drops it when the layer is left out.
+        if (Draft.Layers.Count > 0) Draft = _arrange.Generate(Selection, Options, Draft, new HashSet<ArrangeLayer>(), _random);
         return true;
     }
 

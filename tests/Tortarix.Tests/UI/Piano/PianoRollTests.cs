@@ -65,7 +65,7 @@ public class PianoRollTests
         roll.Click(roll.At(0, 62));
         ContextMenu? menu = null;
         void Opened(object? sender, RoutedEventArgs e) => menu = (ContextMenu)sender!;
-        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>(Opened);
+        using var _ = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>(Opened);
         roll.Click(roll.At(0, 62), right: true);
 
         var toChord = menu!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, "To Chord"));

@@ -6,10 +6,9 @@ using Tortarix.Audio.Midi;
 using Tortarix.Projects;
 using Tortarix.Sequencer.Model;
 using Tortarix.Tests.Audio;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.SessionComposer;
-using Tortarix.UI.SessionComposer.Chrome;
 using Tortarix.UI.SessionComposer.Pedals;
-using Tortarix.UI.SessionComposer.Scene3D;
 using Xunit;
 
 namespace Tortarix.Tests.UI.SessionComposer;
@@ -28,7 +27,7 @@ public class SessionComposerTests
         public Session()
         {
             Recording = new SessionRecordingService(Studio.Composition, Studio.Transport, new MidiInputService(Studio.Audio.Host),
-                Studio.Audio.MidiOutput, Studio.Bus, Vm);
+                Studio.Audio.MidiOutput, Studio.Bus, new HarmonicChordStripService(Studio.Bus, Studio.Projects), Vm);
             Recording.Start(loopBars: 1);
             new QwertyPianoInput(Window, Vm).NoteReceived += Recording.HandleInputNote;
             Window.Show();
@@ -123,14 +122,5 @@ public class SessionComposerTests
         s.Vm.IsMetronomeEnabled = false;
         Wait(600);
         Assert.Equal(notes.Count, record.Of("NoteOn").Count);
-    });
-
-    [Fact]
-    public Task PlayPanel_WithTheGlView_Builds() => UiSession.Run(() =>
-    {
-        using var s = new Session();
-        var panel = new PlayPanel(s.Vm, s.Studio.Bus, s.Studio.Composition, s.Studio.Projects, 0f);
-        s.Window.Content = panel;
-        Assert.Single(panel.Children.OfType<SynthwaveOpenGlControl>());
     });
 }

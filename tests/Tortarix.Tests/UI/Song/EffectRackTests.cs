@@ -64,15 +64,22 @@ public class EffectRackTests
     public Task EachSlotOpensItsVisualizer_AndAPadDragSetsTwoMacros() => UiSession.Run(() =>
     {
         var withHero = new List<AudioEffectSlot>();
+        var anchor = new Border();
+        var window = SongUi.Show(anchor, 700, 300);
         foreach (var descriptor in EffectCatalog.All)
         {
-            if (!EffectHeroFactory.TryCreate(descriptor.Slot, new EffectCardViewModel(descriptor), out var hero)) continue;
+            var vm = new EffectCardViewModel(descriptor);
+            if (!EffectHeroFactory.TryCreate(descriptor.Slot, vm, out var hero)) continue;
             withHero.Add(descriptor.Slot);
             Assert.Equal($"{descriptor.Slot}Visualizer", hero.GetType().Name);
-            var window = SongUi.Show((Control)hero, 700, 300);
-            Assert.NotNull(window.CaptureRenderedFrame());
-            window.Close();
+            // The effect's popup lays the visualizer out above its knobs.
+            var popup = new EffectPopup(vm, () => { }, anchor, "Intro", null, hero: (Control)hero, hiddenMacros: hero.OwnedMacros);
+            popup.Open();
+            window.UpdateLayout();
+            Assert.True(((Control)hero).Bounds is { Width: > 0, Height: > 0 }, $"{descriptor.Slot} visualizer is not laid out");
+            popup.Close();
         }
+        window.Close();
         Assert.Equal(
             [AudioEffectSlot.Saturation, AudioEffectSlot.Bitcrusher, AudioEffectSlot.Tone, AudioEffectSlot.Equalizer, AudioEffectSlot.Chorus,
              AudioEffectSlot.Filter, AudioEffectSlot.StereoWidener, AudioEffectSlot.AutoPan, AudioEffectSlot.Delay, AudioEffectSlot.Reverb,

@@ -63,6 +63,10 @@ public class GenerateTests
         Assert.False(studio.Composition.IsPlaying);
         Assert.False(lead.Solo);
 
+        // A layer left out leaves the draft, so Apply doesn't write it.
+        vm.SetTrack(ArrangeLayer.Bass, null);
+        Assert.Equal([ArrangeLayer.Melody, ArrangeLayer.Groove], vm.Draft.Layers.Keys.Order());
+
         SongUi.Click(window, Button("Apply"));
         var written = (Pattern)lead.GetPlacementAt(verseStart)!.Pattern;
         Assert.Equal(melody.Events.Select(n => (n.StartTick, n.Note)), written.Events.Select(n => (n.StartTick, n.Note)));
