@@ -203,14 +203,13 @@ public sealed class HarmonicChordStripService
         // Without an edit index the chord being rated follows the last chord of the section, as
         // when appending.
         int prevIndex = (editIndex.HasValue ? editIndex.Value - 1 : progression.Count - 1);
-        // No previous chord in the section: every diatonic triad root is Good, the tonic too (the
-        // rating scale has no rank above Good to set it apart).
+        // No previous chord in the section: every diatonic triad root is Good, the tonic among
+        // them (the rating scale has no rank above Good to set it apart).
         if (prevIndex < 0)
         {
             Dictionary<PitchClass, SuggestionRating> all = [];
             foreach (var chord in Key.DiatonicTriads)
                 all[chord.Root] = SuggestionRating.Good;
-            all[Key.Scale.Root] = SuggestionRating.Good;
             return all;
         }
         return ChordSuggestionEngine.Rate(Key, progression[prevIndex].Chord);

@@ -373,7 +373,7 @@ public sealed class RecommendationService
             Genre = _activeGenre,
             MelodyRatingTable = RatingTable,
             ChordTransitions = Transitions,
-            HarmonicProgression = _chordStrip?.CurrentProgression,
+            HarmonicProgression = _chordStrip?.SectionProgression,
             CursorTick = cursorTick,
             ChordComplexity = _chordComplexity
         };

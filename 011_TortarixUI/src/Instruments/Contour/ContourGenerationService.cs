@@ -13,6 +13,7 @@ using Tortarix.Theory.Core;
 using Tortarix.Theory.Harmonies;
 using Tortarix.Theory.Scales;
 using Tortarix.UI.Core.Services;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Harmony.Style;
 using Tortarix.UI.Instruments.Shared;
 using Tortarix.UI.Instruments.Shared.ComposeTools;
@@ -31,11 +32,13 @@ internal sealed class ContourGenerationService
     /// </summary>
     private readonly CompositionService _compositionService;
     private readonly GenreService _genreService;
+    private readonly HarmonicChordStripService _chordStrip;
 
-    public ContourGenerationService(CompositionService compositionService, GenreService genreService)
+    public ContourGenerationService(CompositionService compositionService, GenreService genreService, HarmonicChordStripService chordStrip)
     {
         _compositionService = compositionService;
         _genreService = genreService;
+        _chordStrip = chordStrip;
     }
 
     /// <summary>Keeps the preview notes of the given generation; they are already part of the pattern.</summary>
@@ -258,7 +261,7 @@ internal sealed class ContourGenerationService
 
         // The contour spans the editor's pattern, so it follows the section's chords in section
         // ticks, not the song's.
-        var chords = ChordProgressionResolver.SectionChords(_compositionService);
+        var chords = _chordStrip.SectionProgression;
         if (chords is { Count: > 0 })
             pipeline = pipeline.WithChords(chords);
 

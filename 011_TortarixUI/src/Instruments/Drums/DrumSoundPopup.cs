@@ -53,8 +53,7 @@ internal sealed class DrumSoundPopup
             AddRow(panel, d, name);
         }
 
-        // No default value here: "Its own drum" already acts as the reset.
-        _popup = new ParamPopup(panel, placementTarget, kiwiChrome: false);
+        _popup = new ParamPopup(panel, placementTarget);
         Refresh();
     }
 

@@ -17,6 +17,7 @@ using Tortarix.Theory.Harmonies;
 using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Core.Theme;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Instruments.Shared;
 using Tortarix.UI.Playback.Engine;
 using Tortarix.UI.Studio.Projects;
@@ -35,6 +36,7 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
 
     private readonly GuitarEditorViewModel _vm;
     private readonly CompositionService _composition;
+    private readonly HarmonicChordStripService _chordStrip;
     private readonly TransportService _transport;
     private readonly IMidiOutput _midiOutput;
     private readonly IInstrumentCapabilities _capabilities;
@@ -62,10 +64,12 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
         AudioEffectService audioEffectService,
         TransportService transport,
         IMidiOutput midiOutput,
-        IInstrumentCapabilities capabilities)
+        IInstrumentCapabilities capabilities,
+        HarmonicChordStripService chordStrip)
     {
         _vm = new GuitarEditorViewModel(projectService, compositionService, patternStore, audioEffectService);
         _composition = compositionService;
+        _chordStrip = chordStrip;
         _transport = transport;
         _midiOutput = midiOutput;
         _capabilities = capabilities;
@@ -179,11 +183,7 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
         _chordTick = 0;
         _timeline.VM.SelectedTick = -1;
         _timeline.VM.PlaybackCursorTick = 0;
-        var start = _composition.SectionStartTick(section);
-        var end = start + _vm.SectionLengthTicks;
-        _timeline.VM.Harmony = [.. _composition.ChordProgression
-            .Where(s => s.StartTick < end && s.EndTick > start)
-            .Select(s => s with { StartTick = s.StartTick - start })];
+        _timeline.VM.Harmony = _chordStrip.SectionProgression;
         _timeline.VM.CurrentKey = _composition.Key;
         SyncTimeline();
         SyncHeader();

@@ -15,17 +15,4 @@ internal static class ArticulationPickerService
             if (index >= 0) pattern.SetNoteArticulation(index, articulation);
         }
     }
-
-    /// <summary>The menu label of an articulation; those not listed show their enum name.</summary>
-    public static string FormatArticulation(Articulation articulation) => articulation switch
-    {
-        Articulation.Sustain => "Sustain",
-        Articulation.SlideUp => "Slide Up",
-        Articulation.SlideDown => "Slide Down",
-        Articulation.ColLegno => "Col Legno",
-        Articulation.FretNoise => "Fret Noise",
-        Articulation.SulTasto => "Sul Tasto",
-        Articulation.SulPonticello => "Sul Ponticello",
-        _ => articulation.ToString(),
-    };
 }

@@ -312,7 +312,7 @@ internal sealed class PianoEditor : MelodicEditorBase
             {
                 var item = new MenuItem
                 {
-                    Header = ArticulationPickerService.FormatArticulation(articulation),
+                    Header = KeyswitchConfigDialog.FormatArticulationName(articulation),
                     FontSize = 13,
                 };
                 // A fresh local per item keeps each click handler tied to its own articulation.

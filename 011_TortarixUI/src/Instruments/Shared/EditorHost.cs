@@ -345,6 +345,9 @@ internal sealed class EditorHost : ContentControl, IKeyboardReceiver
         // The compose-assist panel is only shown for melodic editors. Keyboard routing below
         // relies on this visibility to decide whether the theory panel may take keys.
         _theoryHost.IsVisible = ActiveEditor is IMelodicEditor;
+        // The compose panes write into the piano roll or the wind editor alone (see
+        // EditorSet.BuildComposePanes), so the generator panel shows for those two only.
+        _generatorPanel.Panel.IsVisible = ActiveEditor is Piano.PianoEditor or Wind.WindEditor;
         _layout.ApplyChrome(ActiveEditor is Drums.DrumPatternPicker or Guitar.GuitarEditorV2);
         EffectStrip.ActiveEditor = ActiveEditor;
         if (RecordingToolbar is { } toolbar)

@@ -1,9 +1,6 @@
 using Avalonia.Input;
 using Tortarix.Sequencer;
-using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
-using Tortarix.Theory.Core;
-using Tortarix.Theory.Scales;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Instruments.Piano;
 using Tortarix.UI.Playback.Engine;
@@ -15,7 +12,9 @@ namespace Tortarix.UI.Instruments.Shared;
 /// <list type="bullet">
 /// <item>Enter plays this track solo from the playback cursor (again to stop); [ and ] halve and
 /// double the draw length; Z and X step the typing octave — these work on an empty editor too;</item>
-/// <item>1–7 enter the key's scale degrees at the insert cursor (a chord when the hint bar resolves one);</item>
+/// <item>1–7 enter the key's scale degrees at the insert cursor through <see cref="KeyboardHintBar.Enter"/>
+/// (a chord when the hint bar resolves one); the flow pad gets Ctrl+1–9, and the digits this
+/// handler passes on (8 and 9, every digit while there is no pattern);</item>
 /// <item>arrows move the selection (Up/Down a semitone, Ctrl+Up/Down an octave, Left/Right by the
 /// draw length) or, with nothing selected, the keyboard cursor; Shift+arrows extend the selection;
 /// Alt+Left/Right resize by a sixteenth, Ctrl+Left/Right step the length through the preset
@@ -53,6 +52,9 @@ internal sealed class EditorKeyboardHandler
 
     /// <summary>Notes this handler took out of the pattern other than through the grid's own events (split notes).</summary>
     public event Action<NoteEvent>? NoteDeleted;
+
+    /// <summary>A typed scale degree went in through the hint bar, which put the notes in itself.</summary>
+    public event Action? DegreeEntered;
 
     public bool Handle(KeyEventArgs e, Pattern? pattern, Action updateSnapLabel, Action syncStrips)
     {
@@ -100,10 +102,12 @@ internal sealed class EditorKeyboardHandler
         switch (key)
         {
             case >= Key.D1 and <= Key.D7 when mods == KeyModifiers.None:
-                InsertDegree(pattern, key - Key.D1 + 1);
+                _hintBar.Enter(key - Key.D1 + 1);
+                DegreeEntered?.Invoke();
                 return true;
             case >= Key.NumPad1 and <= Key.NumPad7 when mods == KeyModifiers.None:
-                InsertDegree(pattern, key - Key.NumPad1 + 1);
+                _hintBar.Enter(key - Key.NumPad1 + 1);
+                DegreeEntered?.Invoke();
                 return true;
             case Key.Escape:
                 interaction.ClearSelection();
@@ -166,28 +170,6 @@ internal sealed class EditorKeyboardHandler
             default:
                 return false;
         }
-    }
-
-    private void InsertDegree(Pattern pattern, int degree)
-    {
-        var tick = _grid.InsertCursorTick;
-        var duration = _grid.DrawDuration;
-        if (!_grid.AllowsInsertAt(tick, duration)) return;
-        var pc = (_grid.CurrentKey ?? MusicalKey.CMajor).Scale.GetDegree(degree);
-        var pitches = _hintBar.AutoChordResolver?.Invoke(pc) is { } chord
-            ? MelodyReceiverHelper.VoiceLeadChord(chord, tick, pattern, _hintBar.Octave).Select(n => n.MidiNote)
-            : [new Note(pc, _hintBar.Octave).MidiNote];
-        var (low, high) = _grid.PlayableRange;
-        var notes = pitches
-            .Select(m => new NoteEvent(Note.FromMidi(low >= 0 ? Math.Clamp(m, low, high) : m), tick, duration))
-            .ToArray();
-        foreach (var n in notes)
-        {
-            pattern.AddNote(n);
-            _grid.MidiOutput?.NoteOn(_grid.TrackId, _grid.InstrumentId, n.MidiNote, n.Velocity,
-                Articulation.Sustain, Math.Min(duration, 480L));
-        }
-        Added(notes);
     }
 
     private void Added(NoteEvent[] notes)

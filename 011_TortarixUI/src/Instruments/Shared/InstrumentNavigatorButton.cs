@@ -117,8 +117,7 @@ internal sealed class InstrumentNavigatorButton : StackPanel
         _flyout.Hide();
         if (_track() is not { } track) return;
 
-        track.InstrumentId = info.Id;
-        track.PluginName = info.FormatType == InstrumentFormatType.Vst ? info.Name : null;
+        // Load unloads by the track's current id before it sets InstrumentId and PluginName.
         _loader.Load(track, info);
         // A recent entry brings back the plug-in's sound as it was saved.
         if (recentState is { Length: > 0 })

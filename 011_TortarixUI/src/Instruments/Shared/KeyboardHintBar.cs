@@ -12,9 +12,9 @@ namespace Tortarix.UI.Instruments.Shared;
 
 /// <summary>
 /// The bar under the piano roll that shows the typing keys: 1–7 enter the key's scale degrees in
-/// <see cref="Octave"/> (Z/X step the octave, see <see cref="EditorKeyboardHandler"/>). Its degree
-/// buttons do the same through the <see cref="MelodyReceiver"/>, as a chord when the
-/// <see cref="AutoChordResolver"/> gives one. Collapsed, it keeps only its toggle.
+/// <see cref="Octave"/> (Z/X step the octave, see <see cref="EditorKeyboardHandler"/>). The keys
+/// and its degree buttons both go through <see cref="Enter"/> into the <see cref="MelodyReceiver"/>,
+/// as a chord when the <see cref="AutoChordResolver"/> gives one. Collapsed, it keeps only its toggle.
 /// </summary>
 internal sealed class KeyboardHintBar : Border
 {

@@ -523,7 +523,7 @@ internal sealed class KeyswitchConfigDialog : Window
     /// <summary>
     /// Articulations not listed here show their enum name.
     /// </summary>
-    private static string FormatArticulationName(Articulation art) => art switch
+    internal static string FormatArticulationName(Articulation art) => art switch
     {
         Articulation.Sustain => "Normal (Sustain)",
         Articulation.Mute => "Mute",

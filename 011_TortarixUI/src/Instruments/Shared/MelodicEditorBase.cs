@@ -182,6 +182,7 @@ internal abstract class MelodicEditorBase : DockPanel, IMelodicEditor
             AddNoteToCurrentGroup(note);
             NotifyContentChanged();
         };
+        _keyboardHandler.DegreeEntered += NotifyContentChanged;
         _keyboardHandler.NoteDeleted += (note) =>
         {
             OnNoteRemovedFromGrid(note);

@@ -10,8 +10,8 @@ using Tortarix.UI.Playback.Engine;
 namespace Tortarix.UI.Instruments.Shared;
 
 /// <summary>
-/// The MIDI recording controls on the transport bar: REC (from the active editor's playback cursor,
-/// overdubbing or replacing), count-in and input quantise. REC follows the recording
+/// The MIDI recording controls on the transport bar: REC (the take plays the section from its
+/// start, overdubbing or replacing), count-in and input quantise. REC follows the recording
 /// service's mode, so it clears when recording stops elsewhere.
 /// </summary>
 internal sealed class RecordingToolbar : StackPanel
@@ -32,7 +32,7 @@ internal sealed class RecordingToolbar : StackPanel
         IsVisible = false;
 
         _rec = new KiwiIconToggle { Icon = "● REC", IsEnabled = midiInput.GetAvailableDevices().Count > 0 };
-        ToolTip.SetTip(_rec, "Record MIDI input into this track from the playback cursor");
+        ToolTip.SetTip(_rec, "Record MIDI input into this track from the section's start");
         _rec.Toggled += on =>
         {
             if (on) _ = _recording.StartRecordingAsync(_mode!.SelectedIndex == 1 ? RecordingMode.Replace : RecordingMode.Overdub);
@@ -67,6 +67,6 @@ internal sealed class RecordingToolbar : StackPanel
         });
     }
 
-    /// <summary>The editor recording starts from (its playback cursor); none starts at the section start.</summary>
+    /// <summary>The editor the host shows; the take does not start from its cursor but from the section's start.</summary>
     public IPatternEditor? ActiveEditor { get; set; }
 }

@@ -123,13 +123,14 @@ internal sealed class TheoryPanel : UserControl, IKeyboardReceiver
     }
 
     /// <summary>
-    /// Keys 1–9 (no modifier) play the pad's cells in reading order, 5 being the borrow toggle:
-    /// the pad is a 3×3 grid like a numpad read top-down. The keys reach the panel only after the
-    /// editor has passed on them.
+    /// Keys 1–9 play the pad's cells in reading order, 5 being the borrow toggle: the pad is a
+    /// 3×3 grid like a numpad read top-down. The keys reach the panel only after the editor has
+    /// passed on them: Ctrl+1–9 always, plain digits when the editor did not take them (its
+    /// scale degrees are 1–7, so 8 and 9, or every digit while it has no pattern).
     /// </summary>
     public bool HandleKeyDown(KeyEventArgs e)
     {
-        if (Collapsed || e.KeyModifiers != KeyModifiers.None) return false;
+        if (Collapsed || e.KeyModifiers is not (KeyModifiers.None or KeyModifiers.Control)) return false;
         int cell = e.Key switch
         {
             >= Key.D1 and <= Key.D9 => e.Key - Key.D1,

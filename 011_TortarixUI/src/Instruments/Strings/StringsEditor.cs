@@ -123,12 +123,16 @@ internal sealed class StringsEditor : MelodicEditorBase
     internal override Control SoundDesignContent => _soundDesignContent;
 
     private readonly Button[] _toneColorButtons;
+    /// <summary>The strings pattern the grid's flat copy was built from.</summary>
+    private Tortarix.Sequencer.BowedStrings.BowedStringsPattern? _gridSource;
 
     // ── Abstract method overrides ──────────────────────────────────────
 
     protected override void RebuildGridPattern()
     {
         var bpat = _vm.CurrentPattern;
+        bool sameSource = ReferenceEquals(_gridSource, bpat);
+        _gridSource = bpat;
         if (bpat == null)
         {
             Grid.Pattern = null;
@@ -137,13 +141,18 @@ internal sealed class StringsEditor : MelodicEditorBase
 
         // The grid only knows flat notes, so every stroke's notes are merged into a single
         // pattern. Stroke boundaries are kept in the VM alone, and SyncVmFromGridPattern maps the
-        // notes back.
-        var pattern = new Tortarix.Sequencer.Model.Pattern(bpat.Name, bpat.LengthTicks);
+        // notes back. The same strings pattern refills the grid's flat copy, since the undo
+        // history keeps the pattern each edit changed.
+        var pattern = sameSource && Grid.Pattern is { } shown ? shown : new Tortarix.Sequencer.Model.Pattern(bpat.Name, bpat.LengthTicks);
+        pattern.Clear();
+        pattern.Properties.Clear();
+        pattern.LengthTicks = bpat.LengthTicks;
         foreach (var st in bpat.Strokes)
             foreach (var n in st.Notes)
                 pattern.AddNote(n);
 
         Grid.Pattern = pattern;
+        Grid.NoteGrid.Interaction.ClearSelection();
         Grid.CurrentKey = CompositionService.Key;
         Grid.RefreshAll();
     }

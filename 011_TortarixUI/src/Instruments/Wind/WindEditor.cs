@@ -128,6 +128,7 @@ internal sealed class WindEditor : MelodicEditorBase
 
     protected override void RebuildGridPattern()
     {
+        bool sameSource = ReferenceEquals(_gridSource, _pattern);
         _gridSource = _pattern;
         if (_pattern is null)
         {
@@ -136,17 +137,22 @@ internal sealed class WindEditor : MelodicEditorBase
         }
 
         // The grid edits flat notes: every phrase's notes go into one pattern, and the phrase
-        // boundaries stay in the wind pattern alone.
-        var flat = new Pattern(_pattern.Name, _pattern.LengthTicks);
+        // boundaries stay in the wind pattern alone. The same wind pattern refills the grid's
+        // flat copy, since the undo history keeps the pattern each edit changed.
+        var flat = sameSource && Grid.Pattern is { } shown ? shown : new Pattern(_pattern.Name, _pattern.LengthTicks);
+        flat.Clear();
+        flat.Properties.Clear();
+        flat.LengthTicks = _pattern.LengthTicks;
         foreach (var phrase in _pattern.Phrases)
             foreach (var note in phrase.Notes)
                 flat.AddNote(note);
-        // A new grid pattern clears the grid's selection; the notes that are still there stay
+        // The rebuild clears the grid's selection; the notes that are still there stay
         // selected (a note just drawn keeps its resize drag), and the phrase selection stays.
         var selection = Grid.NoteGrid.Interaction.Selection;
         var kept = selection.SelectedNotes.Where(flat.Events.Contains).ToList();
         _rebuilding = true;
         Grid.Pattern = flat;
+        Grid.NoteGrid.Interaction.ClearSelection();
         if (kept.Count == 1) selection.SetSingleSelection(kept[0]);
         else if (kept.Count > 1) selection.SelectNotes(kept);
         _rebuilding = false;

@@ -23,7 +23,7 @@ public class ContourTests
         var pattern = (Pattern)studio.Composition.CurrentData!;
         var canvas = new ContourCanvasViewModel();
         canvas.LoadPreset(ContourPreset.Rising);
-        var service = new ContourGenerationService(studio.Composition, bench.Genre);
+        var service = new ContourGenerationService(studio.Composition, bench.Genre, bench.Services.ChordStrip);
 
         var notes = service.Generate(canvas.BuildContour(), ContourMode.Chords, editor, 48, 84, "rise");
 

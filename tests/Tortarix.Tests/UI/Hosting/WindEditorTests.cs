@@ -49,6 +49,11 @@ public class WindEditorTests
         Assert.Equal([[(72, 0L), (74, 480L), (76, 960L)], [(79, 1920L)]],
             pattern.Phrases.Select(p => p.Notes.Select(n => (n.MidiNote, n.StartTick)).ToArray()));
 
+        // Undo takes the last note out of the grid on screen and out of its phrase.
+        editor.Undo();
+        Assert.Single(pattern.Phrases);
+        Assert.DoesNotContain(editor.Grid.Pattern!.Events, n => n.MidiNote == 79);
+
         // A click between the first two notes steps their transition from tongued to accented;
         // a press high on the bend lane bends up there.
         Click(editor.ArticulationStrip, viewport.TickToX(480), 15);

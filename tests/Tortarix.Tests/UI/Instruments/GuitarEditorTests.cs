@@ -12,6 +12,7 @@ using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Core;
 using Tortarix.Theory.Harmonies;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Instruments.Guitar;
 using Xunit;
 
@@ -25,7 +26,8 @@ public class GuitarEditorTests
         using var studio = new TestStudio(("Guitar", TrackType.Guitar));
         var patterns = new PatternStore(Options.Create(new CatalogOptions { PatternsPath = Path.Combine(Path.GetTempPath(), "tortarix-no-patterns") }));
         var editor = new GuitarEditorV2(studio.Projects, studio.Composition, patterns, new AudioEffectService(studio.Audio.Host),
-            studio.Transport, studio.Audio.MidiOutput, (IInstrumentCapabilities)studio.Audio.MidiOutput);
+            studio.Transport, studio.Audio.MidiOutput, (IInstrumentCapabilities)studio.Audio.MidiOutput,
+            new HarmonicChordStripService(studio.Bus, studio.Projects));
         editor.Subscribe(studio.Bus);
         var window = new Window { Width = 900, Height = 600, Content = editor };
         window.Show();

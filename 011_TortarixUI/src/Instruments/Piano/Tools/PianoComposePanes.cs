@@ -13,6 +13,7 @@ using Tortarix.UI.Core.Controls;
 using Tortarix.UI.Core.Theme;
 using Tortarix.UI.Core.Services;
 using Tortarix.UI.Harmony.Background;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Harmony.Grading;
 using Tortarix.UI.Harmony.Melody;
 using Tortarix.UI.Harmony.Style;
@@ -31,6 +32,7 @@ namespace Tortarix.UI.Instruments.Piano.Tools;
 internal sealed class PianoComposePanes : IComposePanes
 {
     private readonly BackgroundGenerationService _backgroundGeneration;
+    private readonly HarmonicChordStripService _chordStrip;
     private readonly CompositionService _compositionService;
     private readonly PianoEditor _editor;
     private readonly GenreService _genreService;
@@ -62,6 +64,7 @@ internal sealed class PianoComposePanes : IComposePanes
         CompositionService compositionService,
         GenreService genreService,
         MelodyGradingService melodyGrading,
+        HarmonicChordStripService chordStrip,
         GeneratorPanel toolbar)
     {
         _editor = editor;
@@ -73,13 +76,14 @@ internal sealed class PianoComposePanes : IComposePanes
         _compositionService = compositionService;
         _genreService = genreService;
         _melodyGrading = melodyGrading;
+        _chordStrip = chordStrip;
         _toolbar = toolbar;
     }
 
     public Control BuildBoilerplate() => BuildBoilerplatePane();
     public Control BuildResume() => BuildResumePane();
     public Control BuildImprove() =>
-        new ImproveComposePane(_editor, _compositionService, _melodyGrading, _toolbar).Build();
+        new ImproveComposePane(_editor, _chordStrip, _melodyGrading, _toolbar).Build();
 
     // ──────────────────────── Boilerplate ────────────────────────
 
@@ -252,7 +256,7 @@ internal sealed class PianoComposePanes : IComposePanes
             }
             // The pattern starts at the section's start, so the line follows the section's
             // chords in section ticks, not the song's.
-            var chords = ChordProgressionResolver.SectionChords(_compositionService);
+            var chords = _chordStrip.SectionProgression;
             // A null or empty progression is reported instead of being passed to the generator,
             // because bass lines are derived chord by chord.
             if (chords is null || chords.Count == 0)

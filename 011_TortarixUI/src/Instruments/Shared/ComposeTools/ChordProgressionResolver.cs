@@ -53,19 +53,4 @@ internal static class ChordProgressionResolver
         var others = all.Where(p => !recommended.Contains(p)).OrderBy(p => p.Name).ToList();
         return (recommended, others);
     }
-
-    /// <summary>
-    /// The song's chords overlapping the open section, in section ticks: what an editor's
-    /// generators follow, since its pattern starts at the section's start. A chord begun before
-    /// the section comes with a negative start.
-    /// </summary>
-    public static IReadOnlyList<HarmonicSlot> SectionChords(CompositionService composition)
-    {
-        if (composition.CurrentSection is not { } section) return composition.ChordProgression;
-        long start = composition.SectionStartTick(section);
-        long end = start + section.LengthTicks;
-        return [.. composition.ChordProgression
-            .Where(s => s.StartTick < end && s.EndTick > start)
-            .Select(s => s with { StartTick = s.StartTick - start })];
-    }
 }

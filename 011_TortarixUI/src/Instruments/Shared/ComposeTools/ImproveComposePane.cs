@@ -4,6 +4,7 @@ using Tortarix.Generative;
 using Tortarix.Generative.Grading;
 using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core.Services;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Harmony.Grading;
 
 namespace Tortarix.UI.Instruments.Shared.ComposeTools;
@@ -15,15 +16,15 @@ namespace Tortarix.UI.Instruments.Shared.ComposeTools;
 internal sealed class ImproveComposePane : IComposeTool
 {
     private readonly IMelodicEditor _editor;
-    private readonly CompositionService _composition;
+    private readonly HarmonicChordStripService _chordStrip;
     private readonly MelodyGradingService _grading;
     private readonly GeneratorPanel _toolbar;
 
-    public ImproveComposePane(IMelodicEditor editor, CompositionService composition,
+    public ImproveComposePane(IMelodicEditor editor, HarmonicChordStripService chordStrip,
         MelodyGradingService grading, GeneratorPanel toolbar)
     {
         _editor = editor;
-        _composition = composition;
+        _chordStrip = chordStrip;
         _grading = grading;
         _toolbar = toolbar;
     }
@@ -94,5 +95,5 @@ internal sealed class ImproveComposePane : IComposeTool
             : $"{grade.Notes.Count} notes, {unexplained} unexplained — score {average:P0}.";
     }
 
-    private IReadOnlyList<HarmonicSlot> SectionChords() => ChordProgressionResolver.SectionChords(_composition);
+    private IReadOnlyList<HarmonicSlot> SectionChords() => _chordStrip.SectionProgression;
 }

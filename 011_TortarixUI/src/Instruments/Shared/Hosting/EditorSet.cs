@@ -75,7 +75,7 @@ internal sealed class EditorSet
             instrumentLibrary, instrumentCapabilities, loader, editorServices);
         AudioClipEditor = new AudioClipEditor(bus, transport, audio.Sequencer.ClipOutput!, projectService, compositionService);
         GuitarEditorV2 = new GuitarEditorV2(projectService, compositionService, patternStore, audioEffectService,
-            transport, midi, instrumentCapabilities);
+            transport, midi, instrumentCapabilities, editorServices.ChordStrip);
         DrumPatternPicker = new DrumPatternPicker(compositionService, projectService, patternStore, transport, midi,
             instrumentLibrary, loader, instrumentCapabilities, drumPieces, kiwipulse, kiwipulseKitSync);
         StringsEditor = new StringsEditor(projectService, compositionService, transport, midi, patternStore,
@@ -85,7 +85,7 @@ internal sealed class EditorSet
         GeneratedTrackEditor = new GeneratedTrackEditor(projectService, compositionService, transport, instrumentLibrary, loader);
         TheoryPanel = new TheoryPanel(editorServices, compositionService);
         RecordingToolbar = new RecordingToolbar(recordingService, midiInputService, bus);
-        ContourPanel = new ContourEditorPanel(new ContourGenerationService(compositionService, editorServices.Genre));
+        ContourPanel = new ContourEditorPanel(new ContourGenerationService(compositionService, editorServices.Genre, editorServices.ChordStrip));
 
         _melodyGeneration = new MelodyGenerationService(projectService, editorServices.ChordStrip);
         _backgroundGeneration = new BackgroundGenerationService(compositionService, projectService, editorServices.ChordStrip);
@@ -105,12 +105,12 @@ internal sealed class EditorSet
 
     /// <summary>
     /// The wind editor's panes for the wind editor, the piano roll's otherwise. The generator
-    /// panel takes no null, so every other editor gets the piano roll's panes (chosen: the piano
-    /// roll is the editor the host falls back to; for a non-melodic editor the compose column is
-    /// hidden anyway).
+    /// panel takes no null, so every other editor gets the piano roll's panes; the host hides the
+    /// generator panel for every editor but the piano roll and the wind editor, so those panes
+    /// never write into the piano roll from another editor.
     /// </summary>
     public IComposePanes BuildComposePanes(IMelodicEditor? editor, GeneratorPanel panel) => editor is WindEditor wind
-        ? new WindComposePanes(wind, _melodyGeneration, _patternGeneration, _composition, _melodyGrading, panel)
+        ? new WindComposePanes(wind, _melodyGeneration, _patternGeneration, _composition, _melodyGrading, _services.ChordStrip, panel)
         : new PianoComposePanes(PianoEditor, _melodyGeneration, _backgroundGeneration, _patternGeneration, _patternStore,
-            _projects, _composition, _services.Genre, _melodyGrading, panel);
+            _projects, _composition, _services.Genre, _melodyGrading, _services.ChordStrip, panel);
 }

@@ -120,7 +120,7 @@ internal sealed class RecommendationCoordinator
             Genre = _services.Genre.ActiveGenre,
             MelodyRatingTable = recommendations.RatingTable,
             ChordTransitions = recommendations.Transitions,
-            HarmonicProgression = _services.ChordStrip.CurrentProgression,
+            HarmonicProgression = _services.ChordStrip.SectionProgression,
             CursorTick = Editor.InsertCursorTick,
             ChordComplexity = _projects.Project.ChordComplexity,
         };

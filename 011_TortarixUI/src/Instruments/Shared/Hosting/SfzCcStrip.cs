@@ -53,7 +53,7 @@ internal sealed class SfzCcStrip
 
     private KiwiKnob Knob(Track track, InstrumentParameter parameter)
     {
-        float value = track.CcOverrides.AsDictionary?.GetValueOrDefault(parameter.Id) ?? parameter.DefaultValue;
+        float value = track.CcOverrides.AsDictionary?.GetValueOrDefault(parameter.Id, parameter.DefaultValue) ?? parameter.DefaultValue;
         var vm = new KiwiKnobViewModel { Label = parameter.Label, Value = value, DisplayText = Percent(value) };
         var knob = new KiwiKnob(vm) { Radius = 14, PenWidth = 3, Margin = new Thickness(2, 0) };
         ToolTip.SetTip(knob, $"{parameter.Label} (CC {parameter.Id})");

@@ -7,6 +7,7 @@ using Tortarix.UI.Core.Services;
 using Tortarix.UI.Instruments.Shared;
 using Tortarix.UI.Instruments.Shared.ComposeTools;
 using Tortarix.UI.Instruments.Wind.Tools;
+using Tortarix.UI.Harmony.Chords;
 using Tortarix.UI.Harmony.Melody;
 using Tortarix.UI.Harmony.Grading;
 using Avalonia.Threading;
@@ -26,6 +27,7 @@ internal sealed class WindComposePanes : IComposePanes
     private readonly MelodyGenerationService _melodyGeneration;
     private readonly PatternGeneratorService _patternGeneration;
     private readonly MelodyGradingService _melodyGrading;
+    private readonly HarmonicChordStripService _chordStrip;
     private readonly GeneratorPanel _toolbar;
 
     public WindComposePanes(
@@ -34,6 +36,7 @@ internal sealed class WindComposePanes : IComposePanes
         PatternGeneratorService patternGeneration,
         CompositionService compositionService,
         MelodyGradingService melodyGrading,
+        HarmonicChordStripService chordStrip,
         GeneratorPanel toolbar)
     {
         _editor = editor;
@@ -41,13 +44,14 @@ internal sealed class WindComposePanes : IComposePanes
         _patternGeneration = patternGeneration;
         _compositionService = compositionService;
         _melodyGrading = melodyGrading;
+        _chordStrip = chordStrip;
         _toolbar = toolbar;
     }
 
     public Control BuildBoilerplate() => BuildBoilerplatePane();
     public Control BuildResume() => BuildContinuationContent();
     public Control BuildImprove() => new ImproveComposePane(
-        _editor, _compositionService, _melodyGrading, _toolbar).Build();
+        _editor, _chordStrip, _melodyGrading, _toolbar).Build();
 
     // ── Compose pane: Source toggle + content + Advanced ──────────
 
