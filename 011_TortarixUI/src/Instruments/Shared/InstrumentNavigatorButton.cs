@@ -60,6 +60,12 @@ internal sealed class InstrumentNavigatorButton : StackPanel
         _navigator.RecentSelected += (info, state) => Assign(info, state);
         _flyoutContent = new StackPanel { Spacing = 6, Children = { _navigator } };
         _flyout = new Flyout { Content = _flyoutContent, Placement = PlacementMode.BottomEdgeAlignedLeft };
+        // The Fluent presenter stops at FlyoutThemeMaxWidth (456 px); the navigator needs its own width.
+        _flyout.Opening += (_, _) =>
+        {
+            if (_flyoutContent.Parent is FlyoutPresenter presenter)
+                presenter.MaxWidth = double.PositiveInfinity;
+        };
         _flyout.Opened += (_, _) =>
         {
             _navigator.OnOpened();

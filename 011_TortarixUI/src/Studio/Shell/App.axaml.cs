@@ -263,7 +263,8 @@ public class App : Application
         Ioc.Provider = Services;
         Logger.Info("Service provider built");
 
-        // Refresh the Avalonia theme resources whenever the active palette changes.
+        // Apply the active palette now (the theme variant follows it) and whenever it changes.
+        RefreshThemeResources();
         KiwiPalette.ThemeChanged += RefreshThemeResources;
 
         Logger.Info("Launching InitializeAsync");

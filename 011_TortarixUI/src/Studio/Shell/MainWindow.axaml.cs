@@ -599,9 +599,9 @@ public partial class MainWindow : Window
 
     private async void OnAppSettings(object? sender, RoutedEventArgs e)
     {
-        // The dialog edits a freshly loaded copy of the settings, separate from _userSettings,
-        // which holds the window and panel state.
-        var settings = UserSettingsStore.Load();
+        // The dialog reads _userSettings and OK writes its values there, so the window's own saves
+        // of its geometry and panel state keep them.
+        var settings = _userSettings;
         var project = _projectService.Project;
         // keyIndex is -1 when the project key is not in KeyEntry.All.
         int keyIndex = Array.FindIndex(KeyEntry.All, k => k.Key == project.Key);

@@ -40,9 +40,13 @@ public class GeneratedTrackEditorTests
         var console = (TextBlock)editor.GetLogicalDescendants().OfType<ScrollViewer>().First(s => s.Height == 110).Content!;
         Assert.StartsWith("2 note(s) in the first clip", console.Text);
 
-        // The handler view shows the body; its second line gets a dangling operator.
+        // The handler view shows the body; a second line with a dangling operator is typed after it.
         var box = editor.GetLogicalDescendants().OfType<TextEditor>().Single();
-        box.Text = "emit_note(source_pitch + 12, source_beat, source_length)\nemit_note(source_pitch +, 1)";
+        box.TextArea.Focus();
+        box.CaretOffset = box.Document.TextLength;
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        window.KeyTextInput("emit_note(source_pitch +, 1)");
+        Assert.EndsWith("\nemit_note(source_pitch +, 1)", box.Text);
         editor.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Apply")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

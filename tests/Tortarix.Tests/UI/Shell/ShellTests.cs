@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,6 +13,7 @@ using Tortarix.UI.Song.Arrangement;
 using Tortarix.UI.Song.Generate;
 using Tortarix.UI.Song.Mix;
 using Tortarix.UI.Studio.Projects;
+using Tortarix.UI.Studio.Settings;
 using Tortarix.UI.Studio.Shell;
 using StudioApp = Tortarix.UI.Studio.Shell.App;
 using Tortarix.UI.Studio.Startup;
@@ -111,6 +113,52 @@ public sealed class ShellTests : IDisposable
         Assert.Contains(((Tortarix.Sequencer.Model.Pattern)reopened.Tracks.First(t => t.Name == lead.Name).Placements[0].Pattern).Events, n => n.MidiNote == 64);
         main.Close();
     });
+
+    [Fact]
+    public Task SettingsDialogFolders_OutliveTheMainWindowsOwnSave_AndAreShownAfterARestart() => UiSession.Run(async () =>
+    {
+        var before = UserSettingsStore.Load();
+        string instruments = Directory.CreateDirectory(Path.Combine(_files, "instruments")).FullName, plugins = Path.Combine(_files, "vst3");
+        try
+        {
+            var dialog = await OpenSettings();
+            var main = (Window)dialog.Owner!;
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == "Instruments folder…").Text = instruments;
+            dialog.VM.AddVst3Path(plugins);
+            dialog.GetLogicalDescendants().OfType<Button>().Single(b => "OK".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            // Closing saves the window's geometry and panels to the same file.
+            main.Close();
+            var saved = UserSettingsStore.Load();
+            Assert.Equal(instruments, saved.InstrumentsPath);
+            Assert.Contains(plugins, saved.Vst3ScanPaths);
+
+            dialog = await OpenSettings();
+            Assert.Equal(instruments, dialog.GetLogicalDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == "Instruments folder…").Text);
+            Assert.Contains(plugins, dialog.GetLogicalDescendants().OfType<ListBox>().Single().Items);
+            ((Window)dialog.Owner!).Close();
+        }
+        finally
+        {
+            UserSettingsStore.Save(before);
+        }
+    });
+
+    /// <summary>Starts the studio, creates the start dialog's project and opens ⚙ on its Instruments tab.</summary>
+    private async Task<SettingsDialog> OpenSettings()
+    {
+        var studio = StudioHost.Start(_catalog);
+        var startup = await studio.WaitForMainWindow<StartupDialog>();
+        startup.FindControl<NewProjectPanel>("ProjectPanel")!.FindControl<Button>("CreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var main = await studio.WaitForMainWindow<MainWindow>();
+        main.GetVisualDescendants().OfType<Button>().Single(b => "⚙".Equals(b.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var dialog = main.OwnedWindows.OfType<SettingsDialog>().Single();
+        dialog.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Instruments"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        return dialog;
+    }
 
     [Fact]
     public void ScreenshotCommand_WritesTheShotAndExits0_OrExits1WhenTheProjectLacksItsTrack()
