@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Tortarix.Core;
 using Tortarix.Generative.Composed;
 using Tortarix.Generative.Groove;
@@ -121,7 +122,9 @@ internal sealed class GeneratePage : UserControl
     private Control LayerCard(ArrangeLayer layer)
     {
         var combo = new KiwiComboBox { MinWidth = 150 };
-        combo.SelectionChanged += (_, _) => OnTrackChosen(layer, combo);
+        // A choice refills the combos, whose items cannot change inside their own selection event:
+        // it is acted on after it.
+        combo.SelectionChanged += (_, _) => { if (!_filling) Dispatcher.UIThread.Post(() => OnTrackChosen(layer, combo)); };
         _trackCombos[layer] = combo;
         var regenerate = new Button { Content = "↻", FontSize = 13 };
         ToolTip.SetTip(regenerate, $"Draft the {layer} layer again");

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Tortarix.Audio;
@@ -22,21 +23,7 @@ public class GenerateTests
     public Task GenerateTab_DraftsTheSectionsLayers_AuditionsThemAndAppliesThem() => UiSession.Run(() =>
     {
         using var studio = new TestStudio(("Lead", TrackType.Melodic), ("Bass", TrackType.Melodic), ("Beat", TrackType.Drums));
-        // The services as the app's container joins them.
-        var services = new ServiceCollection()
-            .AddSingleton<IMessageBus>(studio.Bus).AddSingleton(studio.Projects).AddSingleton(studio.Composition)
-            .AddSingleton<GenreProfileLibrary>().AddSingleton<GenreService>()
-            .AddSingleton<IInstrumentLibrary>(new InstrumentLibrary(
-                Options.Create(new CatalogOptions { InstrumentsPath = Path.Combine(Path.GetTempPath(), "no-instruments") }),
-                studio.Audio.KiwiSynthManager))
-            .AddSingleton(studio.Audio.InstrumentLoader)
-            .AddSingleton<SongArrangementService>().AddSingleton<ArrangeService>()
-            .BuildServiceProvider();
-        var vm = new GeneratePageViewModel(services.GetRequiredService<ArrangeService>(),
-            services.GetRequiredService<SongArrangementService>(), studio.Composition, studio.Transport);
-        var page = new GeneratePage(vm);
-        page.Connect(studio.Bus);
-        var window = SongUi.Show(page);
+        var (vm, page, window) = Show(studio);
         Button Button(string text) => SongUi.All<Button>(page).Single(b => (b.Content as string)?.EndsWith(text) == true);
 
         var (lead, bass, beat) = (studio.Project.Tracks[0], studio.Project.Tracks[1], studio.Project.Tracks[2]);
@@ -73,4 +60,43 @@ public class GenerateTests
         Assert.Contains(true, ((DrumPattern)beat.GetPlacementAt(verseStart)!.Pattern).Steps.Cast<bool>());
         Assert.Empty(((Pattern)lead.GetPlacementAt(studio.Composition.SectionStartTick(studio.Project.Structure.Sections[2]))!.Pattern).Events);
     });
+
+    [Fact]
+    public Task ChoosingATakenTrackInTheCombo_ShowsTheRefusalAndLeavesBothLayers() => UiSession.Run(() =>
+    {
+        using var studio = new TestStudio(("Lead", TrackType.Melodic), ("Bass", TrackType.Melodic));
+        var (vm, page, _) = Show(studio);
+        // The layers' track combos, melody first; each lists "—", the tracks and "+ New track".
+        var bassCombo = SongUi.All<ComboBox>(page).Where(c => c.Items.Contains("+ New track")).ElementAt(1);
+        bassCombo.SelectedIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        var chosen = vm.Selection;
+        Assert.Equal(studio.Project.Tracks[1].Id, chosen.BassTrackId);
+
+        bassCombo.SelectedIndex = 1; // Lead, which plays the melody
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(SongUi.All<TextBlock>(page), t => t.Text == "Lead already plays the Melody layer");
+        Assert.Equal(chosen, vm.Selection);
+        Assert.Equal(2, bassCombo.SelectedIndex);
+    });
+
+    /// <summary>The page over the services as the app's container joins them, shown in a window.</summary>
+    private static (GeneratePageViewModel, GeneratePage, Window) Show(TestStudio studio)
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IMessageBus>(studio.Bus).AddSingleton(studio.Projects).AddSingleton(studio.Composition)
+            .AddSingleton<GenreProfileLibrary>().AddSingleton<GenreService>()
+            .AddSingleton<IInstrumentLibrary>(new InstrumentLibrary(
+                Options.Create(new CatalogOptions { InstrumentsPath = Path.Combine(Path.GetTempPath(), "no-instruments") }),
+                studio.Audio.KiwiSynthManager))
+            .AddSingleton(studio.Audio.InstrumentLoader)
+            .AddSingleton<SongArrangementService>().AddSingleton<ArrangeService>()
+            .BuildServiceProvider();
+        var vm = new GeneratePageViewModel(services.GetRequiredService<ArrangeService>(),
+            services.GetRequiredService<SongArrangementService>(), studio.Composition, studio.Transport);
+        var page = new GeneratePage(vm);
+        page.Connect(studio.Bus);
+        return (vm, page, SongUi.Show(page));
+    }
 }
