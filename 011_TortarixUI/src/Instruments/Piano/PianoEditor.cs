@@ -520,7 +520,9 @@ internal sealed class PianoEditor : MelodicEditorBase
 
     protected override void ApplyTrackData(Track track, SectionRegion section, EditorContext context)
     {
-        var ctxPattern = context.Pattern;
+        // A section the track has nothing in yet gets its pattern placed, so the first note has
+        // somewhere to go.
+        var ctxPattern = context.Pattern ?? CompositionService.ResolveForEditing(section, track).GetAwaiter().GetResult();
         // Prefers a plain pattern, then a voice pattern's melody, else a fresh empty pattern sized
         // to the section end or four bars.
         var target = ctxPattern as Pattern ?? (ctxPattern as VoicePattern)?.Melody

@@ -1,15 +1,25 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Tortarix.Audio.Effects;
 using Tortarix.Core.Effects;
 using Tortarix.Sequencer.Model;
+using Tortarix.Projects;
+using Tortarix.Sequencer.Midi;
+using Tortarix.Projects.Serialization;
 using Tortarix.Tests.Audio;
+using Tortarix.Tests.UI.Studio;
+using Tortarix.Theory.Core;
+using Tortarix.UI.Studio.Projects;
+using Tortarix.UI.Studio.Startup;
 using Xunit;
 
 namespace Tortarix.Tests.UI.Hosting;
 
 /// <summary>The editor host as the main window composes it, driven by the composition service's selection.</summary>
 [Collection("Native host")]
-public class EditorHostTests
+public class EditorHostTests(StandInCatalog catalog) : IClassFixture<StandInCatalog>
 {
     [Fact]
     public Task SelectingATrack_ShowsTheEditorForItsType_WhichLoadsTheTracksSection() => UiSession.Run(() =>
@@ -48,5 +58,28 @@ public class EditorHostTests
         Assert.Equal((0f, 1f, 0f), (Enabled(AudioEffectSlot.Reverb), Enabled(AudioEffectSlot.Delay), Enabled(AudioEffectSlot.Chorus)));
         bench.Studio.Composition.SelectSection(sections[2]);
         Assert.Equal((1f, 0f), (Enabled(AudioEffectSlot.Reverb), Enabled(AudioEffectSlot.Delay)));
+    });
+
+    [Fact]
+    public Task AFreeFormProjectsFirstDrawnNote_LandsInAClipThatIsSavedAndPlayed() => UiSession.Run(() =>
+    {
+        using var bench = new HostBench();
+        var host = bench.CreateHost(new AudioEffectService(bench.Studio.Audio.Host));
+        var rock = catalog.Genres.FindByName("Rock")!;
+        var choice = new NewProjectResult(new GenreEntry(rock.Name, rock), 120, KeyEntry.All[0], ArrangementMode.FreeForm);
+        bench.Studio.Projects.LoadProject(ProjectStore.ResolveStartupProject(new StartupNewProject(choice), catalog.Genres, catalog.Patterns));
+
+        var grid = host.PianoEditor.Grid;
+        grid.NoteGrid.PendingCenterMidi = 64;
+        bench.Window!.CaptureRenderedFrame();
+        var at = grid.NoteGrid.TranslatePoint(new Point(grid.Viewport.TickToX(0) + 3, grid.Viewport.MidiToY(64) + grid.Viewport.RowHeight / 2), bench.Window!)!.Value;
+        bench.Window!.MouseDown(at, MouseButton.Left);
+        bench.Window.MouseUp(at, MouseButton.Left);
+
+        // Saved and opened again, the note is in the track's clip and in what play schedules.
+        bench.Studio.Projects.LoadProject(ProjectSerializer.Deserialize(ProjectSerializer.Serialize(bench.Studio.Project), catalog.Genres));
+        var clip = (Pattern)Assert.Single(bench.Studio.Project.Tracks[0].Placements).Pattern;
+        Assert.Equal(64, Assert.Single(clip.Events).MidiNote);
+        Assert.Contains(bench.Studio.Audio.Sequencer.BuildSchedule(0, []), e => e.Event is MidiEvent.Note { MidiNote: 64 });
     });
 }
