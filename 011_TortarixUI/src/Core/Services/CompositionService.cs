@@ -41,6 +41,8 @@ public sealed class CompositionService
             CurrentSection = msg.Project.Structure.Sections.FirstOrDefault();
             ArrangementCursorTick = 0;
             RefreshGhostNotes();
+            // A loaded project brings its own key; listeners learn of it like of a change.
+            _bus.Publish(new MusicalKeyChangedMessage(Key));
             PublishCurrentState();
         });
         bus.Subscribe<TrackListChangedMessage>(_ =>

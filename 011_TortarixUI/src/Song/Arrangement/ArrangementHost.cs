@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Tortarix.Core;
 using Tortarix.Projects;
 using Tortarix.Sequencer.Model;
 using Tortarix.UI.Core.Services;
@@ -82,6 +83,9 @@ internal sealed class ArrangementHost : UserControl
             UpdateGenreLabel();
         }
     }
+
+    /// <summary>Follows genre switches and the genre each loaded project brings.</summary>
+    public void Connect(IMessageBus bus) => bus.Subscribe<GenreChangedMessage>(_ => UpdateGenreLabel());
 
     public void InvalidateSurface()
     {

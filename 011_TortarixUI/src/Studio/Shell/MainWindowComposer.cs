@@ -85,6 +85,7 @@ internal sealed class MainWindowComposer
         var arrangement = new ArrangementGrid(projectService, compositionService, bus);
         var freeForm = new FreeFormArrangementGrid(projectService, compositionService, bus);
         Arrangement = new ArrangementHost(arrangement, freeForm, arrangementMode);
+        Arrangement.Connect(bus);
 
         var mixerViewModel = new TrackMixerViewModel(
             projectService, compositionService, audioEffectService);

@@ -82,4 +82,18 @@ public class EditorHostTests(StandInCatalog catalog) : IClassFixture<StandInCata
         Assert.Equal(64, Assert.Single(clip.Events).MidiNote);
         Assert.Contains(bench.Studio.Audio.Sequencer.BuildSchedule(0, []), e => e.Event is MidiEvent.Note { MidiNote: 64 });
     });
+
+    [Fact]
+    public Task AfterANewProjectInAnotherKey_TypedDegreeOneIsItsTonic() => UiSession.Run(() =>
+    {
+        using var bench = new HostBench(("Keys", TrackType.Melodic));
+        var host = bench.CreateHost(new AudioEffectService(bench.Studio.Audio.Host));
+        var dMajor = KeyEntry.All[(int)PitchClass.D];
+        var choice = new NewProjectResult(new GenreEntry("No Genre", null), 100, dMajor, ArrangementMode.Sections);
+        bench.Studio.Projects.LoadProject(ProjectStore.ResolveStartupProject(new StartupNewProject(choice), catalog.Genres, catalog.Patterns));
+
+        Assert.True(host.PianoEditor.HandleKeyDown(new KeyEventArgs { Key = Key.D1 }));
+        var typed = ((Pattern)bench.Studio.Project.Tracks[0].Placements[0].Pattern).Events;
+        Assert.Equal(PitchClass.D, Assert.Single(typed).Note.Pitch);
+    });
 }
