@@ -1,9 +1,11 @@
 /*
  * KiwisynthCAPI stand-in: a plain replacement for the built-in KiwiSynth engine library
  * libKiwisynthCAPI.so that Tortarix.Native.NativeKiwiSynth imports. It is not the real synth: each
- * engine keeps a small parameter table and plays one plain oscillator voice (sine, saw, square or
- * triangle) with a linear attack/release envelope per sounding note. It lists its instruments from
- * a preset folder or a small factory set, keeps state and captures presets as JSON. It has no editor.
+ * engine keeps a small parameter table and plays one plain oscillator voice (sine, saw, square,
+ * triangle or noise) with a linear attack/release envelope per sounding note; a noise voice decays
+ * as soon as its attack is done, so it sounds as a short hit however long the note is. It lists its
+ * instruments from a preset folder or a small factory set, keeps state and captures presets as
+ * JSON. It has no editor.
  *
  * Conventions: every int result is 0 = ok; kw_param_info, kw_instrument_list_info and kw_version
  * return borrowed pointers that live as long as the library (or the list); the buffers of
@@ -19,7 +21,7 @@
  * is the name of the sub-folder it lies in (bass, lead, pad, keys, organ, strings, guitar, pluck,
  * drums …; `synth` for a file directly in the folder, one level of sub-folders is read). Headers
  * (<region> …) are skipped, `//` starts a comment, and these opcodes set the voice (others are
- * ignored): sample=*sine|*saw|*square|*triangle (the SFZ generators), ampeg_attack and
+ * ignored): sample=*sine|*saw|*square|*triangle|*noise (the SFZ generators), ampeg_attack and
  * ampeg_release (seconds), volume (dB), transpose (semitones), tune (cents), bend_up (cents, the
  * pitch-bend range). Example `kiwisynth/pad/Warm Pad.sfz`:  <region> sample=*triangle ampeg_attack=0.5
  * The manager adds the factory set after the folder's files; an instrument whose managed id
@@ -47,13 +49,13 @@
 typedef struct { const char* StringId; const char* DisplayName; float Min, Max, Default; } KwParamInfo;
 
 enum { P_MIDI_OUT, P_VOLUME, P_WAVEFORM, P_ATTACK, P_RELEASE, P_TUNE, P_BEND_RANGE, PARAM_COUNT };
-enum { WAVE_SINE, WAVE_SAW, WAVE_SQUARE, WAVE_TRIANGLE };
+enum { WAVE_SINE, WAVE_SAW, WAVE_SQUARE, WAVE_TRIANGLE, WAVE_NOISE };
 
 /* "midi_out" is kept as a switch only: the host, not the engine, reports generated MIDI. */
 static const KwParamInfo g_params[PARAM_COUNT] = {
     { "midi_out", "MIDI Out", 0, 1, 0 },
     { "volume", "Volume (dB)", -60, 6, 0 },
-    { "waveform", "Waveform (sine, saw, square, triangle)", 0, 3, WAVE_SINE },
+    { "waveform", "Waveform (sine, saw, square, triangle, noise)", 0, 4, WAVE_SINE },
     { "attack", "Attack (s)", 0, 5, 0.005f },
     { "release", "Release (s)", 0, 10, 0.1f },
     { "tune", "Tune (semitones)", -24, 24, 0 },
@@ -116,6 +118,12 @@ static const struct { const char *name, *category, *tag; float volume, wave, att
     { "Soft Pad", "pad", "slow", -4, WAVE_TRIANGLE, 0.6f, 1.5f, 0 },
     { "Glass Keys", "keys", "clean", -3, WAVE_SINE, 0.002f, 0.4f, 12 },
     { "Square Pluck", "pluck", "short", -8, WAVE_SQUARE, 0.002f, 0.05f, 0 },
+    { "Drawbar Organ", "organ", "drawbar", -8, WAVE_SQUARE, 0.01f, 0.08f, 0 },
+    { "Slow Strings", "strings", "ensemble", -8, WAVE_SAW, 0.3f, 0.8f, 0 },
+    { "Clean Guitar", "guitar", "plucked", -6, WAVE_TRIANGLE, 0.002f, 0.3f, 0 },
+    { "Noise Kit", "drums", "hits", -2, WAVE_NOISE, 0.001f, 0.15f, 0 },
+    { "Mellow Reed", "reed", "breathy", -6, WAVE_TRIANGLE, 0.04f, 0.15f, 0 },
+    { "Pure Pipe", "pipe", "breathy", -4, WAVE_SINE, 0.05f, 0.2f, 12 },
 };
 
 EXPORT int kw_instrument_list_add_factory(void* list) {
@@ -150,6 +158,7 @@ static void read_preset(const char* path, float* p) {
                 else if (!strcasecmp(v, "*saw")) p[P_WAVEFORM] = WAVE_SAW;
                 else if (!strcasecmp(v, "*square")) p[P_WAVEFORM] = WAVE_SQUARE;
                 else if (!strcasecmp(v, "*triangle") || !strcasecmp(v, "*tri")) p[P_WAVEFORM] = WAVE_TRIANGLE;
+                else if (!strcasecmp(v, "*noise")) p[P_WAVEFORM] = WAVE_NOISE;
             }
             else if (!strcmp(tok, "ampeg_attack")) p[P_ATTACK] = clamp_param(P_ATTACK, strtof(v, NULL));
             else if (!strcmp(tok, "ampeg_release")) p[P_RELEASE] = clamp_param(P_RELEASE, strtof(v, NULL));
@@ -240,6 +249,7 @@ typedef struct {
     float bend, cc[128];
     Voice voices[MAX_VOICES];
     uint64_t started;
+    uint32_t noise; /* xorshift state of the noise voices */
 } Engine;
 
 /* Voices off, bend centred, controllers at rest (7 volume and 11 expression at full). */
@@ -254,6 +264,7 @@ EXPORT void* kw_engine_create(void) {
     pthread_mutex_init(&e->lock, NULL);
     default_params(e->params);
     e->bpm = 120;
+    e->noise = 2463534242u;
     reset_engine(e);
     return e;
 }
@@ -365,8 +376,11 @@ EXPORT void kw_engine_prepare(void* engine, double rate, int maxBlock) {
     pthread_mutex_lock(&e->lock); e->rate = rate; e->maxBlock = maxBlock; pthread_mutex_unlock(&e->lock);
 }
 
-static double wave(int shape, double phase) {
+static double wave(int shape, double phase, uint32_t* noise) {
     switch (shape) {
+    case WAVE_NOISE:
+        *noise ^= *noise << 13; *noise ^= *noise >> 17; *noise ^= *noise << 5;
+        return *noise / 2147483648.0 - 1;
     case WAVE_SAW: return 2 * phase - 1;
     case WAVE_SQUARE: return phase < 0.5 ? 1 : -1;
     case WAVE_TRIANGLE: return phase < 0.5 ? 4 * phase - 1 : 3 - 4 * phase;
@@ -397,7 +411,8 @@ EXPORT void kw_engine_process_block(void* engine, void* output, int channels, in
                 if (v->left > 0 && --v->left == 0) v->releasing = 1;
                 if (v->releasing) { if ((v->level -= releaseStep) <= 0) { v->active = 0; break; } }
                 else if (v->level < 1) v->level = fmin(1, v->level + attackStep);
-                float s = (float)(gain * v->velocity * v->level * wave(shape, v->phase));
+                else if (shape == WAVE_NOISE) v->releasing = 1;
+                float s = (float)(gain * v->velocity * v->level * wave(shape, v->phase, &e->noise));
                 for (int c = 0; c < channels; c++) out[i * channels + c] += s;
                 v->phase += step;
                 v->phase -= floor(v->phase);

@@ -577,6 +577,8 @@ public sealed class KiwiSynthEngineManager : Tortarix.Core.Instruments.IKiwiSynt
             "organ" => GeneralMidiFamily.Organ,
             "strings" => GeneralMidiFamily.Strings,
             "guitar" => GeneralMidiFamily.Guitar,
+            "reed" => GeneralMidiFamily.Reed,
+            "pipe" => GeneralMidiFamily.Pipe,
             "pluck" => GeneralMidiFamily.SynthLead,
             "drums" or "percussion" => GeneralMidiFamily.Drums,
             _ => GeneralMidiFamily.SynthLead,

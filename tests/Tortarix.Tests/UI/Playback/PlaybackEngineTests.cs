@@ -35,7 +35,7 @@ public class PlaybackEngineTests
         return studio;
     }
 
-    private static string Export(TestStudio studio, AudioExportFormat format, bool exportAll)
+    internal static string Export(TestStudio studio, AudioExportFormat format, bool exportAll)
     {
         var path = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}.{format.ToString().ToLowerInvariant()}");
         new OfflineRenderService(studio.Audio, studio.Projects, studio.Transport)
@@ -43,7 +43,7 @@ public class PlaybackEngineTests
         return path;
     }
 
-    private static int WavPeak(string path)
+    internal static int WavPeak(string path)
     {
         var bytes = File.ReadAllBytes(path);
         Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));

@@ -1,9 +1,15 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Tortarix.Catalog.Instruments;
 using Tortarix.Projects;
 using Tortarix.Sequencer.Drums;
 using Tortarix.Sequencer.Model;
+using Tortarix.Tests.UI.Playback;
+using Tortarix.Theory.Core;
 using Tortarix.UI.Core.Controls;
+using Tortarix.UI.Harmony.Style;
+using Tortarix.UI.Instruments.Shared;
+using Tortarix.UI.Playback.Engine;
 using Tortarix.UI.Studio.Projects;
 using Tortarix.UI.Studio.Startup;
 using Xunit;
@@ -55,5 +61,29 @@ public class StartupTests(StandInCatalog catalog) : IClassFixture<StandInCatalog
         var kit = project.Tracks.Single(t => t.Type == TrackType.Drums);
         var verse = (DrumPattern)kit.GetPlacementAt(project.SectionStartTick(project.Structure.Sections[1]))!.Pattern;
         Assert.Contains(true, verse.Steps.Cast<bool>());
+    });
+
+    [Fact]
+    public Task ANewRockProject_OnTheBuiltInInstrumentsAlone_SoundsOnEveryTrack() => UiSession.Run(async () =>
+    {
+        var rock = catalog.Genres.FindByName("Rock")!;
+        var choice = new NewProjectResult(new GenreEntry(rock.Name, rock), 120, KeyEntry.All[0], ArrangementMode.Sections);
+        using var studio = new TestStudio();
+        studio.Projects.LoadProject(ProjectStore.ResolveStartupProject(new StartupNewProject(choice), catalog.Genres, catalog.Patterns));
+        var library = new InstrumentLibrary(catalog.Options, studio.Audio.KiwiSynthManager);
+        var matcher = new InstrumentMatcher(library);
+        await new InstrumentTrackLoader(studio.Projects, new GenreProjectSetup(matcher, catalog.Patterns), matcher, library,
+            studio.Audio.InstrumentLoader).LoadInstrumentsAsync(rock);
+
+        // Each track rendered alone: the kit plays its pattern, the others a note written into the verse.
+        foreach (var track in studio.Project.Tracks)
+        {
+            Assert.StartsWith("synth:kiwisynth:", track.InstrumentId);
+            (track.Placements[1].Pattern as Pattern)?.AddNote(new NoteEvent(Note.FromMidi(52), 0, 480));
+            studio.Project.Tracks.ForEach(t => t.Solo = t == track);
+            var wav = PlaybackEngineTests.Export(studio, AudioExportFormat.Wav, exportAll: false);
+            Assert.True(PlaybackEngineTests.WavPeak(wav) > 1000, track.Name);
+            File.Delete(wav);
+        }
     });
 }
