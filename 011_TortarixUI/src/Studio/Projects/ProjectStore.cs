@@ -258,6 +258,8 @@ internal sealed class ProjectStore
             {
                 var family = GeneralMidiFamilyExtensions.FamilyFromProgram(program);
                 track.InstrumentId = _instrumentMatcher.FindBestMatch(family, t.Name, null);
+                // Brought up as a loaded project's instruments are.
+                _instrumentLoader.Activate(track, _instrumentLibrary);
             }
 
             if (track.Type == TrackType.Melodic)

@@ -113,6 +113,32 @@ public sealed class ShellTests : IDisposable
     });
 
     [Fact]
+    public Task AnImportedMidiTrack_PlaysTheInstrumentOfItsProgramChange() => UiSession.Run(async () =>
+    {
+        var studio = StudioHost.Start(_catalog);
+        var startup = await studio.WaitForMainWindow<StartupDialog>();
+        startup.FindControl<NewProjectPanel>("ProjectPanel")!.FindControl<Button>("CreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var main = await studio.WaitForMainWindow<MainWindow>();
+        var services = StudioApp.Services!;
+
+        // One track on channel 2: program 80 (General MIDI's first synth lead), then A4 for a beat (480 ticks).
+        byte[] events = [0, 0xC1, 80, 0, 0x91, 69, 100, 0x83, 0x60, 0x81, 69, 0, 0, 0xFF, 0x2F, 0];
+        string mid = Path.Combine(_files, "lead.mid"), wav = Path.Combine(_files, "lead.wav");
+        File.WriteAllBytes(mid, [.. "MThd"u8, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0, .. "MTrk"u8, 0, 0, 0, (byte)events.Length, .. events]);
+        var import = services.GetRequiredService<ProjectStore>().ImportMidiAsync();
+        await studio.AnswerFileDialog(mid);
+        await import;
+
+        // Rendered alone, the imported track sounds.
+        var tracks = services.GetRequiredService<ProjectService>().Project.Tracks;
+        tracks.ForEach(t => t.Solo = t == tracks[^1]);
+        await services.GetRequiredService<Tortarix.UI.Playback.Engine.OfflineRenderService>()
+            .ExportAsync(wav, Tortarix.UI.Playback.Engine.AudioExportFormat.Wav, false, null, CancellationToken.None);
+        Assert.True(Playback.PlaybackEngineTests.WavPeak(wav) > 1000);
+        main.Close();
+    });
+
+    [Fact]
     public void ScreenshotCommand_WritesTheShotAndExits0_OrExits1WhenTheProjectLacksItsTrack()
     {
         string ksz = Path.Combine(_files, "demo.ksz"), png = Path.Combine(_files, "shots", "mixer.png");

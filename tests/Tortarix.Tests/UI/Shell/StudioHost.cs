@@ -60,9 +60,11 @@ internal sealed class StudioHost
         var vm = (ManagedFileChooserViewModel)chooser.DataContext!;
         vm.Navigate(Path.GetDirectoryName(path)!, null);
         vm.FileName = Path.GetFileName(path);
+        // Picking a listed file answers the dialog; Ok would answer it again with the (empty) selection.
         if (vm.Items.FirstOrDefault(i => i.Path == path) is { } item)
             vm.SelectSingleFile(item);
-        vm.Ok();
+        else
+            vm.Ok();
     }
 
     private async Task<T> WaitFor<T>(Func<T?> find) where T : class
