@@ -3,9 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Tortarix.Audio;
 using Tortarix.Audio.Effects;
 using Tortarix.Catalog.Patterns;
 using Tortarix.Core;
+using Tortarix.Core.Instruments;
 using Tortarix.Projects;
 using Tortarix.Projects.Recommendations;
 using Tortarix.Sequencer;
@@ -42,7 +44,7 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
     private readonly IInstrumentCapabilities _capabilities;
     private readonly GuitarSectionTimeline _timeline = new();
     private readonly Canvas _overlayLayer = new();
-    private readonly TextBlock _instrumentLabel;
+    private readonly InstrumentNavigatorButton _instrumentPicker;
     private readonly Button _grooveTab, _fillTab, _fillToggle;
     private readonly TextBlock _fillBarLabel;
     private readonly StackPanel _fillBarRow;
@@ -65,7 +67,9 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
         TransportService transport,
         IMidiOutput midiOutput,
         IInstrumentCapabilities capabilities,
-        HarmonicChordStripService chordStrip)
+        HarmonicChordStripService chordStrip,
+        IInstrumentLibrary instrumentLibrary,
+        IInstrumentLoader instrumentLoader)
     {
         _vm = new GuitarEditorViewModel(projectService, compositionService, patternStore, audioEffectService);
         _composition = compositionService;
@@ -82,7 +86,8 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
         _timeline.StrumStepsRequested += bar => OpenStepEditor(bar, StrumAnchor(bar));
         _timeline.SeekRequested += tick => _timeline.VM.PlaybackCursorTick = tick;
 
-        _instrumentLabel = new TextBlock { FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        _instrumentPicker = new InstrumentNavigatorButton(instrumentLibrary, instrumentLoader, projectService,
+            () => _vm.CurrentTrack, TrackType.Guitar, capabilities) { Margin = new Thickness(0, 0, 12, 0) };
         _grooveTab = HeaderButton("Groove", () => SwitchTab(GuitarEditorViewModel.Tab.Groove));
         _fillTab = HeaderButton("Fill", () => SwitchTab(GuitarEditorViewModel.Tab.Fill));
         _fillToggle = HeaderButton("+ Fill", ToggleFill);
@@ -93,7 +98,7 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
         _fillBarRow.Children.Add(HeaderButton("▶", () => { _vm.IncrementFillBar(); ContentChanged(); }));
 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        header.Children.Add(_instrumentLabel);
+        header.Children.Add(_instrumentPicker);
         header.Children.Add(_grooveTab);
         header.Children.Add(_fillTab);
         header.Children.Add(_fillToggle);
@@ -429,7 +434,7 @@ internal sealed class GuitarEditorV2 : Panel, IPatternEditor, IKeyboardReceiver
 
     private void SyncHeader()
     {
-        _instrumentLabel.Text = _vm.CurrentInstrumentName;
+        _instrumentPicker.SyncToTrack(_vm.CurrentTrack);
         var fill = _vm.ActiveTab == GuitarEditorViewModel.Tab.Fill;
         _grooveTab.FontWeight = fill ? FontWeight.Normal : FontWeight.Bold;
         _fillTab.FontWeight = fill ? FontWeight.Bold : FontWeight.Normal;

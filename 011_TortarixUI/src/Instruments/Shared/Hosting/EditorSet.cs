@@ -75,7 +75,7 @@ internal sealed class EditorSet
             instrumentLibrary, instrumentCapabilities, loader, editorServices);
         AudioClipEditor = new AudioClipEditor(bus, transport, audio.Sequencer.ClipOutput!, projectService, compositionService);
         GuitarEditorV2 = new GuitarEditorV2(projectService, compositionService, patternStore, audioEffectService,
-            transport, midi, instrumentCapabilities, editorServices.ChordStrip);
+            transport, midi, instrumentCapabilities, editorServices.ChordStrip, instrumentLibrary, loader);
         DrumPatternPicker = new DrumPatternPicker(compositionService, projectService, patternStore, transport, midi,
             instrumentLibrary, loader, instrumentCapabilities, drumPieces, kiwipulse, kiwipulseKitSync);
         StringsEditor = new StringsEditor(projectService, compositionService, transport, midi, patternStore,
