@@ -130,7 +130,9 @@ internal sealed class InstrumentNavigatorButton : StackPanel
     private void OpenKeyswitches()
     {
         if (_track() is not { } track || _capabilities is null) return;
-        var dialog = new KeyswitchConfigDialog(track, _capabilities);
+        // The capabilities are the editors' MIDI output (the app registers the one router as both),
+        // which sounds the audition.
+        var dialog = new KeyswitchConfigDialog(track, _capabilities, _capabilities as IMidiOutput);
         if (TopLevel.GetTopLevel(this) is Window owner) dialog.ShowDialog(owner);
         else dialog.Show();
     }

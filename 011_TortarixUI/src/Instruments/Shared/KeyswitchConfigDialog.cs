@@ -213,9 +213,9 @@ internal sealed class KeyswitchConfigDialog : Window
             mainPanel.Children.Add(octaveNav);
             mainPanel.Children.Add(_mappingStrip);
             mainPanel.Children.Add(MakeStripLabel("Audition (C4–G4)"));
-            // Caps the width of the audition strip so its 8 keys are not stretched across the full
-            // dialog width.
-            _auditionStrip.MaxWidth = 240;
+            // The strip measures no width of its own, so it gets one: its 8 keys are neither
+            // collapsed to nothing at the left nor stretched across the full dialog width.
+            _auditionStrip.Width = 240;
             _auditionStrip.HorizontalAlignment = HorizontalAlignment.Left;
             mainPanel.Children.Add(_auditionStrip);
             mainPanel.Children.Add(MakeJsonHint());

@@ -1,7 +1,14 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.Options;
 using Tortarix.Audio;
 using Tortarix.Catalog;
 using Tortarix.Catalog.ArticulationMaps;
+using Tortarix.Catalog.Instruments;
 using Tortarix.CatalogServer;
 using Tortarix.Core;
 using Tortarix.Core.Instruments;
@@ -9,20 +16,27 @@ using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
 using Tortarix.Tests.Audio;
 using Tortarix.UI.Instruments;
+using Tortarix.UI.Instruments.Shared;
 using Xunit;
 
 namespace Tortarix.Tests.UI.Instruments;
 
 public class KeyswitchMapTests
 {
+    /// <summary>Scans a plug-in file "Demo Strings.vst3" in a new folder: the folder and the plug-in's instrument id.</summary>
+    private static async Task<(string Root, string Id)> ScanDemoStrings(TestStudio studio)
+    {
+        var root = Directory.CreateTempSubdirectory("tortarix-keyswitch").FullName;
+        File.WriteAllText(Path.Combine(root, "Demo Strings.vst3"), "");
+        await studio.Audio.Vst3Provider.ScanAsync([root], (_, _, _) => { });
+        return (root, studio.Audio.Vst3Provider.AvailableInstruments.Single(i => i.Name == "Demo Strings").InstrumentId);
+    }
+
     [Fact]
     public Task Plugin_TheCatalogMapOfItsUidIsSetWhenItIsAssigned() => UiSession.Run(async () =>
     {
         using var studio = new TestStudio(("Strings", TrackType.Melodic));
-        var root = Directory.CreateTempSubdirectory("tortarix-keyswitch").FullName;
-        File.WriteAllText(Path.Combine(root, "Demo Strings.vst3"), "");
-        await studio.Audio.Vst3Provider.ScanAsync([root], (_, _, _) => { });
-        var id = studio.Audio.Vst3Provider.AvailableInstruments.Single(i => i.Name == "Demo Strings").InstrumentId;
+        var (root, id) = await ScanDemoStrings(studio);
 
         // The stand-in publishes the demo strings map under this plug-in's uid.
         var maps = Directory.CreateDirectory(Path.Combine(root, "catalog", "articulationmaps")).FullName;
@@ -43,6 +57,35 @@ public class KeyswitchMapTests
         Assert.Equal(24, map.DefaultKeyswitch);
         Assert.Equal(26, map.GetKeyswitch(Articulation.Pizzicato));
         Assert.Equal(new CcTrigger(32, 14), map.GetTrigger(Articulation.SulTasto));
+        Directory.Delete(root, true);
+    });
+
+    [Fact]
+    public Task Plugin_TheKeyswitchDialogsAuditionKeysPlayIt() => UiSession.Run(async () =>
+    {
+        using var studio = new TestStudio(("Strings", TrackType.Melodic));
+        var (root, id) = await ScanDemoStrings(studio);
+        var library = new CompositeInstrumentLibrary(new InstrumentLibrary(Options.Create(new CatalogOptions { InstrumentsPath = root }),
+            studio.Audio.KiwiSynthManager), studio.Audio.Vst3Provider);
+        var track = studio.Project.Tracks[0];
+        studio.Audio.InstrumentLoader.Load(track, library.GetAll().Single(i => i.Id == id));
+        var chooser = new InstrumentNavigatorButton(library, studio.Audio.InstrumentLoader, studio.Projects, () => track,
+            TrackType.Melodic, (IInstrumentCapabilities)studio.Audio.MidiOutput);
+        chooser.SyncToTrack(track);
+        var window = new Window { Width = 600, Height = 200, Content = chooser };
+        window.Show();
+
+        chooser.Children.OfType<Button>().Single(b => b.Content as string == "Keyswitches…").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var dialog = window.OwnedWindows.OfType<KeyswitchConfigDialog>().Single();
+        // The audition row shows its keys, and a click on C4 plays the plug-in.
+        var audition = dialog.GetVisualDescendants().OfType<KeyswitchPianoStrip>().Last();
+        Assert.True(audition.Bounds.Width > 100);
+        Assert.True(studio.Audio.Host.BeginOfflineRender(48000, 2400));
+        dialog.MouseDown(audition.TranslatePoint(new Point(audition.Bounds.Width / 10, audition.Bounds.Height - 4), dialog)!.Value, MouseButton.Left);
+        Assert.True(StandInHostTests.Peak(studio.Audio.Host) > 0.05f);
+        studio.Audio.Host.EndOfflineRender();
+        dialog.Close();
+        window.Close();
         Directory.Delete(root, true);
     });
 
