@@ -25,7 +25,7 @@ public sealed class CatalogOptions
     public string ProfilesPath { get; set; } = "Catalog/profiles";
     /// <summary>Kept apart from the profiles: bass profiles and bass patterns use the same folder name.</summary>
     public string PatternsPath { get; set; } = "Catalog/patterns";
-    public string ArticulationMapsPath { get; set; } = "Catalog/articulationmaps";
+    public string ArticulationMapsPath { get; set; } = "articulation-maps";
 
     public string ResolvedGenresPath => Path.Combine(AppPaths.LocalAppData, GenresPath);
     public string ResolvedProfilesPath => Path.Combine(AppPaths.LocalAppData, ProfilesPath);
