@@ -70,11 +70,7 @@ public sealed class ShellTests : IDisposable
     [Fact]
     public Task AProject_IsExportedSavedAndOpenedAgainFromTheRecentList() => UiSession.Run(async () =>
     {
-        var studio = StudioHost.Start(_catalog);
-        var startup = await studio.WaitForMainWindow<StartupDialog>();
-        var panel = startup.FindControl<NewProjectPanel>("ProjectPanel")!;
-        panel.FindControl<Button>("CreateButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var main = await studio.WaitForMainWindow<MainWindow>();
+        var (studio, main) = await StartNewProject();
         var services = StudioApp.Services!;
         var project = services.GetRequiredService<ProjectService>().Project;
         var lead = project.Tracks.First(t => t.Type == Tortarix.Sequencer.Model.TrackType.Melodic);
@@ -102,7 +98,7 @@ public sealed class ShellTests : IDisposable
 
         // Started again, the start dialog offers the saved project first among the recent ones.
         studio = StudioHost.Start(_catalog);
-        startup = await studio.WaitForMainWindow<StartupDialog>();
+        var startup = await studio.WaitForMainWindow<StartupDialog>();
         var recent = startup.FindControl<ListBox>("RecentList")!;
         Assert.Equal(ksz, ((RecentProjectEntry)recent.Items[0]!).FullPath);
         recent.SelectedIndex = 0;
