@@ -156,7 +156,13 @@ public partial class MainWindow : Window
                 Dispatcher.UIThread.Post(() => _ui.EditorHost.FocusActiveEditor());
         };
 
-        _bus.Subscribe<ProjectLoadedMessage>(async _ => await _activation.OnProjectLoadedAsync());
+        // The editors took the loaded project's track before its instrument was up; once it is,
+        // they take it again with its native id.
+        _bus.Subscribe<ProjectLoadedMessage>(async _ =>
+        {
+            await _activation.OnProjectLoadedAsync();
+            _compositionService.PublishCurrentState();
+        });
 
         // Audio export is enabled or disabled once here, from the value CanExportAudio has at
         // construction.

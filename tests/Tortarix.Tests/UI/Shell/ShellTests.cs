@@ -163,6 +163,32 @@ public sealed class ShellTests : IDisposable
         main.Close();
     });
 
+    [Fact]
+    public Task RightAfterOpen_ANoteTypedInThePianoRollSoundsOnTheTracksInstrument() => UiSession.Run(async () =>
+    {
+        var (studio, main) = await StartNewProject();
+        var services = StudioApp.Services!;
+        var store = services.GetRequiredService<ProjectStore>();
+        var ksz = Path.Combine(_files, "keys.ksz");
+        var save = store.SaveAsync();
+        await studio.AnswerFileDialog(ksz);
+        await save;
+
+        // ☰ Open… the saved project; the piano roll is on its first track, brought up with its instrument.
+        var open = store.OpenAsync();
+        await studio.AnswerFileDialog(ksz);
+        await open;
+        var track = services.GetRequiredService<ProjectService>().Project.Tracks[0];
+        var piano = main.GetVisualDescendants().OfType<EditorHost>().Single().PianoEditor;
+        Assert.NotEqual(0, track.NativeTrackId);
+        Assert.Equal(track.NativeTrackId, piano.Grid.TrackId);
+
+        // Typing degree 1 writes the note and sounds it.
+        Assert.True(piano.HandleKeyDown(new Avalonia.Input.KeyEventArgs { Key = Avalonia.Input.Key.D1 }));
+        Assert.True(services.GetRequiredService<Tortarix.Audio.AudioService>().KiwiSynthManager.GetVoiceCount(track.NativeTrackId) > 0);
+        main.Close();
+    });
+
     /// <summary>Starts the studio and creates the start dialog's project.</summary>
     private async Task<(StudioHost, MainWindow)> StartNewProject()
     {
