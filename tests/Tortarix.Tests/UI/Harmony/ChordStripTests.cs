@@ -3,12 +3,15 @@ using Tortarix.Sequencer;
 using Tortarix.Sequencer.Model;
 using Tortarix.Theory.Core;
 using Tortarix.Theory.Harmonies;
+using Tortarix.Theory.Scales;
+using Tortarix.Tests.UI.Studio;
 using Tortarix.UI.Harmony.Chords;
+using Tortarix.UI.Instruments.Shared.ComposeTools;
 using Xunit;
 
 namespace Tortarix.Tests.UI.Harmony;
 
-public class ChordStripTests
+public class ChordStripTests(StandInCatalog catalog) : IClassFixture<StandInCatalog>
 {
     private static readonly long Bar = SequencerClock.TicksPerBar;
 
@@ -43,4 +46,14 @@ public class ChordStripTests
         Assert.Equal(12 * Bar, slots[^1].EndTick);
         Assert.Equal(3, changes);
     });
+
+    [Fact]
+    public void TheCatalogsMajorProgressions_InAMinorKey_CountOnItsRelativeMajor_AndStayInTheKey()
+    {
+        var fSharpMinor = new MusicalKey(Scale.NaturalMinor(PitchClass.Fs));
+        var progressions = catalog.Patterns.LoadChordProgressions();
+        Assert.All(progressions, p => Assert.All(ChordProgressionResolver.Resolve(p, fSharpMinor), c => Assert.All(c.Chord.PitchClasses(), n => Assert.True(fSharpMinor.Scale.Contains(n), $"{p.Name}: {c.Chord}"))));
+        var loop = ChordProgressionResolver.Resolve(progressions.Single(p => p.Name == "I–V–vi–IV"), fSharpMinor).Select(c => c.Chord);
+        Assert.Equal([Chord.Major(PitchClass.A), Chord.Major(PitchClass.E), Chord.Minor(PitchClass.Fs), Chord.Major(PitchClass.D)], loop);
+    }
 }

@@ -22,14 +22,15 @@ internal static class ChordProgressionResolver
     public static IReadOnlyList<(Chord Chord, long Ticks)> Resolve(
         ChordProgressionDefinition progression, MusicalKey key, ChordComplexity? complexity = null)
     {
+        var scale = ScaleFor(progression.Tonality, key.Scale);
         var result = new List<(Chord, long)>(progression.Degrees.Length);
         for (int i = 0; i < progression.Degrees.Length; i++)
         {
             int degree = progression.Degrees[i];
             Chord chord = i < progression.Qualities.Length
                           && Enum.TryParse(progression.Qualities[i], ignoreCase: true, out ChordQuality quality)
-                ? Chord.OfQuality(key.Scale.GetDegree(degree), quality)
-                : Chord.FromScaleDegree(key.Scale, degree,
+                ? Chord.OfQuality(scale.GetDegree(degree), quality)
+                : Chord.FromScaleDegree(scale, degree,
                     seventh: complexity == ChordComplexity.Sevenths, ninth: complexity == ChordComplexity.Ninths);
             double beats = i < progression.DurationBeats.Length && progression.DurationBeats[i] > 0
                 ? progression.DurationBeats[i]
@@ -37,6 +38,24 @@ internal static class ChordProgressionResolver
             result.Add((chord, (long)Math.Round(beats * SequencerClock.TicksPerBeat)));
         }
         return result;
+    }
+
+    /// <summary>
+    /// The scale a progression's degrees count in: the key's own, or, for a progression written
+    /// in the other mode, the key's relative of that mode (a major one in F# minor counts on A
+    /// major), so every chord it gives stays in the key.
+    /// </summary>
+    private static Scale ScaleFor(string? tonality, Scale key)
+    {
+        bool? minor = tonality?.ToLowerInvariant() switch { "major" => false, "minor" => true, _ => null };
+        if (minor is null || minor == key.IsMinor) return key;
+        for (int degree = 1; degree <= key.DegreeCount; degree++)
+        {
+            var relative = minor.Value ? Scale.NaturalMinor(key.GetDegree(degree)) : Scale.Major(key.GetDegree(degree));
+            if (Enumerable.Range(1, relative.DegreeCount).All(d => key.Contains(relative.GetDegree(d))))
+                return relative;
+        }
+        return key;
     }
 
     /// <summary>
