@@ -47,11 +47,11 @@ internal static class ChordProgressionResolver
     /// </summary>
     private static Scale ScaleFor(string? tonality, Scale key)
     {
-        bool? minor = tonality?.ToLowerInvariant() switch { "major" => false, "minor" => true, _ => null };
-        if (minor is null || minor == key.IsMinor) return key;
+        if (tonality is null || !Scale.ByName.TryGetValue(tonality, out var mode) || mode(key.Root).IsMinor == key.IsMinor)
+            return key;
         for (int degree = 1; degree <= key.DegreeCount; degree++)
         {
-            var relative = minor.Value ? Scale.NaturalMinor(key.GetDegree(degree)) : Scale.Major(key.GetDegree(degree));
+            var relative = mode(key.GetDegree(degree));
             if (Enumerable.Range(1, relative.DegreeCount).All(d => key.Contains(relative.GetDegree(d))))
                 return relative;
         }
