@@ -49,7 +49,7 @@ public sealed class BowedStringsPattern : ITrackPattern
 
         // Each stroke writes its own notes, CCs and bends. Sorting by tick merges them into one
         // timeline, whatever the order of the strokes.
-        result.Sort((a, b) => a.Tick.CompareTo(b.Tick));
+        result = result.OrderBy(e => e.Tick).ToList();
         return result;
     }
 
@@ -95,8 +95,8 @@ public sealed class BowedStringsPattern : ITrackPattern
         {
             case NoteEffect.Vibrato:
                 result.Add(new MidiEvent.ControlChange(startTick, ModWheelCC, VibratoDepth));
-                // The mod wheel is reset at the note's played end, so vibrato does not spread to
-                // the next note.
+                // The mod wheel is reset at the note's end (never past its written length), so
+                // vibrato does not spread to the next note.
                 result.Add(new MidiEvent.ControlChange(startTick + duration, ModWheelCC, 0));
                 break;
             case NoteEffect.Glissando:
@@ -156,7 +156,7 @@ public sealed class BowedStringsPattern : ITrackPattern
             result.Add(new MidiEvent.Note(note.StartTick, note.MidiNote, playback.Velocity, playback.Duration, playback.Articulation));
 
             // Effects are paired with notes by index. Notes past the end of Effects get none.
-            if (i < stroke.Effects.Count) EmitNoteEffect(stroke.Effects[i], note.StartTick, playback.Duration, result);
+            if (i < stroke.Effects.Count) EmitNoteEffect(stroke.Effects[i], note.StartTick, Math.Min(playback.Duration, note.DurationTicks), result);
         }
     }
 
