@@ -59,9 +59,9 @@ public sealed class HumanizationPlugin : IEffectPlugin
                         // The 0.01 floor keeps a humanized note audible instead of turning it into
                         // a silent note-on.
                         var newVelocity = Math.Clamp(note.Velocity + effect.VelocityOffset, 0.01f, 1f);
-                        // A rebuilt note gets Sustain articulation and no extra data, whatever the
-                        // original carried.
-                        result.Add(new MidiEvent.Note(newTick, note.MidiNote, newVelocity, note.DurationTicks, Articulation.Sustain, null));
+                        // A rebuilt note keeps the articulation and extra data the original
+                        // carried.
+                        result.Add(note with { Tick = newTick, Velocity = newVelocity });
                     }
                     else
                     {
