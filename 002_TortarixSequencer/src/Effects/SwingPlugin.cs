@@ -58,9 +58,11 @@ public sealed class SwingPlugin : IEffectPlugin
 
         var result = new List<MidiEvent>(events.Count);
         int noteIdx = 0;
+        int pos = -1;
 
         foreach (var evt in events)
         {
+            pos++;
             if (evt is MidiEvent.Note note)
             {
                 if (swingByNote.TryGetValue(noteIdx, out var se) && se.TickOffset != 0)
@@ -81,6 +83,10 @@ public sealed class SwingPlugin : IEffectPlugin
                 if (swingByNote.TryGetValue(noteIdx, out var se) && se.TickOffset != 0)
                 {
                     long tick = System.Math.Max(0, on.Tick + se.TickOffset);
+                    // Keep the shifted NoteOn before its unshifted NoteOff.
+                    long? offTick = FindOffTick(events, pos + 1, on);
+                    if (offTick.HasValue)
+                        tick = System.Math.Min(tick, System.Math.Max(on.Tick, offTick.Value - 1));
                     result.Add(new MidiEvent.NoteOn(tick, on.MidiNote, on.Velocity));
                 }
                 else
@@ -102,5 +108,15 @@ public sealed class SwingPlugin : IEffectPlugin
         }
 
         return result;
+    }
+
+    private static long? FindOffTick(IReadOnlyList<MidiEvent> events, int from, MidiEvent.NoteOn on)
+    {
+        for (int i = from; i < events.Count; i++)
+        {
+            if (events[i] is MidiEvent.NoteOff off && off.MidiNote == on.MidiNote)
+                return off.Tick;
+        }
+        return null;
     }
 }
