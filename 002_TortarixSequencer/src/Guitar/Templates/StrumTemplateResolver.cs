@@ -49,7 +49,7 @@ public static class StrumTemplateResolver
             // the next mask of the voicing's cycle, or the full mask when the
             // voicing has no cycle.
             byte mask;
-            if (voicing.Cycle is { } cycleSpec)
+            if (voicing.Cycle is { MaskCycle.Length: > 0 } cycleSpec)
             {
                 // Restarting the cycle on each downbeat makes the mask sequence line up with the
                 // bar rather than drift across bars.
