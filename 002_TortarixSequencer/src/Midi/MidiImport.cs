@@ -301,7 +301,7 @@ public static class MidiImport
             // consumed.
             return id == "MTrk" ? dat : null;
         }
-        catch (EndOfStreamException)
+        catch (Exception ex) when (ex is EndOfStreamException || ex is IndexOutOfRangeException)
         {
             return null;
         }
