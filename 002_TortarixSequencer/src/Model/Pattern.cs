@@ -48,6 +48,7 @@ public sealed class Pattern : ITrackPattern
     public ITrackPattern Clone()
     {
         var clone = new Pattern(Name, LengthTicks);
+        clone.TrailingRestTicks = TrailingRestTicks;
         // NoteEvent is a value type, so adding it copies the event, and the two patterns never
         // share notes.
         foreach (var e in _events)
@@ -67,10 +68,17 @@ public sealed class Pattern : ITrackPattern
     }
 
     /// <summary>
-    /// Only events are cleared; entries in Properties and EffectLayer stay keyed to indices that no
-    /// longer exist.
+    /// Events are cleared together with their entries in Properties and EffectLayer.
     /// </summary>
-    public void Clear() => _events.Clear();
+    public void Clear()
+    {
+        for (var i = _events.Count - 1; i >= 0; i--)
+        {
+            _events.RemoveAt(i);
+            EffectLayer.OnNoteRemoved(i);
+            Properties.OnNoteRemoved(i);
+        }
+    }
 
     public IEnumerable<NoteEvent> EventsOrdered() => _events.OrderBy(e => e.StartTick);
 
@@ -145,7 +153,11 @@ public sealed class Pattern : ITrackPattern
             // A note starting at or past the new end is dropped; a note that crosses it is cut to
             // end exactly there, e.g. start 900, length 200, new length 1000 gives length 100.
             if (e.StartTick >= newLengthTicks)
+            {
                 _events.RemoveAt(i);
+                EffectLayer.OnNoteRemoved(i);
+                Properties.OnNoteRemoved(i);
+            }
             else if (e.EndTick > newLengthTicks)
                 _events[i] = e with { DurationTicks = newLengthTicks - e.StartTick };
         }

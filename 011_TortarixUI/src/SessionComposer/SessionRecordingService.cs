@@ -291,12 +291,10 @@ internal sealed class SessionRecordingService
         }
         if (_ghostPattern is not null)
         {
-            // A clone keeps the effects and note properties; its notes are put back in the same
-            // order, scaled, so the index-keyed entries stay with them.
+            // A clone keeps the effects, note properties and trailing rest; each note is scaled in
+            // its place, so the index-keyed entries stay with it.
             var ghost = (Pattern)_ghostPattern.Clone();
-            ghost.Clear();
-            foreach (var note in _ghostPattern.Events) ghost.AddNote(note with { Velocity = note.Velocity * _vm.GhostTrackVolume });
-            ghost.TrailingRestTicks = _ghostPattern.TrailingRestTicks;
+            foreach (var note in _ghostPattern.Events) ghost.ReplaceNote(note, note with { Velocity = note.Velocity * _vm.GhostTrackVolume });
             swaps[_ghostPattern] = ghost;
         }
         _source.Swaps = swaps;
