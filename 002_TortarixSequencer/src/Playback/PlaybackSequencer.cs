@@ -478,16 +478,16 @@ public sealed class PlaybackSequencer : IDisposable
         {
             var evt = _effectSchedule[_effectIndex];
             if (evt.Tick > currentTick) break;
-            OnSectionEffectChange?.Invoke(evt.NativeTrackId, evt.Effects);
             _effectIndex++;
+            OnSectionEffectChange?.Invoke(evt.NativeTrackId, evt.Effects);
         }
 
         while (_automationIndex < _automationSchedule.Count)
         {
             var evt = _automationSchedule[_automationIndex];
             if (evt.Tick > currentTick) break;
-            OnAutomationEvent?.Invoke(evt.NativeTrackId, evt.Slot, evt.ParamIndex, evt.Value);
             _automationIndex++;
+            OnAutomationEvent?.Invoke(evt.NativeTrackId, evt.Slot, evt.ParamIndex, evt.Value);
         }
 
         // The list is walked backwards because matching entries are removed in place.
@@ -496,6 +496,7 @@ public sealed class PlaybackSequencer : IDisposable
             var p = _pendingNoteOffs[i];
             if (p.Tick <= currentTick)
             {
+                _pendingNoteOffs.RemoveAt(i);
                 // Notes with a nonzero duration were handed to the engine along with that
                 // duration, which ends them itself. Only zero-length notes need an explicit
                 // NoteOff here.
@@ -503,7 +504,6 @@ public sealed class PlaybackSequencer : IDisposable
                     _output.NoteOff(p.Track.NativeTrackId, p.Track.InstrumentId ?? "", p.MidiNote);
                 if (p.SlotsToRevert is { Count: > 0 })
                     RevertNoteEffects(p, currentTick);
-                _pendingNoteOffs.RemoveAt(i);
             }
         }
 
@@ -511,16 +511,16 @@ public sealed class PlaybackSequencer : IDisposable
         {
             var evt = _scheduledEvents[_eventIndex];
             if (evt.Tick > currentTick) break;
-            Fire(evt);
             _eventIndex++;
+            Fire(evt);
         }
 
         while (_clipEventIndex < _scheduledClipEvents.Count)
         {
             var evt = _scheduledClipEvents[_clipEventIndex];
             if (evt.Tick > currentTick) break;
-            FireClip(evt);
             _clipEventIndex++;
+            FireClip(evt);
         }
 
         // Returns true only when every schedule is exhausted and no releases are still waiting.
@@ -691,9 +691,13 @@ public sealed class PlaybackSequencer : IDisposable
 
             if (lane != null)
             {
-                // The lane is read at the global tick here, while BuildAutomationSchedule reads
-                // lanes at tick minus placement start.
-                var value = lane.ValueAt(currentTick);
+                // The lane is read at tick minus placement start, as BuildAutomationSchedule
+                // reads lanes.
+                var localTick = currentTick;
+                foreach (var placement in p.Track.Placements)
+                    foreach (var pl in placement.AutomationLanes)
+                        if (ReferenceEquals(pl, lane)) localTick = currentTick - placement.StartTick;
+                var value = lane.ValueAt(localTick);
                 if (value != null)
                 {
                     var paramIndex = ParamNameToIndex(lane.ParameterName);
@@ -777,6 +781,7 @@ public sealed class PlaybackSequencer : IDisposable
             catch (Exception ex)
             {
                 Logger.Error($"[Sequencer] SchedulerLoop error: {ex.Message}");
+                Thread.Sleep(1);
             }
         }
     }
