@@ -245,7 +245,7 @@ internal sealed class NoteRecommender
         // When the phrase repeats and the note count does not fall on a pivot, neighbors of the
         // usual follower are favored to vary the line instead of reinforcing the repeat.
         if (IsPeriodicOverlay(playedPitchClasses)
-            && !IsBetweenPivots(playedPitchClasses.Count, ctx.Role)
+            && IsBetweenPivots(playedPitchClasses.Count, ctx.Role)
             && repeatedNote is PitchClass repeatedPitchClass)
         {
             AdaptRepeatedNote(ratingTable, repeatedPitchClass, ctx.Key);
