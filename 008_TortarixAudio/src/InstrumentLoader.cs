@@ -37,6 +37,10 @@ internal sealed class InstrumentLoader : IInstrumentLoader
         // Unload runs against the old InstrumentId, so it must come before the id is overwritten
         // or the previous engine would never be destroyed.
         Unload(track);
+        if (track.InstrumentId != instrument.Id)
+        {
+            track.PluginState = null;
+        }
         track.InstrumentId = instrument.Id;
         track.PluginName = instrument.Name;
 
