@@ -15,7 +15,7 @@ internal sealed class NativeKiwipulseSession : IKiwipulseSession, IDisposable
 
     private readonly KiwipulseEngineHandle _handle;
     /// <summary>The transport block read by the host's render process.</summary>
-    private readonly IntPtr _transport;
+    private IntPtr _transport;
     private IntPtr _editorView;
 
     private NativeKiwipulseSession(KiwipulseEngineHandle handle, uint capabilities, IntPtr transport)
@@ -45,6 +45,7 @@ internal sealed class NativeKiwipulseSession : IKiwipulseSession, IDisposable
         if (_transport != IntPtr.Zero)
         {
             Marshal.FreeHGlobal(_transport);
+            _transport = IntPtr.Zero;
         }
     }
 
