@@ -275,9 +275,9 @@ internal sealed partial class NativeVoiceEngine : IVoiceEngine
 
     public void Cancel()
     {
-        // Cancel is skipped on an invalid handle, so calling it after Dispose makes no native
-        // call.
-        if (!_handle.IsInvalid) NativeVokiwi.Cancel(Ptr);
+        // Cancel is skipped on an invalid or closed handle, so calling it after Dispose makes no
+        // native call.
+        if (!_handle.IsInvalid && !_handle.IsClosed) NativeVokiwi.Cancel(Ptr);
     }
 
     public void Dispose() => _handle.Dispose();
