@@ -134,7 +134,16 @@ public sealed class ScriptScopeModel
     public void AddScope(string header, string body)
     {
         // An existing header is left as it is, and the new body is not applied.
-        if (!Contains(header)) { _scopes.Add(new ScriptScope(header, body)); }
+        // With no scopes yet, the plain text goes at the front of the new scope's body, as Parse does.
+        if (!Contains(header))
+        {
+            string[] raw = HasScopes ? Array.Empty<string>() : Split(RawFallback);
+            string lead = TrimBlankEdges(raw, 0, raw.Length - 1);
+            string combined = lead.Length > 0 && body.Length > 0 ? lead + "\n" + body
+                            : lead.Length > 0 ? lead
+                            : body;
+            _scopes.Add(new ScriptScope(header, combined));
+        }
     }
 
     /// <summary>
