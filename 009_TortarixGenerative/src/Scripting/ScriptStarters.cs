@@ -30,9 +30,10 @@ public static class ScriptStarters
             "    emit_note(60, 1)"),
 
         // One hit per beat is the most legible pattern there is; density, octave jumps and
-        // muting are deliberately left out of the starter.
+        // muting are deliberately left out of the starter. emit_note beats count from the bar
+        // start here, so the hit goes on the beat's place in its bar.
         ["on beat"] = new(["beat_index", "bar_count"],
-            "    emit_note(60, 1)"),
+            "    emit_note(60, position_in_bar * 4 + 1)"),
 
         // A reaction to the source lands on the source's onsets, so this one reshapes it:
         // an octave up, at half the velocity.
