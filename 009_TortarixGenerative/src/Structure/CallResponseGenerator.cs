@@ -120,7 +120,7 @@ public sealed class CallResponseGenerator : IMelodyGenerator
                 .Select(s => new HarmonicSlot(
                     s.Chord,
                     StartTick:     Math.Max(0L, s.StartTick - callLength),
-                    DurationTicks: s.DurationTicks))
+                    DurationTicks: s.EndTick - Math.Max(s.StartTick, callLength)))
                 .ToList();
 
             // Locking only runs when at least one slot reaches into the response section.
