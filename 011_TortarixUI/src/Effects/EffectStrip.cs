@@ -198,6 +198,8 @@ internal sealed class EffectStrip : UserControl
             // Bypass is a UI-only state and is not stored in the placement settings, so every
             // reload starts with every effect active.
             vm.Bypassed = false;
+            if (settings is not null && track.NativeTrackId > 0)
+                _effectService.ApplyEffect(track.NativeTrackId, slot, settings);
         }
 
         _autoOrderToggle.IsChecked = track.AutoEffectOrder;
@@ -384,10 +386,12 @@ internal sealed class EffectStrip : UserControl
                 foreach (var slot in trackOrder)
                 {
                     // Slots in the stored order that are now disabled or unknown are skipped.
-                    // Enabled slots missing from the stored order are never shown in manual mode.
+                    // Enabled slots missing from the stored order are appended after it.
                     if (_vms.TryGetValue(slot, out var vm) && vm.Enabled)
                         AddCardToPanel(_cards[slot]);
                 }
+                foreach (var slot in visible.Where(s => !trackOrder.Contains(s)))
+                    AddCardToPanel(_cards[slot]);
             }
             else
             {
@@ -528,11 +532,18 @@ internal sealed class EffectStrip : UserControl
             IsVisible = IsSidekickCustomCurve(skVm.GetMacro(0)),
         };
         editor.ValueChanged += () => OnCardChanged(AudioEffectSlot.Sidekick);
-        skVm.PropertyChanged += (_, e) =>
+        void OnSkChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(EffectCardViewModel.Macro0))
                 editor.IsVisible = IsSidekickCustomCurve(skVm.GetMacro(0));
+        }
+        editor.AttachedToVisualTree += (_, _) =>
+        {
+            skVm.PropertyChanged -= OnSkChanged;
+            skVm.PropertyChanged += OnSkChanged;
+            editor.IsVisible = IsSidekickCustomCurve(skVm.GetMacro(0));
         };
+        editor.DetachedFromVisualTree += (_, _) => skVm.PropertyChanged -= OnSkChanged;
         panel.Children.Add(editor);
         return panel;
     }
