@@ -211,7 +211,7 @@ internal sealed class ContourGenerationService
         var results = new List<NoteEvent>();
         // One chord per beat, with at least one chord even when the span is shorter than a beat.
         var beatTicks = SequencerClock.TicksPerBeat;
-        var beats = (int)(spanTicks / beatTicks);
+        var beats = (int)((spanTicks + beatTicks - 1) / beatTicks);
         if (beats == 0) beats = 1;
 
         for (var beat = 0; beat < beats; beat++)
