@@ -183,7 +183,7 @@ internal sealed class DrumPatternPicker : DockPanel, IPatternEditor, IMelodyRece
         return seek >= 0 ? seek : _playFromTick;
     }
 
-    long IPatternEditor.GetStopAtTick() => Editor.VM.Pattern?.GridTicks ?? 0L;
+    long IPatternEditor.GetStopAtTick() => Editor.VM.Pattern?.LengthTicks ?? 0L;
 
     void IPatternEditor.FocusEditor() => Editor.Focus();
 
