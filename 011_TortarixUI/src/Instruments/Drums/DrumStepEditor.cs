@@ -782,9 +782,9 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
             if (e.KeyModifiers == KeyModifiers.None)
             {
                 string key = e.Key.ToString();
-                if (key.Length == 1 && char.IsDigit(key[0]))
+                if (e.Key is >= Key.D0 and <= Key.D9 or >= Key.NumPad0 and <= Key.NumPad9)
                 {
-                    VM.AppendNoteDigit(key[0]);
+                    VM.AppendNoteDigit(key[^1]);
                 }
                 e.Handled = true;
             }
