@@ -649,10 +649,16 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        // These selection loops do not bounds-check, so a selection made on another layer with
-        // fewer steps or voices can throw. Empty cells in the selection are changed as well.
+        // These selection loops skip cells outside the current layer's bounds, so a stale
+        // selection is ignored. Empty cells in the selection are changed as well.
         foreach (var (voice, step) in _selected)
         {
+            if (voice < 0 || voice >= pattern.Voices.Length ||
+                step < 0 || step >= pattern.StepCount)
+            {
+                continue;
+            }
+
             pattern.Velocities[voice, step] = Math.Clamp(
                 pattern.Velocities[voice, step] + delta, 0.01f, 1f);
         }
@@ -671,6 +677,12 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
 
         foreach (var (voice, step) in _selected)
         {
+            if (voice < 0 || voice >= pattern.Voices.Length ||
+                step < 0 || step >= pattern.StepCount)
+            {
+                continue;
+            }
+
             pattern.Probability[voice, step] = (byte)Math.Clamp(
                 pattern.Probability[voice, step] + delta, 0, 100);
         }
@@ -689,6 +701,12 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
 
         foreach (var (voice, step) in _selected)
         {
+            if (voice < 0 || voice >= pattern.Voices.Length ||
+                step < 0 || step >= pattern.StepCount)
+            {
+                continue;
+            }
+
             pattern.MicroTiming[voice, step] = (sbyte)Math.Clamp(
                 pattern.MicroTiming[voice, step] + delta, -64, 63);
         }
@@ -707,6 +725,12 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
 
         foreach (var (voice, step) in _selected)
         {
+            if (voice < 0 || voice >= pattern.Voices.Length ||
+                step < 0 || step >= pattern.StepCount)
+            {
+                continue;
+            }
+
             pattern.Ratchet[voice, step] = (byte)Math.Clamp(
                 pattern.Ratchet[voice, step] + delta, 1, 8);
         }
@@ -933,6 +957,12 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
 
         foreach (var (voice, step) in _selected)
         {
+            if (voice < 0 || voice >= pattern.Voices.Length ||
+                step < 0 || step >= pattern.StepCount)
+            {
+                continue;
+            }
+
             pattern.Steps[voice, step] = false;
         }
 
@@ -1030,8 +1060,13 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             }
             else
             {
-                // Keeps the index inside the shorter list. It is not moved back when the removed
+                // Keeps the index inside the shorter list. It is moved back when the removed
                 // accent came before the active one.
+                if (index < ActiveAccentIndex)
+                {
+                    ActiveAccentIndex--;
+                }
+
                 ActiveAccentIndex = Math.Min(
                     ActiveAccentIndex, _pattern.Accents.Count - 1);
             }
