@@ -113,7 +113,7 @@ internal sealed class GuitarEditorViewModel(
     /// <summary>Total number of bars in the section.</summary>
     public int TotalBars => SectionLengthTicks <= 0
         ? 1
-        : (int)(SectionLengthTicks / SequencerClock.TicksPerBar);
+        : Math.Max(1, (int)(SectionLengthTicks / SequencerClock.TicksPerBar));
 
     /// <summary>Voicing style preference for this track.</summary>
     public VoicingStyle VoicingStyle => CurrentTrack?.GetConfig<GuitarTrackConfig>()?.PreferredVoicing ?? default;
