@@ -284,11 +284,12 @@ internal sealed class StrumPickerOverlay : StackPanel
             // Tooltip on hover so the trash can doesn't read as decoration.
             Avalonia.Controls.ToolTip.SetTip(deleteButton, "Delete this saved pattern");
             // The rebuild runs after the delete so the removed row leaves the current list.
-            // _allPatterns was copied at construction, so a deleted pattern can still come back
-            // through the genre groups or Favorites until the picker is created again.
+            // _allPatterns was copied at construction, so the deleted pattern is also removed
+            // from that copy to keep it out of the genre groups and Favorites.
             deleteButton.Click += (_, _) =>
             {
                 UserStrumPatternStore.Delete(pattern.Id);
+                _allPatterns.Remove(pattern);
                 RebuildResults();
             };
             starOrDelete = deleteButton;
