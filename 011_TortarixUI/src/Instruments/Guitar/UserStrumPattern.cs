@@ -14,6 +14,8 @@ internal static class UserStrumPatternStore {
 
     private static List<UserStrumPattern>? _cached;
 
+    private static bool _loadFailed;
+
     public static IReadOnlyList<UserStrumPattern> All => Load();
 
     /// <summary>
@@ -46,14 +48,17 @@ internal static class UserStrumPatternStore {
             return _cached = dtos.Select(FromDto).ToList();
         } catch (Exception ex) {
             Logger.Error("UserStrumPatternStore.Load failed: " + ex.Message);
-            // A failed read caches an empty list, so the next Save overwrites the unreadable file
-            // with only the patterns added since.
+            // A failed read caches an empty list, and the next Save moves the unreadable file
+            // aside before writing, so its patterns are not lost.
+            _loadFailed = true;
             return _cached = [];
         }
     }
 
     private static void Save() {
         try {
+            if (_loadFailed && File.Exists(FilePath)) File.Move(FilePath, FilePath + ".unreadable", true);
+            _loadFailed = false;
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             var dtos = Load().Select(ToDto).ToList();
             var json = JsonSerializer.Serialize(dtos, new JsonSerializerOptions { WriteIndented = true });
