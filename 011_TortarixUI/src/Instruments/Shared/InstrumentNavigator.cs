@@ -535,18 +535,19 @@ internal sealed class InstrumentNavigator : Border
         _leftColumn.IsHitTestVisible = !hasSearch;
 
         // Population order defines keyboard order: recent rows take the lowest indices, then
-        // favorites, then results or sections. Highlight 0 is therefore the first recent row when
-        // there is one, even during a search.
+        // favorites, then results or sections. Without a search, highlight 0 is therefore the
+        // first recent row when there is one; during a search the first result is highlighted.
         if (hasSearch)
         {
             // The left column is still populated during a search; it is only dimmed and made
             // non-hit-testable, so its rows remain reachable with Up/Down.
             PopulateRecent(validRecents);
             PopulateFavorites(all, favoriteIds);
+            var firstResultIndex = _selectableItems.Count;
             PopulateSearchResults(all, searchText, favoriteIds);
-            if (_selectableItems.Count > 0)
+            if (_selectableItems.Count > firstResultIndex)
             {
-                SetHighlight(0);
+                SetHighlight(firstResultIndex);
             }
             return;
         }
