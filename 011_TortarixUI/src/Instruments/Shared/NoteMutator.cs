@@ -184,7 +184,12 @@ internal sealed class NoteMutator
     public NoteEvent[] DeleteSelected(Pattern pattern)
     {
         // Sorting by start hands the ripple the deleted notes in time order.
-        var deleted = selection.SelectedNotes.OrderBy(n => n.StartTick).ToArray();
+        var deleted = (selection.SelectedNotes.Count > 0
+                ? selection.SelectedNotes.ToArray()
+                : selection.SelectedNote.HasValue
+                    ? new[] { selection.SelectedNote.Value }
+                    : Array.Empty<NoteEvent>())
+            .OrderBy(n => n.StartTick).ToArray();
         foreach (var note in deleted)
         {
             pattern.RemoveNote(note);
@@ -509,7 +514,11 @@ internal sealed class NoteMutator
             NoteModified?.Invoke(note, resizedNote);
             updated.Add(resizedNote);
 
-            startDelta += actualDelta;
+            // Voices of one column share a start, so the shift only grows once the column ends.
+            if (i + 1 == selected.Count || selected[i + 1].StartTick != selected[i].StartTick)
+            {
+                startDelta += actualDelta;
+            }
 
             // note.EndTick here is the end before the resize, because note still holds the
             // pre-resize length. That old end is the point after which the ripple shifts notes.
