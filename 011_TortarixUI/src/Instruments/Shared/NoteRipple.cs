@@ -87,7 +87,7 @@ internal sealed class NoteRipple
         {
             var delta = updatedNotes[i].StartTick - originalTargets[i].StartTick;
             if (delta != 0)
-                ShiftNotesAfter(pattern, originalTargets[i].EndTick, delta);
+                ShiftNotesAfter(pattern, originalTargets[i].EndTick, delta, updatedSet);
         }
     }
 
@@ -123,18 +123,18 @@ internal sealed class NoteRipple
         // start tick.
         if (pattern.Events.Any(n => n.StartTick == original.StartTick && !n.Equals(updated)))
             return; // other notes remain at old position
-        ShiftNotesAfter(pattern, original.EndTick, delta);
+        ShiftNotesAfter(pattern, original.EndTick, delta, [updated]);
     }
 
     /// <summary>
     /// Shifts notes starting at or after <paramref name="threshold"/> by <paramref name="delta"/> ticks,
-    /// using ReplaceNote for each shifted note.
+    /// using ReplaceNote for each shifted note. Notes in <paramref name="excluded"/> stay in place.
     /// </summary>
-    public void ShiftNotesAfter(Pattern pattern, long threshold, long delta)
+    public void ShiftNotesAfter(Pattern pattern, long threshold, long delta, ICollection<NoteEvent>? excluded = null)
     {
         // The matches are copied first because ReplaceNote changes pattern.Events while it is
         // being walked.
-        foreach (var note in pattern.Events.Where(n => n.StartTick >= threshold).ToList())
+        foreach (var note in pattern.Events.Where(n => n.StartTick >= threshold && excluded?.Contains(n) != true).ToList())
         {
             // Starts are clamped at zero, so a large negative delta can stack several notes at
             // tick 0 instead of keeping their spacing.
