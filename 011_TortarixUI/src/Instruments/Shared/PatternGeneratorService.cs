@@ -365,8 +365,11 @@ internal sealed class PatternGeneratorService
                 if (pickedIndex < 0 || pickedIndex >= variations.Count) return;
                 feedback.VM.SelectedVariation = pickedIndex;
                 var pickResult = new AiGenerationResult(variations[pickedIndex], string.Empty, false, null);
+                // The section's data is read again at pick time, since an earlier variation may
+                // already have been applied.
+                Pattern? liveData = cs.FindPlacement(section, track)?.Pattern as Pattern;
                 await HandleResultWithRewriteCheck(pickResult, cs, section,
-                    track, sectionIndex, currentData, activeEditor, feedback);
+                    track, sectionIndex, liveData, activeEditor, feedback);
             });
         });
     }
