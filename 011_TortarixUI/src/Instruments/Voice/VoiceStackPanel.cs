@@ -136,7 +136,7 @@ public sealed class VoiceStackPanel : StackPanel
         var choices = new[]
         {
             new IntervalChoice("Octave below", -12),
-            new IntervalChoice("Fifth below", -5),
+            new IntervalChoice("Fifth below", -7),
             new IntervalChoice("Third below", -3),
             new IntervalChoice("Unison", 0),
             new IntervalChoice("Third above", 4),
@@ -146,7 +146,7 @@ public sealed class VoiceStackPanel : StackPanel
 
         var box = new KiwiComboBox { FontSize = 13, MinWidth = 130 };
         foreach (var c in choices) box.Items.Add(new ComboBoxItem { Content = c.Name, Tag = c });
-        // A stored interval outside this list, such as 7 below, finds no match and shows Unison;
+        // A stored interval outside this list, such as 5 below, finds no match and shows Unison;
         // the stored value is untouched until the user picks something.
         box.SelectedIndex = Array.FindIndex(choices, c => c.Semitones == voice.IntervalSemitones);
         if (box.SelectedIndex < 0)
