@@ -39,6 +39,8 @@ public sealed class VoiceTakePanel : StackPanel
     bool _syncingMode;
     CancellationTokenSource _autoRender;
     double _bpm = 120;
+    Task _work = Task.CompletedTask;
+    int _busy;
 
     public VoiceTakePanel(
         VoiceTrackService voice,
@@ -458,6 +460,7 @@ public sealed class VoiceTakePanel : StackPanel
             return;
 
         _status.Text = busyText;
+        _busy++;
         _progressHost.IsVisible = true;
         // Re-render is disabled during work so a second click can't start an overlapping render on
         // the same pattern.
@@ -467,12 +470,15 @@ public sealed class VoiceTakePanel : StackPanel
         {
             // The work runs off the UI thread; the code after the await touches controls and
             // depends on coming back to it.
-            await Task.Run(() => work(pattern));
+            // Each job waits for the previous one, so two never touch pattern data at once.
+            var run = _work.ContinueWith(_ => work(pattern), TaskScheduler.Default);
+            _work = run;
+            await run;
         }
         catch (Exception ex)
         {
             Logger.Error($"Voice track operation failed: {ex}");
-            _progressHost.IsVisible = false;
+            _progressHost.IsVisible = _busy > 1;
             _status.Text = "Failed: " + ex.Message;
             _status.Foreground = Brush.Parse(KiwiPalette.Poor);
             // The button comes back only if a take exists, since the failed work may have left the
@@ -484,7 +490,8 @@ public sealed class VoiceTakePanel : StackPanel
         }
         finally
         {
-            _progressHost.IsVisible = false;
+            if (--_busy == 0)
+                _progressHost.IsVisible = false;
         }
 
         if (rebindGrid)
