@@ -129,10 +129,11 @@ internal sealed class PitchBendLane : Control
         for (var i = 0; i < bends.Count; i++)
         {
             // Updates the first point within range instead of adding a near-duplicate. It replaces
-            // that point's tick as well, so the order stays close to sorted.
+            // that point's tick as well, so the list is sorted again afterwards.
             if (Math.Abs(bends[i].Tick - tick) < threshold)
             {
                 bends[i] = new MidiEvent.PitchBend(tick, value);
+                bends.Sort((a, b) => a.Tick.CompareTo(b.Tick));
                 InvalidateVisual();
                 return;
             }
