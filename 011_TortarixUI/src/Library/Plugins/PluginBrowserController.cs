@@ -48,9 +48,12 @@ public sealed class PluginBrowserController
     public void AssignPlugin(Track track, AvailableInstrument plugin)
     {
         // A track holds one native plugin, so the old one is unloaded before loading; if the new
-        // load fails the track keeps its stale NativeTrackId and instrument fields.
+        // load fails the track keeps no NativeTrackId but keeps its instrument fields.
         if (track.NativeTrackId > 0)
+        {
             _provider.UnloadPlugin(track.NativeTrackId);
+            track.NativeTrackId = 0;
+        }
 
         var nativeId = _provider.LoadPlugin(plugin.InstrumentId);
         // LoadPlugin reports failure with an id of zero or less, in which case the track fields
