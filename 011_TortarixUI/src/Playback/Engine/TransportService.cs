@@ -140,14 +140,15 @@ internal sealed class TransportService : ITransportControl
     public void SkipSection(int direction)
     {
         var sections = _projectService.Project.Structure.Sections;
+        if (sections.Count == 0) return;
         var currentId = _compositionService.CurrentSection?.Id;
         var idx = sections.FindIndex(s => s.Id == currentId);
         // If the current section isn't found, for example when no section is selected, counting
         // starts from the first section.
         if (idx < 0) idx = 0;
         // The result is clamped to the section range, so any direction value lands on the first or
-        // last section. For example, idx 1, direction -5 gives 0. With no sections the upper bound
-        // is -1.
+        // last section. For example, idx 1, direction -5 gives 0. With no sections nothing is
+        // selected.
         var next = Math.Clamp(idx + direction, 0, sections.Count - 1);
         _compositionService.SelectSection(sections[next]);
         // Playback restarts from the start of the newly selected section.
@@ -202,6 +203,7 @@ internal sealed class TransportService : ITransportControl
         RestoreTempSolo();
         foreach (var track in tracks)
         {
+            if (track.Solo) continue;
             _tempSoloTracks.Add(track);
             track.Solo = true;
         }
@@ -211,7 +213,7 @@ internal sealed class TransportService : ITransportControl
     public void PlayTrackLoop(Track track, long fromTick, long loopLengthTicks)
     {
         RestoreTempSolo();
-        _tempSoloTracks.Add(track);
+        if (!track.Solo) _tempSoloTracks.Add(track);
         track.Solo = true;
         Play(fromTick, 0, new LoopRegion(fromTick, fromTick + loopLengthTicks));
     }
@@ -240,6 +242,7 @@ internal sealed class TransportService : ITransportControl
         RestoreTempSolo();
         foreach (var track in tracks)
         {
+            if (track.Solo) continue;
             _tempSoloTracks.Add(track);
             track.Solo = true;
         }
