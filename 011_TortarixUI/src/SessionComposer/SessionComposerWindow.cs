@@ -221,7 +221,7 @@ internal sealed class SessionComposerWindow : Window
             // No ghost yet — fall back to the instrument range midpoint, then to
             // MIDI 66 if no range is available.
             var track = _composition.CurrentTrack;
-            var r = Tortarix.UI.Instruments.Shared.InstrumentRangeService
+            var r = track is null ? null : Tortarix.UI.Instruments.Shared.InstrumentRangeService
                 .ComputePlayableRange(_capabilities, track.InstrumentId, track.Octave);
             // Integer midpoint, e.g. a range of 40–81 gives 60.
             ghostMidi = r is not null ? (r.Low + r.High) / 2 : 66;
