@@ -647,8 +647,8 @@ internal sealed class FreeFormArrangementSurface : Control
     }
 
     /// <summary>
-    /// Moves with no change or onto another clip are dropped silently. The new end uses the pattern
-    /// length, not the clip length, so an extended clip is only checked for its first repeat.
+    /// Moves with no change or onto another clip are dropped silently. A clone holds one pattern
+    /// repeat, so it is checked with the pattern length; a move is checked with the full clip length.
     /// </summary>
     private void CommitClipDrag()
     {
@@ -669,7 +669,7 @@ internal sealed class FreeFormArrangementSurface : Control
         }
 
         if (newStart == placement.StartTick) { return; }
-        if (Overlaps(track, newStart, newEnd, placement)) { return; }
+        if (Overlaps(track, newStart, newStart + placement.LengthTicks, placement)) { return; }
 
         // Remove and re-add around the start change, so the track can keep its own placement
         // ordering.
