@@ -105,7 +105,7 @@ public sealed class StutterPlugin : IEffectPlugin
                 ? Math.Max(1, (long)((note.DurationTicks - i * subDuration) * se.GatePercent))
                 : gateDuration;
 
-            result.Add(new MidiEvent.Note(tick, note.MidiNote, vel, dur, note.Articulation));
+            result.Add(new MidiEvent.Note(tick, note.MidiNote, vel, dur, note.Articulation, note.Sound));
         }
     }
 }

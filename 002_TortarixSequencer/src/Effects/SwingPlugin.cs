@@ -69,8 +69,7 @@ public sealed class SwingPlugin : IEffectPlugin
                 {
                     // Clamped at 0 so that a shift never produces a negative tick.
                     long tick = System.Math.Max(0, note.Tick + se.TickOffset);
-                    result.Add(new MidiEvent.Note(tick, note.MidiNote, note.Velocity,
-                        note.DurationTicks, note.Articulation));
+                    result.Add(note with { Tick = tick });
                 }
                 else
                 {
