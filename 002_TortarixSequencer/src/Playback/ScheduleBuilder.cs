@@ -65,10 +65,9 @@ public sealed class ScheduleBuilder
             }
         }
 
-        // List.Sort is not stable, so events sharing a tick can come out in any order relative to
-        // each other, including across tracks.
-        events.Sort((a, b) => a.Tick.CompareTo(b.Tick));
-        return events;
+        // OrderBy is stable, so events sharing a tick keep the order they were built in, such as
+        // a note's mod-wheel reset before the next note's vibrato.
+        return events.OrderBy(e => e.Tick).ToList();
     }
 
     private void BuildLayerEvents(
