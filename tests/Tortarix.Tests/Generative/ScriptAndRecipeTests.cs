@@ -84,6 +84,19 @@ public class ScriptAndRecipeTests
     }
 
     [Fact]
+    public void AHandlerAddedToAPlainScript_KeepsItsText_AndTheBeatStarterHitsEveryBeatOnce()
+    {
+        var scopes = ScriptScopeModel.Parse("var lift = 12");
+        scopes.AddScope("on beat", ScriptStarters.Body("on beat"));
+        Assert.Contains("var lift = 12", scopes.Assemble());
+
+        var notes = GeneratorScript.Parse("on beat\n" + ScriptStarters.Body("on beat") + "\nend").Run(Song()).Notes;
+
+        // Eight bars of four beats: one note on each beat.
+        Assert.Equal(Enumerable.Range(0, 32).Select(b => b * 480L), notes.Select(n => n.StartTick).Order());
+    }
+
+    [Fact]
     public void Script_SyntaxErrorReportsItsLine()
     {
         var ex = Assert.Throws<ScriptException>(() => GeneratorScript.Parse("on bar\n    var x = (1 +\nend\n"));

@@ -58,11 +58,16 @@ public class MidiFileTests
     {
         NoteEvent[] notes = [new(Note.FromMidi(60), 0, 240, 0.5f), new(Note.FromMidi(63), 240, 720, 1f)];
 
-        var result = MidiImport.ReadFromBytes(MidiExport.WriteNotes(notes, 140, new MusicalKey(Scale.Major(PitchClass.Ds))));
+        var bytes = MidiExport.WriteNotes(notes, 140, new MusicalKey(Scale.Major(PitchClass.Ds)));
+        var result = MidiImport.ReadFromBytes(bytes);
 
         Assert.Equal(140, result.Bpm, 3);
         Assert.Equal("Eb Major", result.Key?.ToString());
         Assert.Equal(notes.Select(n => (n.MidiNote, n.StartTick, n.DurationTicks)),
             Assert.Single(result.Tracks).Notes.Select(n => (n.MidiNote, n.StartTick, n.DurationTicks)));
+
+        // A header that declares one track more than the file holds still imports the one it has.
+        bytes[11]++;
+        Assert.Equal(notes.Length, Assert.Single(MidiImport.ReadFromBytes(bytes).Tracks).Notes.Count);
     }
 }

@@ -1,5 +1,6 @@
 using Tortarix.Sequencer.BowedStrings;
 using Tortarix.Sequencer.Drums;
+using Tortarix.Sequencer.Effects;
 using Tortarix.Sequencer.Guitar;
 using Tortarix.Sequencer.Midi;
 using Tortarix.Sequencer.Model;
@@ -17,12 +18,16 @@ public class PlaybackTests
     {
         public List<(int Track, int Note, float Velocity)> NotesOn { get; } = [];
         public List<(int Track, byte Controller)> Controllers { get; } = [];
+        public int ThrowOn { get; init; } = -1;
 
         public void NoteOff(int trackId, string instrumentId, int midiNote) { }
 
         public void NoteOn(int trackId, string instrumentId, int midiNote, float velocity,
-            Articulation articulation = Articulation.Sustain, long durationTicks = 0) =>
+            Articulation articulation = Articulation.Sustain, long durationTicks = 0)
+        {
+            if (midiNote == ThrowOn) throw new InvalidOperationException("engine refused the note");
             NotesOn.Add((trackId, midiNote, velocity));
+        }
 
         public void PitchBend(int trackId, string instrumentId, short value) { }
 
@@ -113,6 +118,34 @@ public class PlaybackTests
         var output = Play(muted, plain, solo);
 
         Assert.Equal([3], output.NotesOn.Select(n => n.Track).Distinct());
+    }
+
+    [Fact]
+    public void ANoteWhoseOutputThrows_IsNotFiredAgain_AndTheNextNotePlays()
+    {
+        var pattern = new Pattern("m", 1920);
+        pattern.AddNote(new NoteEvent(Note.FromMidi(60), 0, 480));
+        pattern.AddNote(new NoteEvent(Note.FromMidi(62), 480, 480));
+        var output = new RecordingOutput { ThrowOn = 60 };
+        using var sequencer = new PlaybackSequencer(output);
+        sequencer.AddTrack(TrackOf(TrackType.Melodic, 1, pattern));
+        sequencer.LoadSchedule(sequencer.BuildSchedule(0, [new SectionLayout("a", 0, 1920)]));
+
+        Assert.Throws<InvalidOperationException>(() => sequencer.ProcessTick(long.MaxValue));
+        sequencer.ProcessTick(long.MaxValue);
+
+        Assert.Equal([62], output.NotesOn.Select(n => n.Note));
+    }
+
+    [Fact]
+    public void Swing_KeepsANoteOnBeforeItsOwnShorterNoteOff()
+    {
+        var layer = new EffectLayer();
+        layer.Add(0, new SwingEffect { TickOffset = 80 });
+
+        var swung = new SwingPlugin().Apply([new MidiEvent.NoteOn(240, 60, 0.8f), new MidiEvent.NoteOff(270, 60)], layer);
+
+        Assert.True(swung.OfType<MidiEvent.NoteOn>().Single().Tick < swung.OfType<MidiEvent.NoteOff>().Single().Tick);
     }
 
     [Fact]

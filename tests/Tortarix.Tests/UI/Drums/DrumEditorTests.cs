@@ -78,6 +78,17 @@ public class DrumEditorTests
     });
 
     [Fact]
+    public Task NoteEntry_TypedDigitsBecomeTheVoicesMidiNote() => UiSession.Run(() =>
+    {
+        using var bench = new Bench();
+        bench.Editor.VM.StartNoteEdit(0);
+        bench.Editor.Focus();
+        foreach (var key in new[] { Key.D4, Key.NumPad1, Key.Enter })
+            bench.Window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+        Assert.Equal(41, bench.Pattern.Voices[0].MidiNote);
+    });
+
+    [Fact]
     public Task DragsWheelAndSubrow_SetVelocityChanceAndLock() => UiSession.Run(() =>
     {
         using var bench = new Bench();
