@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Tortarix.Generative.Scripting;
 
 // ============================================================================
-//  REV.121 SCRIPT PARSER
+//  SCRIPT PARSER
 //
 //  The Script generator is a small re-creation of the HyperCard/LiveCode
 //  programming model: an event-driven language where message scripts fire as

@@ -1,9 +1,9 @@
 namespace Tortarix.Generative.Scripting;
 
 // ============================================================================
-//  REV.122 SCRIPT SCOPE MODEL
+//  SCRIPT SCOPE MODEL
 //
-//  Rev.121 displayed and edited exactly one `on ... end` scope at a time; a
+//  The single-scope view edited exactly one `on ... end` scope at a time; a
 //  Script generator with init, bar, and beat meant drilling in and out. This
 //  model makes every handler visible and editable at once.
 //
@@ -52,7 +52,7 @@ public sealed class ScriptScopeModel
     /// <summary>True when there is at least one scope — handlers are scoped and their inner lines hidden.</summary>
     public bool HasScopes => _scopes.Count > 0;
 
-    /// <summary>The original text, returned untouched when there are no scopes. Nothing is bounced into Scopes view to discover there are none (UX.md §2 rule 3).</summary>
+    /// <summary>The original text, returned untouched when there are no scopes. Nothing is bounced into Scopes view to discover there are none.</summary>
     public string RawFallback { get; }
 
     /// <summary>
