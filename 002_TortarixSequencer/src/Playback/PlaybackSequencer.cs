@@ -121,8 +121,7 @@ public sealed class PlaybackSequencer : IDisposable
                     {
                         var segStart = lane.Points[i].Tick + placement.StartTick;
                         var segEnd = lane.Points[i + 1].Tick + placement.StartTick;
-                        const int kAutomationSampleInterval = 24;
-                        for (var t = segStart + kAutomationSampleInterval; t < segEnd; t += kAutomationSampleInterval)
+                        for (var t = segStart + AutomationSampleInterval; t < segEnd; t += AutomationSampleInterval)
                             localTicks.Add(t);
                     }
 
