@@ -158,17 +158,17 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
             // Uses >= so a note that lands exactly on the boundary counts as the phrase ending.
             bool atPhraseEnd = plan is not null && currentTick + duration >= phraseUnionEnd;
 
-            var plan2 = GetChordAtTick(chords, currentTick);
+            var chord = GetChordAtTick(chords, currentTick);
             var beatStrength = this.GetBeatStrength(currentTick);
 
-            var chordPitches = plan2?.PitchClasses();
+            var chordPitches = chord?.PitchClasses();
             var state = new MelodyState
             {
                 PreviousNote = previousNote,
                 PreviousScaleDegree = previousScaleDegree,
                 LeapSemitones = leapSemitones,
                 CurrentTick = currentTick,
-                CurrentChord = plan2,
+                CurrentChord = chord,
                 Scale = context.Scale,
                 ConsecutiveRepeats = consecutiveRepeats,
                 GeneratedNotes = generatedNotes,
@@ -182,14 +182,14 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
             // the nearest chord tone to the previous note.
             var survivorIndices = CandidateGate.SurvivingIndices(
                 pitchPool,
-                new CandidateGate.GateInputs(duration, beatStrength, plan2));
+                new CandidateGate.GateInputs(duration, beatStrength, chord));
 
             int chosenIndex;
             if (survivorIndices.Count == 0)
             {
                 // The fallback bypasses scoring completely, so rules and cadence bias play no part
                 // in this note.
-                chosenIndex = CandidateGate.NearestChordToneIndex(pitchPool, previousNote, plan2);
+                chosenIndex = CandidateGate.NearestChordToneIndex(pitchPool, previousNote, chord);
             }
             else
             {
@@ -350,9 +350,9 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
         var (numerator, denominator) = SequencerClock.ParseTimeSignature(this._options.TimeSignature);
         // Ticks per beat assume 1920 ticks per whole note: 480 for a quarter-note beat, 240 for an
         // eighth.
-        long beatTicksPerTick = 1920L / denominator;
-        long barTicks = beatTicksPerTick * numerator;
-        long halfBeatTicks = beatTicksPerTick / 2;
+        long beatTicks = 1920L / denominator;
+        long barTicks = beatTicks * numerator;
+        long halfBeatTicks = beatTicks / 2;
 
         // 0 means downbeat, 1 another beat, 2 an off-beat half, 3 anything finer. A tick of 0 is
         // always a downbeat.
@@ -361,7 +361,7 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
             return 0;
         }
 
-        if (tick % beatTicksPerTick == 0)
+        if (tick % beatTicks == 0)
         {
             return 1;
         }

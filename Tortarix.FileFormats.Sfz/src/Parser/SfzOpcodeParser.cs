@@ -349,7 +349,7 @@ namespace Tortarix.FileFormats.Sfz.Parser
             List<(string modType, int ccNumber, float value)> mods)
         {
             // Group mods by CC number → build one CcModifier per unique CC number
-            Dictionary<int, float> ondMap = new Dictionary<int, float>();
+            Dictionary<int, float> oncc = new Dictionary<int, float>();
             Dictionary<int, int> curvecc = new Dictionary<int, int>();
             Dictionary<int, float> stepcc = new Dictionary<int, float>();
 
@@ -361,7 +361,7 @@ namespace Tortarix.FileFormats.Sfz.Parser
                 switch (modType)
                 {
                     case "oncc":
-                        ondMap[ccNumber] = value;
+                        oncc[ccNumber] = value;
                         break;
                     case "curvecc":
                         // The cast truncates toward zero, so a curve of 2.9 is stored as 2.
@@ -376,7 +376,7 @@ namespace Tortarix.FileFormats.Sfz.Parser
             // Modifiers are keyed by the oncc entries, so a curvecc or stepcc for a CC number with
             // no oncc amount is discarded. Example: (oncc,1,0.5), (curvecc,1,2) and (stepcc,2,0.1)
             // yield one CcModifier for CC 1 with curve 2 and no step.
-            List<CcModifier> modifiers = ondMap
+            List<CcModifier> modifiers = oncc
                 .Select(kv => new CcModifier(
                     kv.Key,
                     kv.Value,

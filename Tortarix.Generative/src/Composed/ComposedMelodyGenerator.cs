@@ -22,13 +22,13 @@ namespace Tortarix.Generative.Composed;
 /// </summary>
 public sealed class ComposedMelodyGenerator : IMelodyGenerator
 {
-    private ComposedOptions mg;
+    private readonly ComposedOptions _options;
 
     /// <summary>Initializes a new instance with the supplied options.</summary>
     /// <param name="options">Configuration shared by the composed pipeline.</param>
     public ComposedMelodyGenerator(ComposedOptions options)
     {
-        this.mg = options;
+        this._options = options;
     }
 
     /// <summary>
@@ -40,9 +40,9 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
         // A copy with the context's range and length is used so this instance's options stay
         // unchanged between calls.
         ComposedMelodyGenerator sub = new(
-            mg with
+            _options with
             {
-                LengthTicks = context.LengthTicks > 0L ? context.LengthTicks : mg.LengthTicks,
+                LengthTicks = context.LengthTicks > 0L ? context.LengthTicks : _options.LengthTicks,
                 LowMidi = context.LowMidi,
                 HighMidi = context.HighMidi,
             });
@@ -56,8 +56,8 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
     /// </summary>
     public ComposedResult GenerateBoth(Random random)
     {
-        GenreProfile genre = mg.Genre;
-        long length = mg.LengthTicks;
+        GenreProfile genre = _options.Genre;
+        long length = _options.LengthTicks;
         // A non-positive length yields empty chords and notes without running the harmony
         // generator.
         if (length <= 0L)
@@ -67,21 +67,21 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
                 ImmutableArray<NoteEvent>.Empty);
         }
 
-        ImmutableArray<HarmonicSlot> chords = mg.Chords.IsDefaultOrEmpty
+        ImmutableArray<HarmonicSlot> chords = _options.Chords.IsDefaultOrEmpty
             ? new HarmonyGenerator(
                 new HarmonyOptions
                 {
-                    Key = mg.Key,
+                    Key = _options.Key,
                     LengthTicks = length,
                     Genre = genre,
-                    Form = mg.Form,
-                    TauHarmony = mg.TauHarmony,
+                    Form = _options.Form,
+                    TauHarmony = _options.TauHarmony,
                 }).Generate(random)
-            : mg.Chords;
+            : _options.Chords;
 
-        IReadOnlyList<FormSection> sections = FormResolver.Resolve(mg.Form, genre, length);
+        IReadOnlyList<FormSection> sections = FormResolver.Resolve(_options.Form, genre, length);
         List<NoteEvent> all = [];
-        OnsetField percussion = new(mg.Layers.PercussionOnsets, length);
+        OnsetField percussion = new(_options.Layers.PercussionOnsets, length);
         long cursor = 0L;
         int sectionIndex = 0;
         foreach (FormSection section in sections)
@@ -102,7 +102,7 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
             // Chords are kept only by start tick, so a chord begun in an earlier section is not
             // active at the start of this one.
             ImmutableArray<HarmonicSlot> sectionChords = ChordsInSection(chords, cursor, cursor + sectionLength);
-            SectionPlan? plan = mg.Plan?.SectionAt(sectionIndex);
+            SectionPlan? plan = _options.Plan?.SectionAt(sectionIndex);
             IReadOnlyList<NoteEvent> sectionNotes = ComposeSection(
                 section,
                 plan,
@@ -129,8 +129,8 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
         long sectionLength,
         Random random)
     {
-        MusicalKey key = mg.Key;
-        List<int> ladder = BuildScaleLadder(key.Scale, mg.LowMidi, mg.HighMidi);
+        MusicalKey key = _options.Key;
+        List<int> ladder = BuildScaleLadder(key.Scale, _options.LowMidi, _options.HighMidi);
         // An empty ladder (no scale pitch in range) or no chords starting in the section makes the
         // section silent while the cursor still advances.
         if (ladder.Count == 0 || chords.IsDefaultOrEmpty)
@@ -143,23 +143,23 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
         ContourShape contour = section.ContourOverride ?? plan?.Contour ?? ResolveContour();
         // Without an explicit seed size the genre's target note count is used, clamped to 3..7; a
         // missing or non-positive target gives 5.
-        int seedSteps = mg.SeedMotifSteps ?? (int)Math.Clamp(
-            mg.Genre.TargetNoteCount is { } target && target > 0f ? target : 5f,
+        int seedSteps = _options.SeedMotifSteps ?? (int)Math.Clamp(
+            _options.Genre.TargetNoteCount is { } target && target > 0f ? target : 5f,
             3f,
             7f);
-        ImmutableArray<float> onsetWeights = mg.Genre.NoteLengthBias is { } bias
+        ImmutableArray<float> onsetWeights = _options.Genre.NoteLengthBias is { } bias
             ? bias.ToRhythmWeights()
-            : mg.Genre.RhythmWeights.IsDefaultOrEmpty
+            : _options.Genre.RhythmWeights.IsDefaultOrEmpty
                 ? ImmutableArray<float>.Empty
-                : mg.Genre.RhythmWeights;
+                : _options.Genre.RhythmWeights;
         // The seed leaps at most half the genre's leap limit, never less than one.
-        int seedLeap = Math.Max(1, mg.Genre.MaxLeapSemitones / 2);
+        int seedLeap = Math.Max(1, _options.Genre.MaxLeapSemitones / 2);
         (PitchMotif seedMotif, RhythmicCell seedCell) =
             SeedMotif.Generate(contour, seedSteps, seedLeap, onsetWeights, random);
-        ImmutableArray<MotifProduction> sectionProductions = mg.Productions.IsDefaultOrEmpty
+        ImmutableArray<MotifProduction> sectionProductions = _options.Productions.IsDefaultOrEmpty
             ? LSystemExpansion.DefaultProductions
-            : mg.Productions;
-        sectionProductions = AdjustProductionsForRepetition(sectionProductions, mg.Genre.PhraseRepetition);
+            : _options.Productions;
+        sectionProductions = AdjustProductionsForRepetition(sectionProductions, _options.Genre.PhraseRepetition);
         // Sections of up to four bars expand the grammar once, longer ones twice, to get more
         // material.
         int iterations = sectionLength <= SequencerClock.TicksPerBar * 4L ? 1 : 2;
@@ -168,7 +168,7 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
             seedCell,
             sectionProductions,
             iterations,
-            mg.TauMelody,
+            _options.TauMelody,
             random);
 
         CandidateScorer scorer = BuildScorer(key.Scale, section, plan);
@@ -257,10 +257,10 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
                 logWeights[i] = scored[i].LogWeight;
             }
 
-            int pickIndex = SoftmaxSelection.Pick(logWeights.AsSpan(), mg.TauMelody, random);
+            int pickIndex = SoftmaxSelection.Pick(logWeights.AsSpan(), _options.TauMelody, random);
             int midi = scored[pickIndex].Midi;
 
-            float velocity = mg.Genre.BaseVelocity;
+            float velocity = _options.Genre.BaseVelocity;
             if (percussion.LoadAtTick(tick) >= 0.5f)
             {
                 // A busy percussion tick (load 0.5 or more) raises velocity by 12%, capped at 1;
@@ -275,7 +275,7 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
             previousMidi = midi;
         }
 
-        if (mg.BarAlignedMotifs)
+        if (_options.BarAlignedMotifs)
         {
             // Motif-bar rhythm: iterate motifs, not onsets. Each motif starts on a bar line and
             // spans the whole bars its cell needs, clipped to the section end.
@@ -361,14 +361,14 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
     /// <summary>Maps genre contour kind to a <see cref="ContourShape"/>.</summary>
     private ContourShape ResolveContour()
     {
-        return (mg.Genre.Contour?.ToLowerInvariant()) switch
+        return (_options.Genre.Contour?.ToLowerInvariant()) switch
         {
             "ascending" => ContourShape.Rise,
             "descending" => ContourShape.Fall,
             "arch" => ContourShape.Arch,
             "wave" => ContourShape.Wave,
             "flat" => ContourShape.Plateau,
-            _ => mg.DefaultContour,
+            _ => _options.DefaultContour,
         };
     }
 
@@ -378,16 +378,16 @@ public sealed class ComposedMelodyGenerator : IMelodyGenerator
     /// </summary>
     private CandidateScorer BuildScorer(Scale scale, FormSection section, SectionPlan? plan)
     {
-        ImmutableArray<float> sectionCurve = mg.Genre.DeriveTensionCurve(mg.Genre.PhraseTensionCurve);
-        float peak = section.PeakPositionOverride ?? mg.PeakPosition;
-        float height = section.PeakHeightOverride ?? plan?.Tension ?? mg.PeakHeight;
+        ImmutableArray<float> sectionCurve = _options.Genre.DeriveTensionCurve(_options.Genre.PhraseTensionCurve);
+        float peak = section.PeakPositionOverride ?? _options.PeakPosition;
+        float height = section.PeakHeightOverride ?? plan?.Tension ?? _options.PeakHeight;
         TensionCurve curve = new(sectionCurve, peak, height);
-        int registerCapTones = Math.Max(1, mg.Genre.MaxLeapSemitones);
+        int registerCapTones = Math.Max(1, _options.Genre.MaxLeapSemitones);
         return new CandidateScorer(
             scale,
             curve,
-            mg.TensionSigma,
-            mg.GapFillStrength,
+            _options.TensionSigma,
+            _options.GapFillStrength,
             3,
             registerCapTones);
     }

@@ -173,7 +173,7 @@ public static class StringCompingGenerator
 
             // The figure goes root, second, third, second. For a chord with fewer pitch classes
             // the indices clamp to the last one: with two pitch classes it becomes 0, 1, 1, 1.
-            var pattern2 = new PitchClass[]
+            var figure = new PitchClass[]
             {
                 pcs[0],
                 pcs[Math.Min(1, pcs.Length - 1)],
@@ -192,13 +192,13 @@ public static class StringCompingGenerator
             // only if it fits entirely inside the slot, so a trailing gap under 120 ticks is left
             // silent.
             long noteDur = 120;
-            long cycleLen = noteDur * pattern2.Length;
+            long cycleLen = noteDur * figure.Length;
             for (long t = slot.StartTick; t + noteDur <= slot.EndTick; t += noteDur)
             {
                 // Maps the offset inside the slot onto the figure. For example, an offset of 360
                 // gives 360 % 480 / 120 = 3, the fourth note, and an offset of 600 gives 1.
                 int idx = (int)((t - slot.StartTick) % cycleLen / noteDur);
-                var nt = new Note(pattern2[idx], octave);
+                var nt = new Note(figure[idx], octave);
                 stroke.AddNote(new NoteEvent(nt, t, noteDur, 0.7f));
             }
 

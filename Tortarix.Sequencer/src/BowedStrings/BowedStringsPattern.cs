@@ -139,10 +139,10 @@ public sealed class BowedStringsPattern : ITrackPattern
             // negative value, and notes past the end give a value above 1.
             float noteProgress = strokeDuration > 0 ? (float)(note.StartTick - stroke.StartTick) / strokeDuration : 0f;
 
-            float env2 = env.Sample(noteProgress);
+            float envelopeLevel = env.Sample(noteProgress);
             // Velocity is floored at 0.01 so that a faded envelope or zero section volume still
             // emits a note, never a zero-velocity one.
-            float velocity = Math.Clamp((note.Velocity * env2) * sectionVolume, 0.01f, 1f);
+            float velocity = Math.Clamp((note.Velocity * envelopeLevel) * sectionVolume, 0.01f, 1f);
 
             // Note i's bow transition is transitions[i - 1] going in and
             // transitions[i] going out.

@@ -119,15 +119,15 @@ public sealed class GuitarSectionPattern : ITrackPattern
         var events = new List<MidiEvent>();
         // Step grid is fixed at 120 ticks (a 16th at 480 PPQ) regardless of the pattern's own
         // StepCount.
-        var fetedTicks = 120L; // 16th note.
+        var stepTicks = 120L; // 16th note.
         var octaveShift = octaveOffset * 12;
         var sectionEnd = LengthTicks;
         // A partial last step still counts; e.g. 1900 ticks gives ceil(15.83) = 16 steps.
-        var totalSteps = (int)Math.Ceiling((double)sectionEnd / fetedTicks);
+        var totalSteps = (int)Math.Ceiling((double)sectionEnd / stepTicks);
 
-        // Per-bar clock geometry. A bar holds (TicksPerBar / fetedTicks) grid cells. We resolve
+        // Per-bar clock geometry. A bar holds (TicksPerBar / stepTicks) grid cells. We resolve
         // the active strum pattern up front per bar so the inner loop is just array lookups.
-        var stepsPerBar = (int)(SequencerClock.TicksPerBar / fetedTicks);
+        var stepsPerBar = (int)(SequencerClock.TicksPerBar / stepTicks);
         // At least one bar even for a zero-length section, so bar lookups always have a slot.
         var totalBars = Math.Max(1, (int)Math.Ceiling((double)sectionEnd / SequencerClock.TicksPerBar));
         var strumByBar = new StrumPattern[totalBars];
@@ -183,7 +183,7 @@ public sealed class GuitarSectionPattern : ITrackPattern
 
         for (var stepIdx = 0; stepIdx < totalSteps; stepIdx++)
         {
-            var stepTick = stepIdx * fetedTicks;
+            var stepTick = stepIdx * stepTicks;
             if (stepTick >= sectionEnd)
                 break;
 
@@ -224,7 +224,7 @@ public sealed class GuitarSectionPattern : ITrackPattern
                     if (nextStep.Direction == StrumDirection.None)
                         continue;
                     // With no later hit, the note keeps sectionEnd as its end.
-                    noteEndTick = j * fetedTicks;
+                    noteEndTick = j * stepTicks;
                     break;
                 }
             }
@@ -249,7 +249,7 @@ public sealed class GuitarSectionPattern : ITrackPattern
                 // Ends are one tick short of the next hit so the following NoteOn isn't
                 // overlapped.
                 var endTick = clipToHalfStep
-                    ? Math.Min(stepTick + fetedTicks / 2L, noteEndTick - 1L)
+                    ? Math.Min(stepTick + stepTicks / 2L, noteEndTick - 1L)
                     : noteEndTick - 1L;
                 events.Add(new MidiEvent.Note(stepTick, midi, velocity, endTick - stepTick, articulation));
                 continue;
@@ -280,7 +280,7 @@ public sealed class GuitarSectionPattern : ITrackPattern
                 // sectionVolume, so the result can fall below 0.01.
                 var stringVel = Math.Clamp((step.Velocity - i * 0.03f) * velocityScale, 0.01f, 1f) * sectionVolume;
                 long effectiveEnd = clipToHalfStep
-                    ? Math.Min(fanOutTick + fetedTicks / 2L, noteEndTick - 1L)
+                    ? Math.Min(fanOutTick + stepTicks / 2L, noteEndTick - 1L)
                     : Math.Min(noteEndTick - 1L + (i * fanOut), sectionEnd - 1);
 
                 int noteVal = stringNotes[i] + octaveShift;

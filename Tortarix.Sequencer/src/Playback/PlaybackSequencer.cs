@@ -390,8 +390,8 @@ public sealed class PlaybackSequencer : IDisposable
             .ToList();
         // This is Bpm/60*480, not ticks per beat, so the window scales with tempo. For example, at
         // 120 BPM it gives 960, and the urgent window is fromTick + 4800 ticks.
-        var beatTicks2 = Bpm / 60.0 * 480.0;
-        var urgentThreshold = fromTick + (long)(beatTicks2 * 5.0);
+        var ticksPerSecond = Bpm / 60.0 * 480.0;
+        var urgentThreshold = fromTick + (long)(ticksPerSecond * 5.0);
         var urgentNotes = notesToWarm.Where(e => e.Tick < urgentThreshold).ToList();
         var deferredNotes = notesToWarm.Where(e => e.Tick >= urgentThreshold).ToList();
 

@@ -56,7 +56,7 @@ internal sealed class Groove
     public string[]? Tags { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("version")]
     public int Version { get; set; }
@@ -93,7 +93,7 @@ internal sealed class Pattern
     public string[]? Tags { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("version")]
     public int Version { get; set; }
@@ -148,10 +148,10 @@ internal sealed class Feel
     public string? Dynamic { get; set; }
 
     [JsonPropertyName("dynamicShape")]
-    public DynamicShape2? DynamicShape { get; set; }
+    public DynamicShapeModel? DynamicShape { get; set; }
 }
 
-internal sealed class DynamicShape2
+internal sealed class DynamicShapeModel
 {
     [JsonPropertyName("curve")]
     public string? Curve { get; set; }
@@ -238,7 +238,7 @@ internal sealed class Section
     public string[]? Tags { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("version")]
     public int Version { get; set; }

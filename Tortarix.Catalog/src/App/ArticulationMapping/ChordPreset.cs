@@ -6,7 +6,7 @@ namespace App.ArticulationMapping;
 /// <summary>
 /// All numeric settings are nullable so an omitted key stays distinguishable from 0.
 /// </summary>
-internal sealed class ChordPreset : Preset2
+internal sealed class ChordPreset : PresetBase
 {
     /// <summary>
     /// A double, so fractional intervals such as 0.5 bars deserialize without error.

@@ -7,7 +7,7 @@ namespace App.ArticulationMapping;
 /// Groove templates and rhythm weights are independent arrays; nothing here ties their lengths
 /// together.
 /// </summary>
-internal sealed class GroovePreset : Preset2
+internal sealed class GroovePreset : PresetBase
 {
     private GrooveTemplate[] _grooveTemplates;
 

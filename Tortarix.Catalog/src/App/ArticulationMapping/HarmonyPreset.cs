@@ -7,7 +7,7 @@ namespace App.ArticulationMapping;
 /// Nullable numbers here let a consumer tell a key left out of the JSON (null) from an explicit
 /// zero.
 /// </summary>
-internal sealed class HarmonyPreset : Preset2
+internal sealed class HarmonyPreset : PresetBase
 {
     private double? _chordToNoteRatio;
 

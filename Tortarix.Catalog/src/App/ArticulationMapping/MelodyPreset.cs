@@ -6,7 +6,7 @@ namespace App.ArticulationMapping;
 /// <summary>
 /// Melody rules live in a nested object rather than on the preset itself.
 /// </summary>
-internal sealed class MelodyPreset : Preset2
+internal sealed class MelodyPreset : PresetBase
 {
     private MelodyRules _melody;
 

@@ -6,7 +6,7 @@ namespace App.ArticulationMapping;
 /// <summary>
 /// Every setting is optional; null means the key was absent, not zero.
 /// </summary>
-internal sealed class RhythmPreset : Preset2
+internal sealed class RhythmPreset : PresetBase
 {
     private double? _groovePriority;
 

@@ -11,7 +11,7 @@ namespace App.ArticulationMapping
     sealed class TuneProfile
     {
         [JsonPropertyName("createdBy")]
-        public Creator2? CreatedBy { get; set; }
+        public CreatorModel? CreatedBy { get; set; }
         [JsonPropertyName("degrees")]
         public int[]? Degrees { get; set; }
         [JsonPropertyName("description")]

@@ -11,7 +11,7 @@ namespace Catalog.Sync;
 internal sealed class Composition
 {
 	[JsonPropertyName("createdBy")]
-	public Creator2? CreatedBy { get; set; }
+	public CreatorModel? CreatedBy { get; set; }
 
 	[JsonPropertyName("description")]
 	public string? Description { get; set; }
@@ -100,7 +100,7 @@ internal sealed class TempoRange
 	public int Min { get; set; }
 }
 
-internal sealed class Creator2
+internal sealed class CreatorModel
 {
 	[JsonPropertyName("id")]
 	public string Id { get; set; } = Defaults.E();

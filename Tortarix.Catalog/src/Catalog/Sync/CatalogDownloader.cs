@@ -19,7 +19,7 @@ internal sealed class CatalogDownloader(HttpClient httpClient, string baseUrl, s
         // returned task faults, but the other downloads still run and may write their files.
         await Task.WhenAll(
         [
-            this.DownloadItemAsync<Pattern2>(Defaults.Dl(), Defaults.Bo(), ct),
+            this.DownloadItemAsync<DrumPatternModel>(Defaults.Dl(), Defaults.Bo(), ct),
             this.DownloadItemAsync<Progression>(Defaults.DM(), Defaults.r(), ct),
             this.DownloadItemAsync<Pattern>(Defaults.Dm(), Defaults.BN(), ct),
             this.DownloadItemAsync<Chord>(Defaults.DN(), Defaults.BO(), ct),

@@ -11,7 +11,7 @@ namespace Catalog.Sync;
 internal sealed class Pattern
 {
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("degrees")]
     public int[] Degrees { get; set; } = global::System.Array.Empty<int>();

@@ -32,5 +32,5 @@ internal static class ArticulationEventTypes
     public const string Sforzando = "sforzando";
     public const string PedalChange = "pedalChange";
     public const string DampenStrings = "dampenStrings";
-    public static readonly string ViennaSpring = "sf";
+    public static readonly string DefaultAccent = "sf";
 }

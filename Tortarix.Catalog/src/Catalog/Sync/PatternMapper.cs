@@ -19,7 +19,7 @@ internal static class PatternMapper
     /// For example, StepsPerBar of -4 gives 16. Voices, and each accent's Voices, are required and
     /// throw when null.
     /// </summary>
-    public static DrumPatternDefinition ToDrumPatternDefinition(Pattern2 m) => new()
+    public static DrumPatternDefinition ToDrumPatternDefinition(DrumPatternModel m) => new()
     {
         Version = m.Version,
         Id = m.Id,
@@ -287,7 +287,7 @@ internal static class PatternMapper
         }).ToImmutableArray(),
     };
 
-    internal static AuthorInfo? ToAuthorInfo(Creator2? m) => m is null ? null
+    internal static AuthorInfo? ToAuthorInfo(CreatorModel? m) => m is null ? null
         : new AuthorInfo { Id = m.Id, Name = m.Name, PictureUrl = m.PictureUrl };
 
     /// <summary>
@@ -301,7 +301,7 @@ internal static class PatternMapper
     /// Unlike the other dynamics, a missing or unparseable From or To falls back to MF rather than
     /// null. Only Curve may end up null.
     /// </summary>
-    private static DynamicShape? CreateFeel(DynamicShape2? m) => m is null ? null : new DynamicShape
+    private static DynamicShape? CreateFeel(DynamicShapeModel? m) => m is null ? null : new DynamicShape
     {
         From = ParseEnum(m.From, DynamicLevel.MF),
         To = ParseEnum(m.To, DynamicLevel.MF),
@@ -329,14 +329,14 @@ internal static class PatternMapper
 
     /// <summary>
     /// An unknown event type becomes a Sforzando that keeps the original Type text but always uses
-    /// the ViennaSpring accent, so one unrecognised event never fails the whole pattern.
+    /// the DefaultAccent accent, so one unrecognised event never fails the whole pattern.
     /// </summary>
     private static ArticulationEvent CreateEvent(Event m) => m.Type switch
     {
-        Tortarix.ArticulationEventTypes.Sforzando => new ArticulationEvent.Sforzando { Type = m.Type, Offset = m.Offset, Accent = m.Accent ?? Tortarix.ArticulationEventTypes.ViennaSpring },
+        Tortarix.ArticulationEventTypes.Sforzando => new ArticulationEvent.Sforzando { Type = m.Type, Offset = m.Offset, Accent = m.Accent ?? Tortarix.ArticulationEventTypes.DefaultAccent },
         Tortarix.ArticulationEventTypes.PedalChange => new ArticulationEvent.PedalChange { Type = m.Type, Offset = m.Offset, Pedal = CreatePedal(m.Pedal) },
         Tortarix.ArticulationEventTypes.DampenStrings => new ArticulationEvent.DampenStrings { Type = m.Type, Offset = m.Offset, Duration = m.Duration ?? 0 },
-        _ => new ArticulationEvent.Sforzando { Type = m.Type, Offset = m.Offset, Accent = Tortarix.ArticulationEventTypes.ViennaSpring },
+        _ => new ArticulationEvent.Sforzando { Type = m.Type, Offset = m.Offset, Accent = Tortarix.ArticulationEventTypes.DefaultAccent },
     };
 
     /// <summary>

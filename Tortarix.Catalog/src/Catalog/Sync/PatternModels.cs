@@ -7,13 +7,13 @@ namespace Catalog.Sync;
 // Wire forms of the catalog's pattern lists, as PatternMapper reads them.
 
 /// <summary>A drum pattern: per-voice step velocities, with accent variations.</summary>
-internal sealed class Pattern2
+internal sealed class DrumPatternModel
 {
     [JsonPropertyName("accents")]
     public DrumAccentModel[]? Accents { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("description")]
     public string? Description { get; set; }
@@ -71,7 +71,7 @@ internal sealed class DrumAccentModel
 internal sealed class Progression
 {
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("degrees")]
     public int[]? Degrees { get; set; }
@@ -114,7 +114,7 @@ internal sealed class Chord
     public string[]? Alterations { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("degrees")]
     public int[] Degrees { get; set; } = [];
@@ -154,7 +154,7 @@ internal sealed class Chord
 internal sealed class Song
 {
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("description")]
     public string? Description { get; set; }
@@ -218,7 +218,7 @@ internal sealed class Preset
     public string? Category { get; set; }
 
     [JsonPropertyName("createdBy")]
-    public Creator2? CreatedBy { get; set; }
+    public CreatorModel? CreatedBy { get; set; }
 
     [JsonPropertyName("description")]
     public string? Description { get; set; }

@@ -6,7 +6,7 @@ namespace Catalog.Sync;
 /// Shared base for every preset kind; System.Text.Json fills these properties by their JSON names,
 /// so renaming a JsonPropertyName breaks loading of existing catalog files.
 /// </summary>
-internal abstract class Preset2
+internal abstract class PresetBase
 {
     private Creator _createdBy;
 

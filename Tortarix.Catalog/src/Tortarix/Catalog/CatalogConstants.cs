@@ -5,7 +5,7 @@ internal static class CatalogConstants
 {
     internal static class SubFolders
     {
-        internal static class Meter
+        internal static class Harmony
         {
             public static readonly string HarmonyDir = la.Defaults.s();
         }
@@ -31,7 +31,7 @@ internal static class CatalogConstants
             public static readonly string ProfilesFileName = la.Defaults.U();
         }
 
-        internal static class Jsonld
+        internal static class ProfileRow
         {
             /// <summary>The JSON name of a profile row's id.</summary>
             public const string Key = "id";

@@ -17,12 +17,12 @@ using Tortarix.Theory.Harmonies;
 public sealed class HarmonicProgression
 {
 	/// <summary>Chord slots in playback order.</summary>
-	public List<HarmonicSlot> Slots { get => this.Ls; }
+	public List<HarmonicSlot> Slots { get => this._slots; }
 	/// <summary>
 	/// Slots exposes this list directly, so callers add to it in place. Ordering is the callers'
 	/// responsibility.
 	/// </summary>
-	private readonly List<HarmonicSlot> Ls = [];
+	private readonly List<HarmonicSlot> _slots = [];
 	/// <summary>Return a copied harmonic progression with a fresh slot list.</summary>
 	/// <returns>Copy whose slots are added to a new progression.</returns>
 	public HarmonicProgression Clone ()
@@ -51,10 +51,10 @@ public sealed class HarmonicTimeline
 	/// Slots exposes this list directly, so callers must keep it sorted by start tick for
 	/// SlotsInRange to stop early correctly.
 	/// </summary>
-	private readonly List<HarmonicSlot> LT = [];
+	private readonly List<HarmonicSlot> _slots = [];
 
 	/// <summary>Chord slots sorted by start tick.</summary>
-	public List<HarmonicSlot> Slots => this.LT;
+	public List<HarmonicSlot> Slots => this._slots;
 
 	/// <summary>Active chord at <paramref name="tick"/> via
 	/// HarmonicSlot.ActiveChordAt.</summary>

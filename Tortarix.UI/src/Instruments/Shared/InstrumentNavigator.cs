@@ -19,8 +19,8 @@ internal sealed class InstrumentNavigator : Border
 {
     // Fixed logical width and maximum height, so the popup has a stable footprint across
     // different left-column content.
-    private const double Width820 = 820;
-    private const double Height680 = 680;
+    private const double PopupWidth = 820;
+    private const double PopupMaxHeight = 680;
     private const double LeftColumnWidth = 280;
 
     private readonly Border _leftColumn;
@@ -63,8 +63,8 @@ internal sealed class InstrumentNavigator : Border
         BorderThickness = new Thickness(1);
         CornerRadius = new CornerRadius(12);
         Padding = new Thickness(12);
-        Width = Width820;
-        MaxHeight = Height680;
+        Width = PopupWidth;
+        MaxHeight = PopupMaxHeight;
 
         _searchBox = new TextBox
         {

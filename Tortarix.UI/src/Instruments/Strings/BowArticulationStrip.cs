@@ -136,10 +136,10 @@ internal sealed class BowArticulationStrip : Control
             {
                 if (stroke.Effects[i] == NoteEffect.None) continue;
                 NoteEvent note = stroke.Notes[i];
-                double ex2 = (Scale.TickToX(note.StartTick) + Scale.TickToX(note.EndTick)) / 2;
+                double noteMidX = (Scale.TickToX(note.StartTick) + Scale.TickToX(note.EndTick)) / 2;
                 // Effect hotspots overlap the direction hotspot at a stroke's centre. Direction
                 // wins because it is checked first and breaks out.
-                if (Math.Abs(pos.X - ex2) < EffectY && pos.Y < MarkY)
+                if (Math.Abs(pos.X - noteMidX) < EffectY && pos.Y < MarkY)
                 {
                     tip = stroke.Effects[i] switch
                     {

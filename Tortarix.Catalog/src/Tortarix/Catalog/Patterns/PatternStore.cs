@@ -20,7 +20,7 @@ public sealed class PatternStore(IOptions<CatalogOptions> options)
         Load<Chord, ChordProgressionDefinition>(la.Defaults.BO(), PatternMapper.ToChordProgressionDefinition);
 
     public IReadOnlyList<DrumPatternDefinition> LoadDrumPatterns() =>
-        Load<Pattern2, DrumPatternDefinition>(la.Defaults.Bo(), PatternMapper.ToDrumPatternDefinition);
+        Load<DrumPatternModel, DrumPatternDefinition>(la.Defaults.Bo(), PatternMapper.ToDrumPatternDefinition);
 
     public IReadOnlyList<StrumPatternDefinition> LoadStrumPatterns() =>
         Load<App.ArticulationMapping.Section, StrumPatternDefinition>(la.Defaults.BR(), PatternMapper.ToStrumPatternDefinition);

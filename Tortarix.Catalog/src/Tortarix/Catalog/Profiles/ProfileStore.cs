@@ -18,7 +18,7 @@ public sealed class ProfileStore : Tortarix.Core.IProfileJsonResolver
 	private Dictionary<string, string>? _resolveQueryCache;
 	// The 5 type directories whose bundles Resolve scans.
 	private static readonly string[] _AllBaseTypeDirs =
-		[CatalogConstants.SubFolders.Meter.HarmonyDir, CatalogConstants.SubFolders.Melody.MelodyDir, CatalogConstants.SubFolders.Rhythm.RhythmDir, CatalogConstants.SubFolders.Accompaniment.BassDir,
+		[CatalogConstants.SubFolders.Harmony.HarmonyDir, CatalogConstants.SubFolders.Melody.MelodyDir, CatalogConstants.SubFolders.Rhythm.RhythmDir, CatalogConstants.SubFolders.Accompaniment.BassDir,
 			CatalogConstants.SubFolders.Accompaniment.ChordDir];
 
 	public ProfileStore(Microsoft.Extensions.Options.IOptions<CatalogOptions> options)
@@ -55,7 +55,7 @@ public sealed class ProfileStore : Tortarix.Core.IProfileJsonResolver
 
 	public IReadOnlyDictionary<string, string> LoadHarmonyProfiles()
 	{
-		return _LoadCanonical<HarmonyPreset>(CatalogConstants.SubFolders.Meter.HarmonyDir);
+		return _LoadCanonical<HarmonyPreset>(CatalogConstants.SubFolders.Harmony.HarmonyDir);
 	}
 
 	public IReadOnlyDictionary<string, string> LoadMelodyProfiles()
@@ -72,7 +72,7 @@ public sealed class ProfileStore : Tortarix.Core.IProfileJsonResolver
 	///     Deserializes the bundle's row array and writes each row, re-serialized, under its Id.
 	///     Returns an empty map when the bundle is missing or unreadable.
 	/// </summary>
-	private IReadOnlyDictionary<string, string> _LoadCanonical<T>(string subsystemType) where T : Preset2
+	private IReadOnlyDictionary<string, string> _LoadCanonical<T>(string subsystemType) where T : PresetBase
 	{
 		Dictionary<string, string> result = new();
 		// Same root, type folder and file layout that _ReadBundleArray reads.
@@ -129,7 +129,7 @@ public sealed class ProfileStore : Tortarix.Core.IProfileJsonResolver
 				{
 					using System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(rowJson);
 					// Index each row by its id string.
-					if (doc.RootElement.TryGetProperty(CatalogConstants.SubFolders.Jsonld.Key, out System.Text.Json.JsonElement idEl))
+					if (doc.RootElement.TryGetProperty(CatalogConstants.SubFolders.ProfileRow.Key, out System.Text.Json.JsonElement idEl))
 					{
 						string? bundleKey = idEl.GetString();
 						// A JSON null id is skipped.

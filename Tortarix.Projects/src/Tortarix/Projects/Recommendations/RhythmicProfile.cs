@@ -1,4 +1,4 @@
-using KUtils = Tortarix.Sequencer.SequencerClock;
+using Tortarix.Sequencer;
 using Tortarix.Sequencer.Model;
 namespace Tortarix.Projects.Recommendations;
 
@@ -79,7 +79,7 @@ public sealed record RhythmicProfile
         if (pattern.Events.Count < MinimumEventCount)
             return Default;
 
-        var durations = KUtils.Durations;
+        var durations = SequencerClock.Durations;
         var durationCounts = new int[durations.Length];
 
         // First pass: accumulate duration counts.
