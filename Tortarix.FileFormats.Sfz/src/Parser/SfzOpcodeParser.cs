@@ -696,8 +696,7 @@ namespace Tortarix.FileFormats.Sfz.Parser
                 // FilVeltrack is the one range that clamps instead of throwing: 12000 is stored as
                 // 9600 and -10000 as -9600. Only the IntOpCode form is clamped.
                 case IntOpCode { Type: OpCodeType.FilVeltrack, Value: < -9600 or > 9600 } ivt:
-                    IntOpCode clamped = ivt with { Value = Math.Clamp(ivt.Value, -9600, 9600) };
-                    return clamped;
+                    return ivt with { Value = Math.Clamp(ivt.Value, -9600, 9600) };
                 case FloatOpCode { Type: OpCodeType.RtDecay, Value: < 0f }:
                     throw new SfzParseException($"'{name}={rawValue}': rt_decay must be ≥ 0.");
                 case IntOpCode { Type: OpCodeType.RtDecay, Value: < 0 }:

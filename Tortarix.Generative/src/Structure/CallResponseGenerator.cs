@@ -165,8 +165,7 @@ public sealed class CallResponseGenerator : IMelodyGenerator
             {
                 // The response was generated with tick 0 as its own start, so each start is offset
                 // by callLength to place it after the call.
-                var shifted = n with { StartTick = n.StartTick + callLength };
-                return shifted;
+                return n with { StartTick = n.StartTick + callLength };
             })
             .ToList();
 
@@ -230,8 +229,7 @@ public sealed class CallResponseGenerator : IMelodyGenerator
         var shiftedResponse = responseNotes
             .Select(n =>
             {
-                var shifted = n with { StartTick = n.StartTick + callLength };
-                return shifted;
+                return n with { StartTick = n.StartTick + callLength };
             })
             .ToList();
 

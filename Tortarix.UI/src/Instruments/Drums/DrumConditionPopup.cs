@@ -185,7 +185,7 @@ internal sealed class DrumConditionPopup
         // Each press changes the cycle length by one, within 2..8. Shrinking the cycle pulls the
         // pass down with it: "5 of 6" becomes "4 of 4" after two presses.
         var of = (byte)Math.Clamp(Of() + delta, 2, 8);
-        _condition = _condition with { Of = of, Nth = (byte)Math.Clamp(Nth(), (byte)1, of) };
+        _condition = _condition with { Of = of, Nth = Math.Clamp(Nth(), (byte)1, of) };
         Commit();
     }
 

@@ -204,8 +204,8 @@ static class PatternPreviewRenderer
     {
         // Min and Max throw on an empty list, so every caller returns early when there are no
         // notes.
-        int minNote = events.Min(e => (int)e.Note.MidiNote);
-        int maxNote = events.Max(e => (int)e.Note.MidiNote);
+        int minNote = events.Min(e => e.Note.MidiNote);
+        int maxNote = events.Max(e => e.Note.MidiNote);
         // At least 1 so a pattern whose notes share one pitch draws them all on the top row
         // instead of dividing by zero.
         int range = Math.Max(maxNote - minNote, 1);
@@ -220,7 +220,7 @@ static class PatternPreviewRenderer
             double noteX = lengthTicks > 0 ? (double)e.StartTick / lengthTicks * usableW : 0;
             // Higher pitches sit higher in the cell. With notes 60 to 72 and 40 px usable height,
             // note 66 lands 20 px below the top.
-            double noteY = (double)(maxNote - (int)e.Note.MidiNote) / range * usableH;
+            double noteY = (double)(maxNote - e.Note.MidiNote) / range * usableH;
             ctx.FillRectangle(preview,
                 new(cell.X + pad + noteX, cell.Y + pad + noteY, noteSize, noteSize));
         }

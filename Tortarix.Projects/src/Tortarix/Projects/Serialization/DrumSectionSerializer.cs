@@ -92,7 +92,7 @@ internal sealed class DrumSectionSerializer : ISectionSerializer
                 if (c.Voice >= 0 && c.Voice < voices.Length && c.Step >= 0 && c.Step < dd.StepCount)
                     dp.Conditions[c.Voice, c.Step] = new DrumStepCondition(
                         Enum.TryParse<DrumStepConditionKind>(c.Kind, out var kind) ? kind : DrumStepConditionKind.Always,
-                        c.Invert, c.Nth, c.Of, (byte)Math.Min(c.Link, (byte)4));
+                        c.Invert, c.Nth, c.Of, Math.Min(c.Link, (byte)4));
         if (dd.StepSounds is { } dsb)
             foreach (var ss in dsb)
                 if (ss.Voice >= 0 && ss.Voice < voices.Length && ss.Step >= 0 && ss.Step < dd.StepCount)

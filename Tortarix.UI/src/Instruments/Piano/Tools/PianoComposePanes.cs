@@ -731,8 +731,7 @@ internal sealed class PianoComposePanes : IComposePanes
             {
                 // NoteEvent is a record with init-only ticks, so the shifted note is a copy and the
                 // notes Build returned stay as they are.
-                var rel = n with { StartTick = n.StartTick - startTick };
-                return rel;
+                return n with { StartTick = n.StartTick - startTick };
             });
             // The projection is lazy, so the subtraction runs only when ReplaceNotesFrom
             // enumerates relNotes. If relNotes is enumerated more than once, the projection runs
