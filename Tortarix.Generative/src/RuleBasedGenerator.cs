@@ -108,7 +108,7 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
         // and 3/4 that's a half (960 ticks); for 6/8 and 12/8 a quarter
         // (2 eighths = 480 ticks). Scaling to denominator keeps sustains
         // comparable across meters.
-        long sustainBudgetTicks = (1920L / denominator) * 2L;
+        long sustainBudgetTicks = (SequencerClock.WholeNote / denominator) * 2L;
 
         var generatedNotes = new List<Note>();
         var events = new List<NoteEvent>();
@@ -350,7 +350,7 @@ public sealed class RuleBasedGenerator : IMelodyGenerator
         var (numerator, denominator) = SequencerClock.ParseTimeSignature(this._options.TimeSignature);
         // Ticks per beat assume 1920 ticks per whole note: 480 for a quarter-note beat, 240 for an
         // eighth.
-        long beatTicks = 1920L / denominator;
+        long beatTicks = SequencerClock.WholeNote / denominator;
         long barTicks = beatTicks * numerator;
         long halfBeatTicks = beatTicks / 2;
 

@@ -27,7 +27,7 @@ public sealed record KiwipulseMacro(int Index, string Name, float Value);
 /// <param name="MidiNote">The MIDI note the voice is fired under; 60 by default.</param>
 /// <param name="SoundOverride">-1 (default) triggers the program's own sample; otherwise that sample id.</param>
 /// <param name="Locks">Optional per-trigger parameter locks.</param>
-public sealed record KiwipulseHit(int Track, long SampleTime, float Velocity, int MidiNote = 60, int SoundOverride = -1, System.Collections.Generic.IReadOnlyList<KiwipulseLock>? Locks = null)
+public sealed record KiwipulseHit(int Track, long SampleTime, float Velocity, int MidiNote = KiwipulseHit.UnpitchedNote, int SoundOverride = KiwipulseHit.OwnSound, System.Collections.Generic.IReadOnlyList<KiwipulseLock>? Locks = null)
 {
     /// <summary>SoundOverride = "the program's own sample".</summary>
     public const int OwnSound = -1;

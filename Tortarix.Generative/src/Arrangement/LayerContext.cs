@@ -48,7 +48,7 @@ public sealed class OnsetField
     /// Double modulo maps negative ticks into 0..TicksPerBar; steps are 120 ticks each, clamped to
     /// 0..15.
     /// </summary>
-    private static int StepOf(long tick) => Math.Clamp((int)(((tick % SequencerClock.TicksPerBar) + SequencerClock.TicksPerBar) % SequencerClock.TicksPerBar / 120L), 0, Steps - 1);
+    private static int StepOf(long tick) => Math.Clamp((int)(((tick % SequencerClock.TicksPerBar) + SequencerClock.TicksPerBar) % SequencerClock.TicksPerBar / SequencerClock.SixteenthNote), 0, Steps - 1);
 }
 
 /// <summary>

@@ -14,7 +14,7 @@ public static class Quantiser
     public static long QuantiseTo16th(long tick)
     {
         // 16th-note grid step in ticks.
-        long step = 120;
+        long step = SequencerClock.SixteenthNote;
         long half = step / 2;
         // -180 rounds to -240 and 180 to 240. 59 rounds to 0 and 60 to 120.
         if (tick < 0)
@@ -29,7 +29,7 @@ public static class Quantiser
     {
         long q = QuantiseTo16th(tick);
         long bar = SequencerClock.TicksPerBar;
-        long step = 120;
+        long step = SequencerClock.SixteenthNote;
         // C# remainder keeps the dividend's sign, so a negative tick needs the bar added back to
         // land inside the bar.
         long mod = q % bar;

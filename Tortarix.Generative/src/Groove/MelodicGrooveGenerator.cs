@@ -20,7 +20,7 @@ namespace Tortarix.Generative.Groove;
 public sealed class MelodicGrooveGenerator(MelodicGrooveOptions options)
 {
     private const int StepsPerBar = 16;
-    private const long SixteenthTicks = 120;
+    private const long SixteenthTicks = SequencerClock.SixteenthNote;
     private const float DefaultKickLock = 0.5f;
 
     public MelodicGrooveResult Generate(Random random)

@@ -19,7 +19,7 @@ public sealed record PhrasePlan
         (int beats, int noteValue) = Tortarix.Sequencer.SequencerClock.ParseTimeSignature(timeSignature);
 
         // Bar length in ticks, e.g. 4/4 gives 1920 and 6/8 gives 1440.
-        long barLen = 1920L * beats / noteValue;
+        long barLen = Tortarix.Sequencer.SequencerClock.WholeNote * beats / noteValue;
         long phraseLen = barLen * Math.Max(1, BarsPerPhrase);
 
         ImmutableArray<long>.Builder ends = ImmutableArray.CreateBuilder<long>();

@@ -21,7 +21,7 @@ namespace Tortarix.Generative.Scripting;
 internal sealed class Interpreter
 {
 	private const int MaxRepeat = 100000;
-	private static readonly long BeatTicks = 480; // n beat = a quarter note
+	private static readonly long BeatTicks = SequencerClock.TicksPerBeat; // n beat = a quarter note
 	private static readonly int BeatsPerBar = (int)(SequencerClock.TicksPerBar / BeatTicks);
 
 	private readonly GeneratedTrackContext _ctx;
@@ -617,7 +617,7 @@ internal sealed class Interpreter
 		if (withinBar < 0) withinBar = 0;
 		// 120 ticks is a sixteenth at 480 ticks per beat, so beat 2.5 is 720 ticks into the bar,
 		// which is step 6.
-		return MixOnsets.IsBusyAt((int)(withinBar % SequencerClock.TicksPerBar / 120));
+		return MixOnsets.IsBusyAt((int)(withinBar % SequencerClock.TicksPerBar / SequencerClock.SixteenthNote));
 	}
 
 	/// <summary>The nearest occupant-free register above a pitch, at that pitch's

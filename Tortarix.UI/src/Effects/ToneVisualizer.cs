@@ -84,7 +84,7 @@ internal sealed class ToneVisualizer : EffectHeroControl
     {
         // Eight dB sits at the plot top and the span below is 16 dB, so 0 dB maps to 26 + 0.5 * 76
         // = 64 and -8 dB maps to the plot bottom at 102. Values outside ±8 fall beyond the plot.
-        return PlotTop + ((8 - db) / Pad * PlotHeight);
+        return PlotTop + ((DbWindow - db) / (2 * DbWindow) * PlotHeight);
     }
 
     private void DrawLabels(DrawingContext dc, IBrush sub, double toneDb)
@@ -117,7 +117,7 @@ internal sealed class ToneVisualizer : EffectHeroControl
     private void SetToneFromY(double y)
     {
         // This is the inverse of DbToY: y 26 gives 8 dB, y 64 gives 0 dB, and y 102 gives -8 dB.
-        var dbAt = 8 - ((y - PlotTop) / PlotHeight * Pad);
+        var dbAt = DbWindow - ((y - PlotTop) / PlotHeight * (2 * DbWindow));
         var macro = Vm.Macros[ToneMacroIndex];
         // The dB value is mapped linearly from the macro's display range back onto its raw
         // Min..Max range; the clamp on the next line keeps the stored value in 0..1.

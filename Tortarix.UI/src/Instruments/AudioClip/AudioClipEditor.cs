@@ -336,7 +336,7 @@ internal sealed class AudioClipEditor : UserControl, IPatternEditor, IKeyboardRe
           ? _owner._timelineLengthTicks
           : (long)(bounds.Width * TicksPerPixel);
 
-      long ticksPerQuarter = 480L;
+      long ticksPerQuarter = SequencerClock.QuarterNote;
       for (long tick = 0; tick < totalTicks; tick += ticksPerQuarter) {
         var x = tick / TicksPerPixel;
         if (x > bounds.Width) break;

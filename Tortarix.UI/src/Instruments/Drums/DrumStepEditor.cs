@@ -149,7 +149,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
             // because earlier lanes already returned for their own bands.
             if (pos.Y < top)
             {
-                return pos.X < 180
+                return pos.X < DrumGridMetrics.GridLeft
                     ? new GridHit(v, -1, GridRegion.LaneHeader, DrumSubrowAxis.Velocity)
                     : new GridHit(v, metrics.StepAt(pos.X), GridRegion.Pad, DrumSubrowAxis.Velocity);
             }
@@ -160,7 +160,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
                 double subY = top + i * 24;
                 // Each subrow band is 24 px tall, matching DrawSubrow and LaneHeight.
                 if (pos.Y >= subY + 24) continue;
-                return pos.X < 180
+                return pos.X < DrumGridMetrics.GridLeft
                     ? new GridHit(v, -1, GridRegion.SubrowHeader, subrows[i])
                     : new GridHit(v, metrics.StepAt(pos.X), GridRegion.Subrow, subrows[i]);
             }
@@ -298,7 +298,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
     private void DrawLaneHeader(DrawingContext ctx, int v, double y, double rowHeight)
     {
         var voice = VM.Pattern!.Voices[v];
-        ctx.FillRectangle(_headerBgBrush, new Rect(0, y, 180, rowHeight));
+        ctx.FillRectangle(_headerBgBrush, new Rect(0, y, DrumGridMetrics.GridLeft, rowHeight));
 
         var disclosure = DisclosureRect(y, rowHeight);
         var arrow = Text(VM.Subrows.IsExpanded(v) ? "▾" : "▸", 11, _subTextBrush);
@@ -456,7 +456,7 @@ public sealed class DrumStepEditor : KiwiControl<DrumStepEditorViewModel>
         double trackY = y + 4;
         double trackHeight = 16;
 
-        ctx.FillRectangle(_headerBgBrush, new Rect(0, y, 180, 24));
+        ctx.FillRectangle(_headerBgBrush, new Rect(0, y, DrumGridMetrics.GridLeft, 24));
         var plus = Text("+", 11, _subTextBrush);
         // The "+" at x 6 and the "×" at x 166 are the click targets that HandleSubrowHeaderClick
         // tests with x < 18 and x > 162.

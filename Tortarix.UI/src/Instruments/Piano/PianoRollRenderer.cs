@@ -162,9 +162,9 @@ public sealed class PianoRollRenderer
     private void DrawBeatLines(DrawingContext ctx, PianoRollViewport vp,
         long lengthTicks, double gridHeight)
     {
-        const long beat = 480;
+        const long beat = SequencerClock.QuarterNote;
         long bar = SequencerClock.TicksPerBar;
-        const long sixteenth = 120;
+        const long sixteenth = SequencerClock.SixteenthNote;
 
         // The step is one sixteenth of 120 ticks. A line is a bar line when t is a multiple of
         // TicksPerBar, a beat line at multiples of 480, and otherwise a sixteenth line.

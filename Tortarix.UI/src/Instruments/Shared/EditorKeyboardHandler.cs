@@ -28,7 +28,7 @@ namespace Tortarix.UI.Instruments.Shared;
 /// </summary>
 internal sealed class EditorKeyboardHandler
 {
-    private const long Sixteenth = 120;
+    private const long Sixteenth = SequencerClock.SixteenthNote;
     private readonly NoteGrid _grid;
     private readonly TransportService _transport;
     private readonly Func<Track?> _track;

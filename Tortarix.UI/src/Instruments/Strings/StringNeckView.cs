@@ -63,7 +63,7 @@ internal sealed class StringNeckView : Control
     /// <summary>
     /// -1 means no note has been assigned to the string yet.
     /// </summary>
-    private readonly float[] _stringOpacities = [0.18f, 0.18f, 0.18f, 0.18f];
+    private readonly float[] _stringOpacities = [MinOpacity, MinOpacity, MinOpacity, MinOpacity];
 
     public StringNeckView()
     {

@@ -62,7 +62,7 @@ internal sealed class PitchBendLane : Control
                 var x = Scale.TickToX(evt.Tick);
                 // Maps ±8191 to the lane edges minus a 2px margin. With a 30px lane, centerY is 15
                 // and full bend lands at y=2 or y=28.
-                var y = centerY - evt.Value / 8191.0 * (centerY - 2);
+                var y = centerY - evt.Value / (double)MaxBend * (centerY - 2);
                 if (first) { gc.BeginFigure(new Point(x, y), false); first = false; }
                 else gc.LineTo(new Point(x, y));
             }
@@ -75,7 +75,7 @@ internal sealed class PitchBendLane : Control
         {
             var x = Scale.TickToX(evt.Tick);
             if (x < -4 || x > bounds.Width + 4) continue;
-            var y = centerY - evt.Value / 8191.0 * (centerY - 2);
+            var y = centerY - evt.Value / (double)MaxBend * (centerY - 2);
             dc.DrawEllipse(_curveBrush, null, new Point(x, y), 3, 3);
         }
     }
@@ -119,7 +119,7 @@ internal sealed class PitchBendLane : Control
         var centerY = Bounds.Height / 2;
         // This inverts the Render mapping. Pointer positions above or below the margins clamp to
         // ±8191.
-        var value = (short)Math.Clamp((centerY - pos.Y) / (centerY - 2) * 8191, -8191, 8191);
+        var value = (short)Math.Clamp((centerY - pos.Y) / (centerY - 2) * MaxBend, -MaxBend, MaxBend);
 
         var bends = Pattern!.BendEvents;
         // The snap distance is about 10 pixels expressed in ticks; for example, at 0.5 px per tick

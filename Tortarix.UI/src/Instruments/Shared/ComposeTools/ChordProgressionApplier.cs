@@ -194,7 +194,7 @@ internal static class ChordProgressionApplier
             return;
         }
 
-        var eighth = 240L;
+        var eighth = SequencerClock.EighthNote;
         // With ratio 1 the delay is (long)(240 × 0.33) = 79 ticks. Only notes starting exactly on
         // the second eighth of a beat are moved.
         var delay = (long)(eighth * 0.33f * ratio.Value);
