@@ -19,7 +19,7 @@ public sealed record RegisterPlan
 {
     public required MidiRange Bass { get; init; }
 
-    /// <summary>The span the direction layer may state pitches in: where the Plan's address-to-decision mapping is allowed to reach.</summary>
+    /// <summary>The span the direction layer may state pitches in.</summary>
     public required MidiRange Pad { get; init; }
     public required MidiRange Melody { get; init; }
 }

@@ -6,7 +6,7 @@ using Tortarix.Generative.Composed;
 namespace Tortarix.Generative.Background;
 
 /// <summary>
-/// The stated Plan's address-to-decision mapping, first half: which registers may sound at all, and what,
+/// Decides which registers may sound at all, and what,
 /// how wide, and how faithfully each sounding register states.
 /// </summary>
 public static class RegisterVoicing

@@ -1,7 +1,7 @@
 namespace Tortarix.Sequencer.Model;
 
 /// <summary>
-/// The editable content of a vocal track (spec 3.8): a recording plus the derived melody
+/// The editable content of a vocal track: a recording plus the derived melody
 /// analysis that drives per-note Autotune. Mirrors <see cref="Guitar.GuitarSectionPattern"/>
 /// for per-section take ownership.
 /// </summary>

@@ -4,7 +4,7 @@ using Tortarix.UI.Core.Theme;
 
 namespace Tortarix.UI.Effects;
 
-// Custom render for Stereo Widener (BW-44). Two channel markers, L and R, sit on a
+// Custom render for Stereo Widener. Two channel markers, L and R, sit on a
 // dashed mono axis and spread symmetrically toward the edges as Width rises, with a
 // tinted span between them.
 internal sealed class StereoWidenerVisualizer : EffectHeroControl

@@ -4,7 +4,7 @@ using Tortarix.UI.Core.Theme;
 
 namespace Tortarix.UI.Effects;
 
-// Custom render for Tone (BW-46). A zero-centered dB plot: a tilt line running from
+// Custom render for Tone. A zero-centered dB plot: a tilt line running from
 // -Tone at the left edge to +Tone at the right crosses 0 dB in the middle, and the
 // wedge between it and the 0 dB line is filled.
 internal sealed class ToneVisualizer : EffectHeroControl

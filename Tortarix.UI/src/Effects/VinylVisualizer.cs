@@ -4,7 +4,7 @@ using Tortarix.UI.Core.Theme;
 
 namespace Tortarix.UI.Effects;
 
-// Visuals for Vinyl Noise (BW-48): a center axis with the hiss drawn as a field of
+// Visuals for Vinyl Noise: a center axis with the hiss drawn as a field of
 // needles whose length follows Hiss, and crackle drawn as taller pops whose count
 // follows Crackle. Deterministic (fixed seeds). A dashed locator and a handle mark the
 // current (Crackle, Hiss) position on the pad.

@@ -108,7 +108,7 @@ public sealed class HarmonicTimeline
 
 /// <summary>
 /// Editor’s view of a section’s grid extent. Acts as the operational
-/// resolution for `authored-length-is-a-floor` (Terminology): the
+/// resolution of the rule that authored length is a floor: the
 /// pattern model preserves authored content losslessly, the
 /// <see cref="GridExtent"/> decides how far the editor displays and
 /// whether an edit or playback may push the section beyond its
@@ -116,8 +116,7 @@ public sealed class HarmonicTimeline
 /// </summary>
 /// <remarks>
 /// <para>
-/// Changing the extent line never mutates an authored pattern
-/// (<c>extent-change-preserves-authored-patterns</c>).
+/// Changing the extent line never mutates an authored pattern.
 /// </para>
 /// <para>
 /// <c>SectionEndTick = null</c> means unbounded; <c>GrowthLimitTicks
@@ -146,8 +145,8 @@ public sealed record GridExtent (long? SectionEndTick, long? GrowthLimitTicks) :
 	///   <paramref name="currentLengthTicks"/>.
 	/// - Required end past current length AND <see cref="SectionEndTick"/>
 	///   set: returns null — the caller must fold into
-	///   <see cref="EvolutionState.OutOfExtent"/> per
-	///   <c>extent-change-preserves-authored-patterns</c>.
+	///   <see cref="EvolutionState.OutOfExtent"/>, so the authored pattern
+	///   is preserved.
 	/// - Required end past current length AND <see cref="SectionEndTick"/> null:
 	///   bar-quantize up to the next bar boundary, cap at
 	///   <see cref="GrowthLimitTicks"/> if set; if the quantized length
@@ -168,8 +167,8 @@ public sealed record GridExtent (long? SectionEndTick, long? GrowthLimitTicks) :
 			return null;
 		}
 
-		// Rounds up to the next whole bar. With 480 ticks per bar, a required end of 481 gives 960
-		// and 960 stays 960. A very large required end can overflow before the division.
+		// Rounds up to the next whole bar. With 1920 ticks per bar, a required end of 1921 gives
+		// 3840 and 3840 stays 3840. A very large required end can overflow before the division.
 		long quantized = ((requiredEndTick + (SequencerClock.TicksPerBar - 1)) /
 			SequencerClock.TicksPerBar) * SequencerClock.TicksPerBar;
 

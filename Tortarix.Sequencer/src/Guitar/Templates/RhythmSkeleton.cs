@@ -11,7 +11,7 @@ namespace Tortarix.Sequencer.Guitar.Templates;
 /// to produce different strum textures over the same rhythmic feel.
 /// </summary>
 /// <remarks>
-/// v8.8 supports <see cref="Meter"/> 1 (one bar per skeleton) and 2 (two
+/// <see cref="Meter"/> is 1 (one bar per skeleton) or 2 (two
 /// bars, with steps in bar 1 indexed <see cref="StepsPerBar"/> higher).
 /// </remarks>
 public sealed record RhythmSkeleton(

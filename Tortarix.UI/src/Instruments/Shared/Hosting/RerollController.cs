@@ -10,8 +10,7 @@ namespace Tortarix.UI.Instruments.Shared.Hosting;
 /// <summary>
 /// Rerolls the pitches of the selected notes: each unlocked note takes another tone of the key
 /// within the genre's largest leap, inside the instrument's range, as one undoable edit. The key
-/// is R without modifiers (chosen: the first commit names neither key nor action; R is free in
-/// the editors' bindings). It runs first in the host's key chain.
+/// is R without modifiers (R is free in the editors' bindings). It runs first in the host's key chain.
 /// </summary>
 internal sealed class RerollController
 {
