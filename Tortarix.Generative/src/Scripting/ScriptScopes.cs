@@ -78,9 +78,7 @@ public sealed class ScriptScopeModel
             int end = FindScopeEnd(lines, start);
             string headerPart = TrimBlankEdges(lines, scannedTo, start - 1);
             string body = TrimBlankEdges(lines, start + 1, end - 1);
-            string between = headerPart.Length > 0 && body.Length > 0 ? headerPart + "\n" + body
-                           : headerPart.Length > 0 ? headerPart
-                           : body;
+            string between = JoinLines(headerPart, body);
             // The header is rebuilt from the first two words, so a trailing comment or extra words
             // on an "on" line are lost when the text is assembled again.
             scopes.Add(new ScriptScope(NormalizeHeader(lines[start]), between));
@@ -138,11 +136,7 @@ public sealed class ScriptScopeModel
         if (!Contains(header))
         {
             string[] raw = HasScopes ? Array.Empty<string>() : Split(RawFallback);
-            string lead = TrimBlankEdges(raw, 0, raw.Length - 1);
-            string combined = lead.Length > 0 && body.Length > 0 ? lead + "\n" + body
-                            : lead.Length > 0 ? lead
-                            : body;
-            _scopes.Add(new ScriptScope(header, combined));
+            _scopes.Add(new ScriptScope(header, JoinLines(TrimBlankEdges(raw, 0, raw.Length - 1), body)));
         }
     }
 
@@ -178,6 +172,10 @@ public sealed class ScriptScopeModel
     }
 
     // ---- internals ----------------------------------------------------------
+
+    /// <summary>Two blocks of lines, one after the other; an empty block adds no line.</summary>
+    static string JoinLines(string first, string second) =>
+        first.Length > 0 && second.Length > 0 ? first + "\n" + second : first + second;
 
     static string AssembleScope(ScriptScope scope) => scope.Body.Length > 0
         ? scope.Header + "\n" + scope.Body + "\nend"

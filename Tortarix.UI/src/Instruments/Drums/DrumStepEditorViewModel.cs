@@ -649,16 +649,10 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        // These selection loops skip cells outside the current layer's bounds, so a stale
-        // selection is ignored. Empty cells in the selection are changed as well.
-        foreach (var (voice, step) in _selected)
+        // These selection loops skip cells outside the current layer's bounds (see
+        // SelectedCellsIn). Empty cells in the selection are changed as well.
+        foreach (var (voice, step) in SelectedCellsIn(pattern))
         {
-            if (voice < 0 || voice >= pattern.Voices.Length ||
-                step < 0 || step >= pattern.StepCount)
-            {
-                continue;
-            }
-
             pattern.Velocities[voice, step] = Math.Clamp(
                 pattern.Velocities[voice, step] + delta, 0.01f, 1f);
         }
@@ -675,14 +669,8 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        foreach (var (voice, step) in _selected)
+        foreach (var (voice, step) in SelectedCellsIn(pattern))
         {
-            if (voice < 0 || voice >= pattern.Voices.Length ||
-                step < 0 || step >= pattern.StepCount)
-            {
-                continue;
-            }
-
             pattern.Probability[voice, step] = (byte)Math.Clamp(
                 pattern.Probability[voice, step] + delta, 0, 100);
         }
@@ -699,14 +687,8 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        foreach (var (voice, step) in _selected)
+        foreach (var (voice, step) in SelectedCellsIn(pattern))
         {
-            if (voice < 0 || voice >= pattern.Voices.Length ||
-                step < 0 || step >= pattern.StepCount)
-            {
-                continue;
-            }
-
             pattern.MicroTiming[voice, step] = (sbyte)Math.Clamp(
                 pattern.MicroTiming[voice, step] + delta, -64, 63);
         }
@@ -723,14 +705,8 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        foreach (var (voice, step) in _selected)
+        foreach (var (voice, step) in SelectedCellsIn(pattern))
         {
-            if (voice < 0 || voice >= pattern.Voices.Length ||
-                step < 0 || step >= pattern.StepCount)
-            {
-                continue;
-            }
-
             pattern.Ratchet[voice, step] = (byte)Math.Clamp(
                 pattern.Ratchet[voice, step] + delta, 1, 8);
         }
@@ -825,6 +801,14 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
     }
 
     public int SelectionCount => _selected.Count;
+
+    /// <summary>
+    /// The selected cells inside the layer's bounds. A selection made on another layer or kit can
+    /// hold cells the layer does not have, and those are skipped.
+    /// </summary>
+    private IEnumerable<(int Voice, int Step)> SelectedCellsIn(DrumPattern pattern) =>
+        _selected.Where(c => c.Voice >= 0 && c.Voice < pattern.Voices.Length
+            && c.Step >= 0 && c.Step < pattern.StepCount);
 
     public int PrimaryVoice => _primaryVoice;
 
@@ -955,14 +939,8 @@ public sealed class DrumStepEditorViewModel : ViewModelBase
             return;
         }
 
-        foreach (var (voice, step) in _selected)
+        foreach (var (voice, step) in SelectedCellsIn(pattern))
         {
-            if (voice < 0 || voice >= pattern.Voices.Length ||
-                step < 0 || step >= pattern.StepCount)
-            {
-                continue;
-            }
-
             pattern.Steps[voice, step] = false;
         }
 

@@ -201,20 +201,14 @@ internal sealed class TransportService : ITransportControl
     {
         // Solos from any earlier temporary playback are cleared first, so solo sets never pile up.
         RestoreTempSolo();
-        foreach (var track in tracks)
-        {
-            if (track.Solo) continue;
-            _tempSoloTracks.Add(track);
-            track.Solo = true;
-        }
+        SoloForPlayback(tracks);
         Play(fromTick, stopAtTick);
     }
 
     public void PlayTrackLoop(Track track, long fromTick, long loopLengthTicks)
     {
         RestoreTempSolo();
-        if (!track.Solo) _tempSoloTracks.Add(track);
-        track.Solo = true;
+        SoloForPlayback([track]);
         Play(fromTick, 0, new LoopRegion(fromTick, fromTick + loopLengthTicks));
     }
 
@@ -240,16 +234,22 @@ internal sealed class TransportService : ITransportControl
         if (tracks.Count == 0 || loopLengthTicks <= 0)
             return;
         RestoreTempSolo();
+        SoloForPlayback(tracks);
+        // The pattern source is set before Play, so the loop starts on the draft rather than the
+        // arrangement.
+        _compositionService.PlayFrom(source);
+        Play(0, 0, new LoopRegion(0, loopLengthTicks));
+    }
+
+    /// <summary>Solos the tracks for this playback only; a track already soloed by hand is left as it is.</summary>
+    private void SoloForPlayback(IEnumerable<Track> tracks)
+    {
         foreach (var track in tracks)
         {
             if (track.Solo) continue;
             _tempSoloTracks.Add(track);
             track.Solo = true;
         }
-        // The pattern source is set before Play, so the loop starts on the draft rather than the
-        // arrangement.
-        _compositionService.PlayFrom(source);
-        Play(0, 0, new LoopRegion(0, loopLengthTicks));
     }
 
     private void RestoreTempSolo()
