@@ -792,7 +792,7 @@ public static class EffectCatalog
                 Unit: "%",
                 DisplayMin: 0,
                 DisplayMax: 100,
-                IsLogarithmic: true,
+                IsLogarithmic: false,
                 DisplayFormat: "0"),
             new(
                 "CustomY1",
@@ -803,7 +803,7 @@ public static class EffectCatalog
                 Unit: "%",
                 DisplayMin: 0,
                 DisplayMax: 100,
-                IsLogarithmic: true,
+                IsLogarithmic: false,
                 DisplayFormat: "0"),
             new(
                 "CustomY2",
@@ -814,7 +814,7 @@ public static class EffectCatalog
                 Unit: "%",
                 DisplayMin: 0,
                 DisplayMax: 100,
-                IsLogarithmic: true,
+                IsLogarithmic: false,
                 DisplayFormat: "0"),
             new(
                 "CustomY3",
@@ -825,7 +825,7 @@ public static class EffectCatalog
                 Unit: "%",
                 DisplayMin: 0,
                 DisplayMax: 100,
-                IsLogarithmic: true,
+                IsLogarithmic: false,
                 DisplayFormat: "0"),
         },
         new[] { "Quarter Pulse", "Eighth Pulse", "Off-Beat Push", "Long Tail", "Sine Wobble", "Reverse Hit", "Custom" },
