@@ -74,6 +74,8 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 // Without a pitch_keycenter the played note is treated as the center, so the
                 // sample plays at its recorded pitch.
                 var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
+                                    ?? SfzOpcodeReader.GetInt(group, OpCodeType.PitchKeyCenter)
+                                    ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.PitchKeyCenter) : null)
                                     ?? midiNote;
                 var regionLoopMode = SfzOpcodeReader.GetLoopMode(region.Opcodes);
                 var groupLoopMode = SfzOpcodeReader.GetLoopMode(group.Opcodes);
@@ -265,6 +267,8 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 var velCurve = SfzOpcodeReader.CollectVelocityCurve(region.Opcodes, group.Opcodes, headerDirectives);
 
                 var pitchKeycenter = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
+                                    ?? SfzOpcodeReader.GetInt(group, OpCodeType.PitchKeyCenter)
+                                    ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.PitchKeyCenter) : null)
                                     ?? midiNote;
 
                 var regionLoopMode = SfzOpcodeReader.GetLoopMode(region.Opcodes);
@@ -334,6 +338,8 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 if (scaleTuning != 100)
                 {
                     var noteForScale = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
+                                       ?? SfzOpcodeReader.GetInt(group, OpCodeType.PitchKeyCenter)
+                                       ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.PitchKeyCenter) : null)
                                        ?? midiNote;
                     // For example, scale tuning 50 at note 64 with keycenter 60 gives (0.5 − 1) ×
                     // 4 × 100 = −200 cents. With no keycenter the played note is its own center,
