@@ -306,6 +306,8 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
 
         var filter = BuildSampleFilter(region, midiNote, velocity);
         var eq = BuildSampleEq(region);
+        var voiceGroup = region.EffectiveVoiceGroup;
+        var voice = new ActiveVoice(region.SamplePath, voiceGroup.OffBy, voiceGroup.OffMode, voiceGroup.OffTime);
 
         // Schedule voice play after effective delay if needed.
         if (effectiveDelay > 0f)
@@ -318,11 +320,13 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
             var capturedFilter   = filter;
             var capturedEq       = eq;
             var capturedPath     = region.SamplePath;
-            // The delayed play is cancelled by WarmUp through _delayCts. It is not tracked in
-            // _activeNotes until NoteOn stores the returned ActiveVoice, and that happens without
-            // waiting for the delay.
+            // The delayed play is cancelled by WarmUp through _delayCts. NoteOn stores the
+            // returned ActiveVoice without waiting for the delay; once the delay has run out, the
+            // voice plays only if its note still holds it, so a note released (or cut) during the
+            // delay starts nothing that no NoteOff would stop.
             Task.Delay(delayMs, _delayCts.Token).ContinueWith(_ =>
             {
+                if (!_activeNotes.TryGetValue((trackId, midiNote), out var note) || !note.Voices.Any(v => ReferenceEquals(v, voice))) return;
                 PlayDelayed(new DelayedPlayArgs(trackId, capturedPath, midiNote, capturedMix, capturedEnvelope, capturedLoop, capturedFilter, capturedEq));
             }, TaskContinuationOptions.OnlyOnRanToCompletion);
         }
@@ -332,8 +336,7 @@ public sealed partial class SfzMidiOutput : IMidiOutput, IInstrumentCapabilities
             // copies them into DelayedPlayArgs, and PlayDelayed copies them back out.
             _player.Play(trackId, region.SamplePath, midiNote, ref mix, ref envelope, ref loop, ref filter, ref eq);
         }
-        var voiceGroup = region.EffectiveVoiceGroup;
-        return new ActiveVoice(region.SamplePath, voiceGroup.OffBy, voiceGroup.OffMode, voiceGroup.OffTime);
+        return voice;
     }
 
     /// <summary>

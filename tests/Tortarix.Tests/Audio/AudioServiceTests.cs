@@ -74,6 +74,12 @@ public class AudioServiceTests
         var loud = (SampleMix)record.Of("PlaySample")[1][3]!;        Assert.Equal(MathF.Pow(10f, (-6f + 40f * MathF.Log10(0.9f)) / 20f), loud.Volume, 4);
         Assert.Equal(0.5f, ((SampleEnvelope)record.Of("PlaySample")[2][4]!).ReleaseSeconds);
         Assert.Equal([id, 3, 50, 0f], record.Of("StopSample").Single());
+
+        // A note released before its region's delay has run out never starts that region.
+        audio.MidiOutput.NoteOn(id, "keys", 40, 0.9f);
+        audio.MidiOutput.NoteOff(id, "keys", 40);
+        Thread.Sleep(300);
+        Assert.Equal(3, record.Of("PlaySample").Count);
     }
 
     [Fact]
