@@ -318,11 +318,6 @@ internal sealed class DrumSectionPreview : KiwiControl<DrumSectionPreviewViewMod
                     r.Y + (r.Height - name.Height) / 2));
         }
 
-        // The bar under the editor's cursor gets the accent wash; a ghosted
-        // bar (the shown layer has no steps in it) is drawn at low opacity.
-        if (bar == VM.ActiveBarIndex)
-            dc.FillRectangle(_activeBarBrush!,
-                new Rect(left, m.LanesTop, m.BarWidth, m.VoiceCount * m.RowHeight));
         // The first bar has no separator. The line sits 1.5 px left of the bar so it falls in the
         // gap between cells rather than on one.
         if (bar > 0)
@@ -340,6 +335,13 @@ internal sealed class DrumSectionPreview : KiwiControl<DrumSectionPreviewViewMod
             using (dc.PushOpacity(0.3))
                 DrawBarCells(dc, pat, m, bar, layers);
         }
+
+        // The bar under the editor's cursor gets the accent wash, laid over its cells so the
+        // opaque cells do not hide it; a ghosted bar (the shown layer has no steps in it) is
+        // drawn at low opacity above.
+        if (bar == VM.ActiveBarIndex)
+            dc.FillRectangle(_activeBarBrush!,
+                new Rect(left, m.LanesTop, m.BarWidth, m.VoiceCount * m.RowHeight));
     }
 
     /// <summary>A bar's cells: the topmost layer with a hit at a cell wins

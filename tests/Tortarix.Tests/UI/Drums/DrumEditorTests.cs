@@ -129,6 +129,22 @@ public class DrumEditorTests
     });
 
     [Fact]
+    public Task SectionPreview_WashesTheActiveBarOverItsCells() => UiSession.Run(() =>
+    {
+        var preview = new DrumSectionPreview();
+        preview.VM.Pattern = DrumPattern.DefaultKit();
+        preview.VM.TotalBars = 4;
+        preview.VM.ActiveBarIndex = 1;
+        var window = Song.SongUi.Show(preview, 800, 300);
+        var m = new DrumPreviewMetrics(preview.Bounds.Width, 4, 16, 6, 1920, 1, 0);
+        uint Cell(int bar) => Song.MixerTests.Pixel(window, Song.SongUi.At(window, preview, new Point(m.BarLeft(bar) + m.StepWidth / 2, m.LanesTop + m.RowHeight / 2)));
+
+        // The same empty cell in the active bar and in the next one.
+        Assert.NotEqual(Cell(2), Cell(1));
+        window.Close();
+    });
+
+    [Fact]
     public Task KitDialog_ReturnsTheEditedVoices() => UiSession.Run(async () =>
     {
         using var bench = new Bench();

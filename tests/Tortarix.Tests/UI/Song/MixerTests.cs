@@ -65,7 +65,7 @@ public class MixerTests
         vm.IsActive = false;
     });
 
-    private static uint Pixel(Avalonia.Controls.Window window, Point at)
+    internal static uint Pixel(Avalonia.Controls.Window window, Point at)
     {
         using var frame = window.CaptureRenderedFrame()!;
         using var buffer = frame.Lock();
