@@ -93,15 +93,16 @@ sealed class RenameClipFlyout
             Content = box,
         };
 
-        // Attaching the flyout to the owner replaces any flyout attached earlier, so each Show
-        // builds fresh controls.
-        FlyoutBase.SetAttachedFlyout(_owner, flyout);
-        FlyoutBase.ShowAttachedFlyout(_owner);
-
-        // Focus the text box once the flyout is attached and positioned.
+        // Focus the text box once the flyout is attached and positioned; showing the flyout
+        // attaches it, so the handler is added first.
         textBox.AttachedToVisualTree += (_, _) => {
             textBox.Focus();
             textBox.SelectAll();
         };
+
+        // Attaching the flyout to the owner replaces any flyout attached earlier, so each Show
+        // builds fresh controls.
+        FlyoutBase.SetAttachedFlyout(_owner, flyout);
+        FlyoutBase.ShowAttachedFlyout(_owner);
     }
 }

@@ -167,13 +167,14 @@ sealed class RenameTrackFlyout
             Content = box,
         };
 
-        FlyoutBase.SetAttachedFlyout(_owner, flyout);
-        FlyoutBase.ShowAttachedFlyout(_owner);
-
-        // Focus the text box once the flyout is attached and positioned.
+        // Focus the text box once the flyout is attached and positioned; showing the flyout
+        // attaches it, so the handler is added first.
         textBox.AttachedToVisualTree += (_, _) => {
             textBox.Focus();
             textBox.SelectAll();
         };
+
+        FlyoutBase.SetAttachedFlyout(_owner, flyout);
+        FlyoutBase.ShowAttachedFlyout(_owner);
     }
 }

@@ -35,6 +35,9 @@ public class ArrangementTests
 
         SongUi.DoubleClick(window, surface, new Point(30, 100));
         var name = SongUi.All<TextBox>(window).Single();
+        // The flyout opens with the old name focused and selected, so typing replaces it.
+        Assert.True(name.IsFocused);
+        Assert.Equal(name.Text!.Length, name.SelectionEnd - name.SelectionStart);
         name.Text = "Pads";
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Assert.Equal("Pads", added.Name);
@@ -68,5 +71,14 @@ public class ArrangementTests
         // Grabbed one bar in and dropped four bars later, it snaps to bar 18.
         SongUi.Drag(window, SongUi.At(window, surface, new Point(X(15), 50)), SongUi.At(window, surface, new Point(X(19), 50)));
         Assert.Equal(18 * bar, clip.StartTick);
+
+        // Its menu's Rename opens with the clip's name focused and selected.
+        var onClip = SongUi.At(window, surface, new Point(X(19), 50));
+        window.MouseDown(onClip, MouseButton.Right);
+        window.MouseUp(onClip, MouseButton.Right);
+        SongUi.All<MenuItem>(window).First(i => "Rename…".Equals(i.Header)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        var name = SongUi.All<TextBox>(window).Single();
+        Assert.True(name.IsFocused);
+        Assert.Equal(name.Text!.Length, name.SelectionEnd - name.SelectionStart);
     });
 }
