@@ -694,8 +694,6 @@ public sealed class ProjectService
         {
             // Layer tracks have no placements (they re-host the leader's events
             // via the Process-time injection), so skip pattern creation entirely.
-            // Audio-clip tracks keep no per-section pattern either: their clips are placed freely.
-            if (track.Type == TrackType.AudioClip) continue;
             if (track.Derivation is LayerDerivation) continue;
 
             foreach (var section in Project.Structure.Sections)
