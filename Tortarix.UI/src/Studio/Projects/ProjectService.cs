@@ -540,11 +540,12 @@ public sealed class ProjectService
         if (toIndex < 0 || toIndex >= sections.Count) return;
         if (fromIndex == toIndex) return;
 
+        var oldStarts = sections.ToDictionary(s => s, s => Project.Structure.SectionStartTick(s));
         var section = sections[fromIndex];
         sections.RemoveAt(fromIndex);
         sections.Insert(toIndex, section);
 
-        RecalculatePlacementTicks();
+        RecalculatePlacementTicks(oldStarts);
         _bus.Publish(new SectionListChangedMessage());
     }
 
@@ -808,33 +809,27 @@ public sealed class ProjectService
     }
 
     /// <summary>
-    /// Re-times placements after a section move by pairing each track's placements, in start-tick
-    /// order, with sections in list order. The i-th earliest placement gets the start tick of the
-    /// i-th section. Placements beyond the section count keep their old ticks, and sections beyond
-    /// the placement count get nothing.
+    /// Re-times placements after a section move: each placement that started inside a section
+    /// before the move follows that section, keeping its offset into it. Placements outside every
+    /// section keep their old ticks.
     /// </summary>
-    private void RecalculatePlacementTicks()
+    private void RecalculatePlacementTicks(Dictionary<SectionRegion, long> oldStarts)
     {
-        // Copy placement references in order to the new section positions
         var sortedSections = Project.Structure.Sections;
-        int count = sortedSections.Count;
         foreach (var track in Project.Tracks)
         {
             // Generated tracks have no own placements — recompute writes
             // GeneratedPlacements independently from the master's arrangement.
             if (track.Derivation is GeneratedDerivation) continue;
-            // The sort uses the ticks from before the move, so each placement keeps its place in
-            // the old order. A section move therefore carries no content with it; the content
-            // stays in slot order while the section metadata is reordered. Example: sections A(4
-            // bars), B(2 bars) moved to B, A. Placement 0 (A's content, tick 0) stays at tick 0
-            // under B, and placement 1 moves to B's length in ticks.
-            var placements = track.Placements.OrderBy(p => p.StartTick).ToList();
-            // Math.Min keeps the loop inside both lists when a track has fewer placements than
-            // there are sections, as layer tracks do with none.
-            for (int i = 0; i < Math.Min(count, placements.Count); i++)
+            // Each placement is matched against the ticks from before the move, so content follows
+            // its section. Example: sections A(4 bars), B(2 bars) moved to B, A. A's content moves
+            // from tick 0 to B's length in ticks, and B's content to tick 0.
+            foreach (var placement in track.Placements)
             {
-                var section = sortedSections[i];
-                placements[i].StartTick = Project.Structure.SectionStartTick(section);
+                var section = sortedSections.FirstOrDefault(s =>
+                    placement.StartTick >= oldStarts[s] && placement.StartTick < oldStarts[s] + s.LengthTicks);
+                if (section is not null)
+                    placement.StartTick += Project.Structure.SectionStartTick(section) - oldStarts[section];
             }
         }
     }

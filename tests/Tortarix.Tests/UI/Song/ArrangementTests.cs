@@ -50,6 +50,26 @@ public class ArrangementTests
     });
 
     [Fact]
+    public Task AMovedSection_TakesItsContent_AndANewArrangementGivesEveryTrackItsPatterns() => UiSession.Run(() =>
+    {
+        using var studio = new TestStudio(("Keys", TrackType.Melodic), ("Take", TrackType.AudioClip));
+        var sections = studio.Project.Structure.Sections;
+        var keys = studio.Project.Tracks[0];
+        long bar = SequencerClock.TicksPerBar;
+        studio.Projects.SetSectionLength(sections[1], 6);
+        var intro = keys.GetPlacementAt(0)!.Pattern;
+        var verse = keys.GetPlacementAt(4 * bar)!.Pattern;
+
+        // The verse (6 bars) moves before the intro (4 bars): each keeps its own pattern.
+        studio.Projects.MoveSection(1, 0);
+        Assert.Same(verse, keys.GetPlacementAt(0)!.Pattern);
+        Assert.Same(intro, keys.GetPlacementAt(6 * bar)!.Pattern);
+
+        studio.Projects.ReplaceArrangement([("A", Tortarix.Genre.Model.SectionRole.Verse, 4), ("B", Tortarix.Genre.Model.SectionRole.Chorus, 8)]);
+        Assert.All(studio.Project.Tracks, t => Assert.Equal([0, 4 * bar], t.Placements.Select(p => p.StartTick)));
+    });
+
+    [Fact]
     public Task FreeForm_AddsAClipAfterTheSongAndMovesIt() => UiSession.Run(() =>
     {
         using var studio = new TestStudio(("Keys", TrackType.Melodic));
