@@ -287,6 +287,17 @@ internal sealed class ProjectStore
                 if (created is DrumPattern drum)
                 {
                     drum.LengthTicks = lengthTicks;
+                    // Each hit lands on the voice that plays its note, at the nearest sixteenth of
+                    // the bar: the one-bar grid repeats over the section, so every bar folds onto
+                    // it. A note that no voice of the kit plays is left out.
+                    foreach (var n in t.Notes)
+                    {
+                        int voice = Array.FindIndex(drum.Voices, v => v.MidiNote == n.MidiNote);
+                        if (voice < 0) continue;
+                        int step = (int)Math.Round(n.StartTick * drum.StepCount / (double)drum.GridTicks) % drum.StepCount;
+                        drum.Steps[voice, step] = true;
+                        drum.Velocities[voice, step] = n.Velocity;
+                    }
                 }
 
                 var existing = track.GetPlacementAt(startTick);

@@ -146,16 +146,24 @@ public sealed class ShellTests : IDisposable
         var (studio, main) = await StartNewProject();
         var services = StudioApp.Services!;
 
-        // One track on channel 2: program 80 (General MIDI's first synth lead), then A4 for a beat (480 ticks).
+        // A drum track (channel 10: a kick on beat 1, a snare on beat 2), then one on channel 2:
+        // program 80 (General MIDI's first synth lead), then A4 for a beat (480 ticks).
+        byte[] drums = [0, 0x99, 36, 100, 0x78, 0x89, 36, 0, 0x82, 0x68, 0x99, 38, 100, 0x78, 0x89, 38, 0, 0, 0xFF, 0x2F, 0];
         byte[] events = [0, 0xC1, 80, 0, 0x91, 69, 100, 0x83, 0x60, 0x81, 69, 0, 0, 0xFF, 0x2F, 0];
         string mid = Path.Combine(_files, "lead.mid"), wav = Path.Combine(_files, "lead.wav");
-        File.WriteAllBytes(mid, [.. "MThd"u8, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0, .. "MTrk"u8, 0, 0, 0, (byte)events.Length, .. events]);
+        File.WriteAllBytes(mid, [.. "MThd"u8, 0, 0, 0, 6, 0, 1, 0, 2, 0x01, 0xE0, .. "MTrk"u8, 0, 0, 0, (byte)drums.Length, .. drums,
+            .. "MTrk"u8, 0, 0, 0, (byte)events.Length, .. events]);
         var import = services.GetRequiredService<ProjectStore>().ImportMidiAsync();
         await studio.AnswerFileDialog(mid);
         await import;
 
-        // Rendered alone, the imported track sounds.
+        // The drum track's hits are on its kit's kick and snare lanes.
         var tracks = services.GetRequiredService<ProjectService>().Project.Tracks;
+        var beat = (Tortarix.Sequencer.Drums.DrumPattern)tracks[^2].GetPlacementAt(0)!.Pattern;
+        Assert.True(beat.Steps[Array.FindIndex(beat.Voices, v => v.MidiNote == 36), 0]);
+        Assert.True(beat.Steps[Array.FindIndex(beat.Voices, v => v.MidiNote == 38), 4]);
+
+        // Rendered alone, the imported lead sounds.
         tracks.ForEach(t => t.Solo = t == tracks[^1]);
         await services.GetRequiredService<Tortarix.UI.Playback.Engine.OfflineRenderService>()
             .ExportAsync(wav, Tortarix.UI.Playback.Engine.AudioExportFormat.Wav, false, null, CancellationToken.None);
