@@ -35,17 +35,29 @@ internal sealed class StringNeckView : Control
     /// Index order must match StringLabels. Only the first min(length) entries of the two arrays
     /// are drawn.
     /// </summary>
-    public int[] OpenStrings { get; set; } = [55, 62, 69, 76]; // G3 D4 A4 E5
+    public int[] OpenStrings
+    {
+        get;
+        // The per-string note and fade arrays follow the string count.
+        set
+        {
+            field = value;
+            _stringNotes = [.. value.Select(_ => -1)];
+            _stringOpacities = [.. value.Select(_ => MinOpacity)];
+        }
+    } = [55, 62, 69, 76]; // G3 D4 A4 E5
     public string[] StringLabels { get; set; } = ["G", "D", "A", "E"];
     public BowedStringsPattern? Pattern { get; set; }
 
     /// <summary>
-    /// There is no getter. Setting the value only requests a repaint and stores nothing.
+    /// There is no getter. Setting the value keeps it for the bow arrow and requests a repaint.
     /// </summary>
     public long PlayheadTick
     {
-        set => InvalidateVisual();
+        set { _playheadTick = value; InvalidateVisual(); }
     }
+
+    private long _playheadTick;
 
     private static ISolidColorBrush? _bgBrush;
     private static ISolidColorBrush? _stringBrush;
@@ -56,14 +68,13 @@ internal sealed class StringNeckView : Control
     private static int _gen = -1;
 
     /// <summary>
-    /// These arrays have a fixed length of four, so OpenStrings or StringLabels longer than four
-    /// would index past them in Render.
+    /// These arrays hold one entry per open string; setting OpenStrings sizes them anew.
     /// </summary>
-    private readonly int[] _stringNotes = [-1, -1, -1, -1]; // per-string
+    private int[] _stringNotes = [-1, -1, -1, -1]; // per-string
     /// <summary>
     /// -1 means no note has been assigned to the string yet.
     /// </summary>
-    private readonly float[] _stringOpacities = [MinOpacity, MinOpacity, MinOpacity, MinOpacity];
+    private float[] _stringOpacities = [MinOpacity, MinOpacity, MinOpacity, MinOpacity];
 
     public StringNeckView()
     {
@@ -210,7 +221,8 @@ internal sealed class StringNeckView : Control
     private BowStroke? GetCurrentStroke()
     {
         if (Pattern is null || Pattern.Strokes.Count == 0) return null;
-        // This is always the last stroke in the pattern, not the one at the playhead.
-        return Pattern.Strokes[Pattern.Strokes.Count - 1];
+        // The stroke at the playhead: the latest one to have started by then, none before the
+        // first.
+        return Pattern.Strokes.Where(s => s.StartTick <= _playheadTick).MaxBy(s => s.StartTick);
     }
 }

@@ -1,3 +1,4 @@
+using Avalonia.Headless;
 using Microsoft.Extensions.Options;
 using Tortarix.Catalog;
 using Tortarix.Catalog.Patterns;
@@ -44,5 +45,29 @@ public class StringsEditorTests
         // Removing a stroke's only note removes the stroke.
         vm.RemoveNote(pattern.Strokes[1].Notes[0]);
         Assert.Single(pattern.Strokes);
+    });
+
+    [Fact]
+    public Task NeckView_ShowsTheBowOfTheStrokeAtThePlayhead_OnFiveStrings() => UiSession.Run(() =>
+    {
+        var pattern = new BowedStringsPattern("s", 1920);
+        pattern.Strokes.Add(new BowStroke { StartTick = 0, Direction = BowDirection.DownBow });
+        pattern.Strokes.Add(new BowStroke { StartTick = 960, Direction = BowDirection.UpBow });
+        var neck = new StringNeckView { Pattern = pattern, OpenStrings = [28, 33, 38, 43, 48], StringLabels = ["C", "E", "A", "D", "G"] };
+        var window = Song.SongUi.Show(neck, 600, 120);
+        byte[] Frame(long tick)
+        {
+            neck.PlayheadTick = tick;
+            using var frame = window.CaptureRenderedFrame()!;
+            using var buffer = frame.Lock();
+            var bytes = new byte[buffer.RowBytes * buffer.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(buffer.Address, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        // The note lights the fifth string, the one it fits best; the arrow turns with the strokes.
+        neck.SetActiveNotes([50]);
+        Assert.NotEqual(Frame(100), Frame(1000));
+        window.Close();
     });
 }
