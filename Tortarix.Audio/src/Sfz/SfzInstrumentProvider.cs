@@ -337,14 +337,10 @@ public sealed class SfzInstrumentProvider : ISfzInstrumentProvider
                 // values stretch or compress the distance from the pitch keycenter.
                 if (scaleTuning != 100)
                 {
-                    var noteForScale = SfzOpcodeReader.GetInt(region, OpCodeType.PitchKeyCenter)
-                                       ?? SfzOpcodeReader.GetInt(group, OpCodeType.PitchKeyCenter)
-                                       ?? (headerDirectives is not null ? SfzOpcodeReader.GetInt(headerDirectives, OpCodeType.PitchKeyCenter) : null)
-                                       ?? midiNote;
                     // For example, scale tuning 50 at note 64 with keycenter 60 gives (0.5 − 1) ×
                     // 4 × 100 = −200 cents. With no keycenter the played note is its own center,
                     // so the correction is zero.
-                    midiTransposition += (scaleTuning / 100f - 1f) * (midiNote - noteForScale) * 100f;
+                    midiTransposition += (scaleTuning / 100f - 1f) * (midiNote - pitchKeycenter) * 100f;
                 }
 
                 var polyphony = SfzOpcodeReader.GetInt(region, OpCodeType.NotePolyphony)
