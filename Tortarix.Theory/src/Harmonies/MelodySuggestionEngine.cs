@@ -45,7 +45,7 @@ public static class MelodySuggestionEngine
             }
             else
             {
-                // Out-of-key: chromatic-neighbor rule, else Unrelated
+                // Out-of-key: chromatic-neighbor rule, else Poor
                 rating = dist == 1 ? SuggestionRating.Neutral : SuggestionRating.Poor;
             }
 
